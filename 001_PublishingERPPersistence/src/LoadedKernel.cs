@@ -1,0 +1,69 @@
+using System.Text.Json;
+using PublishingERP.Application;
+using PublishingERP.Domain;
+
+namespace PublishingERP.Persistence;
+
+/// <summary>
+/// A fully-hydrated set of company components, plus the settings name and
+/// branch the kernel was loaded for.
+/// </summary>
+public sealed record LoadedKernel(
+    string CompanyId,
+    Currency BaseCurrency,
+    IReadOnlyDictionary<string, Currency> Currencies,
+    AccountingPolicy Policy,
+    ChartOfAccounts Chart,
+    AccountMapping Mapping,
+    FiscalCalendar Calendar,
+    Ledger Ledger,
+    DocumentService Documents,
+    InventoryEngine Inventory,
+    AuditLog Log,
+    PartyRegistry Parties,
+    PublishingCatalog Catalog,
+    CompanyRegistry Company,
+    BudgetRegistry Budget,
+    string SettingsName = "",
+    string BranchId = "")
+{
+    /// <summary>
+    /// Display name: the company profile name when present, otherwise the settings name.
+    /// </summary>
+    public string CompanyName => Company.Profile?.Name ?? SettingsName;
+
+    /// <summary>Full company identity; falls back to a profile built from the settings name.</summary>
+    public CompanyProfile Profile =>
+        Company.Profile
+        ?? new CompanyProfile(
+            CompanyId,
+            LegalName: SettingsName,
+            DisplayName: null, PrimaryAddress: null, AlternateAddress: null,
+            Gstin: null, LocalCurrency: null, WebsiteUrl: null, ContactEmail: null,
+            Branding: null, IsPrintable: true, CloseStatus: null, ClassicMode: false,
+            PrintStyle: null, Logo: null);
+
+    /// <summary>
+    /// Untracked-issue-number set. Defaults to a fresh
+    /// <see cref="HashSet{T}"/> when not initialised.
+    /// </summary>
+    public IReadOnlySet<string> IssueUntracked { get; init; } = new HashSet<string>();
+
+    /// <summary>
+    /// Point-of-sale terminal registry. Defaults to a fresh
+    /// <see cref="PointOfSaleRegistry"/> when not initialised.
+    /// </summary>
+    public PointOfSaleRegistry Pos { get; init; } = new();
+
+    /// <summary>
+    /// Format-keyed cover registry. Defaults to a fresh
+    /// <see cref="CoverRegistry"/> when not initialised.
+    /// </summary>
+    public CoverRegistry Covers { get; init; } = new();
+
+    /// <summary>
+    /// Entry request registry. Defaults to a fresh
+    /// <see cref="EntryRequestBook"/> when not initialised.
+    /// </summary>
+    public EntryRequestBook EntryRequests { get; init; } = new();
+}

@@ -1,0 +1,12 @@
+namespace PublishingERP.Application;
+
+/// The quotations archive: every approved quotation, with how far it has been converted.
+public sealed partial class QuotationOperations
+{
+    public const string QuotationType = "QUO";
+
+    /// <summary>
+    /// Read on each access, so it follows any change to the policy's default rate.
+    /// </summary>
+    public decimal VatRate => _policy.DefaultVatRate;
+}

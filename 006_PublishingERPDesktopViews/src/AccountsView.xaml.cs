@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+public partial class AccountsView : UserControl
+{
+    /// <summary>
+    /// Markup only; all behaviour lives in the bound view model.
+    /// </summary>
+    public AccountsView() => InitializeComponent();
+}

@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+public partial class AgingView : UserControl
+{
+    /// <summary>
+    /// Markup only; all behaviour lives in the bound view model.
+    /// </summary>
+    public AgingView() => InitializeComponent();
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// All behaviour for this screen comes from its markup and bindings.
+    /// </summary>
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}

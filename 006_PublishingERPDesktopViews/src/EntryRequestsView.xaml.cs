@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using PublishingERP.Presentation;
+
+namespace PublishingERP.Desktop.Views;
+
+public partial class EntryRequestsView : UserControl
+{
+    /// <summary>
+    /// All behaviour for this screen comes from its markup and bindings.
+    /// </summary>
+    public EntryRequestsView()
+    {
+        InitializeComponent();
+    }
+}

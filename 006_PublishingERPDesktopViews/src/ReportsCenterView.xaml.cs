@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views
+{
+    public partial class ReportsCenterView : UserControl
+    {
+        /// <summary>
+        /// Layout and bindings live in XAML; nothing is wired up here.
+        /// </summary>
+        public ReportsCenterView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+
+/// <summary>WH.5 — the bin-wise live stock balance table.</summary>
+public partial class StockBalancesView : UserControl
+{
+    /// <summary>
+    /// Layout lives in XAML; no code-behind logic.
+    /// </summary>
+    public StockBalancesView() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+
+/// <summary>WH.1 — the warehouse command centre surface.</summary>
+public partial class WarehouseHomeView : UserControl
+{
+    /// <summary>
+    /// Layout lives in XAML; no code-behind logic.
+    /// </summary>
+    public WarehouseHomeView() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+
+/// <summary>WH.7 — the DC-first sale dispatch screen.</summary>
+public partial class WhIssueNotesView : UserControl
+{
+    /// <summary>
+    /// Layout lives in XAML; no code-behind logic.
+    /// </summary>
+    public WhIssueNotesView() => InitializeComponent();
+}

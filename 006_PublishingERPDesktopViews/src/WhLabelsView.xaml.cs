@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PublishingERP.Desktop.Views;
+
+/// <summary>WH.5 — bin and carton QR-label batch print triggers.</summary>
+public partial class WhLabelsView : UserControl
+{
+    /// <summary>
+    /// Layout lives in XAML; no code-behind logic.
+    /// </summary>
+    public WhLabelsView() => InitializeComponent();
+}
