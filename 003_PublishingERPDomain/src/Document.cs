@@ -163,7 +163,7 @@ public sealed class Document
     internal void Approve(AuditStamp by)
     {
         // Approval of a Cancelled, Approved, Posted or Reversed document is rejected.
-        if (Status is not (DocumentStatus.Draft or DocumentStatus.Pending))
+        if (Status is not (DocumentStatus.Draft or DocumentStatus.PendingApproval))
             throw new DomainException($"لا يمكن اعتماد مستند في الحالة {Status}.");
         if (_lines.Count == 0) throw new DomainException("لا يمكن اعتماد مستند بلا سطور.");
         Status = DocumentStatus.Approved;

@@ -88,7 +88,7 @@ public sealed class Ledger : ITransactional, IChangeTracking
 
         // Revisions are ordered by entry then revision number, so RevisionsOf and the accepted
         // count see a stable sequence.
-        _revisions.AddRange(revisions?.OrderBy(r => r.EntryNumber).ThenBy(r => r.Revision)
+        _revisions.AddRange(revisions?.OrderBy(r => r.EntryNumber).ThenBy(r => r.Revision).ToArray()
             ?? Array.Empty<JournalRevision>());
         _acceptedRevisions = _revisions.Count;
 

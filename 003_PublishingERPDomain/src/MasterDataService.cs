@@ -259,7 +259,7 @@ public sealed class MasterDataService
         Add(AccountUseKind.JournalLines, posted);
         Add(AccountUseKind.Children, _chart.All.Count(a =>
             string.Equals(a.ParentCode, code, StringComparison.OrdinalIgnoreCase)));
-        Add(AccountUseKind.MappedRole, _mapping?.All.Count(m =>
+        Add(AccountUseKind.Roles, _mapping?.All.Count(m =>
             string.Equals(m.Value, code, StringComparison.OrdinalIgnoreCase)) ?? 0);
         Add(AccountUseKind.Budget, _budget.All.Count(b => string.Equals(b.AccountCode, code, StringComparison.OrdinalIgnoreCase)));
         Add(AccountUseKind.PointOfSale, _pos?.Devices.Count(d =>

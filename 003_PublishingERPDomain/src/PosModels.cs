@@ -21,11 +21,6 @@ public sealed record PosShift(
     public bool IsClosed => ClosedAtUtc is not null;
 }
 
-public enum PosReceiptKind {
-    Sale = 0,
-    Return = 1
-}
-
 public sealed record PosReceiptLine(
     string ItemId,
     decimal Quantity,

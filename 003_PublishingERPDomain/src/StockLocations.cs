@@ -11,7 +11,7 @@ public static class StockItemKinds
     public static bool IsGoods(this StockItemKind kind) => kind != StockItemKind.RawMaterial;
 
     /// <summary>الأنواع التي لها طبعات: المنتج والوسيلة التعليمية.</summary>
-    public static bool HasPrintings(this StockItemKind kind) => kind == StockItemKind.Product || kind == StockItemKind.EducationalAid;
+    public static bool HasPrintings(this StockItemKind kind) => kind == StockItemKind.Book || kind == StockItemKind.EducationalAid;
 }
 
 /// <summary>
