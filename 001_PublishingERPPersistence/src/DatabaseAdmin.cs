@@ -299,20 +299,20 @@ internal static class Db
         return c;
     }
 
-    public static int Execute(DbConnection c, DbTransaction? t, string sql, params (string Name, object? Value)[] ps)
+    public static int Execute(this DbConnection c, DbTransaction? t, string sql, params (string Name, object? Value)[] ps)
     {
         using var cmd = Command(c, t, sql, ps);
         return cmd.ExecuteNonQuery();
     }
 
-    public static object? Scalar(DbConnection c, DbTransaction? t, string sql, params (string Name, object? Value)[] ps)
+    public static object? Scalar(this DbConnection c, DbTransaction? t, string sql, params (string Name, object? Value)[] ps)
     {
         using var cmd = Command(c, t, sql, ps);
         var value = cmd.ExecuteScalar();
         return value is DBNull ? null : value;
     }
 
-    public static List<T> Query<T>(DbConnection c, string sql, Func<DbDataReader, T> map, params (string Name, object? Value)[] ps)
+    public static List<T> Query<T>(this DbConnection c, string sql, Func<DbDataReader, T> map, params (string Name, object? Value)[] ps)
     {
         using var cmd = Command(c, null, sql, ps);
         using var r = cmd.ExecuteReader();
@@ -336,6 +336,22 @@ internal static class Db
         return r.IsDBNull(i) ? null : r.GetInt64(i);
     }
     
+    public static bool Bool(this DbDataReader r, string column) => r.GetBoolean(r.GetOrdinal(column));
+    public static int Int(this DbDataReader r, string column) => r.GetInt32(r.GetOrdinal(column));
+    public static long Long(this DbDataReader r, string column) => r.GetInt64(r.GetOrdinal(column));
+    public static int? NullableInt(this DbDataReader r, string column)
+    {
+        var i = r.GetOrdinal(column);
+        return r.IsDBNull(i) ? null : r.GetInt32(i);
+    }
+    public static decimal? NullableDec(this DbDataReader r, string column)
+    {
+        var i = r.GetOrdinal(column);
+        return r.IsDBNull(i) ? null : r.GetDecimal(i);
+    }
+    public static DateTime? NullableUtc(this DbDataReader r, string column) =>
+        r.IsDBNull(r.GetOrdinal(column)) ? null : r.Utc(column);
+
     public static DateOnly Date(this DbDataReader r, string column) => r.GetFieldValue<DateOnly>(r.GetOrdinal(column));
     public static DateOnly? NullableDate(this DbDataReader r, string column)
     {

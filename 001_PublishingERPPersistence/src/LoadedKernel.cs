@@ -28,6 +28,26 @@ public sealed record LoadedKernel(
     string BranchId = "")
 {
     /// <summary>
+    /// The configuration alone — what first-run setup writes: settings, chart, mapping, calendar,
+    /// document types and stock places, with empty books for everything else.
+    /// </summary>
+    public LoadedKernel(string companyId, Currency baseCurrency, AccountingPolicy policy, ChartOfAccounts chart,
+        AccountMapping mapping, FiscalCalendar calendar, DocumentService documents, InventoryEngine inventory,
+        string? companyName = null, string? branchId = null, string? countryCode = null)
+        : this(companyId, baseCurrency, new Dictionary<string, Currency> { [baseCurrency.Code] = baseCurrency }, policy,
+            chart, mapping, calendar, new Ledger(), documents, inventory, new AuditLog(), new PartyRegistry(),
+            new PublishingCatalog(), new CompanyRegistry(), new BudgetRegistry(), companyName ?? "", branchId ?? "")
+    {
+        CountryCode = countryCode;
+    }
+
+    /// <summary>The country pack's code from the settings row, or null when none is set.</summary>
+    public string? CountryCode { get; init; }
+
+    /// <summary>The currencies kept beside the base currency.</summary>
+    public IEnumerable<Currency> OtherCurrencies => Currencies.Values.Where(c => c != BaseCurrency);
+
+    /// <summary>
     /// Display name: the company profile name when present, otherwise the settings name.
     /// </summary>
     public string CompanyName => Company.Profile?.Name ?? SettingsName;
@@ -36,12 +56,9 @@ public sealed record LoadedKernel(
     public CompanyProfile Profile =>
         Company.Profile
         ?? new CompanyProfile(
-            CompanyId,
+            CompanyId, SettingsName,
             LegalName: SettingsName,
-            DisplayName: null, PrimaryAddress: null, AlternateAddress: null,
-            Gstin: null, LocalCurrency: null, WebsiteUrl: null, ContactEmail: null,
-            Branding: null, IsPrintable: true, CloseStatus: null, ClassicMode: false,
-            PrintStyle: null, Logo: null);
+            Print: null, Logo: null);
 
     /// <summary>
     /// Untracked-issue-number set. Defaults to a fresh

@@ -43,7 +43,7 @@ public sealed class PostgresStore : IDurableStore
     /// accepted only after the commit, so a failed commit leaves their pending changes in place for
     /// a retry.
     /// </summary>
-    public void SaveConfiguration(KernelConfiguration cfg)
+    public void SaveConfiguration(LoadedKernel cfg)
     {
         using var c = Open();
         using var tx = c.BeginTransaction();
@@ -131,7 +131,7 @@ public sealed class PostgresStore : IDurableStore
         var inventory = new InventoryEngine(bp.Currency, audit);
         foreach (var l in bp.Locations) inventory.Register(l);
 
-        var cfg = new KernelConfiguration(bp.CompanyId, bp.Currency, bp.Policy, bp.Chart, bp.Mapping,
+        var cfg = new LoadedKernel(bp.CompanyId, bp.Currency, bp.Policy, bp.Chart, bp.Mapping,
             bp.Calendar, documents, inventory, companyName: bp.CompanyName, branchId: bp.BranchId,
             countryCode: bp.CountryCode);
 
@@ -166,7 +166,7 @@ public sealed class PostgresStore : IDurableStore
     /// Upserts every configuration table, keyed on natural keys, so running it again with the same
     /// configuration changes no rows.
     /// </summary>
-    private static void WriteConfiguration(DbConnection c, DbTransaction? tx, KernelConfiguration cfg)
+    private static void WriteConfiguration(DbConnection c, DbTransaction? tx, LoadedKernel cfg)
     {
         // The base currency comes first and is always written; a null list of other currencies
         // counts as none.
@@ -360,7 +360,7 @@ public sealed class PostgresStore : IDurableStore
         // Otherwise only the header fields are updated.
         foreach (var e in changes.RevisedEntries)
             ReviseEntry(c, tx, e, changes.Revisions.Any(r =>
-                r.EntryNumber == e.Number && r.Kind == EntryRevisionKind.Creation));
+                r.EntryNumber == e.Number && r.Kind == EntryRevisionKind.Edit));
         foreach (var r in changes.EntryRequests)
             WriteEntryRequest(c, tx, r);
         Step("entries");
