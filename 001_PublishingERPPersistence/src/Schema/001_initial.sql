@@ -268,7 +268,7 @@ create table documents (
 create table document_lines (
     document_id  text    not null references documents (id),
     line_no      int     not null,
-    item_id      text    not null,
+    item_id      text,
     quantity     numeric not null,
     unit_price   numeric not null,
     discount     numeric not null,
@@ -288,7 +288,7 @@ create table pos_devices (
     name             text    not null,
     warehouse_id     text    not null,
     treasury_account text    not null,
-    card_account     text    not null,
+    card_account     text,
     is_active        boolean not null
 );
 
