@@ -90,6 +90,22 @@ public sealed class PersistenceTests
     }
 
     [Fact]
+    public void A_load_recorded_on_the_server_replays_from_the_snapshot_and_refuses_writes()
+    {
+        using var db = new TestDatabase();
+        CompanyWithPostedJournal(db.Store);
+        var (recording, snapshot) = QuerySnapshot.Recording(() => new NpgsqlConnection(db.ConnectionString));
+        var served = KernelLoader.Load(recording, KernelLoader.SingleCompanyId(recording)!, SignedIn());
+
+        var replica = QuerySnapshot.FromJson(snapshot.ToJson()).ReadOnlyStore();
+        var k = KernelLoader.Load(replica, KernelLoader.SingleCompanyId(replica)!, SignedIn());
+        Assert.Equal(served.Chart.All.OrderBy(a => a.Code), k.Chart.All.OrderBy(a => a.Code));
+        Assert.Equal(served.Documents.All.Single().Date, k.Documents.All.Single().Date);
+        Assert.Equal(served.Ledger.Entries.Single().Lines, k.Ledger.Entries.Single().Lines);
+        Assert.Throws<InvalidOperationException>(() => replica.Commit(new ChangeSet { VatRate = 0.1m }));
+    }
+
+    [Fact]
     public void The_user_directory_adds_finds_and_updates_a_user()
     {
         using var db = new TestDatabase();
