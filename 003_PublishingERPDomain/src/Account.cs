@@ -7,7 +7,7 @@ public sealed record Account(
     string Code,
     string Name,
     AccountType Type,
-    bool IsPostable = true,
+    bool IsPostable = false,
     string? ParentCode = null,
     string? EnglishName = null)
 {

@@ -186,7 +186,7 @@ public sealed class DocumentService : ITransactional, IChangeTracking
         return number;
     }
 
-    public void Post(Document doc, long? journalEntryNumber)
+    public void Post(Document doc, long? journalEntryNumber = null)
     {
         var stamp = _audit.Stamp();
         doc.MarkPosted(journalEntryNumber, stamp);

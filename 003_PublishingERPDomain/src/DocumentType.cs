@@ -7,7 +7,7 @@ namespace PublishingERP.Domain;
 /// <summary>
 /// نوع المستند: رمزه واسمه وبادئة رقمه ونوع الحدث المحاسبي، وهل يتطلب اعتمادًا.
 /// </summary>
-public sealed record DocumentType(string Code, string Name, string NumberPrefix, string AccountingEventType, bool RequiresApproval = true);
+public sealed record DocumentType(string Code, string Name, string NumberPrefix, string AccountingEventType = "", bool RequiresApproval = true);
 
 /// <summary>
 /// فئة ضريبة السطر. تُخزَّن بالسلسلة القصيرة (<see cref="Code"/>)، و<see cref="Parse"/>/<see cref="Code"/> معكوسان.

@@ -41,7 +41,7 @@ public sealed class AuthorRightsOperations
         _transaction.Run("AccrueLumpSum", () =>
         {
             var contract = _catalog.GetContract(contractId);
-            if (contract.Kind != AuthorContractKind.Advance)
+            if (contract.Kind != AuthorContractKind.LumpSum)
                 throw new DomainException($"العقد {contract.Id} عقد نسبة؛ يُستحق من شاشة استحقاق النسبة لا دفعةً واحدة.");
             if (!contract.IsActive)
                 throw new DomainException($"العقد {contract.Id} موقوف؛ لا تُستحق دفعته.");

@@ -127,6 +127,6 @@ public static class CompanySetup
         // stored keys.
         return new CompanyBlueprint(r.CompanyId.Trim(), r.CompanyName.Trim(), r.BranchId.Trim(),
             r.Currency, policyObj, chart, mapping, calendar, StandardDocumentTypes.All,
-            [new StockLocation(MainWarehouseId, "المخزن الرئيسي", LocationKind.Warehouse)], r.Country.Code, admin);
+            [new StockLocation(MainWarehouseId, "المخزن الرئيسي", LocationKind.Own)], r.Country.Code, admin);
     }
 }

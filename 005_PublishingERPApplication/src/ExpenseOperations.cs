@@ -88,7 +88,7 @@ public sealed class ExpenseOperations
             var reference = string.IsNullOrWhiteSpace(inv.Reference) ? "" : $" — {inv.Reference.Trim()}";
 
             var doc = _documents.Create(InvoiceType, inv.Date, _companyId, _branchId, _currency,
-                                        partnerId: party, commissionEarned: 0m);
+                                        partnerId: party);
 
             var journal = new List<JournalLine>();
             decimal net = 0m;
@@ -170,7 +170,7 @@ public sealed class ExpenseOperations
     /// </summary>
     public IReadOnlyList<ExpenseRow> Expenses(Ledger ledger)
         => _documents.All
-            .Where(d => d.Type == InvoiceType && d.JournalEntryNumber is not null)
+            .Where(d => d.Type.Code == InvoiceType && d.JournalEntryNumber is not null)
             .OrderByDescending(d => d.JournalEntryNumber)
             .Select(d =>
             {

@@ -382,13 +382,13 @@ public sealed class LedgerQueries
 
         return new IncomeStatementReport(
             currency.ToUpperInvariant(), from, to,
-            Section(own, AccountType.Income, sign: -1), -SumOf(own, AccountType.Income),
+            Section(own, AccountType.Revenue, sign: -1), -SumOf(own, AccountType.Revenue),
             cogsAccounts.Sum(c => own.GetValueOrDefault(c)),
             Section(overhead, AccountType.Expense, sign: 1), SumOf(own, AccountType.Expense),
             // A Gross profit subtotal whenever a COGS account is mapped.
-            HasCogsGroup: cogsAccount is not null,
+            HasCogs: cogsAccount is not null,
             // The operating block without its group's own row, one level shallower.
-            OperatingHighlighted: Section(
+            OperatingCosts: Section(
                 Pick(operatingAccounts.Contains),
                 AccountType.Expense, sign: 1)
                 .Where(l => !string.Equals(l.Code, operatingGroup, StringComparison.OrdinalIgnoreCase))
@@ -397,7 +397,7 @@ public sealed class LedgerQueries
             operatingAccounts.Sum(c => own.GetValueOrDefault(c)),
             // true only when the operating block was actually resolved from the chart —
             // otherwise its balance sits in the generic expense bucket above.
-            HasOperatingGroup: operatingGroup is not null);
+            HasOperatingCosts: operatingGroup is not null);
     }
 
     /// <summary>The Balance Sheet — the same own-balances, orientation flipped (assets +, liabilities/equity −).</summary>
@@ -406,13 +406,13 @@ public sealed class LedgerQueries
         Dictionary<string, decimal> own = Balances(currency, asOf);
         // The net result is income minus expense in the report's orientation. Income is
         // credit-natured, so its debit-positive sum is negated.
-        decimal net = -SumOf(own, AccountType.Income) - SumOf(own, AccountType.Expense);
+        decimal net = -SumOf(own, AccountType.Revenue) - SumOf(own, AccountType.Expense);
         return new BalanceSheetReport(
             currency.ToUpperInvariant(), asOf,
             Section(own, AccountType.Asset, sign: 1), SumOf(own, AccountType.Asset),
             Section(own, AccountType.Liability, sign: -1), -SumOf(own, AccountType.Liability),
             Section(own, AccountType.Equity, sign: -1), -SumOf(own, AccountType.Equity),
-            NetResult: net);
+            PeriodResult: net);
     }
 
     /// <summary>The own balance on a roled account (0 when the role is unset/unmapped) — the dashboard's tile money.</summary>

@@ -66,7 +66,7 @@ public sealed class OpeningStockOperations
         var item = Item(itemId);
         // Distributor stock is held on consignment whatever else the item is, but only goods may
         // sit there; materials at a distributor are refused.
-        if (location.Kind == LocationKind.Distributor)
+        if (location.Kind == LocationKind.Consignment)
         {
             if (!StockItemKinds.IsGoods(item.Kind))
                 throw new DomainException(
@@ -177,7 +177,7 @@ public sealed class OpeningStockOperations
             // is positive here, so the division cannot be by zero.
             foreach (var line in lines)
                 document.AddLine(new DocumentLine(line.ItemId, line.Quantity,
-                    line.Value / line.Quantity, 0m, 0m, TaxCategory.Zero));
+                    line.Value / line.Quantity, 0m, 0m, TaxCategory.ZeroRated));
             // The number is assigned after approval and before the receipts, whose narration
             // quotes it.
             _documents.Approve(document);
@@ -199,18 +199,4 @@ public sealed class OpeningStockOperations
         _inventory.Items.FirstOrDefault(i =>
             string.Equals(i.Id, itemId, StringComparison.OrdinalIgnoreCase))
         ?? throw new DomainException($"صنف غير معرّف: {itemId}");
-}
-
-/// <summary>One inventory role's two sides — read access, computable any time.</summary>
-public sealed record OpeningStockCheck(
-    string Role,
-    string AccountCode,
-    string AccountName,
-    decimal InOpeningEntry,
-    decimal InLines)
-{
-    /// <summary>
-    /// Exact equality: one currency unit of difference blocks the post.
-    /// </summary>
-    public bool Matches => InOpeningEntry == InLines;
 }

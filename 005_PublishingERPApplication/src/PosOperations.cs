@@ -61,7 +61,7 @@ public sealed class PosOperations(
             }
             var warehouse = inventory.FindLocation(device.WarehouseId ?? "")
                 ?? throw new DomainException("مخزن غير معرّف: " + device.WarehouseId);
-            if (warehouse.Kind != LocationKind.Warehouse)
+            if (warehouse.Kind != LocationKind.Own)
             {
                 throw new DomainException("الموقع " + warehouse.Id + " أمانة لدى موزع؛ نقطة البيع تبيع من مخزن للدار.");
             }
@@ -463,7 +463,7 @@ public sealed class PosOperations(
                     throw new DomainException("في الوردية " + shift.Id + " مبالغ بلا سطور.");
                 }
                 invoice = documents.Create(
-                    InvoiceType, date, companyId, branchId, currency, originShiftId: shift.Id, originLocationId: warehouse.Id, settlement: tax);
+                    InvoiceType, date, companyId, branchId, currency, locationId: warehouse.Id, taxAdjustment: tax);
                 foreach (var line in lines)
                 {
                     invoice.AddLine(line);
@@ -627,7 +627,7 @@ public sealed class PosOperations(
             // refunded and the document's line net plus tax.
             decimal settlement = total - docs.Sum(l => l.Net(currency)) - TaxCalculation.Of(docs, currency);
             Document returned = documents.Create("SRET", r.Date, companyId, branchId, currency,
-                settlement: settlement);
+                taxAdjustment: settlement);
             returned.ReferenceTo(invoice.Id);
             foreach (DocumentLine line in docs)
             {

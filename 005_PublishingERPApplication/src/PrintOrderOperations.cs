@@ -91,7 +91,7 @@ public sealed class PrintOrderOperations
             // An order carries exactly one line, with no discount or tax, since the register reads
             // only the first line.
             document.AddLine(new DocumentLine(edition.StockItemId, order.Quantity,
-                order.ExpectedUnitCost, 0m, 0m, TaxCategory.None));
+                order.ExpectedUnitCost, 0m, 0m, TaxCategory.Exempt));
             // Approval comes before numbering and posting; only posted orders count in the
             // register and in Get.
             _documents.Approve(document);

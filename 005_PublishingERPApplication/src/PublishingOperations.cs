@@ -142,7 +142,7 @@ public sealed class PublishingOperations
 
         // Last fallback. The quantity is passed as a whole count of at least one, so 0.4 becomes 1
         // and 12.2 becomes 13. A zero or negative quantity still asks for one copy.
-        return Printings.Resolve(target, catalog, _documents, MasterData, (int)System.Math.Ceiling(System.Math.Max(quantity, 1m)));
+        return Printings.Resolve(target, catalog, _documents, MasterData, (int)System.Math.Ceiling(System.Math.Max(quantity, 1m)), forNewOrder: false);
     }
 
     /// <summary>

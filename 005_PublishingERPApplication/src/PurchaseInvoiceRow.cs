@@ -1,4 +1,4 @@
-using PublishingERP.Domain.Common;
+using PublishingERP.Domain;
 
 namespace PublishingERP.Application;
 

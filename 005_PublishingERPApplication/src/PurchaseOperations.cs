@@ -50,7 +50,7 @@ public sealed class PurchaseOperations
 
     public IReadOnlyList<StockLocation> Warehouses() =>
         [.. _inventory.Locations
-            .Where(l => l.Kind == LocationKind.MainWarehouse && !string.Equals(l.Id, "WH-TRANSIT", StringComparison.OrdinalIgnoreCase))
+            .Where(l => l.Kind == LocationKind.Own && !string.Equals(l.Id, "WH-TRANSIT", StringComparison.OrdinalIgnoreCase))
             .OrderBy(l => l.Id, StringComparer.Ordinal)];
 
     /// <summary>The buy event — credit mirrors the supplier side. Books and
@@ -70,7 +70,7 @@ public sealed class PurchaseOperations
         // Unknown item ids are skipped, and every goods kind counts as Book. With no known item,
         // the result is the enum's default value.
         var kinds = itemIds.Select(id => _inventory.FindItem(id)?.Kind).Where(k => k is not null)
-            .Select(k => StockItemKinds.IsGoods(k!.Value) ? StockItemKind.Book : StockItemKind.Material).Distinct().ToList();
+            .Select(k => StockItemKinds.IsGoods(k!.Value) ? StockItemKind.Book : StockItemKind.RawMaterial).Distinct().ToList();
         // One invoice or return posts one event, so books and materials cannot be mixed.
         if (kinds.Count > 1)
             throw new DomainException("فاتورة الشراء إما كتب كلها وإما خامات كلها؛ افصل الأصناف في فاتورتين.");
@@ -92,7 +92,7 @@ public sealed class PurchaseOperations
         var warehouse = _inventory.Location(inv.WarehouseId);
         // 0.17.26's promise closed in 0.17.46: a receipt lands in the main
         // warehouse — a dealer's sale warehouse is for selling.
-        if (warehouse.Kind != LocationKind.MainWarehouse)
+        if (warehouse.Kind != LocationKind.Own)
             throw new DomainException($"الموقع {warehouse.Id} مخزون أمانة لدى موزع؛ لا يُشترى إليه.");
         if (inv.Lines.Count == 0)
             throw new DomainException("الفاتورة بلا سطور.");
@@ -172,7 +172,7 @@ public sealed class PurchaseOperations
         string notePart = string.IsNullOrWhiteSpace(inv.Reference) ? "" : " — " + inv.Reference!.Trim();
         var entry = _posting.Post(new AccountingEvent(BuyEvent(kind, credit), inv.Date, _currency, "Document", doc.Id,
             $"فاتورة شراء {(credit ? "آجلة" : "نقدية")} {doc.Number}{notePart}", doc.Number,
-            partnerId: credit ? supplier : null)
+            partyCode: credit ? supplier : null)
             .WithAccount("Cash", credit ? null : inv.TreasuryAccount)
             .With("Net", doc.Net).With("Tax", doc.Tax).With("Gross", doc.Total));
 
@@ -302,7 +302,7 @@ public sealed class PurchaseOperations
         // credit invoice, the invoice's own treasury on a paid one.
         var entry = _posting.Post(new AccountingEvent(ReturnEvent(kind, credit), r.Date, _currency, "Document", doc.Id,
             $"مرتجع مشتريات {doc.Number} من الفاتورة {inv.Number}{notePart}", doc.Number,
-            partnerId: credit ? inv.PartnerId : null)
+            partyCode: credit ? inv.PartnerId : null)
             .WithAccount("Cash", credit ? null : _posting.TreasuryOf(ledger.Get(inv.JournalEntryNumber!.Value)))
             .With("Net", doc.Net).With("Tax", doc.Tax).With("Gross", doc.Total));
         // Stock leaves at each line's net value, from the location it was received into.

@@ -8,7 +8,7 @@ public sealed record QuotationLine(
     decimal Quantity,
     decimal UnitPrice,
     decimal Discount = 0m,
-    TaxCategory Tax = TaxCategory.ExemptZero);
+    TaxCategory Tax = TaxCategory.Exempt);
 
 /// <summary>
 /// A quotation / proposal to a customer before commitment.

@@ -1,4 +1,4 @@
-using PublishingERP.Domain.Documents;
+using PublishingERP.Domain;
 
 namespace PublishingERP.Application;
 

@@ -1,5 +1,4 @@
-using PublishingERP.Domain.Documents;
-using PublishingERP.Domain.Entities;
+using PublishingERP.Domain;
 
 namespace PublishingERP.Application;
 

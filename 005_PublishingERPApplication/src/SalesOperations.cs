@@ -53,7 +53,7 @@ public sealed class SalesOperations
 
     /// <summary>مستودعات الملكية — مخزون أمانة لدى موزع لا يُصرف منه بفاتورة.</summary>
     public IReadOnlyList<StockLocation> Warehouses() => _inventory.Locations
-        .Where(l => l.Kind == LocationKind.Owned)
+        .Where(l => l.Kind == LocationKind.Own)
         .OrderBy(l => l.Id, System.StringComparer.Ordinal).ToList();
 
     /// <summary>فاتورة مبيعات: التزام + صرف المخزون + القيد. تُرفض السطور بلا سعر (النسخ المهداة
@@ -73,7 +73,7 @@ public sealed class SalesOperations
                     throw new DomainException("الطرف " + party.Code + " موقوف؛ لا يُستعمل في فاتورة جديدة.");
             }
             var warehouse = _inventory.Location(inv.WarehouseId);
-            if (warehouse.Kind != LocationKind.Owned)
+            if (warehouse.Kind != LocationKind.Own)
                 throw new DomainException("الموقع " + warehouse.Id
                     + " مخزون أمانة لدى موزع؛ يُباع منه بإقرار الموزع لا بفاتورة.");
             if (inv.Lines.Count == 0) throw new DomainException("الفاتورة بلا سطور.");

@@ -48,7 +48,7 @@ public sealed class StocktakeOperations
             var location = _inventory.Location(locationId);
             // Only physical locations can be counted; consignment stock is settled from the
             // distributor's sales and returns statement instead.
-            if (location.Kind != LocationKind.Physical)
+            if (location.Kind != LocationKind.Own)
                 throw new DomainException(
                     $"الموقع «{location.Name}» موقع أمانة؛ الأمانة تُسوّى بكشف مبيعات الموزع وارتجاعه لا بورقة جرد.");
             _transaction.AuthorizeLocation("SaveStocktake", location.Id);
@@ -60,7 +60,7 @@ public sealed class StocktakeOperations
                 throw new DomainException($"الصنف {dupe.Key} معدود مرتين في ورقة واحدة.");
 
             var document = _documents.Create(Type, date, _companyId, _branchId, _currency,
-                notes: notes, sourceLocationId: location.Id);
+                notes: notes, locationId: location.Id);
 
             foreach (var count in counts)
             {
@@ -129,7 +129,7 @@ public sealed class StocktakeOperations
             // The totals and the per-kind splits are all sent, even when zero; goods and non-goods
             // are kept apart so the posting rules can pick separate accounts.
             var entry = _posting.Post(new AccountingEvent("Stocktake.Adjust", document.Date, _currency,
-                    "Document", document.Id, $"تسوية جرد {document.Number}", Reference: document.Number)
+                    "Document", document.Id, $"تسوية جرد {document.Number}", documentNumber: document.Number)
                 .With("Shortage.Books", shortageBooks)
                 .With("Shortage.Materials", shortageMaterials)
                 .With("Shortage", shortageBooks + shortageMaterials)

@@ -74,7 +74,7 @@ public static class TaxReports
 
         var inDocuments = new HashSet<long>();
         foreach (var d in documents.All.Where(d => d.JournalEntryNumber is not null
-                                                   && (d.Status is DocumentStatus.Issued or DocumentStatus.Cleared)
+                                                   && d.Status == DocumentStatus.Posted
                                                    && InPeriod(d.Date)))
         {
             var sale = SaleTypes.Contains(d.Type.Code);

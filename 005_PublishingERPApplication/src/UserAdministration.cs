@@ -10,7 +10,7 @@ public static class Permissions
     /// This list is built once, when the class is first used, from the enum values, leaving out the
     /// None and All combinations.
     /// </summary>
-    public static IReadOnlyList<Permission> Each { get; } = Enum.GetValues<Permission>().Where(p => p != Permission.None && p != Permission.All).ToList();
+    public static IReadOnlyList<Permission> Each { get; } = Enum.GetValues<Permission>().Where(p => p != Permission.None && p != Permission.All).Distinct().ToList();
 }
 
 /// <summary>مستخدم مؤسسة. كلمة المرور لا تحفظ إلا مجزّأة.</summary>
@@ -226,7 +226,7 @@ public sealed class UserAdministration
         }
         // New users always start active. Admins get the full mask value, and other users'
         // permissions are masked to that same value.
-        var user = new UserAccount(userId, displayName.Trim(), PasswordHasher.Hash(password), true, _clock.UtcNow, isAdmin, isAdmin ? (Permission)0xFFF : permissions & (Permission)0xFFF, lang, Warehouse(warehouseId, isAdmin));
+        var user = new UserAccount(userId, displayName.Trim(), PasswordHasher.Hash(password), true, _clock.UtcNow, isAdmin, isAdmin ? Permission.All : permissions & Permission.All, lang, Warehouse(warehouseId, isAdmin));
         _users.Add(user);
         return user;
     }
@@ -274,7 +274,7 @@ public sealed class UserAdministration
             PasswordHash = hash,
             IsActive = isActive,
             IsAdmin = isAdmin,
-            Permissions = isAdmin ? (Permission)0xFFF : permissions & (Permission)0xFFF,
+            Permissions = isAdmin ? Permission.All : permissions & Permission.All,
             Language = lang,
             WarehouseId = Warehouse(warehouseId, isAdmin),
         };

@@ -62,7 +62,7 @@ public sealed class VoucherOperations
                 ? MappedAccount("AR.Trade")
                 : MappedAccount("AP.Trade") ?? MappedAccount("AR.Trade");
         if (roles.HasFlag(PartyRoles.Author)) return MappedAccount("Liability.Royalty");
-        if (roles.HasFlag(PartyRoles.Printer) || roles.HasFlag(PartyRoles.Freelancer)) return MappedAccount("AP.Trade");
+        if (roles.HasFlag(PartyRoles.Printer) || roles.HasFlag(PartyRoles.Supplier)) return MappedAccount("AP.Trade");
         if (roles.HasFlag(PartyRoles.Distributor)) return MappedAccount("AP.Distributor");
         // A payment to a party with none of the listed roles falls back to trade receivables; any
         // result is null when the role is unmapped.
@@ -264,7 +264,7 @@ public sealed class VoucherOperations
                 Cancel(entry, doc, request.Reason, requestedBy: request.Requested.UserId);
             // The request is marked decided only after the edit or cancel succeeds; if either
             // throws, the enclosing transaction leaves the request pending.
-            return _requests.Decide(request.Id, approve: true, review: null, _audit).Id;
+            return _requests.Decide(request.Id, approve: true, rejectReason: null, _audit).Id;
         });
 
     public long RejectEntryRequest(long requestId, string reason) =>
@@ -321,7 +321,7 @@ public sealed class VoucherOperations
     {
         // Order matters: the document is approved and numbered before posting so the entry can
         // carry the document number, and it is marked posted only once the entry exists.
-        var doc = _documents.Create(type, date, _companyId, _branchId, _currency, partyCode: party);
+        var doc = _documents.Create(type, date, _companyId, _branchId, _currency, partnerId: party);
         // A voucher document holds one line with quantity 1 and the voucher total, e.g. a 500
         // receipt gives one line of 1 × 500.
         doc.AddLine(new DocumentLine(type, 1m, total));

@@ -107,12 +107,12 @@ public sealed class WarehouseOperations
             int n = 1;
             while (_inventory.FindLocation($"{FairLocationPrefix}{n:000}") is not null) n++;
             var location = locations.SaveLocation(new StockLocation($"{FairLocationPrefix}{n:000}", clean,
-                LocationKind.Warehouse, null, null));
+                LocationKind.Own, null, null));
             // The related document id is the new location, which is how the fair later reads back
             // its LocationId.
             var document = Documents.Create(FairType, start, _companyId, _branchId,
                 _currency ?? _inventory.ValuationCurrency, notes: clean,
-                validUntil: end, relatedDocumentId: location.Id);
+                validUntil: end, locationId: location.Id);
             for (int i = 0; i < lines.Count; i++)
             {
                 var l = lines[i];
@@ -123,7 +123,7 @@ public sealed class WarehouseOperations
                 decimal onHand = _inventory.QuantityAt(item.Id, from.Id);
                 if (l.Quantity > onHand) throw new DomainException(
                     $"السطر {row}: رصيد {item.Name} في {from.Name} هو {onHand} والمطلوب {l.Quantity}.");
-                document.AddLine(new DocumentLine(item.Id, l.Quantity, taxCategory: TaxCategory.Taxable));
+                document.AddLine(new DocumentLine(item.Id, l.Quantity, 0m, TaxCategory: TaxCategory.Standard));
             }
             // Approve and number before the stock moves, so each move's label can carry the
             // document number.
@@ -201,7 +201,7 @@ public sealed class WarehouseOperations
             if (date < fair.Date) throw new DomainException(
                 $"تاريخ الإقفال قبل بداية المعرض {fair.Number}.");
             var doc = Documents.Create(TransferType, date, _companyId, _branchId,
-                _currency ?? fair.Currency, notes: FairCloseMark, relatedDocumentId: retu.Id);
+                _currency ?? fair.Currency, notes: FairCloseMark, locationId: retu.Id);
             // Balances are taken for every item that ever moved here, so items sold out still
             // appear with a zero quantity.
             var stock = _inventory.Moves
@@ -216,7 +216,7 @@ public sealed class WarehouseOperations
             // Zero-quantity items still get a line on the closing document, but only positive
             // lines move stock below.
             foreach (var (item, qty) in stock)
-                doc.AddLine(new DocumentLine(item, qty, taxCategory: TaxCategory.Taxable));
+                doc.AddLine(new DocumentLine(item, qty, 0m, TaxCategory: TaxCategory.Standard));
             // The reference to the fair together with the close mark in the notes is what
             // FairClosing looks for; without either, the fair stays open.
             doc.ReferenceTo(fair.Id);
@@ -259,7 +259,7 @@ public sealed class WarehouseOperations
             if (lines.Count == 0) throw new DomainException("طلب الهالك بلا سطور.");
             var doc = Documents.Create(WriteOffRequestType, date, _companyId, _branchId,
                 _currency ?? _inventory.ValuationCurrency, notes: clean,
-                relatedDocumentId: location.Id);
+                locationId: location.Id);
             // Duplicate lines for one item are merged case-insensitively before the balance check,
             // so split lines cannot each pass the check on their own.
             foreach (var g in lines.GroupBy(l => (l.ItemId ?? "").Trim(), StringComparer.OrdinalIgnoreCase))
@@ -272,7 +272,7 @@ public sealed class WarehouseOperations
                 var onHand = _inventory.QuantityAt(item.Id, location.Id);
                 if (qty > onHand) throw new DomainException(
                     $"رصيد {item.Name} في {location.Name} هو {onHand} والمطلوب للهالك {qty}.");
-                doc.AddLine(new DocumentLine(item.Id, qty, taxCategory: TaxCategory.Taxable));
+                doc.AddLine(new DocumentLine(item.Id, qty, 0m, TaxCategory: TaxCategory.Standard));
             }
             // The request is only approved, never numbered or posted, so no stock leaves until it
             // is accepted.
@@ -403,7 +403,7 @@ public sealed class WarehouseOperations
             if (!IsOrder(order)) throw new DomainException(
                 "المستند " + (order.Number ?? order.Id) + " ليس أمر طباعة ولا أمر شراء معتمدًا.");
             var location = _inventory.Location((locationId ?? "").Trim());
-            if (location.Kind != LocationKind.Warehouse) throw new DomainException(
+            if (location.Kind != LocationKind.Own) throw new DomainException(
                 $"الموقع «{location.Name}» موقع أمانة؛ الاستلام في مخازن الدار وحدها.");
             _transaction.AuthorizeLocation("CountReceipt", location.Id);
             // Only one unposted count per order is allowed; a new count must wait until the
@@ -438,10 +438,10 @@ public sealed class WarehouseOperations
                 .Concat(notice.Length > 0 ? new[] { "note=" + notice } : Array.Empty<string>()));
             var doc = Documents.Create(CountType, date, _companyId, _branchId,
                 _currency ?? order.Currency, partnerId: order.PartnerId, notes: notes,
-                relatedDocumentId: location.Id);
+                locationId: location.Id);
             foreach (var k in reservations)
                 doc.AddLine(new DocumentLine(_inventory.FindItem(k)?.Id ?? k, counted[k].Sound,
-                    taxCategory: TaxCategory.Taxable));
+                    0m, TaxCategory: TaxCategory.Standard));
             doc.ReferenceTo(order.Id);
             Documents.Approve(doc);
             Documents.AssignNumber(doc);
@@ -484,12 +484,12 @@ public sealed class WarehouseOperations
         if (existing is not null)
         {
             // An existing consignment location with a reserved id is refused rather than reused.
-            if (existing.Kind != LocationKind.Warehouse)
+            if (existing.Kind != LocationKind.Own)
                 throw new DomainException($"الموقع {id} موقع أمانة؛ لا يصلح لما تحجزه له النواة.");
             return existing;
         }
         var locations = MasterData ?? throw new DomainException("إنشاء موقع النواة يحتاج بطاقات الدار.");
-        return locations.SaveLocation(new StockLocation(id, name, LocationKind.Warehouse, null, null));
+        return locations.SaveLocation(new StockLocation(id, name, LocationKind.Own, null, null));
     }
 
     /// <summary>هل هو إذن شحن إلى «في الطريق»: يُعرف بعلامته وحدها.</summary>
@@ -523,7 +523,7 @@ public sealed class WarehouseOperations
         if (t.Lines.Count == 0) throw new DomainException("إذن التحويل بلا سطور.");
         var transit = SystemLocation(TransitLocationId, "في الطريق");
         var doc = Documents.Create(TransferType, t.Date, _companyId, _branchId,
-            _currency ?? _inventory.ValuationCurrency, notes: DispatchMark, relatedDocumentId: to.Id);
+            _currency ?? _inventory.ValuationCurrency, notes: DispatchMark, locationId: to.Id);
         for (int i = 0; i < t.Lines.Count; i++)
         {
             var l = t.Lines[i];
@@ -534,7 +534,7 @@ public sealed class WarehouseOperations
             decimal onHand = _inventory.QuantityAt(item.Id, from.Id);
             if (l.Quantity > onHand) throw new DomainException(
                 $"السطر {row}: رصيد {item.Name} في {from.Name} هو {onHand} والمطلوب {l.Quantity}.");
-            doc.AddLine(new DocumentLine(item.Id, l.Quantity, taxCategory: TaxCategory.Taxable));
+            doc.AddLine(new DocumentLine(item.Id, l.Quantity, 0m, TaxCategory: TaxCategory.Standard));
         }
         Documents.Approve(doc);
         Documents.AssignNumber(doc);
@@ -564,10 +564,10 @@ public sealed class WarehouseOperations
         if (date < dispatch.Date)
             throw new DomainException($"تاريخ الاستلام قبل تاريخ الشحنة {dispatch.Number}.");
         var doc = Documents.Create(TransferType, date, _companyId, _branchId,
-            _currency ?? dispatch.Currency, relatedDocumentId: to.Id);
+            _currency ?? dispatch.Currency, locationId: to.Id);
         // The arrival copies the dispatched lines in full; partial arrival is not possible.
         foreach (var l in dispatch.Lines)
-            doc.AddLine(new DocumentLine(l.ItemId, l.Quantity, taxCategory: TaxCategory.Taxable));
+            doc.AddLine(new DocumentLine(l.ItemId, l.Quantity, 0m, TaxCategory: TaxCategory.Standard));
         doc.ReferenceTo(dispatch.Id);
         Documents.Approve(doc);
         Documents.AssignNumber(doc);
@@ -585,7 +585,7 @@ public sealed class WarehouseOperations
     {
         var location = _inventory.FindLocation((id ?? "").Trim())
                        ?? throw new DomainException($"مخزن {what} غير معرّف: " + id);
-        if (location.Kind != LocationKind.Warehouse)
+        if (location.Kind != LocationKind.Own)
             throw new DomainException($"{location.Name} موقع أمانة لدى موزع؛ التسليم إليه بمستند الأمانة لا بالتحويل.");
         // Transit is refused here so stock reaches it only through dispatch and arrival.
         if (string.Equals(location.Id, TransitLocationId, StringComparison.OrdinalIgnoreCase))
@@ -601,12 +601,12 @@ public sealed class WarehouseOperations
     /// <summary>المخزن الذي أدخل المرتجع: من حركاته، لا من الوثيقة.</summary>
     public string? ReturnLocation(Document d) => _inventory.Moves.FirstOrDefault(m =>
         m.SourceType == "Document" && m.SourceId == d.Id && m.QuantityIn > 0
-        && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Warehouse })?.LocationId;
+        && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Own })?.LocationId;
 
     /// <summary>ما أدخله المرتجع أصلا، صنفًا بصنف — أساس الفحص.</summary>
     public IReadOnlyList<(string ItemId, decimal Quantity)> Returned(Document d) => _inventory.Moves
         .Where(m => m.SourceType == "Document" && m.SourceId == d.Id && m.QuantityIn > 0
-                    && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Warehouse })
+                    && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Own })
         .GroupBy(m => m.ItemId, StringComparer.OrdinalIgnoreCase)
         .Select(g => (g.First().ItemId, g.Sum(m => m.QuantityIn)))
         .ToList();
@@ -695,10 +695,10 @@ public sealed class WarehouseOperations
                 .Concat(notice.Length > 0 ? new[] { "note=" + notice } : Array.Empty<string>()));
             var doc = Documents.Create(InspectionType, date, _companyId, _branchId,
                 _currency ?? ret.Currency, partnerId: ret.PartnerId,
-                notes: notes.Length == 0 ? null : notes, relatedDocumentId: location);
+                notes: notes.Length == 0 ? null : notes, locationId: location);
             // سطر لكل صنف بكمية السليم؛ التالف في الملاحظة.
             foreach (var item in back.Keys)
-                doc.AddLine(new DocumentLine(item, got[item].Sound, taxCategory: TaxCategory.Taxable));
+                doc.AddLine(new DocumentLine(item, got[item].Sound, 0m, TaxCategory: TaxCategory.Standard));
             doc.ReferenceTo(ret.Id);
             Documents.Approve(doc);
             Documents.AssignNumber(doc);
@@ -749,7 +749,7 @@ public sealed class WarehouseOperations
     public int SaveBins(string locationId, IReadOnlyList<BinEntry> bins) => _transaction.Run("SaveBins", () =>
     {
         var location = _inventory.Location((locationId ?? "").Trim());
-        if (location.Kind != LocationKind.Warehouse) throw new DomainException(
+        if (location.Kind != LocationKind.Own) throw new DomainException(
             $"الموقع «{location.Name}» موقع أمانة؛ مواقع الرفوف لمخازن الدار وحدها.");
         _transaction.AuthorizeLocation("SaveBins", location.Id);
         if (bins.Count == 0) throw new DomainException("لا مواقع للحفظ.");
@@ -797,7 +797,7 @@ public sealed class WarehouseOperations
     /// </summary>
     public string? IssueLocation(Document d) => _inventory.Moves.FirstOrDefault(m =>
         m.SourceType == "Document" && m.SourceId == d.Id && m.QuantityOut > 0
-        && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Warehouse })?.LocationId;
+        && _inventory.FindLocation(m.LocationId) is { Kind: LocationKind.Own })?.LocationId;
 
     /// <summary>المطلوب صرفه: لكل صنف مجموعه، وما ليس بصنف لا يُصرف.</summary>
     public IReadOnlyList<PickedLine> Required(Document d) => d.Lines
@@ -905,10 +905,10 @@ public sealed class WarehouseOperations
         string notes = $"parcels={shipping.Parcels}\ncarrier={(shipping.Carrier ?? "").Trim()}\ntracking={(shipping.Tracking ?? "").Trim()}";
         // The issue order is dated with the source document's date, not the delivery date.
         var order = Documents.Create(IssueType, source.Date, _companyId, _branchId,
-            _currency ?? source.Currency, source.PartnerId, notes: notes, relatedDocumentId: location);
+            _currency ?? source.Currency, source.PartnerId, notes: notes, locationId: location);
         // Lines are rebuilt from the requirement, which the pick has just been shown to equal.
         foreach (var r in Required(source))
-            order.AddLine(new DocumentLine(r.ItemId, r.Quantity, taxCategory: TaxCategory.Taxable));
+            order.AddLine(new DocumentLine(r.ItemId, r.Quantity, 0m, TaxCategory: TaxCategory.Standard));
         order.ReferenceTo(source.Id);
         // The order is only approved here; stock moves and numbering wait for DeliverIssue.
         Documents.Approve(order);
