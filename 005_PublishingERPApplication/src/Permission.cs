@@ -1,8 +1,9 @@
 namespace PublishingERP.Application;
 
 /// <summary>
-/// صلاحيات المستخدم، علامات تُجمع. الاسم الثاني للصلاحية الواحدة يحمل قيمتها نفسها،
-/// فالواجهة تسمّيها بما يناسب الشاشة والعملية تشترطها باسمها.
+/// صلاحيات المستخدم، علامات تُجمع. الاسم الآخر للصلاحية الواحدة يحمل قيمتها نفسها،
+/// فالواجهة تسمّيها بما يناسب الشاشة والعملية تشترطها باسمها؛ والاسم الأخير في كل صلاحية
+/// هو ما تُكتب به.
 /// </summary>
 [Flags]
 public enum Permission
@@ -19,39 +20,39 @@ public enum Permission
     Inventory = 1 << 2,
 
     /// <summary>سندات القبض والصرف والسلف.</summary>
-    Vouchers = 1 << 3,
-    Payments = Vouchers,
-    Treasury = Vouchers,
+    Payments = 1 << 3,
+    Treasury = Payments,
+    Vouchers = Payments,
 
     /// <summary>القيود اليدوية والافتتاحية وطلبات تعديلها وإلغائها.</summary>
-    Journal = 1 << 4,
-    JournalEntriesPost = Journal,
-    Opening = Journal,
-    Accounting = Journal,
+    JournalEntriesPost = 1 << 4,
+    Opening = JournalEntriesPost,
+    Accounting = JournalEntriesPost,
+    Journal = JournalEntriesPost,
 
     /// <summary>الاطلاع على الحسابات والسجلات والتقارير، ومنها تقارير الضريبة.</summary>
-    Reports = 1 << 5,
-    ViewReports = Reports,
-    Finance = Reports,
-    Taxes = Reports,
+    ViewReports = 1 << 5,
+    Finance = ViewReports,
+    Taxes = ViewReports,
+    Reports = ViewReports,
 
     /// <summary>النشر: أوامر الطباعة والتسلّم والأمانات والإعدام وحقوق المؤلفين.</summary>
-    Publishing = 1 << 6,
-    Production = Publishing,
-    Manufacturing = Publishing,
+    Production = 1 << 6,
+    Manufacturing = Production,
+    Publishing = Production,
 
     /// <summary>واجهة المخزن وصفحاتها؛ صاحبها يُقيَّد بمخزن.</summary>
-    Warehouse = 1 << 7,
-    Warehouses = Warehouse,
-    UseWarehouse = Warehouse,
+    UseWarehouse = 1 << 7,
+    Warehouses = UseWarehouse,
+    Warehouse = UseWarehouse,
 
     /// <summary>نقطة البيع: الوردية والإيصالات ومردوداتها.</summary>
-    PointOfSale = 1 << 8,
-    UsePos = PointOfSale,
+    UsePos = 1 << 8,
+    PointOfSale = UsePos,
 
     /// <summary>البطاقات: الحسابات والأطراف والأصناف والمواقع والكتب والعقود والأغلفة والاستيراد.</summary>
-    Cards = 1 << 9,
-    Cover = Cards,
+    Cover = 1 << 9,
+    Cards = Cover,
 
     /// <summary>الموازنة التقديرية.</summary>
     Budget = 1 << 10,

@@ -1,5 +1,4 @@
 using PublishingERP.Application;
-using PublishingERP.Countries.Arab;
 using PublishingERP.Countries.Egypt;
 using PublishingERP.Countries.UAE;
 using PublishingERP.Domain;
@@ -63,12 +62,7 @@ public class ApplicationTests
     [InlineData("AE", "AED")]
     public void SetupFromACountryPackGivesAConsistentCompany(string code, string currency)
     {
-        var pack = code switch
-        {
-            "EG" => EgyptPack.Instance,
-            "AE" => UaePack.Instance,
-            _ => ArabCountries.All.Single(p => p.Code == code),
-        };
+        var pack = code == "EG" ? EgyptPack.Instance : UaePack.Instance;
         var bp = CompanySetup.Build(Request(pack), DateTime.UtcNow);
 
         Assert.Equal(code, bp.CountryCode);
