@@ -39,7 +39,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void EnsureDatabase_migrates_once_and_refuses_a_schema_from_a_newer_program()
+    public void EnsureDatabaseMigratesOnceAndRefusesASchemaFromANewerProgram()
     {
         using var db = new TestDatabase();
         Assert.Equal(SchemaMigrator.Available()[^1].Version, db.Admin.SchemaVersion(db.Name));
@@ -51,7 +51,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void A_company_set_up_loads_back_with_its_chart_mapping_periods_types_and_administrator()
+    public void ACompanySetUpLoadsBackWithItsChartMappingPeriodsTypesAndAdministrator()
     {
         using var db = new TestDatabase();
         Assert.Null(KernelLoader.SingleCompanyId(db.Store));
@@ -74,7 +74,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void A_posted_document_committed_through_the_store_is_there_after_a_reload()
+    public void APostedDocumentCommittedThroughTheStoreIsThereAfterAReload()
     {
         using var db = new TestDatabase();
         var (document, entry) = CompanyWithPostedJournal(db.Store);
@@ -90,7 +90,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void A_load_recorded_on_the_server_replays_from_the_snapshot_and_refuses_writes()
+    public void ALoadRecordedOnTheServerReplaysFromTheSnapshotAndRefusesWrites()
     {
         using var db = new TestDatabase();
         CompanyWithPostedJournal(db.Store);
@@ -106,7 +106,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void The_user_directory_adds_finds_and_updates_a_user()
+    public void TheUserDirectoryAddsFindsAndUpdatesAUser()
     {
         using var db = new TestDatabase();
         var users = new PostgresUserDirectory(db.Store);
@@ -123,7 +123,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void A_backup_restored_into_a_new_database_holds_the_same_data()
+    public void ABackupRestoredIntoANewDatabaseHoldsTheSameData()
     {
         using var db = new TestDatabase();
         CompanyWithPostedJournal(db.Store);
@@ -147,7 +147,7 @@ public sealed class PersistenceTests
     }
 
     [Fact]
-    public void The_app_role_can_open_the_company_once_it_is_set_up()
+    public void TheAppRoleCanOpenTheCompanyOnceItIsSetUp()
     {
         using var db = new TestDatabase();
         db.Store.CreateCompany(Blueprint(), SignedIn());
