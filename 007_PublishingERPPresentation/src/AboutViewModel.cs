@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using PublishingERP.Application;
 using PublishingERP.Persistence;
-using PublishingERP.Resources;
 
 namespace PublishingERP.Presentation;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using PublishingERP.Application;
 using PublishingERP.Persistence;
-using PublishingERP.Resources;
 
 namespace PublishingERP.Presentation;
 

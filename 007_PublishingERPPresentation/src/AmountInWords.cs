@@ -1,6 +1,5 @@
 using System.Linq;
 using PublishingERP.Domain;
-using PublishingERP.Resources;
 
 namespace PublishingERP.Presentation;
 

@@ -1,3 +1,6 @@
+using PublishingERP.Application;
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>Receipt Vouchers and Payment Vouchers — common shape too (Phase 3).</summary>

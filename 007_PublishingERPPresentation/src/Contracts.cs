@@ -22,28 +22,6 @@ public interface IDocumentPrinter
     IReadOnlyList<byte[]> Images(PrintDocument document, int dpi);
 }
 
-public interface ILocalOptions
-{
-    LocalOptions Current { get; }
-    void Save(LocalOptions options);
-}
-
-/// <summary>
-/// Logins are kept per scope string, so separate scopes keep separate saved logins.
-/// </summary>
-public interface ILoginVault
-{
-    SavedLogin Load(string scope);
-    void Save(string scope, SavedLogin login);
-    void Clear(string scope);
-}
-
-public interface IPosStore
-{
-    PosLocalState Load();
-    void Save(PosLocalState state);
-}
-
 public interface IPostingForm
 {
     RelayCommand Save { get; }

@@ -1,3 +1,4 @@
+using PublishingERP.Application;
 using PublishingERP.Domain;
 
 namespace PublishingERP.Presentation;

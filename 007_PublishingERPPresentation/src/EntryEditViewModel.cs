@@ -135,7 +135,7 @@ public sealed class EntryEditViewModel : JournalLinesViewModel
     /// Saving goes through Post, which edits the existing entry, so the base class's new-entry
     /// commit is never reached from this form.
     /// </summary>
-    protected override (Document Document, JournalEntry Entry) Commit(JournalVoucher jv)
+    protected override (Document, JournalEntry) Commit(JournalVoucher jv)
         => throw new NotSupportedException();
 
     public string Title { get; }

@@ -1,28 +1,6 @@
 namespace PublishingERP.Presentation;
 
 /// <summary>
-/// Reasons a cloud call can fail, covering connection, session, activation and licence limits.
-/// </summary>
-public enum CloudFailure
-{
-    Unreachable,
-    UpdateRequired,
-    Server,
-    SessionExpired,
-    ActivationInvalid,
-    TooManyAttempts,
-    ActivationRevoked,
-    ReadOnly,
-    DeviceLimit,
-    UsersLimit,
-    LocalCode,
-    WarehouseLimit,
-    PosLimit,
-    WebLimit,
-    Unlicensed
-}
-
-/// <summary>
 /// Per-row result of matching and uploading a cover file; Uploaded and Failed are set after the
 /// upload.
 /// </summary>
@@ -149,13 +127,6 @@ public enum ReportCell
     Money,
     Count,
     Percent
-}
-
-public enum ServerState
-{
-    Checking,
-    Available,
-    Unavailable
 }
 
 public enum VoucherKind

@@ -1,3 +1,7 @@
+using System.Collections.ObjectModel;
+using PublishingERP.Application;
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>

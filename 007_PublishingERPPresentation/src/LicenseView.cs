@@ -19,7 +19,12 @@ public sealed partial record LicenseView(
     /// Expired, Suspended, Unlicensed and the three blocked conditions are read only, while Grace
     /// still allows writes.
     /// </summary>
-    public bool IsWritable => Condition is LicenseCondition.Activated or LicenseCondition.ExpiringSoon or LicenseCondition.Grace;
+    public bool IsWritable => Condition is LicenseCondition.Active or LicenseCondition.Expiring or LicenseCondition.Grace;
+
+    /// <summary>
+    /// A verified code or server answer holds an active subscription; grace is not an activation.
+    /// </summary>
+    public bool IsActivated => Condition is LicenseCondition.Active or LicenseCondition.Expiring;
 
     /// <summary>
     /// Example: grace ending on the 10th with today the 7th leaves 3. Past the end it stays at 0
@@ -103,8 +108,8 @@ public sealed partial record LicenseView(
             "suspended" => LicenseCondition.Suspended,
             "expired" => LicenseCondition.Expired,
             _ when ends is { } end && today > end => LicenseCondition.Expired,
-            _ when ends is { } e && e.DayNumber - today.DayNumber <= WarnDays => LicenseCondition.ExpiringSoon,
-            _ => LicenseCondition.Activated,
+            _ when ends is { } e && e.DayNumber - today.DayNumber <= WarnDays => LicenseCondition.Expiring,
+            _ => LicenseCondition.Active,
         };
 
         return View(condition, subscriber, subscription, ends, devs, people);

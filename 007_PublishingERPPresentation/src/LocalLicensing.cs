@@ -134,7 +134,7 @@ public sealed class LocalLicensing
                 // A fresh signed answer clears any earlier block and its limit.
                 Save(this.State with { Server = cert, Block = null, BlockLimit = null, BlockedUtc = null });
             }
-            catch (LicenseException exception) when (exception.Failure is LicenseFailure.Rejected
+            catch (LicenseException exception) when (exception.Failure is LicenseFailure.InvalidCode
                 or LicenseFailure.Released or LicenseFailure.DeviceLimit
                 or LicenseFailure.WarehouseLimit)
             {
@@ -159,6 +159,29 @@ public sealed class LocalLicensing
     }
 
     /// <summary>
+    /// The code the user typed: an offline code that verifies against the keys is kept as it is;
+    /// any other code goes to the server, and only its signed answer is kept. A refusal surfaces
+    /// as the LicenseException it came with, and nothing is saved.
+    /// </summary>
+    public void Activate(string code)
+    {
+        var text = (code ?? "").Trim();
+        if (OfflineCodes.Read(text, Keys) is not null)
+        {
+            // A recorded block stays: only a signed server answer clears it.
+            Save(this.State with { Code = text });
+        }
+        else
+        {
+            if (text.Length == 0 || _online is null)
+                throw new LicenseException(LicenseFailure.InvalidCode, "Invalid code.");
+            var cert = _online().Activate(text, Device, Version, this.Face);
+            Save(this.State with { Code = text, Server = cert, Block = null, BlockLimit = null, BlockedUtc = null });
+        }
+        this.Changed?.Invoke();
+    }
+
+    /// <summary>
     /// Gate for every mutation on every session.
     /// </summary>
     public ICommandGateway Gate(ICommandGateway inner) => new LicensedGateway(inner, () => this.View);
@@ -173,7 +196,7 @@ public sealed class LocalLicensing
             if (!license.IsWritable) throw new CloudException(
                 "Read only.",
                 license.Condition is LicenseCondition.Expired or LicenseCondition.Suspended
-                    ? CloudFailure.LicenseExpired : CloudFailure.LicenseInvalid);
+                    ? CloudFailure.ReadOnly : CloudFailure.Unlicensed);
             // Only creating a user is counted, against active users. With a limit of 5 and 5
             // active, the next creation is refused.
             if (license.Users is { } limit && operation.Method.DeclaringType?.Name == "UserAdministration"

@@ -1,3 +1,6 @@
+using PublishingERP.Application;
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>Opening Entry — the same form, committed as the opening balances (Phase 3).</summary>

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Xml;
+using PublishingERP.Application;
 using PublishingERP.Domain;
 
 namespace PublishingERP.Presentation;

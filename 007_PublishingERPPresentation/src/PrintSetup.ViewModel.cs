@@ -1,3 +1,5 @@
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>The print designer (pure). Settings reach the preview on change; Save persists them to the company profile.</summary>

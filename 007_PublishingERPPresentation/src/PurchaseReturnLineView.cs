@@ -2,7 +2,6 @@ using PublishingERP.Application;
 using PublishingERP.Countries.UAE;
 using PublishingERP.Countries.Egypt;
 using PublishingERP.Domain;
-using static PublishingERP.Presentation.Amounts;
 using static PublishingERP.Presentation.Display;
 using static PublishingERP.Presentation.Texts;
 using static PublishingERP.Presentation.VoucherText;

@@ -12,11 +12,11 @@ public sealed record ReportColumn(string Header, ReportCell Kind = ReportCell.Te
     float PrintWidth = 1.5f)
 {
     /// <summary>Whether the column is numeric.</summary>
-    public bool IsNumber => Kind is ReportCell.Number or ReportCell.Money or ReportCell.Quantity or ReportCell.Percent;
+    public bool IsNumber => Kind is ReportCell.Count or ReportCell.Money or ReportCell.Quantity or ReportCell.Percent;
 
     /// <summary>Whether the column holds Latin text — a party code, a document number — rather
     /// than Arabic.</summary>
-    public bool IsLatin => Kind is ReportCell.Text or ReportCell.Plain;
+    public bool IsLatin => Kind is ReportCell.Text or ReportCell.Code;
 }
 
 /// <summary>State and behaviour common to every report page.</summary>
@@ -341,6 +341,6 @@ public abstract class ReportViewModel : PageViewModel
     /// Shorthand for a column whose header is looked up by text key.
     /// </summary>
     protected static ReportColumn Col(string key, ReportCell kind = ReportCell.Text, double width = 0,
-                                      float print = 1.5f) =>
-        new(Texts.Get(key), kind, width, print);
+                                      float weight = 1.5f) =>
+        new(Texts.Get(key), kind, width, weight);
 }

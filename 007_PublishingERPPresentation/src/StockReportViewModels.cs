@@ -21,7 +21,7 @@ public sealed class StockValuationViewModel : ReportViewModel
         Col("Col.Value", ReportCell.Money, 140, 1.5f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         // StockReports.Valuation supplies the row values; the quantity and value totals in the
         // summary are simple sums over those rows.
@@ -62,7 +62,7 @@ public sealed class SlowBooksViewModel : ReportViewModel
         Col("Rep.Col.IdleDays", ReportCell.Count, 120, 1.1f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         var rows = StockReports.Slow(
             S.Kernel.Inventory, S.Kernel.Documents, S.Today, Number(1));
@@ -129,7 +129,7 @@ public sealed class LowStockViewModel : ReportViewModel
         return columns;
     }
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         // The number box is the threshold, and sales are counted over the last Window days. When
         // the report is opened for one location, only that location is passed in, so rows and
@@ -172,7 +172,7 @@ public sealed class StockAdjustmentsViewModel : ReportViewModel
         Col("Col.Value", ReportCell.Money, 125, 1.4f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         var rows = StockReports.Adjustments(S.Kernel.Inventory, S.Kernel.Documents, From, To);
         return (rows.Select(r => (object[])
@@ -216,7 +216,7 @@ public sealed class TransferRegisterViewModel : ReportViewModel
         Col("Col.Value", ReportCell.Money, 125, 1.4f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         var rows = StockReports.Transfers(S.Kernel.Inventory, S.Kernel.Documents, From, To);
         return (rows.Select(r => (object[])
@@ -252,7 +252,7 @@ public sealed class EditionRegisterViewModel : ReportViewModel
         Col("Rep.Col.OnHand", ReportCell.Quantity, 85, 1f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         var rows = StockReports.Editions(S.Kernel.Catalog, S.Kernel.Inventory, S.Kernel.Documents);
         return (rows.Select(r =>
@@ -303,7 +303,7 @@ public sealed class OpenPrintOrdersViewModel : ReportViewModel
     /// DateOnly.MaxValue stands in for it. Ties on the due date are broken by the order number,
     /// compared ordinally, so the order of rows is the same on every build.
     /// </summary>
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         var rows = S.PrintOrders.Orders()
             .Where(o => !o.IsComplete)
@@ -349,7 +349,7 @@ public sealed class DistributorSalesViewModel : ReportViewModel
         Col("Rep.Col.LastStatement", ReportCell.Date, width: 105, weight: 1.2f)
     };
 
-    protected override (IReadOnlyList<object[]> Rows, string Totals) Build()
+    protected override (IReadOnlyList<object[]> Rows, string Summary) Build()
     {
         // The commission is read from the journal lines of each entry, not from the document
         // itself. Only lines posted to the account mapped for distributor commission count, with

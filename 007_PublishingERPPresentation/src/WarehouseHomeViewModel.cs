@@ -1,3 +1,6 @@
+using PublishingERP.Application;
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using PublishingERP.Domain;
+
 namespace PublishingERP.Presentation;
 
 /// <summary>
