@@ -90,7 +90,7 @@ public sealed class ContractRegisterViewModel : ReportViewModel
             PartyName(c.AuthorPartyCode),
             c.BookId is null ? Texts.Get("Card.Contract.AllBooks") : S.Kernel.Catalog.FindBook(c.BookId) is { } b ? Names.Of(b) : c.BookId,
             Texts.Get("Card.Contract.Kind." + c.Kind),
-            c.Kind == AuthorContractKind.Royalty ? c.RoyaltyRate * 100m : null,
+            c.Kind == AuthorContractKind.Percentage ? c.RoyaltyRate * 100m : null,
             c.Kind == AuthorContractKind.LumpSum ? c.LumpSum : null,
             c.SignedOn,
             Texts.Get(c.IsActive ? "Rep.Status.Active" : "Rep.Status.Stopped"),

@@ -23,7 +23,7 @@ public sealed class CashVoucherViewModel : PageViewModel, IPostingForm
         _s = session;
         Kind = kind;
         TreasuryAccounts = session.Vouchers.TreasuryAccounts().Select(a => new AccountOption(a.Code, Names.Of(a))).ToList();
-        Parties = VoucherText.PartyChoices(session);
+        Parties = VoucherText.PartyChoices(session, true);
 
         // Posting runs through Attempt, so a DomainException raised by Post is reported to the
         // operator instead of escaping the command.
@@ -183,7 +183,7 @@ public sealed class CashVoucherViewModel : PageViewModel, IPostingForm
         var d = _s.Currency.Decimals;
 
         Rows = _s.Kernel.Documents.All
-            .Where(x => x.DocumentType == type)
+            .Where(x => x.Type.Code == type)
             .OrderByDescending(x => x.Number, StringComparer.Ordinal)
             .Select(x =>
             {

@@ -92,7 +92,8 @@ public static class CoverPipeline
     /// </summary>
     public static ItemCover Record(ErpSession s, StockItem item, CoverUpload uploaded)
     {
-        SessionCommands.Do(s, s.Covers.SetCover, new ItemCover(item.Id, uploaded.Url, uploaded.Sha256, uploaded.Bytes));
+        SessionCommands.Do(s, s.Covers.SetCover, new ItemCover(item.Id, uploaded.Url, uploaded.Sha256, uploaded.Bytes,
+            s.CurrentUser?.UserId ?? "", s.Clock.UtcNow));
         // Reads the row back from the kernel after recording; the null-forgiving operator assumes
         // SetCover has stored it.
         return s.Kernel.Covers.Of(item.Id)!;

@@ -47,22 +47,22 @@ public static class DemoData
         // lines refer to it.
         s.Transaction.Run("DemoCards", () =>
         {
-            s.MasterData.SaveItem(new StockItem(BookItem, "ديوان الشعر", StockItemKind.Merchandise,
-                edition.Id, "نسخة", unitCost: 150m, barcode: edition.Isbn));
+            s.MasterData.SaveItem(new StockItem(BookItem, "ديوان الشعر", StockItemKind.Book,
+                edition.Id, "نسخة", SalePrice: 150m, Isbn: edition.Isbn));
 
             s.MasterData.SaveItem(new StockItem("RM-PAPER-70", "ورق طباعة 70 جرامًا",
-                StockItemKind.RawMaterial, unit: "رزمة"));
+                StockItemKind.RawMaterial, Unit: "رزمة"));
 
             s.MasterData.SaveParty(new Party("CUS-001", "مكتبة النهضة", PartyRoles.Customer,
-                tradeLicense: "200-123-456", phone: "0223456789"));
+                TaxNumber: "200-123-456", Phone: "0223456789"));
             s.MasterData.SaveParty(new Party("D01", "شركة القاهرة للتوزيع", PartyRoles.Customer | PartyRoles.Distributor,
-                tradeLicense: "300-555-111"));
+                TaxNumber: "300-555-111"));
             s.MasterData.SaveParty(new Party("SUP-EDIT", "مكتب التحرير والمراجعة", PartyRoles.Supplier));
             s.MasterData.SaveParty(new Party("SUP-DESIGN", "استوديو الإخراج الفني", PartyRoles.Supplier));
             s.MasterData.SaveParty(new Party("SUP-PRESS", "مطبعة الأمل", PartyRoles.Supplier | PartyRoles.Printer,
-                tradeLicense: "100-200-300"));
+                TaxNumber: "100-200-300"));
             s.MasterData.SaveParty(new Party("AUT-001", "د. سالم عبد الحميد", PartyRoles.Author,
-                email: "salem@example.com"));
+                Email: "salem@example.com"));
 
             s.MasterData.SaveBook(new Book("BK-001", "ديوان الشعر", "AUT-001", "العربية", "مجموعة شعرية في جزأين"));
             s.MasterData.SaveEdition(new Edition(edition.Id, "BK-001", edition.Name, edition.Isbn,
@@ -74,8 +74,8 @@ public static class DemoData
         s.Transaction.Run("SaveLocation", () =>
         {
             s.MasterData.SaveLocation(new StockLocation(DistributorLocation, "أمانة لدى موزع القاهرة",
-                LocationKind.OnConsignment, distributorCode: "D01"));
-            s.MasterData.SaveLocation(new StockLocation(BranchWarehouse, "مخزن فرع المعرض", LocationKind.Warehouse));
+                LocationKind.Consignment, PartnerId: "D01"));
+            s.MasterData.SaveLocation(new StockLocation(BranchWarehouse, "مخزن فرع المعرض", LocationKind.Own));
         });
 
         var operations = s.Operations;
@@ -87,9 +87,9 @@ public static class DemoData
 
         // Printing: the order freezes the specification; the receipt follows it.
         var order = s.PrintOrders.OrderPrinting(new PrintOrder(Date(1, 20), "SUP-PRESS", edition.Id,
-            Quantity: 1000, QuantityPricePerCopy: 60,
+            Quantity: 1000, ExpectedUnitCost: 60,
             Specification: "ورق 70 جرامًا، غلاف مقوّى 300 جرام، تجليد غراء",
-            DeliveryDate: Date(2, 5)));
+            DueDate: Date(2, 5)));
         // The 1,000 copies come in at 60,000 for printing plus 20,000 on top, so 80,000 in all, 80
         // a copy; the later movements draw on that cost.
         var received = operations.ReceivePrintedBooks(Date(2, 1), company, branch, "SUP-PRESS",

@@ -78,7 +78,7 @@ public sealed class EntryEditViewModel : JournalLinesViewModel
             .Select(r => new EntryRevisionView(
                 Display.Isolate(r.By.AtUtc.ToLocalTime().ToString("yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture)),
                 r.RequestedBy is { } who ? Texts.Format("Entry.ByApproval", r.By.UserId, who) : r.By.UserId,
-                r.Kind == EntryRevisionKind.Cancellation ? Texts.Get("Entry.Change.Cancel")
+                r.Kind == EntryRevisionKind.Cancel ? Texts.Get("Entry.Change.Cancel")
                     : Change(r.PreviousLines, Next(r)),
                 r.Reason))
             .ToList();

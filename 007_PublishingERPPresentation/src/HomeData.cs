@@ -47,8 +47,8 @@ public static class HomeData
             var overdue = openAmount > 0 && due is { } d && d < today ? today.DayNumber - d.DayNumber : 0;
             // Overdue takes precedence over Partial, so a partly paid late invoice shows as
             // Overdue.
-            var state = openAmount <= 0 ? InvoiceState.Settled : overdue > 0 ? InvoiceState.Overdue
-                : openAmount < r.Total ? InvoiceState.Partial : InvoiceState.Open;
+            var state = openAmount <= 0 ? InvoiceState.Paid : overdue > 0 ? InvoiceState.Overdue
+                : openAmount < r.Total ? InvoiceState.Partial : InvoiceState.Credit;
             var customer = r.CustomerCode is null ? Texts.Get("Sale.CashCustomer")
                 : s.Kernel.Parties.Find(r.CustomerCode) is { } p ? Names.Of(p) : r.CustomerCode;
             return new HomeInvoice(r.DocumentId, r.Number, r.Date, due, r.CustomerCode, customer, r.Total, openAmount,

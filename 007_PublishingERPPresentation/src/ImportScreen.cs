@@ -10,6 +10,12 @@ public sealed record ImportRowView(string Number, string Code, string Name, stri
 /// <summary>One importable register, offered in the target picker.</summary>
 public sealed partial record ImportTarget(string Key, string Title, PartyRoles Roles, StockItemKind? ItemKind);
 
+public sealed partial record ImportTarget
+{
+    /// <summary>An items register rather than a people one: it names the kind of item it adds.</summary>
+    public bool IsItems => ItemKind is not null;
+}
+
 /// <summary>The Import register book: load an exported file and register its people or its items,
 /// with a preview that marks every rejected line and says why.</summary>
 public sealed class ImportViewModel : PageViewModel
@@ -35,7 +41,7 @@ public sealed class ImportViewModel : PageViewModel
             new ImportTarget("Author", Texts.Get("Import.Target.Author"), PartyRoles.Author, null),
             new ImportTarget("Printer", Texts.Get("Import.Target.Printer"), PartyRoles.Printer, null),
             new ImportTarget("Book", Texts.Get("Import.Target.Book"), PartyRoles.None, StockItemKind.Book),
-            new ImportTarget("Material", Texts.Get("Import.Target.Material"), PartyRoles.None, StockItemKind.Material),
+            new ImportTarget("Material", Texts.Get("Import.Target.Material"), PartyRoles.None, StockItemKind.RawMaterial),
             new ImportTarget("EducationalAid", Texts.Get("Import.Target.EducationalAid"), PartyRoles.None, StockItemKind.EducationalAid),
             new ImportTarget("Other", Texts.Get("Import.Target.Other"), PartyRoles.None, StockItemKind.Other),
         };

@@ -99,7 +99,7 @@ public abstract class JournalLinesViewModel : PageViewModel, IPostingForm
                           .Select(a => new AccountOption(a.Code, Names.Of(a)))
                           .ToList();
 
-        Parties = VoucherText.PartyChoices(session);
+        Parties = VoucherText.PartyChoices(session, true);
 
         // The lambda discards the line that Add returns.
         AddLine = new RelayCommand(() => Add());

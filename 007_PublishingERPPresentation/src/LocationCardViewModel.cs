@@ -14,7 +14,7 @@ public sealed class LocationCardViewModel : CardViewModel<LocationCardRow>
         // Only parties carrying the Consignee role can own a consignment location, so the partner
         // list is limited to them and sorted by ordinal code.
         Distributors = [.. Session.Kernel.Parties.All
-            .Where(p => p.Roles.HasFlag(PartyRoles.Consignee))
+            .Where(p => p.Roles.HasFlag(PartyRoles.Distributor))
             .OrderBy(p => p.Code, StringComparer.Ordinal)
             .Select(p => new Choice<string>(p.Code, $"{p.Code} — {Names.Of(p)}"))];
         // Reload fills the row list before Clear resets the form to a blank own warehouse.
@@ -34,7 +34,7 @@ public sealed class LocationCardViewModel : CardViewModel<LocationCardRow>
     public bool IsConsignment { get => !_own; set => IsOwn = !value; }
 
     private string KindText(LocationKind k) =>
-        Texts.Get(k == LocationKind.Internal ? "Card.Location.Own" : "Card.Location.Consignment");
+        Texts.Get(k == LocationKind.Own ? "Card.Location.Own" : "Card.Location.Consignment");
     protected override IEnumerable<LocationCardRow> AllRows() =>
         Session.Kernel.Inventory.Locations.OrderBy(l => l.Id, StringComparer.Ordinal)
         .Select(l => new LocationCardRow(l.Id, Names.Of(l), KindText(l.Kind),
@@ -49,7 +49,7 @@ public sealed class LocationCardViewModel : CardViewModel<LocationCardRow>
     {
         var l = Session.Kernel.Inventory.Location(row.Code);
         Code = l.Id; Name = l.Name; EnglishName = l.EnglishName ?? "";
-        IsOwn = l.Kind == LocationKind.Internal;
+        IsOwn = l.Kind == LocationKind.Own;
         PartnerCode = l.PartnerId;
         var moves = Session.Kernel.Inventory.Moves.Count(m => string.Equals(m.LocationId, l.Id, StringComparison.OrdinalIgnoreCase));
         // Usage counts every movement row here, so one item moved three times shows 3, while the
@@ -71,6 +71,6 @@ public sealed class LocationCardViewModel : CardViewModel<LocationCardRow>
     /// switching a card to own drops it.
     /// </summary>
     protected override string Persist() => SessionCommands.Do(Session, Session.MasterData.SaveLocation, new StockLocation(
-        IsNew ? "" : Code, Name, IsOwn ? LocationKind.Internal : LocationKind.ConsignmentWithParty, IsOwn ? null : PartnerCode,
+        IsNew ? "" : Code, Name, IsOwn ? LocationKind.Own : LocationKind.Consignment, IsOwn ? null : PartnerCode,
         EnglishName)).Id;
 }

@@ -20,6 +20,8 @@ public sealed class ConnectionViewModel : PageViewModel
     private string _port;
     private string _user;
     private string _password = "";
+    /// <summary>The database is not typed here: the one in use is kept.</summary>
+    private readonly string _database;
 
     /// <summary>
     /// Starts from the address in use, so retyping is rarely needed.
@@ -31,6 +33,7 @@ public sealed class ConnectionViewModel : PageViewModel
         _host = current.Host;
         _port = current.Port.ToString(CultureInfo.InvariantCulture);
         _user = current.User;
+        _database = current.Database;
         // A problem handed in from a previous attempt is shown on arrival; with none, Problem is
         // empty and HasProblem is false.
         Problem = problem is null ? "" : Texts.Format("Connection.Problem", problem);
@@ -68,7 +71,7 @@ public sealed class ConnectionViewModel : PageViewModel
 
         // Host and user are trimmed here; the password is passed exactly as typed.
         string? problem = _connect(new ServerAddress(Host.Trim(), port, User.Trim(),
-            Password.Length == 0 ? null : Password));
+            Password.Length == 0 ? null : Password, _database));
         if (problem is not null) throw new DomainException(Texts.Format("Connection.Failed", problem));
     }
 }

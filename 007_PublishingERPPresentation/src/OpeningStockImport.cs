@@ -35,7 +35,7 @@ public static class OpeningStockImport
         // The first warehouse by id prefills every item's location; with no warehouses the column
         // is left blank.
         var firstWarehouse = VoucherText.DefaultWarehouse(inv.Locations
-            .Where(l => l.Kind == LocationKind.Warehouse).OrderBy(l => l.Id, StringComparer.Ordinal)
+            .Where(l => l.Kind == LocationKind.Own).OrderBy(l => l.Id, StringComparer.Ordinal)
             .ToList().Select(l => new Choice<string>(l.Id, Names.Of(l))).ToList())?.Value ?? "";
 
         // Only the first four columns are filled, so quantity and value are left for the user.
@@ -45,7 +45,7 @@ public static class OpeningStockImport
 
         var locations = new List<IReadOnlyList<object>> { new object[] { HLocation, Texts.Get("Card.Name"), HKind } };
         foreach (var loc in inv.Locations.OrderBy(l => l.Kind).ThenBy(l => l.Id, StringComparer.Ordinal))
-            locations.Add(new object[] { loc.Id, loc.Name, Texts.Get(loc.Kind == LocationKind.Warehouse ? "OpeningStock.Xlsx.Own" : "OpeningStock.Xlsx.Consignment") });
+            locations.Add(new object[] { loc.Id, loc.Name, Texts.Get(loc.Kind == LocationKind.Own ? "OpeningStock.Xlsx.Own" : "OpeningStock.Xlsx.Consignment") });
 
         var notes = new List<IReadOnlyList<object>> { new object[] { Texts.Get("OpeningStock.Title") } };
         // Notes 1 to 6 must all exist as text keys.
@@ -81,7 +81,7 @@ public static class OpeningStockImport
     }
 
     private static string KindName(StockItemKind kind)
-        => Texts.Get(kind == StockItemKind.Publication ? "OpeningStock.Xlsx.Book" : "OpeningStock.Xlsx.Material");
+        => Texts.Get(kind == StockItemKind.Book ? "OpeningStock.Xlsx.Book" : "OpeningStock.Xlsx.Material");
 
     /// <summary>Reads the filled file into the lines to load — or throws with every problem listed row by
     /// row. The worksheet is located by NAME, not position, so the worksheets may be reordered, and

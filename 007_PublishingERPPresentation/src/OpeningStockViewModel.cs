@@ -129,7 +129,7 @@ public sealed class OpeningStockViewModel : PageViewModel
         var line = new OpeningStockLineView(this)
         {
             LocationId = VoucherText.DefaultWarehouse(
-                [.. Locations.Where(l => _s.Kernel.Inventory.Location(l.Value).Kind == LocationKind.Warehouse)])?.Value,
+                [.. Locations.Where(l => _s.Kernel.Inventory.Location(l.Value).Kind == LocationKind.Own)])?.Value,
         };
         Lines.Add(line);
         line.Renumber();

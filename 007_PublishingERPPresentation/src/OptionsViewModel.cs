@@ -133,7 +133,7 @@ public sealed class OptionsViewModel : PageViewModel
 
     public bool CanEnterCode => HasLicense && (_shell.Session?.CurrentUser?.IsAdmin ?? false);
 
-    public RelayCommand EnterCode => new(() => _shell.OpenActivation());
+    public RelayCommand EnterCode => new(() => _shell.OpenActivation(null));
 
     /// <summary>
     /// A code with its middle obscured but its prefix, first group and last characters left in the clear.

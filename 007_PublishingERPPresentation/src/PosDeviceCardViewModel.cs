@@ -22,7 +22,7 @@ public sealed class PosDeviceCardViewModel : CardViewModel<PosDeviceRow>
         // Only sales locations are offered, ordered by id with ordinal comparison so the list
         // order does not depend on the culture.
         Warehouses = session.Kernel.Inventory.Locations
-            .Where(l => l.Kind == LocationKind.Sales)
+            .Where(l => l.Kind == LocationKind.Own)
             .OrderBy(l => l.Id, StringComparer.Ordinal)
             .Select(l => new Choice<string>(l.Id, $"{l.Id} — {Names.Of(l)}"))
             .ToList();
@@ -119,8 +119,8 @@ public sealed class PosDeviceCardViewModel : CardViewModel<PosDeviceRow>
         .OrderBy(d => d.Id, StringComparer.Ordinal)
         .Select(d => new PosDeviceRow(d.Id, d.Name,
             Names.Location(Session, d.WarehouseId),
-            Names.Account(Session, d.TreasuryAccount),
-            d.CardAccount is null ? "" : Names.Account(Session, d.CardAccount),
+            Names.Account(Session, d.TreasuryAccount, d.TreasuryAccount),
+            d.CardAccount is null ? "" : Names.Account(Session, d.CardAccount, d.CardAccount),
             State(d)));
 
     /// <summary>

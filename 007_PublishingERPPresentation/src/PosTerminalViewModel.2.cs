@@ -170,8 +170,8 @@ public sealed class PosTerminalViewModel : PageViewModel
 
     public string DeviceInfo => Device is { } d ? Display.Isolate(d.Id) + " — " + d.Name : "";
     public string WarehouseInfo => Device is { } d ? Names.Location(_s, d.WarehouseId) : "";
-    public string TreasuryInfo => Device is { } d ? Names.Account(_s, d.TreasuryAccount) : "";
-    public string CardInfo => Device?.CardAccount is { } c ? Names.Account(_s, c) : Texts.Get("Pos.Device.NoCard");
+    public string TreasuryInfo => Device is { } d ? Names.Account(_s, d.TreasuryAccount, d.TreasuryAccount) : "";
+    public string CardInfo => Device?.CardAccount is { } c ? Names.Account(_s, c, c) : Texts.Get("Pos.Device.NoCard");
     public string WidthInfo => Settings is { } x ? Texts.Format("Pos.Settings.WidthMm", x.ReceiptWidth) : "";
 
     /// <summary>Changing the device moves the till to another warehouse, so no shift may be open on it.</summary>

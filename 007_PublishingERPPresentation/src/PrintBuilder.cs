@@ -164,7 +164,7 @@ public static class PrintBuilder
     /// <summary>A line's tax — the category's name for a line outside the standard rate, and its percent for one within it.</summary>
     private static string LineTax(DocumentLine l)
     {
-        return l.TaxCategory != TaxCategory.StandardRate
+        return l.TaxCategory != TaxCategory.Standard
             ? TaxText.Name(l.TaxCategory, l.TaxRate)
             : TaxText.Percent(l.TaxRate) + "%";
     }
@@ -211,7 +211,7 @@ public static class PrintBuilder
     private static string? InvoiceNote(CompanyProfile p, PublishingERP.Domain.Document d, Currency c)
     {
         var rate = d.Lines
-            .Where(l => l.TaxCategory == TaxCategory.StandardRate)
+            .Where(l => l.TaxCategory == TaxCategory.Standard)
             .Select(l => l.TaxRate).FirstOrDefault();
         return Joined(
             Words(p, d.Total, c),
@@ -222,7 +222,7 @@ public static class PrintBuilder
     /// <summary>The tax total's label — its rate when the standard-rated lines share one, and a mixed label when they do not.</summary>
     private static string TaxLabel(PublishingERP.Domain.Document d)
     {
-        var rates = d.Lines.Where(l => l.TaxCategory == TaxCategory.StandardRate).Select(l => l.TaxRate)
+        var rates = d.Lines.Where(l => l.TaxCategory == TaxCategory.Standard).Select(l => l.TaxRate)
             .Distinct().ToList();
         if (rates.Count == 0) rates.Add(0);
         return rates.Count != 1

@@ -22,17 +22,17 @@ public static class PosPrint
     {
         var lines = new List<PosPrintLine>
         {
-            new(s.Kernel.CompanyName, bold: true, center: true),
-            new(Names.Location(s, device.WarehouseId), center: true),
-            new("", rule: true),
-            new(Texts.Get("Pos.Print.Test"), bold: true, center: true),
-            new(Texts.Get("Pos.Print.TestHint"), center: true),
+            new(s.Kernel.CompanyName, Bold: true, Center: true),
+            new(Names.Location(s, device.WarehouseId), Center: true),
+            new("", Rule: true),
+            new(Texts.Get("Pos.Print.Test"), Bold: true, Center: true),
+            new(Texts.Get("Pos.Print.TestHint"), Center: true),
             new(Texts.Get("Pos.Print.Date"), Display.Isolate(s.Clock.UtcNow.ToLocalTime().ToString("yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture))),
             new(Texts.Get("Pos.Settings.Device"), Display.Isolate(device.Id)),
-            new("", rule: true),
+            new("", Rule: true),
             new(Texts.Format("Pos.Settings.WidthMm", settings.ReceiptWidth), "0.00"),
-            new("", rule: true),
-            new("TEST-" + device.Id, barcode: true),
+            new("", Rule: true),
+            new("TEST-" + device.Id, Barcode: true),
         };
         // The width and reading direction travel with the lines, leaving layout to whatever prints
         // them.
@@ -49,17 +49,17 @@ public static class PosPrint
         var p = s.Kernel.Profile;
         var lines = new List<PosPrintLine>
         {
-            new(s.Kernel.CompanyName, bold: true, center: true),
-            new(Names.Location(s, device.WarehouseId), center: true),
+            new(s.Kernel.CompanyName, Bold: true, Center: true),
+            new(Names.Location(s, device.WarehouseId), Center: true),
         };
 
         if (!string.IsNullOrWhiteSpace(p.TaxNumber))
-            lines.Add(new PosPrintLine(Texts.Format("Pos.Print.TaxNumber", Display.Isolate(p.TaxNumber)), center: true));
+            lines.Add(new PosPrintLine(Texts.Format("Pos.Print.TaxNumber", Display.Isolate(p.TaxNumber)), Center: true));
 
         // A receipt without the taxpayer's number is not a tax receipt, so the number
         // sits at the head — isolated, because it reads left to right in Arabic too.
-        lines.Add(new PosPrintLine("", rule: true));
-        lines.Add(new PosPrintLine(Texts.Get(r.Kind == PosReceiptKind.Sale ? "Pos.Print.Sale" : "Pos.Print.Return"), bold: true, center: true));
+        lines.Add(new PosPrintLine("", Rule: true));
+        lines.Add(new PosPrintLine(Texts.Get(r.Kind == PosReceiptKind.Sale ? "Pos.Print.Sale" : "Pos.Print.Return"), Bold: true, Center: true));
         lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Number"), Display.Isolate(r.Number)));
         // Only a refund that names its original receipt prints the reference.
         if (r.ReturnOf is { } original)
@@ -72,14 +72,14 @@ public static class PosPrint
         if (r.CustomerName is not null)
             lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Customer"), r.CustomerName));
 
-        lines.Add(new PosPrintLine("", rule: true));
+        lines.Add(new PosPrintLine("", Rule: true));
 
         foreach (var receiptLine in r.Lines)
         {
             var stock = s.Kernel.Inventory.FindItem(receiptLine.ItemId);
             // An item no longer found in inventory still prints, under its raw id, so a receipt
             // never fails on a removed item.
-            lines.Add(new PosPrintLine(stock is null ? receiptLine.ItemId : Names.Of(stock), M(PosMath.LineNet(receiptLine, s.Currency)), bold: true));
+            lines.Add(new PosPrintLine(stock is null ? receiptLine.ItemId : Names.Of(stock), M(PosMath.LineNet(receiptLine, s.Currency)), Bold: true));
 
             var detail = Display.AsQuantity(receiptLine.Quantity) + " × " + M(receiptLine.UnitPrice);
             // A zero discount adds nothing to the detail line; only a positive discount is shown.
@@ -88,7 +88,7 @@ public static class PosPrint
             lines.Add(new PosPrintLine(detail));
         }
 
-        lines.Add(new PosPrintLine("", rule: true));
+        lines.Add(new PosPrintLine("", Rule: true));
 
         // Tax and total take the same lines, settings, default rate and currency as the sale
         // itself, so the printed figures match what the till charged.
@@ -103,7 +103,7 @@ public static class PosPrint
         // tax 1.50 prints a net of 10.00.
         lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Net"), M(total - tax)));
         lines.Add(new PosPrintLine(Texts.Format("Pos.Print.Tax", Display.Percent(rate)), M(tax)));
-        lines.Add(new PosPrintLine(Texts.Format("Pos.Print.Total", Display.Isolate(s.Currency.Code)), M(total), bold: true));
+        lines.Add(new PosPrintLine(Texts.Format("Pos.Print.Total", Display.Isolate(s.Currency.Code)), M(total), Bold: true));
 
         // Cash and card lines appear only when above zero, so a card-only sale prints no cash
         // line; a split payment prints both.
@@ -112,12 +112,12 @@ public static class PosPrint
         if (r.Card > 0m)
             lines.Add(new PosPrintLine(Texts.Get(r.Kind == PosReceiptKind.Sale ? "Pos.Print.Card" : "Pos.Print.CardRefund"), M(r.Card)));
 
-        lines.Add(new PosPrintLine("", rule: true));
-        lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Footer"), center: true));
+        lines.Add(new PosPrintLine("", Rule: true));
+        lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Footer"), Center: true));
         // The barcode carries the receipt number itself, so scanning it gives the number printed
         // above.
-        lines.Add(new PosPrintLine(r.Number, barcode: true));
-        lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Thanks"), center: true));
+        lines.Add(new PosPrintLine(r.Number, Barcode: true));
+        lines.Add(new PosPrintLine(Texts.Get("Pos.Print.Thanks"), Center: true));
 
         return new PosPrintout(settings.ReceiptWidth, Texts.IsRightToLeft, lines);
     }

@@ -289,7 +289,7 @@ public sealed class PrintSetupViewModel : PageViewModel
     public bool HasPreview => _preview is not null;
 
     public string PreviewLabel => Texts.Format("PrintSetup.PreviewLabel",
-        PreviewDocument().Page == DocumentPage.A4 ? "A4" : "A5");
+        PreviewDocument().Page == PrintPage.A4 ? "A4" : "A5");
 
     /// <summary>The settings as they print now — what Save writes.</summary>
     public CompanyProfile Draft() => _s.Kernel.Profile with

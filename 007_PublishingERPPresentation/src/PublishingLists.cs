@@ -52,7 +52,7 @@ internal static class PublishingLists
     /// <summary>Warehouses, excluding the transit bin — goods sit there only while in motion.</summary>
     public static IReadOnlyList<Choice<string>> Warehouses(ErpSession s) =>
         s.Kernel.Inventory.Locations
-            .Where(l => l.Kind == LocationKind.Warehouse && !IsTransit(l))
+            .Where(l => l.Kind == LocationKind.Own && !IsTransit(l))
             .OrderBy(l => l.Id, StringComparer.Ordinal)
             .Select(l => new Choice<string>(l.Id, Names.Of(l)))
             .ToList();

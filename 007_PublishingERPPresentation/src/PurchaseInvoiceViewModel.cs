@@ -225,7 +225,7 @@ public sealed class PurchaseInvoiceViewModel : PageViewModel, IPostingForm
 
     internal string OnHandText(string itemId) =>
         _warehouse is null ? ""
-            : Texts.Format("Purchase.OnHand", AsQuantity(_s.Kernel.Inventory.QuantityAt(itemId, _warehouse.Value)));
+            : Texts.Format("Purchase.OnHand", Display.AsQuantity(_s.Kernel.Inventory.QuantityAt(itemId, _warehouse.Value)));
 
     /// <summary>Adds a line at the end.</summary>
     public PurchaseInvoiceLine Add()
@@ -314,7 +314,7 @@ public sealed class PurchaseInvoiceViewModel : PageViewModel, IPostingForm
             date, IsCredit ? PurchasePayment.Credit : PurchasePayment.Cash, Supplier?.Value,
             Warehouse?.Value ?? "", drafts,
             Reference: Reference, OrderId: OrderId,
-            Treasury: IsCredit ? null : Treasury?.Value,
+            TreasuryAccount: IsCredit ? null : Treasury?.Value,
             DueDate: IsCredit ? OptionalDate(DueText) : null,
             CountId: _count));
 

@@ -79,10 +79,10 @@ public sealed class PurchaseOrderViewModel : PageViewModel
                 Display.Date(o.Date),
                 VoucherText.PartyName(_s, o.SupplierCode),
                 o.Items.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                Display.Money(o.Quantity),
+                Display.Quantity(o.Quantity),
                 VoucherText.Total(o.ExpectedCost, _s.Currency.Decimals),
-                o.Received == 0 ? "" : Display.Money(o.Received),
-                o.Remaining <= 0 ? "" : Display.Money(o.Remaining),
+                o.Received == 0 ? "" : Display.Quantity(o.Received),
+                o.Remaining <= 0 ? "" : Display.Quantity(o.Remaining),
                 o.DueDate is { } due ? Display.Date(due) : "",
                 Texts.Get(o.IsOver ? "Pub.Order.State.Over"
                     : o.IsComplete ? "Pub.Order.State.Done"

@@ -210,7 +210,8 @@ public sealed class PurchaseReturnViewModel : PageViewModel
         var (document, entry) = SessionCommands.Do(
             _s,
             _s.Purchases.ReturnToSupplier,
-            new PurchaseReturn(on, invoiceId, lines, Reason));
+            new PurchaseReturn(on, invoiceId, lines, Reason),
+            _s.Kernel.Ledger);
 
         LastDocumentId = document.Id;
         // Read before LoadInvoices so the message shows the posted document's own total.

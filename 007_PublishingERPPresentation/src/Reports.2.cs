@@ -254,7 +254,7 @@ public sealed class WhFairMatchViewModel : ReportViewModel
     {
         // The first fair is selected by default; with no fairs it is null and Build shows the
         // "none" summary.
-        Start(otherId: S.Warehouse.Fairs().FirstOrDefault()?.Id);
+        Start(choice: S.Warehouse.Fairs().FirstOrDefault()?.Id);
     }
 
     public override string ChoiceLabel => Texts.Get("WhFair.Fair");

@@ -50,7 +50,7 @@ public sealed class SalesInvoiceLine : ObservableObject
     /// <summary>
     /// A row without a tax choice counts as no tax.
     /// </summary>
-    internal TaxCategory Category => _tax?.Value ?? TaxCategory.None;
+    internal TaxCategory Category => _tax?.Value ?? TaxCategory.OutOfScope;
 
     public Choice<string> Item
     {

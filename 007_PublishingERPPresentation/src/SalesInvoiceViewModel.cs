@@ -331,8 +331,8 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
             }
 
             // حكم البائع — ضريبة السطر تتبع فئته لا حكم الصنف
-            var documented = new DocumentLine(line.Item.Value, quantity, price, discount: discount,
-                taxRate: TaxCategories.RateFor(line.Category, vat), category: line.Category);
+            var documented = new DocumentLine(line.Item.Value, quantity, price, DiscountAmount: discount,
+                TaxRate: TaxCategories.RateFor(line.Category, vat), TaxCategory: line.Category);
 
             line.NetText = Display.Money(documented.Net(currency), currency.Decimals);
             netTotal += documented.Net(currency);
@@ -391,8 +391,8 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
             new SalesInvoice(date, _credit ? SalePayment.Credit : SalePayment.Cash,
                 Customer?.Value, Warehouse?.Value ?? "", lines, _quotationId,
                 // الخزينة للنقد فقط — في الآجل تُجاهَل.
-                Cash: _credit ? null : Treasury?.Value,
-                DueOn: _credit ? VoucherText.OptionalDate(DueText) : null));
+                TreasuryAccount: _credit ? null : Treasury?.Value,
+                DueDate: _credit ? VoucherText.OptionalDate(DueText) : null));
 
         // The quotation link is cleared before Clear so a second save cannot convert the same
         // quotation again.
@@ -402,8 +402,8 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
         // LastDocumentId is set after Clear, which does not reset it, so Print can still reach the
         // posted invoice.
         LastDocumentId = document.Id;                    // الطباعة من جسرها
-        Info = revenue is null ? Texts.Format("Voucher.Posted", document.Number, document.EntryNumber!.Value)
+        Info = revenue is null ? Texts.Format("Voucher.Posted", document.Number, document.JournalEntryNumber!.Value)
             : Texts.Format("Sale.Posted", document.Number,
-                Display.Money(document.Total, _s.Currency.Decimals), document.EntryNumber!.Value, revenue.EntryNumber);
+                Display.Money(document.Total, _s.Currency.Decimals), document.JournalEntryNumber!.Value, revenue.Number);
     }
 }

@@ -82,7 +82,7 @@ public sealed class ServiceInvoiceViewModel : PageViewModel
         decimal amount = PublishingLists.Amount(AmountText, "Voucher.AmountInvalid");
         var voucher = SessionCommands.Do(_s, _s.Operations.BuyPrePublicationService,
             VoucherText.Date(DateText), _s.Kernel.CompanyId, _s.Kernel.BranchId, supplier,
-            Category.Trim(), amount, edition, Tax?.Value ?? TaxCategory.NotApplicable);
+            Category.Trim(), amount, edition, Tax?.Value ?? TaxCategory.OutOfScope);
 
         // The total is read before Clear resets the form, so the confirmation shows the posted
         // figure.

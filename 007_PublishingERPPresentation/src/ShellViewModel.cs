@@ -578,7 +578,7 @@ public sealed class ShellViewModel : ObservableObject
             return;
         }
 
-        Current = returnTo as PageViewModel ?? new LoginViewModel(this, null);
+        Current = (object?)returnTo ?? new LoginViewModel(this, null);
     }
 
     private void StartLicenseChecks()
@@ -760,7 +760,7 @@ public sealed class SetupViewModel : PageViewModel
     private void DoCreate() => Attempt(() =>
     {
         PrePublicationCostPolicy? policy = Capitalize ? PrePublicationCostPolicy.Capitalize
-            : Expense ? PrePublicationCostPolicy.Expense
+            : Expense ? PrePublicationCostPolicy.ExpenseImmediately
             : null;
         if (policy is null)
         {
@@ -806,7 +806,7 @@ public sealed class SetupViewModel : PageViewModel
 
         var blueprint = CompanySetup.Build(new SetupRequest(
             "C01", CompanyName, "B01", country.Pack, currency.Currency, policy.Value,
-            vatPercent: vat / 100m, firstFiscalYear: year,
+            VatRate: vat / 100m, FiscalYear: year,
             (AdminUserId ?? "").Trim().ToLowerInvariant(), AdminDisplayName, Password), _shell.Clock.UtcNow);
         _store.CreateCompany(blueprint, new AuditContext(_shell.Clock));
         _shell.CompanyCreated(_store);

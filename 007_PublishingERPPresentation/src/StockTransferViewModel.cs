@@ -57,7 +57,7 @@ public sealed class StockTransferViewModel : PageViewModel
         // Only own warehouses that are not transit locations can be source or destination, so
         // consignment stock cannot be moved from this page.
         Warehouses = [.. session.Kernel.Inventory.Locations
-            .Where(l => l.Kind == LocationKind.Internal && !PublishingLists.IsTransit(l))
+            .Where(l => l.Kind == LocationKind.Own && !PublishingLists.IsTransit(l))
             .OrderBy(l => l.Id, StringComparer.Ordinal)
             .Select(l => new Choice<string>(l.Id, $"{l.Id} — {Names.Of(l)}"))];
         // With a fixed source, that warehouse is left out of the destinations so the source can

@@ -68,6 +68,9 @@ public sealed class StocktakeLine : ObservableObject
     /// </summary>
     public bool IsShort => Counted is not null && Difference < 0;
 
+    /// <summary>A count was typed and reads as a number; only such lines go into the draft.</summary>
+    public bool IsCounted => Counted is not null;
+
     public string DifferenceText =>
         Counted is null || _owner.Blind ? "" :
         VoucherText.DeltaQuantity(Difference, "Delta.Over", "Delta.Short");

@@ -92,6 +92,9 @@ public sealed class CashFlowViewModel : ReportViewModel
 
     public override bool HasPeriod => true;
 
+    /// <summary>Whether the period is compared with the same span a year back: only when both ends are given.</summary>
+    private bool Compares => From is not null && To is not null;
+
     // Comparison is a request, not a column that sits empty the rest of the time
     protected override IReadOnlyList<ReportColumn> BuildColumns()
     {

@@ -17,7 +17,7 @@ public static class TaxText
     public static string Name(TaxCategory c, decimal standardRate) => c switch
     {
         TaxCategory.Standard => Texts.Format("Tax.Standard", Percent(standardRate)),
-        TaxCategory.Zero => Texts.Get("Tax.Zero"),
+        TaxCategory.ZeroRated => Texts.Get("Tax.Zero"),
         TaxCategory.Exempt => Texts.Get("Tax.Exempt"),
         _ => Texts.Get("Tax.OutOfScope"),
     };

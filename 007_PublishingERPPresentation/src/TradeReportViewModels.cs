@@ -104,7 +104,7 @@ public sealed class SupplierBalancesViewModel : PartyBalancesViewModel
 
 public sealed class IdleCustomersViewModel : ReportViewModel
 {
-    public IdleCustomersViewModel(ErpSession s) : base(s, "IdleCustomers") => Start(defaultNumber: "90");
+    public IdleCustomersViewModel(ErpSession s) : base(s, "IdleCustomers") => Start(number: "90");
 
     public override string NumberLabel => Texts.Get("Rep.Days.NoPurchase");
 
@@ -125,7 +125,7 @@ public sealed class IdleCustomersViewModel : ReportViewModel
         // This finds the latest date of an active sales invoice for each partner. Keys ignore case
         // to match party codes however they were typed.
         var last = S.Kernel.Documents.All
-            .Where(d => d.Status == DocumentStatus.Active && d.Type.Code == "SINV" && d.PartnerId != null)
+            .Where(d => d.Status == DocumentStatus.Posted && d.Type.Code == "SINV" && d.PartnerId != null)
             .GroupBy(d => d.PartnerId!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Max(d => d.Date), StringComparer.OrdinalIgnoreCase);
         var bal = S.Queries.PartyBalances(S.Currency.Code);

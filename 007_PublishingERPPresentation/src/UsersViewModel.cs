@@ -60,7 +60,7 @@ public sealed class UsersViewModel : PageViewModel
         // The first entry has a null value, meaning no warehouse restriction. Only internal stock
         // locations are offered, sorted by id in ordinal order.
         Warehouses = [new Choice<string>(null, Texts.Get("Users.Warehouse.All")),
-            ..session.Kernel.Inventory.Locations.Where(l => l.Kind == LocationKind.InternalStock).OrderBy(l => l.Id, StringComparer.Ordinal)
+            ..session.Kernel.Inventory.Locations.Where(l => l.Kind == LocationKind.Own).OrderBy(l => l.Id, StringComparer.Ordinal)
                 .Select(l => new Choice<string>(l.Id, l.Id + " — " + Names.Of(l)))];
 
         Presets =

@@ -59,10 +59,10 @@ public sealed class WarehouseHomeViewModel : PageViewModel
 
         // Shelf on hand per item — all warehouses, or just the keeper's own depot.
         var own = inv.Locations
-            .Where(l => l.Kind is LocationKind.Warehouse && Mine(l.Id))
+            .Where(l => l.Kind is LocationKind.Own && Mine(l.Id))
             .Select(l => l.Id).ToList();
         // Customers' consignment stock is shown warehouse-wide only.
-        var consigned = inv.Locations.Where(l => l.Kind is LocationKind.CustomerConsignment)
+        var consigned = inv.Locations.Where(l => l.Kind is LocationKind.Consignment)
             .Select(l => l.Id).ToList();
         // Sums one item over the given locations; an empty list gives zero.
         decimal At(IEnumerable<string> locations, string item) => locations.Sum(l => inv.QuantityAt(item, l));

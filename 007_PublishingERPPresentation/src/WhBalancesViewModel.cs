@@ -36,7 +36,7 @@ public sealed class WhBalancesViewModel : ReportViewModel
                    .Select(l => new Choice<string>(l.Id, Names.Of(l)))]
             : [new(warehouse, Names.Location(s, warehouse))];
         // The span is left empty: balances are a snapshot, not a period.
-        Start(span: "", location: warehouse, search: search);
+        Start(number: "", choice: warehouse, search: search);
     }
 
     public override string ChoiceLabel => Texts.Get("Stock.Location");

@@ -71,7 +71,7 @@ public sealed class WhBinsViewModel : WarehousePageViewModel
         PrintLabels = new RelayCommand(() => this.PrintDocument(
             S, () => PrintBuilder.Labels(S, LabelKind.Shelf, LocationId,
                 Lines.Where(l => l.Quantity > 0).Select(l => (l.ItemId, 1)).ToList()),
-            suppressPrint: false));
+            open: false));
         Attempt(Reload);
     }
 

@@ -142,7 +142,7 @@ public sealed class WhCartonsViewModel : PageViewModel
             .Where(i => i.IsActive && WarehouseSearch.Matches(i, SearchText))
             .OrderBy(i => i.Kind).ThenBy(i => i.Id, StringComparer.Ordinal)
             .Select(i => new CartonLine(i, inv.Locations
-                .Where(l => l.Kind == LocationKind.Sellable)
+                .Where(l => l.Kind == LocationKind.Own)
                 .Sum(l => inv.QuantityAt(i.Id, l.Id))))
             .ToList();
     }

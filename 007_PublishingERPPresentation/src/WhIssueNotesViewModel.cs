@@ -33,7 +33,7 @@ public sealed class WhIssueNotesViewModel : PageViewModel
             this.PrintDocument(
                 _s,
                 () => PrintBuilder.IssueNote(_s, _selected.IssueId),
-                suppressPrint: false);
+                open: false);
         });
         // Runs through Attempt so a failing first read shows as an error rather than breaking the
         // page's construction.

@@ -724,7 +724,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         "whissuenotes" => new WhIssueNotesViewModel(_session, WarehouseScope),
         "whissuelog" => new WhIssueLogViewModel(_session, WarehouseScope) { ExportFolder = _shell.Options.Current.ExportFolder },
         "whundelivered" => new WhUndeliveredViewModel(_session, WarehouseScope) { ExportFolder = _shell.Options.Current.ExportFolder },
-        "statement" => new PartyStatementViewModel(_session) { OpenEntry = OpenEntry },
+        "statement" => new PartyStatementViewModel(_session, null) { OpenEntry = OpenEntry },
         _ when page.StartsWith("whinspect:", StringComparison.Ordinal)
                 => new WhInspectViewModel(_session, WarehouseScope, page["whinspect:".Length..]),
         _ when page.StartsWith("whreceivecount:", StringComparison.Ordinal)
