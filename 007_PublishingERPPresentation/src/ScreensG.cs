@@ -34,7 +34,7 @@ public sealed class ExportViewModel : PageViewModel
                 "Col.Code", "Col.Title", "Col.Code", "Card.Book.Author", "Col.Editions"),
             Target(ExportKind.TrialBalance, "Export.Target.TrialBalance",
                 "Col.Code", "Col.Account", "Col.Debit", "Col.Credit"),
-            Target(ExportKind.Journal, "Export.Target.Journal",
+            Target(ExportKind.JournalLines, "Export.Target.Journal",
                 "Col.Number", "Col.Date", "Col.Document", "Col.Line", "Col.Code",
                 "Col.Account", "Col.Party", "Col.Debit", "Col.Credit", "Col.Description"),
         };
@@ -58,7 +58,7 @@ public sealed class ExportViewModel : PageViewModel
     private static ExportTarget Target(ExportKind kind, string titleKey, params string[] headerKeys) =>
         new(kind, Texts.Get(titleKey),
             headerKeys.Select(Texts.Get).ToList(),
-            kind is ExportKind.Journal or ExportKind.TrialBalance);
+            kind is ExportKind.JournalLines or ExportKind.TrialBalance);
 
     public string? Folder { get; set; }
 

@@ -90,7 +90,7 @@ public sealed class WhPendingIssuesViewModel : PageViewModel
 		string N(int n) => n.ToString("N0", CultureInfo.InvariantCulture);
 		Tiles =
 		[
-			new(Texts.Get("WhIssue.Tile.Pending"), N(all.Count(r => r.State == IssueState.Waiting)), "", "Icon.Statements"),
+			new(Texts.Get("WhIssue.Tile.Pending"), N(all.Count(r => r.State == IssueState.Pending)), "", "Icon.Statements"),
 			new(Texts.Get("WhIssue.Tile.Prepared"), N(all.Count(r => r.State == IssueState.Prepared)), "", "Icon.Deliver"),
 			new(Texts.Get("WhIssue.Tile.Oldest"), Texts.Format("WhIssue.Days", N(oldest)), "", "Icon.Aging"),
 		];
@@ -227,7 +227,7 @@ public sealed class WhPickViewModel : PageViewModel
 		_warehouse = warehouse;
 
 		Sources = s.Warehouse.Pending(warehouse)
-			.Where(r => r.State == IssueState.Waiting)
+			.Where(r => r.State == IssueState.Pending)
 			.Select(r => new Choice<string>(r.Source.Id, Display.Isolate(r.Source.Number) + " — " + IssueText.Party(s, r.Source)))
 			.ToList();
 
