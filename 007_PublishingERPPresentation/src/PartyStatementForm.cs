@@ -19,7 +19,7 @@ public sealed class PartyStatementViewModel : PageViewModel
     /// Fixed order for the role labels, so a party that is both customer and supplier always reads
     /// the same way whatever order its flags were set in.
     /// </summary>
-    private static readonly PartyRoles[] RoleOrder = { PartyRoles.Customer, PartyRoles.Supplier, PartyRoles.Employee };
+    private static readonly PartyRoles[] RoleOrder = { PartyRoles.Customer, PartyRoles.Supplier, PartyRoles.Author };
 
     private readonly ErpSession _s;
     private PartyBalanceRow? _selected;
