@@ -77,18 +77,18 @@ public sealed class UpdateService(IUpdateSource source, Version current, string 
             await source.DownloadAsync(new Uri(source.ManifestUri, update.File), target, progress, ct);
 
         string? refusal = null;
-        if (new FileInfo(part).Length != update.Size) refusal = "Update.SizeMismatch";
+        if (new FileInfo(part).Length != update.Size) refusal = Texts.Get("Update.SizeMismatch");
         else
         {
             await using var written = File.OpenRead(part);
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(written, ct));
-            if (!string.Equals(hash, update.Sha256, StringComparison.OrdinalIgnoreCase)) refusal = "Update.HashMismatch";
+            if (!string.Equals(hash, update.Sha256, StringComparison.OrdinalIgnoreCase)) refusal = Texts.Get("Update.HashMismatch");
         }
 
         if (refusal is not null)
         {
             File.Delete(part);
-            throw new DomainException(Texts.Get(refusal));
+            throw new DomainException(refusal);
         }
 
         File.Move(part, path, overwrite: true);
