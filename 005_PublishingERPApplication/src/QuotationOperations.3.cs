@@ -15,7 +15,7 @@ public sealed partial class QuotationOperations
     /// Every approved quotation: the number it went out under, what it was worth, whether it
     /// is fully, partly or not yet converted into an invoice.
     public IReadOnlyList<QuotationRow> Quotations() =>
-        _documents.All.Where(d => d.Type.Code == QuotationType && d.Status == DocumentStatus.Approved)
+        _documents.All.Where(d => d.Type.Code == QuotationType && d.Status is DocumentStatus.Approved or DocumentStatus.Posted)
             .OrderByDescending(d => d.Number, StringComparer.Ordinal)
             .Select(d =>
             {

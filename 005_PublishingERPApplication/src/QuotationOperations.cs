@@ -52,7 +52,7 @@ public static class QuotationRules
     /// anything. References are exact ids, never parsed back out of free text.
     public static IEnumerable<Document> InvoicesOf(DocumentService documents, string quotationId) =>
         documents.All.Where(d => d.Type.Code == "SINV" &&
-            d.Status == DocumentStatus.Approved &&
+            d.Status is DocumentStatus.Approved or DocumentStatus.Posted &&
             d.References.Contains(quotationId, StringComparer.Ordinal));
 
     /// The quantity of each item still open on the quotation.
@@ -95,7 +95,7 @@ public static class QuotationRules
         // which.
         var q = documents.Find(quotationId)
             ?? throw new DomainException($"عرض سعر غير معرّف: {quotationId}");
-        if (q.Type.Code != Type || q.Status != DocumentStatus.Approved)
+        if (q.Type.Code != Type || q.Status is not (DocumentStatus.Approved or DocumentStatus.Posted))
         {
             // The number is shown when assigned, falling back to the id.
             throw new DomainException($"المستند {q.Number ?? q.Id} ليس عرض سعر معتمدًا.");

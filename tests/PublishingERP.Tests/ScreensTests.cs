@@ -1,0 +1,130 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using PublishingERP.Domain;
+using PublishingERP.Presentation;
+
+namespace PublishingERP.Tests;
+
+/// <summary>The quotation and expense invoice pages, from the form to their registers, and the update service.</summary>
+public sealed class ScreensTests
+{
+    private const string Password = "Admin#2026pass";
+
+    /// <summary>A new company with the demo book year in it, its administrator signed in.</summary>
+    private static (ErpSession Session, WorkspaceViewModel Workspace) Company(TestDatabase db)
+    {
+        var shell = new ShellViewModel(db.Admin, db.Name, new SystemClock(), new MemoryOptions(new LocalOptions(
+            Path.GetTempPath(), Path.GetTempPath(), Path.GetTempPath(), false, Mode: "local")));
+        shell.Start();
+        var setup = Assert.IsType<SetupViewModel>(shell.Current);
+        setup.CompanyName = "دار الاختبار";
+        setup.SelectCountry("EG");
+        setup.VatPercent = "14";
+        setup.Capitalize = true;
+        (setup.AdminUserId, setup.AdminDisplayName, setup.Password, setup.PasswordConfirm) = ("admin", "المدير", Password, Password);
+        setup.Create.Execute(null);
+        var login = Assert.IsType<LoginViewModel>(shell.Current);
+        (login.UserId, login.Password) = ("admin", Password);
+        login.Submit.Execute(null);
+        DemoData.Populate(shell.Session!);
+        return (shell.Session!, Assert.IsType<WorkspaceViewModel>(shell.Current));
+    }
+
+    private static T Page<T>(WorkspaceViewModel workspace, string command)
+    {
+        workspace.Open(command);
+        return Assert.IsType<T>(workspace.ActiveDocument.Content);
+    }
+
+    [Fact]
+    public void A_quotation_saved_from_its_page_is_listed_and_converts_into_a_posted_sales_invoice()
+    {
+        using var db = new TestDatabase();
+        var (session, workspace) = Company(db);
+
+        var quote = Page<QuotationViewModel>(workspace, "Quotation");
+        quote.Customer = quote.Customers.First(c => c.Value == "CUS-001");
+        quote.Lines[0].Item = quote.Items.First(i => i.Value == DemoData.BookItem);
+        (quote.Lines[0].QuantityText, quote.Lines[0].PriceText, quote.Lines[0].DiscountText) = ("3", "150", "30");
+        Assert.Equal("420.00", quote.NetTotal);
+        quote.Save.Execute(null);
+        Assert.Null(quote.Error);
+
+        var register = Page<QuotationRegisterViewModel>(workspace, "QuotationRegister");
+        register.Selected = Assert.Single(register.Rows);
+        Assert.Equal(quote.LastDocumentId, register.Selected.DocumentId);
+        register.Convert.Execute(null);
+        var sale = Assert.IsType<SalesInvoiceViewModel>(workspace.ActiveDocument.Content);
+        Assert.True(sale.IsCredit);
+        sale.Save.Execute(null);
+        Assert.Null(sale.Error);
+
+        var invoice = session.Kernel.Documents.Get(sale.LastDocumentId!);
+        Assert.Equal(DocumentStatus.Posted, invoice.Status);
+        Assert.Equal(420m, invoice.Net);
+        Assert.Equal(Texts.Get("Quote.State.Converted"), Assert.Single(Page<QuotationRegisterViewModel>(workspace, "QuotationRegister").Rows).State);
+    }
+
+    [Fact]
+    public void An_expense_invoice_saved_from_its_page_posts_to_its_accounts_and_is_listed()
+    {
+        using var db = new TestDatabase();
+        var (session, workspace) = Company(db);
+        var ledger = session.Kernel.Ledger;
+
+        var form = Page<ExpenseInvoiceViewModel>(workspace, "ExpenseInvoice");
+        var account = form.Accounts[0].Value;
+        var cash = form.Treasury!.Value;
+        var (expenseBefore, taxBefore, cashBefore) = (ledger.BalanceOf(account), ledger.BalanceOf("1410"), ledger.BalanceOf(cash));
+        form.Description = "إيجار المعرض";
+        (form.Lines[0].Account, form.Lines[0].AmountText, form.TaxAmountText) = (form.Accounts[0], "500", "70");
+        form.Save.Execute(null);
+        Assert.Null(form.Error);
+
+        Assert.Equal(500m, ledger.BalanceOf(account) - expenseBefore);
+        Assert.Equal(70m, ledger.BalanceOf("1410") - taxBefore);
+        Assert.Equal(-570m, ledger.BalanceOf(cash) - cashBefore);
+        var row = Assert.Single(Page<ExpenseRegisterViewModel>(workspace, "ExpenseRegister").Rows, r => r.Description == "إيجار المعرض");
+        Assert.Equal(Display.Money(570m, session.Currency.Decimals), row.Total);
+    }
+
+    /// <summary>Serves one manifest and one file, as the update site does.</summary>
+    private sealed class Site(string manifest, byte[] file) : IUpdateSource
+    {
+        public Uri ManifestUri { get; } = new("https://updates.example/latest.json");
+        public Task<string> ReadManifestAsync(CancellationToken ct) => Task.FromResult(manifest);
+        public Task DownloadAsync(Uri file1, Stream target, IProgress<long>? progress, CancellationToken ct) => target.WriteAsync(file, ct).AsTask();
+    }
+
+    [Fact]
+    public async Task The_update_service_reports_a_newer_signed_version_and_refuses_an_installer_that_does_not_match()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var installer = Encoding.UTF8.GetBytes("not the installer the manifest names");
+        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject
+        {
+            ["version"] = "2.1.0", ["file"] = "Setup-2.1.0.exe", ["sha256"] = new string('a', 64), ["size"] = installer.Length,
+            ["published"] = "2026-09-27", ["notes"] = new JsonArray("جديد"), ["cloud"] = "https://cloud2.example/",
+        }.ToJsonString()));
+        var signed = new JsonObject
+        {
+            ["payload"] = payload,
+            ["signature"] = Convert.ToBase64String(key.SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256)),
+        }.ToJsonString();
+        var folder = Path.Combine(Path.GetTempPath(), "erp-updates-" + Guid.NewGuid().ToString("N"));
+
+        // A manifest signed by a key the program does not hold is not read at all.
+        Assert.Null(await new UpdateService(new Site(signed, installer), new Version(2, 0, 5), folder, null).CheckAsync());
+
+        var updates = new UpdateService(new Site(signed, installer), new Version(2, 0, 5), folder, null, [key.ExportSubjectPublicKeyInfoPem()]);
+        var update = await updates.CheckAsync();
+        Assert.Equal(new Version(2, 1, 0), update!.Version);
+        Assert.Equal(new Uri("https://cloud2.example/"), updates.LatestCloud);
+
+        var refusal = await Assert.ThrowsAsync<DomainException>(() => updates.DownloadAsync(update));
+        Assert.Equal(Texts.Get("Update.HashMismatch"), refusal.Message);
+        Assert.Empty(Directory.GetFiles(folder));
+        Directory.Delete(folder);
+    }
+}
