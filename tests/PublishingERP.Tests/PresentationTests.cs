@@ -6,34 +6,6 @@ namespace PublishingERP.Tests;
 /// <summary>The shell as the desktop drives it: first-run setup, sign-in, every page of both faces, and the licence gate.</summary>
 public sealed class PresentationTests
 {
-    private const string Password = "Admin#2026pass";
-
-    private static MemoryOptions Options() => new(new LocalOptions(Path.GetTempPath(), Path.GetTempPath(), Path.GetTempPath(),
-        false, Mode: "local", WarehouseMode: "local"));
-
-    /// <summary>Fills the first-run page as a user would and creates the company.</summary>
-    private static void SetUp(ShellViewModel shell)
-    {
-        shell.Start();
-        var setup = Assert.IsType<SetupViewModel>(shell.Current);
-        setup.CompanyName = "دار الاختبار";
-        setup.SelectCountry("EG");
-        setup.VatPercent = "14";
-        setup.Capitalize = true;
-        (setup.AdminUserId, setup.AdminDisplayName, setup.Password, setup.PasswordConfirm) = ("admin", "المدير", Password, Password);
-        setup.Create.Execute(null);
-        Assert.Null(setup.Error);
-    }
-
-    private static WorkspaceViewModel SignIn(ShellViewModel shell)
-    {
-        var login = Assert.IsType<LoginViewModel>(shell.Current);
-        (login.UserId, login.Password) = ("admin", Password);
-        login.Submit.Execute(null);
-        Assert.Null(login.Error);
-        return Assert.IsType<WorkspaceViewModel>(shell.Current);
-    }
-
     /// <summary>Opens each command's page and collects what went wrong; a local company's phone pairing says it needs the cloud.</summary>
     private static IEnumerable<string> OpenAll(WorkspaceViewModel workspace, IEnumerable<AppCommand> commands)
     {
@@ -54,15 +26,15 @@ public sealed class PresentationTests
     public void A_new_company_is_set_up_and_its_administrator_opens_every_page_of_both_faces()
     {
         using var db = new TestDatabase();
-        var office = new ShellViewModel(db.Admin, db.Name, new SystemClock(), Options());
-        SetUp(office);
-        var workspace = SignIn(office);
+        var office = new ShellViewModel(db.Admin, db.Name, new SystemClock(), Office.Options());
+        Office.SetUp(office);
+        var workspace = Office.SignIn(office);
         Assert.Equal("admin", office.Session!.CurrentUser!.UserId);
         DemoData.Populate(office.Session);
 
-        var warehouse = new ShellViewModel(db.Admin, db.Name, new SystemClock(), Options()) { Face = "warehouse" };
+        var warehouse = new ShellViewModel(db.Admin, db.Name, new SystemClock(), Office.Options()) { Face = "warehouse" };
         warehouse.Start();
-        var store = SignIn(warehouse);
+        var store = Office.SignIn(warehouse);
 
         var failures = OpenAll(workspace, CommandCatalog.All.Select(c => c.Command))
             .Concat(OpenAll(store, CommandCatalog.WarehouseTabs.SelectMany(t => t.Groups).SelectMany(g => g.Commands)))
@@ -74,14 +46,14 @@ public sealed class PresentationTests
     public void An_offline_code_that_does_not_verify_is_refused_and_the_company_stays_read_only()
     {
         using var db = new TestDatabase();
-        var options = Options();
+        var options = Office.Options();
         var clock = new SystemClock();
         var shell = new ShellViewModel(db.Admin, db.Name, clock, options)
         {
             Licensing = new LocalLicensing(options, clock, LicenseKeys.Production,
                 DeviceIdentity.From("machine", "mac", "install", "PC"), "1.0", online: null),
         };
-        SetUp(shell);
+        Office.SetUp(shell);
 
         // A company made in code has no grace days, so the activation page comes first.
         var activation = Assert.IsType<LocalActivationViewModel>(shell.Current);
@@ -92,7 +64,7 @@ public sealed class PresentationTests
         Assert.Equal(LicenseCondition.Unlicensed, shell.Licensing.View.Condition);
 
         activation.Continue.Execute(null);
-        SignIn(shell);
+        Office.SignIn(shell);
         var refused = Assert.Throws<CloudException>(() => SessionCommands.Do(shell.Session!, shell.Session!.MasterData.SaveParty,
             new Party("C-1", "عميل", PartyRoles.Customer)));
         Assert.Equal(CloudFailure.Unlicensed, refused.Failure);
