@@ -9,41 +9,20 @@ namespace PublishingERP.Tests;
 /// <summary>The quotation and expense invoice pages, from the form to their registers, and the update service.</summary>
 public sealed class ScreensTests
 {
-    private const string Password = "Admin#2026pass";
-
     /// <summary>A new company with the demo book year in it, its administrator signed in.</summary>
-    private static (ErpSession Session, WorkspaceViewModel Workspace) Company(TestDatabase db)
+    private static Office Company()
     {
-        var shell = new ShellViewModel(db.Admin, db.Name, new SystemClock(), new MemoryOptions(new LocalOptions(
-            Path.GetTempPath(), Path.GetTempPath(), Path.GetTempPath(), false, Mode: "local")));
-        shell.Start();
-        var setup = Assert.IsType<SetupViewModel>(shell.Current);
-        setup.CompanyName = "دار الاختبار";
-        setup.SelectCountry("EG");
-        setup.VatPercent = "14";
-        setup.Capitalize = true;
-        (setup.AdminUserId, setup.AdminDisplayName, setup.Password, setup.PasswordConfirm) = ("admin", "المدير", Password, Password);
-        setup.Create.Execute(null);
-        var login = Assert.IsType<LoginViewModel>(shell.Current);
-        (login.UserId, login.Password) = ("admin", Password);
-        login.Submit.Execute(null);
-        DemoData.Populate(shell.Session!);
-        return (shell.Session!, Assert.IsType<WorkspaceViewModel>(shell.Current));
-    }
-
-    private static T Page<T>(WorkspaceViewModel workspace, string command)
-    {
-        workspace.Open(command);
-        return Assert.IsType<T>(workspace.ActiveDocument.Content);
+        var office = new Office();
+        DemoData.Populate(office.Session);
+        return office;
     }
 
     [Fact]
     public void A_quotation_saved_from_its_page_is_listed_and_converts_into_a_posted_sales_invoice()
     {
-        using var db = new TestDatabase();
-        var (session, workspace) = Company(db);
+        using var office = Company();
 
-        var quote = Page<QuotationViewModel>(workspace, "Quotation");
+        var quote = office.Open<QuotationViewModel>("Quotation");
         quote.Customer = quote.Customers.First(c => c.Value == "CUS-001");
         quote.Lines[0].Item = quote.Items.First(i => i.Value == DemoData.BookItem);
         (quote.Lines[0].QuantityText, quote.Lines[0].PriceText, quote.Lines[0].DiscountText) = ("3", "150", "30");
@@ -51,42 +30,41 @@ public sealed class ScreensTests
         quote.Save.Execute(null);
         Assert.Null(quote.Error);
 
-        var register = Page<QuotationRegisterViewModel>(workspace, "QuotationRegister");
+        var register = office.Open<QuotationRegisterViewModel>("QuotationRegister");
         register.Selected = Assert.Single(register.Rows);
         Assert.Equal(quote.LastDocumentId, register.Selected.DocumentId);
         register.Convert.Execute(null);
-        var sale = Assert.IsType<SalesInvoiceViewModel>(workspace.ActiveDocument.Content);
+        var sale = Assert.IsType<SalesInvoiceViewModel>(office.Workspace.ActiveDocument.Content);
         Assert.True(sale.IsCredit);
         sale.Save.Execute(null);
         Assert.Null(sale.Error);
 
-        var invoice = session.Kernel.Documents.Get(sale.LastDocumentId!);
+        var invoice = office.Session.Kernel.Documents.Get(sale.LastDocumentId!);
         Assert.Equal(DocumentStatus.Posted, invoice.Status);
         Assert.Equal(420m, invoice.Net);
-        Assert.Equal(Texts.Get("Quote.State.Converted"), Assert.Single(Page<QuotationRegisterViewModel>(workspace, "QuotationRegister").Rows).State);
+        Assert.Equal(Texts.Get("Quote.State.Converted"), Assert.Single(office.Open<QuotationRegisterViewModel>("QuotationRegister").Rows).State);
     }
 
     [Fact]
     public void An_expense_invoice_saved_from_its_page_posts_to_its_accounts_and_is_listed()
     {
-        using var db = new TestDatabase();
-        var (session, workspace) = Company(db);
-        var ledger = session.Kernel.Ledger;
+        using var office = Company();
+        var ledger = office.Session.Kernel.Ledger;
 
-        var form = Page<ExpenseInvoiceViewModel>(workspace, "ExpenseInvoice");
+        var form = office.Open<ExpenseInvoiceViewModel>("ExpenseInvoice");
         var account = form.Accounts[0].Value;
-        var cash = form.Treasury!.Value;
-        var (expenseBefore, taxBefore, cashBefore) = (ledger.BalanceOf(account), ledger.BalanceOf("1410"), ledger.BalanceOf(cash));
+        var (cash, tax) = (form.Treasury!.Value, office.Session.Kernel.Mapping.Resolve("Tax.Input"));
+        var (expenseBefore, taxBefore, cashBefore) = (ledger.BalanceOf(account), ledger.BalanceOf(tax), ledger.BalanceOf(cash));
         form.Description = "إيجار المعرض";
         (form.Lines[0].Account, form.Lines[0].AmountText, form.TaxAmountText) = (form.Accounts[0], "500", "70");
         form.Save.Execute(null);
         Assert.Null(form.Error);
 
         Assert.Equal(500m, ledger.BalanceOf(account) - expenseBefore);
-        Assert.Equal(70m, ledger.BalanceOf("1410") - taxBefore);
+        Assert.Equal(70m, ledger.BalanceOf(tax) - taxBefore);
         Assert.Equal(-570m, ledger.BalanceOf(cash) - cashBefore);
-        var row = Assert.Single(Page<ExpenseRegisterViewModel>(workspace, "ExpenseRegister").Rows, r => r.Description == "إيجار المعرض");
-        Assert.Equal(Display.Money(570m, session.Currency.Decimals), row.Total);
+        var row = Assert.Single(office.Open<ExpenseRegisterViewModel>("ExpenseRegister").Rows, r => r.Description == "إيجار المعرض");
+        Assert.Equal(Display.Money(570m, office.Session.Currency.Decimals), row.Total);
     }
 
     /// <summary>Serves one manifest and one file, as the update site does.</summary>
@@ -94,7 +72,7 @@ public sealed class ScreensTests
     {
         public Uri ManifestUri { get; } = new("https://updates.example/latest.json");
         public Task<string> ReadManifestAsync(CancellationToken ct) => Task.FromResult(manifest);
-        public Task DownloadAsync(Uri file1, Stream target, IProgress<long>? progress, CancellationToken ct) => target.WriteAsync(file, ct).AsTask();
+        public Task DownloadAsync(Uri uri, Stream target, IProgress<long>? progress, CancellationToken ct) => target.WriteAsync(file, ct).AsTask();
     }
 
     [Fact]
