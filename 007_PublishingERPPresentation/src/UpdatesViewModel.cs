@@ -88,12 +88,7 @@ public sealed class UpdatesViewModel : PageViewModel
         IsBusy = true;
         try { await work(); }
         catch (DomainException ex) { Error = ex.Message; }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException
-                                       or System.Text.Json.JsonException or FormatException or ArgumentException
-                                       or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
-        {
-            Error = Texts.Format("Update.Failed", ex.Message);
-        }
+        catch (Exception ex) { Error = Texts.Format("Update.Failed", ex.Message); }
         finally { IsBusy = false; }
     }
 }
