@@ -70,8 +70,8 @@ public static class CloudEndpoints
             if (state.Find(Token(request)) is not { } session) return Unauthorized();
             var company = session.Company;
             var since = (long?)body["since"] ?? 0;
-            if (!company.Paid) return Refused(company.Changes(since), StatusCodes.Status403Forbidden, "Read only.", "readonly");
             try { return Json(company.Execute(body, session.User, since)); }
+            catch (CloudException e) when (e.Failure == CloudFailure.ReadOnly) { return Refused(company.Changes(since), StatusCodes.Status403Forbidden, e.Message, "readonly"); }
             catch (DomainException e) { return Refused(company.Changes(since), StatusCodes.Status422UnprocessableEntity, e.Message); }
             catch (InvalidOperationException e) { return Refused(company.Changes(since), StatusCodes.Status400BadRequest, e.Message); }
         });

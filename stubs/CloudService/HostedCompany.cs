@@ -70,7 +70,7 @@ public sealed class HostedCompany
         lock (_sync) return (_snapshot.ToJson(), _version);
     }
 
-    /// <summary>Decodes a command, runs it on the company's session as the actor, and answers with its result and the deltas since <paramref name="since"/>.</summary>
+    /// <summary>Decodes a command, runs it on the company's session as the actor (read-only while unpaid), and answers with its result and the deltas since <paramref name="since"/>.</summary>
     public JsonObject Execute(JsonObject command, UserAccount actor, long since)
     {
         lock (_sync)
@@ -86,12 +86,17 @@ public sealed class HostedCompany
                 var operation = method.CreateDelegate(Expression.GetDelegateType(
                     [.. method.GetParameters().Select(p => p.ParameterType), method.ReturnType]), service);
                 object? result;
+                // Unpaid, the command is refused inside the company's own transaction boundary, so the
+                // refusal is logged as a rejected operation and reaches the replicas as a delta.
+                if (!Paid)
+                    session.Transaction.Run<object?>(SessionCommands.Ensure(method), () => throw new CloudException("Read only.", CloudFailure.ReadOnly));
                 try { result = LocalCommandGateway.Instance.Execute(session, operation, args, () => operation.DynamicInvoke(args)); }
                 catch (TargetInvocationException e) when (e.InnerException is { } inner)
                 {
                     ExceptionDispatchInfo.Capture(inner).Throw();
                     throw;
                 }
+                Publish();
                 var reply = Changes(since);
                 reply["result"] = CommandCodec.EncodeResult(result);
                 return reply;
@@ -100,11 +105,11 @@ public sealed class HostedCompany
             {
                 // A refused command may have touched the model before it failed: the database is the truth.
                 session.Reload();
+                Publish();
                 throw;
             }
             finally
             {
-                Publish();
                 session.Audit.SignOut();
                 session.CurrentUser = null;
             }
