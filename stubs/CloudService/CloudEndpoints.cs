@@ -44,6 +44,7 @@ public static class CloudEndpoints
             return Json(new JsonObject
             {
                 ["token"] = state.Open(company, user),
+                // Unpaid is "inactive", one of the statuses CloudClient names, and not a writable one.
                 ["status"] = company.Paid ? SubscriptionStatus.Active : "inactive",
                 ["endsOn"] = null,
                 ["user"] = Public(user)
