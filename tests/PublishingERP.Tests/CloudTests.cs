@@ -8,9 +8,8 @@ namespace PublishingERP.Tests;
 /// <summary>The cloud jobs, each driven from the shell against the running stand-in of the vendor's service.</summary>
 public sealed class CloudTests : IDisposable
 {
-    private const string Password = "Admin#2026pass";
     private const string Activation = "RQ7F3K9M2P";
-    private readonly TestDatabase _db = new();
+    private readonly Office _office = new();
     private readonly SystemClock _clock = new();
     private readonly string _folder = Directory.CreateTempSubdirectory("cloud-tests").FullName;
     private readonly CloudServer _server;
@@ -18,44 +17,26 @@ public sealed class CloudTests : IDisposable
     /// <summary>A company set up on the local path, with one customer, then hosted by the stand-in.</summary>
     public CloudTests()
     {
-        var local = new ShellViewModel(_db.Admin, _db.Name, _clock, Options("local"));
-        SetUp(local);
-        var login = Assert.IsType<LoginViewModel>(local.Current);
-        (login.UserId, login.Password) = ("admin", Password);
-        login.Submit.Execute(null);
-        SessionCommands.Do(local.Session!, local.Session!.MasterData.SaveParty, new Party("C-1", "مكتبة النور", PartyRoles.Customer));
+        SessionCommands.Do(_office.Session, _office.Session.MasterData.SaveParty, new Party("C-1", "مكتبة النور", PartyRoles.Customer));
         _server = CloudServer.Start(new CloudSettings
         {
             Address = "http://127.0.0.1:0",
-            ConnectionString = _db.Server.ConnectionString("postgres"),
+            ConnectionString = _office.Db.Server.ConnectionString("postgres"),
             CoversFolder = _folder,
-            Companies = [new HostedCompanySettings { Database = _db.Name, Activation = Activation }],
+            Companies = [new HostedCompanySettings { Database = _office.Db.Name, Activation = Activation }],
         });
     }
 
     public void Dispose()
     {
         _server.Dispose();
-        _db.Dispose();
+        _office.Dispose();
         Directory.Delete(_folder, true);
     }
 
     private MemoryOptions Options(string mode) => new(new LocalOptions(_folder, _folder, _folder, false, Mode: mode, WarehouseMode: mode));
 
-    private static void SetUp(ShellViewModel shell)
-    {
-        shell.Start();
-        var setup = Assert.IsType<SetupViewModel>(shell.Current);
-        setup.CompanyName = "دار السحاب";
-        setup.SelectCountry("EG");
-        setup.VatPercent = "14";
-        setup.Capitalize = true;
-        (setup.AdminUserId, setup.AdminDisplayName, setup.Password, setup.PasswordConfirm) = ("admin", "المدير", Password, Password);
-        setup.Create.Execute(null);
-        Assert.Null(setup.Error);
-    }
-
-    private ShellViewModel CloudShell() => new(_db.Admin, _db.Name, _clock, Options("cloud"))
+    private ShellViewModel CloudShell() => new(_office.Db.Admin, _office.Db.Name, _clock, Options("cloud"))
     {
         CloudFactory = () => new CloudClient(new HttpClient { BaseAddress = _server.Address }, _clock),
     };
@@ -68,7 +49,7 @@ public sealed class CloudTests : IDisposable
         activation.ActivationCode = Activation;
         activation.Submit.Execute(null);
         var login = Assert.IsType<CloudLoginViewModel>(shell.Current);
-        (login.UserId, login.Password) = ("admin", Password);
+        (login.UserId, login.Password) = ("admin", Office.Password);
         login.Submit.Execute(null);
         Assert.Null(login.Error);
         return Assert.IsType<WorkspaceViewModel>(shell.Current);
@@ -93,7 +74,7 @@ public sealed class CloudTests : IDisposable
 
         activation.ActivationCode = Activation.ToLowerInvariant();
         activation.Submit.Execute(null);
-        Assert.Equal((Activation, _db.Name.ToUpperInvariant(), "دار السحاب"),
+        Assert.Equal((Activation, _office.Db.Name.ToUpperInvariant(), "دار الاختبار"),
             (shell.Options.Current.CloudActivation, shell.Options.Current.CloudCompany, shell.Options.Current.CloudCompanyName));
 
         var login = Assert.IsType<CloudLoginViewModel>(shell.Current);
@@ -102,7 +83,7 @@ public sealed class CloudTests : IDisposable
         Assert.Equal(ErrorText.Of(Application.SignInService.Rejected), login.Error);
         Assert.Same(login, shell.Current);
 
-        login.Password = Password;
+        login.Password = Office.Password;
         login.Submit.Execute(null);
         var workspace = Assert.IsType<WorkspaceViewModel>(shell.Current);
         Assert.IsType<RemoteCommandGateway>(shell.Session!.Gateway);
@@ -123,7 +104,7 @@ public sealed class CloudTests : IDisposable
         card.Save.Execute(null);
         Assert.Equal(Texts.Get("Subscription.ReadOnly"), card.Error);
 
-        _server.State.RecordPurchase(_db.Name);
+        _server.State.RecordPurchase(_office.Db.Name);
         card.Save.Execute(null);
         Assert.Null(card.Error);
         var code = card.Code;
@@ -138,7 +119,7 @@ public sealed class CloudTests : IDisposable
         backup.Create.Execute(null);
         Assert.Null(backup.Error);
 
-        var restored = _db.Admin.Restore(backup.LastFile!, _db.NewName());
+        var restored = _office.Db.Admin.Restore(backup.LastFile!, _office.Db.NewName());
         Assert.Equal("مكتبة النور", ErpSession.Open(restored, _clock)!.Kernel.Parties.Find("C-1")!.Name);
     }
 
@@ -170,7 +151,7 @@ public sealed class CloudTests : IDisposable
                 DeviceIdentity.From("machine", "mac", "install", "PC"), "1.0",
                 online: () => new LicenseClient(new HttpClient { BaseAddress = _server.Address })),
         };
-        SetUp(shell);
+        Office.SetUp(shell);
 
         var activation = Assert.IsType<LocalActivationViewModel>(shell.Current);
         activation.ActivationCode = Activation;
