@@ -38,7 +38,7 @@ public static class GenerateExtensions
     public static byte[] GeneratePdf(this IDocument document)
     {
         using var stream = new MemoryStream();
-        using (var pdf = SKDocument.CreatePdf(stream, new SKDocumentPdfMetadata { RasterDpi = 72, EncodingQuality = 90, PdfA = false }))
+        using (var pdf = SKDocument.CreatePdf(stream, SKDocumentPdfMetadata.Default))
         {
             ((Composer)document).Render(size => pdf.BeginPage(size.Width, size.Height), () => pdf.EndPage());
             pdf.Close();

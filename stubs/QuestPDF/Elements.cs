@@ -118,8 +118,6 @@ internal sealed class Constrain(float minW = 0, float maxW = float.MaxValue, flo
 /// </summary>
 internal sealed class Align(int? horizontal, int? vertical) : Slot
 {
-    public override Plan Measure(Ctx c, Size s) => base.Measure(c, s);
-
     public override void Draw(Ctx c, Size s)
     {
         var p = base.Measure(c, s);
