@@ -98,7 +98,7 @@ namespace QuestPDF.Elements
         public TextStyle Default = TextStyle.Default;
         public int MaxLines;
         public string Ellipsis = "…";
-        private readonly Dictionary<(float, bool, TextStyle, int, int), Paragraph> _cache = new();
+        private readonly List<((bool, TextStyle, int, int) Key, float Width, Paragraph Made)> _cache = new();
 
         public TextSpanDescriptor Add(string text, char kind)
         {
@@ -109,8 +109,11 @@ namespace QuestPDF.Elements
 
         private Paragraph Layout(Ctx c, float width)
         {
-            var key = (width, c.Rtl, c.Style, c.Page, c.Total);
-            if (_cache.TryGetValue(key, out var done)) return done;
+            // A layout made for a wider slot still holds when its lines fit this one (an aligned block is
+            // drawn at the width it measured), so the same breaks are drawn.
+            var key = (c.Rtl, c.Style, c.Page, c.Total);
+            foreach (var (k, w, made) in _cache)
+                if (k == key && (w == width || w > width && made.Width <= width + Plan.Epsilon)) return made;
             var under = Default.Over(c.Style);
             var text = new System.Text.StringBuilder();
             var fmts = new List<Fmt>();
@@ -121,7 +124,9 @@ namespace QuestPDF.Elements
                 text.Append(value);
                 fmts.AddRange(Fmt.For(value, style).Each);
             }
-            return _cache[key] = Paragraph.Build(text.ToString(), fmts.ToArray(), Fmt.For("", under).Base, c.Rtl, width, MaxLines, Ellipsis);
+            var paragraph = Paragraph.Build(text.ToString(), fmts.ToArray(), Fmt.For("", under).Base, c.Rtl, width, MaxLines, Ellipsis);
+            _cache.Add((key, width, paragraph));
+            return paragraph;
         }
 
         public override Plan Measure(Ctx c, Size s)
