@@ -91,7 +91,7 @@ public sealed class EditionCostQueries
     }
 
     /// <summary>تكلفة الطبع كما أُثبتت على حساب البضاعة المستلمة غير المفوترة.</summary>
-    public decimal PrintCostOf(Document receipt) => AmountOf(receipt, "GRNI", Side.Debit);
+    public decimal PrintCostOf(Document receipt) => AmountOf(receipt, "GRNI", Side.Credit);
 
     /// <summary>
     /// يجمع تكاليف ما قبل النشر وأذون الاستلام للنسخة، ويضيف كمية بند المخزون وقيمته
@@ -113,7 +113,7 @@ public sealed class EditionCostQueries
         // toward the unit cost divisor.
         return new EditionCostReport(
             editionId, pre, pre.Sum(r => r.Amount),
-            receipts.Sum(d => AmountOf(d, "PrePublication.Target", Side.Debit)),
+            receipts.Sum(d => AmountOf(d, "PrePublication.Target", Side.Credit)),
             reel,
             receipts.Sum(PrintCostOf),
             receipts.SelectMany(d => d.Lines).Sum(l => l.Quantity),

@@ -31,7 +31,7 @@ public sealed class PrintOrderViewModel : PageViewModel
     public PrintOrderViewModel(ErpSession session)
     {
         _s = session;
-        Printers = PublishingLists.Parties(session, PartyRoles.Supplier);
+        Printers = PublishingLists.Parties(session, PartyRoles.Printer);
         Editions = PublishingLists.Books(session);
 
         // Errors thrown while posting go through Attempt rather than out of the command.
