@@ -7,6 +7,7 @@ using PublishingERP.Persistence;
 namespace PublishingERP.Tests;
 
 /// <summary>The company kept in PostgreSQL: schema, first-run setup, commits, users, backup and the app role.</summary>
+[Collection("AppRole")]
 public sealed class PersistenceTests
 {
     private static readonly DateTime Now = new(2026, 1, 5, 9, 30, 0, DateTimeKind.Utc);
