@@ -36,6 +36,10 @@ public sealed class SplashHost
     /// <summary>Closes the splash at once, so a message box that follows is not hidden behind it.</summary>
     public void Abort()
     {
+        // The splash is the only window yet: closing it must not end the program under the message
+        // box; the caller shuts down itself, with its own exit code.
+        if (System.Windows.Application.Current is { } app)
+            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         _window?.Close();
         _window = null;
     }
