@@ -62,7 +62,7 @@ public partial class App
             }
 
             shell.Start();
-            var setup = shell.Current as SetupViewModel ?? throw new InvalidOperationException("The render database is not empty.");
+            var setup = shell.Current as SetupViewModel ?? throw new InvalidOperationException($"لم تظهر صفحة إنشاء الشركة بل {shell.Current?.GetType().Name}.");
             Shot("setup", setup);
             setup.CompanyName = "دار المعرفة للنشر";
             setup.SelectCountry("EG");
@@ -121,7 +121,7 @@ public partial class App
             };
             window.DataContext = cloud;
             cloud.ChooseMode("cloud");
-            var activation = cloud.Current as CloudActivationViewModel ?? throw new InvalidOperationException("No cloud activation page.");
+            var activation = cloud.Current as CloudActivationViewModel ?? throw new InvalidOperationException($"لم تظهر صفحة تفعيل السحابة بل {cloud.Current?.GetType().Name}.");
             Shot("cloud-activation", activation);
             activation.ActivationCode = "RQ7F-3K9M-2P";
             activation.Submit.Execute(null);
