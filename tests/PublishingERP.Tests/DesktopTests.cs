@@ -60,6 +60,14 @@ public class DesktopTests
     }
 
     [Fact]
+    public void Every_label_of_the_views_has_a_text_in_both_languages()
+    {
+        var missing = XamlFiles().SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\{local:Text\s+([\w.]+)\}").Select(m => m.Groups[1].Value))
+            .Distinct().SelectMany(k => new[] { Texts.Arabic, Texts.English }.Where(l => !Texts.HasOwn(l, k)).Select(l => $"{l} {k}")).ToList();
+        Assert.True(missing.Count == 0, string.Join(Environment.NewLine, missing));
+    }
+
+    [Fact]
     public void A_build_without_a_developer_key_answers_the_key_check_with_3()
     {
         var project = XDocument.Load(Path.Combine(Desktop, "PublishingERP.Desktop.csproj"));
