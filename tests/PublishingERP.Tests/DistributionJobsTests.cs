@@ -48,7 +48,7 @@ public sealed class DistributionJobsTests : IDisposable
         var page = _office.Open<ConsignmentDeliveryViewModel>("ConsignmentDelivery");
         Assert.Equal(("D01", Consigned, "WH-MAIN"), (page.DistributorCode, page.LocationCode, page.WarehouseCode));
         Post(page, "ED-002", "500");
-        Assert.NotNull(page.Error);
+        Assert.StartsWith("رصيد غير كافٍ للتحويل: المتاح 200 في WH-MAIN", page.Error);
         Assert.Equal(200m, At(Book2, "WH-MAIN"));
 
         Post(page, "ED-001", "50");
@@ -64,7 +64,7 @@ public sealed class DistributionJobsTests : IDisposable
     {
         var page = _office.Open<ConsignmentSaleViewModel>("ConsignmentSale");
         Post(page, "ED-001", "1000");
-        Assert.NotNull(page.Error);
+        Assert.StartsWith("رصيد غير كافٍ للصنف ITM-ED-001", page.Error);
         Assert.Equal(160m, At(DemoData.BookItem, Consigned));
 
         Post(page, "ED-001", "40");
@@ -83,7 +83,7 @@ public sealed class DistributionJobsTests : IDisposable
     {
         var page = _office.Open<ConsignmentReturnViewModel>("ConsignmentReturn");
         Post(page, "ED-001", "161");
-        Assert.NotNull(page.Error);
+        Assert.StartsWith("رصيد غير كافٍ للتحويل: المتاح 160 في CON-D01", page.Error);
 
         var main = At(DemoData.BookItem, "WH-MAIN");
         Post(page, "ED-001", "60");
@@ -129,7 +129,7 @@ public sealed class DistributionJobsTests : IDisposable
         page.New.Execute(null);
         page.Name = "  ";
         page.Save.Execute(null);
-        Assert.NotNull(page.Error);
+        Assert.Equal("اسم الطرف مطلوب.", page.Error);
         Assert.Equal(listed, page.Rows.Count);
 
         (page.Name, page.Phone) = ("دار الشروق", "0225551234");
@@ -146,7 +146,7 @@ public sealed class DistributionJobsTests : IDisposable
         Assert.Equal(("دار الشروق", "0225559999", "info@example.com", role), (saved.Name, saved.Phone, saved.Email, saved.Roles));
         page.Email = "not-an-email@";
         page.Save.Execute(null);
-        Assert.NotNull(page.Error);
+        Assert.Contains("«not-an-email@»", page.Error);
         Assert.Equal("info@example.com", S.Kernel.Parties.Get(code).Email);
     }
 
