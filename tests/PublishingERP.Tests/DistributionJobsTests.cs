@@ -76,6 +76,13 @@ public sealed class DistributionJobsTests : IDisposable
         // The distributor's commission, a quarter of the 6,000, is booked on the sale's own entry.
         var commission = S.Kernel.Mapping.Resolve("Expense.DistributorCommission");
         Assert.Equal(1_500m, S.Queries.Lines(sale.JournalEntryNumber!.Value).Where(l => l.AccountCode == commission).Sum(l => l.Debit));
+
+        // The second book, delivered earlier, is declared at its own table price.
+        S.Do(S.Operations.DeliverOnConsignment, S.Today, S.Kernel.CompanyId, S.Kernel.BranchId, "D01",
+            S.Kernel.Catalog.GetEdition("ED-002"), "WH-MAIN", Consigned, 50m);
+        Post(page, "ED-002", "20");
+        Assert.Null(page.Error);
+        Assert.Equal(("90", 30m, 1_800m), (page.PriceText, At(Book2, Consigned), S.Kernel.Documents.All.Last().Net));
     }
 
     [Fact]
