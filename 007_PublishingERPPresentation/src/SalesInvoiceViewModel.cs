@@ -387,7 +387,7 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
         }
 
         (var document, _, var revenue) = SessionCommands.Do(_s,
-            x => _s.Sales.Sell(x),
+            _s.Sales.Sell,
             new SalesInvoice(date, _credit ? SalePayment.Credit : SalePayment.Cash,
                 Customer?.Value, Warehouse?.Value ?? "", lines, _quotationId,
                 // الخزينة للنقد فقط — في الآجل تُجاهَل.
