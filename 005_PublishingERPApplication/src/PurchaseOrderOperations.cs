@@ -100,7 +100,7 @@ public sealed class PurchaseOrderOperations(DocumentService documents,
 
     /// <summary>فواتير الشراء المعتمدة التي تشير إلى أمر الشراء.</summary>
     public IEnumerable<Document> InvoicesOf(string orderId) => _documents.All.Where(d =>
-        d.Type.Code == "PURI" && d.Status == DocumentStatus.Approved &&
+        d.Type.Code == "PURI" && d.Status is DocumentStatus.Approved or DocumentStatus.Posted &&
         d.References.Contains(orderId, StringComparer.Ordinal));
 
     /// <summary>أمر الشراء بعينه، معتمدًا.</summary>
@@ -109,7 +109,7 @@ public sealed class PurchaseOrderOperations(DocumentService documents,
         Document order = _documents.Find(orderId)
             ?? throw new DomainException("أمر شراء غير معرّف: " + orderId);
         // The message uses the document Id when the document has no number.
-        if (order.Type.Code != OrderType || order.Status != DocumentStatus.Approved)
+        if (order.Type.Code != OrderType || order.Status is not (DocumentStatus.Approved or DocumentStatus.Posted))
             throw new DomainException("المستند " + (order.Number ?? order.Id) +
                 " ليس أمر شراء معتمدًا.");
         return order;
@@ -141,7 +141,7 @@ public sealed class PurchaseOrderOperations(DocumentService documents,
     /// <summary>أوامر الشراء المعتمدة بسجل مقروء، الأحدث رقمًا في الأعلى.</summary>
     public IReadOnlyList<PurchaseOrderRow> Orders() =>
         _documents.All.Where(d => d.Type.Code == OrderType &&
-                d.Status == DocumentStatus.Approved)
+                d.Status is DocumentStatus.Approved or DocumentStatus.Posted)
             .OrderByDescending(d => d.Number, StringComparer.Ordinal)
             .Select(d => new PurchaseOrderRow(d.Id, d.Number ?? "", d.Date, d.PartnerId ?? "",
                 d.Lines.Select(l => l.ItemId).Distinct(StringComparer.OrdinalIgnoreCase).Count(),

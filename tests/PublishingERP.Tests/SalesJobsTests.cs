@@ -76,4 +76,62 @@ public sealed class SalesJobsTests
             rows.OrderBy(r => r.DocumentId == owed.Id).Select(r => r.Payment));
         Assert.Equal(Display.Money(owed.Total, s.Currency.Decimals), rows.Single(r => r.DocumentId == owed.Id).Total);
     }
+
+    [Fact]
+    public void A_purchase_order_is_billed_in_part_listed_in_the_purchases_register_and_partly_returned()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+        var (book, other) = (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main));
+        decimal Owed() => s.Queries.PartyStatement("SUP-PRESS", s.Currency.Code).Closing;
+
+        var order = office.Open<PurchaseOrderViewModel>("PurchaseOrder");
+        order.SupplierCode = "SUP-PRESS";
+        (order.Lines[0].Item, order.Lines[0].QuantityText, order.Lines[0].CostText) = (order.Items.First(i => i.Value == Book), "200", "80");
+        var second = order.Add();
+        (second.Item, second.CostText) = (order.Items.First(i => i.Value == item), "12");
+        order.Save.Execute(null);
+        Assert.Equal("السطر 2: الكمية موجبة.", order.Error);
+        second.QuantityText = "50";
+        Assert.Equal("16,600.00", order.ExpectedTotal);
+        order.Save.Execute(null);
+        Assert.Null(order.Error);
+        Assert.Equal(Texts.Get("Pub.Order.State.Open"), Assert.Single(order.Rows).State);
+
+        var bill = office.Open<PurchaseInvoiceViewModel>("PurchaseInvoice");
+        var owedBefore = Owed();
+        bill.OrderId = bill.Orders[1].Value;
+        Assert.Equal([Book, item], bill.Lines.Select(l => l.Item.Value));
+        bill.Lines[0].QuantityText = "150";
+        bill.Reference = "INV-7781";
+        bill.Save.Execute(null);
+        Assert.Null(bill.Error);
+        var invoice = s.Kernel.Documents.Get(bill.LastDocumentId!);
+        Assert.Equal(12_600m, invoice.Net);
+        Assert.Equal(book + 150, s.Kernel.Inventory.QuantityAt(Book, Main));
+        Assert.Equal(other + 50, s.Kernel.Inventory.QuantityAt(item, Main));
+        Assert.Equal(-invoice.Total, Owed() - owedBefore);
+        var open = Assert.Single(office.Open<PurchaseOrderViewModel>("PurchaseOrder").Rows);
+        Assert.Equal(Display.Quantity(50), open.Remaining);
+
+        var back = office.Open<PurchaseReturnViewModel>("PurchaseReturn");
+        back.Invoice = back.Invoices.First(i => i.Value == invoice.Id);
+        back.Lines.Single(l => l.Item.ItemId == item).QuantityText = "60";
+        back.Save.Execute(null);
+        Assert.NotNull(back.Error);
+        back.Lines.Single(l => l.Item.ItemId == item).QuantityText = "20";
+        back.Lines.Single(l => l.Item.ItemId == Book).QuantityText = "10";
+        back.Reason = "نسخ معيبة";
+        back.Save.Execute(null);
+        Assert.Null(back.Error);
+        var returned = s.Kernel.Documents.Get(back.LastDocumentId!);
+        Assert.Equal(1_040m, returned.Net);
+        Assert.Equal(other + 30, s.Kernel.Inventory.QuantityAt(item, Main));
+        Assert.Equal(-invoice.Total + returned.Total, Owed() - owedBefore);
+
+        var register = office.Open<PurchaseRegisterViewModel>("PurchaseRegister");
+        Assert.Equal(Texts.Get("Purchase.Kind.Invoice"), register.Rows.Single(r => r.DocumentId == invoice.Id).Kind);
+        Assert.Equal(Texts.Get("Purchase.Kind.Return"), register.Rows.Single(r => r.DocumentId == returned.Id).Kind);
+    }
 }
