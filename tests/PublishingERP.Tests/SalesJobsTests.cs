@@ -134,4 +134,36 @@ public sealed class SalesJobsTests
         Assert.Equal(Texts.Get("Purchase.Kind.Invoice"), register.Rows.Single(r => r.DocumentId == invoice.Id).Kind);
         Assert.Equal(Texts.Get("Purchase.Kind.Return"), register.Rows.Single(r => r.DocumentId == returned.Id).Kind);
     }
+
+    [Fact]
+    public void A_receipt_count_on_a_purchase_order_is_posted_as_its_purchase_invoice_once_only()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+        var (book, other) = (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main));
+        var order = SessionCommands.Do(s, s.PurchaseOrders.OrderPurchase, new PurchaseOrder(s.Today, "SUP-PRESS",
+            [new PurchaseOrderLine(Book, 40, 80), new PurchaseOrderLine(item, 20, 12)]));
+        var count = new WhReceiveCountViewModel(s, Main, order.Id);
+        (count.Lines[0].SoundText, count.Lines[0].DamagedText, count.Lines[1].SoundText) = ("30", "2", "20");
+        count.Confirm.Execute(null);
+        Assert.Null(count.Error);
+
+        var counts = office.Open<ReceiptCountsViewModel>("ReceiptCounts");
+        counts.Selected = Assert.Single(counts.Rows);
+        counts.PostSelected.Execute(null);
+        var bill = Assert.IsType<PurchaseInvoiceViewModel>(office.Workspace.ActiveDocument.Content);
+        Assert.Equal(count.LastCountId, bill.CountId);
+        Assert.Equal(["30", "20"], bill.Lines.Select(l => l.QuantityText));
+        bill.Save.Execute(null);
+        Assert.Null(bill.Error);
+        Assert.Equal(2_640m, s.Kernel.Documents.Get(bill.LastDocumentId!).Net);
+        Assert.Equal((book + 30, other + 20), (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main)));
+        Assert.Empty(office.Open<ReceiptCountsViewModel>("ReceiptCounts").Rows);
+
+        var again = office.Open<PurchaseInvoiceViewModel>("PurchaseInvoice");
+        again.UseCount(count.LastCountId!);
+        var counted = s.Kernel.Documents.Get(count.LastCountId!);
+        Assert.Equal(Texts.Format("Rcv.CountPosted", Display.Isolate(counted.Number), Display.Isolate(s.Kernel.Documents.Get(bill.LastDocumentId!).Number)), again.Error);
+    }
 }
