@@ -166,4 +166,40 @@ public sealed class SalesJobsTests
         var counted = s.Kernel.Documents.Get(count.LastCountId!);
         Assert.Equal(Texts.Format("Rcv.CountPosted", Display.Isolate(counted.Number), Display.Isolate(s.Kernel.Documents.Get(bill.LastDocumentId!).Number)), again.Error);
     }
+
+    [Fact]
+    public void A_credit_sale_comes_back_partly_then_in_full_and_then_leaves_the_returns_list()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+        var sale = SessionCommands.Do(s, s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", Main,
+            [new SalesLine(Book, 10, 150), new SalesLine(item, 8, 40)])).invoice;
+        var (book, other) = (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main));
+        decimal Owes() => s.Queries.PartyStatement("CUS-001", s.Currency.Code).Closing;
+        var owes = Owes();
+
+        var form = office.Open<SalesReturnViewModel>("SalesReturn");
+        form.Invoice = form.Invoices.First(i => i.Value == sale.Id);
+        SalesReturnLineView Of(string id) => form.Lines.Single(l => l.Item.ItemId == id);
+        Of(Book).QuantityText = "12";
+        form.Save.Execute(null);
+        Assert.Equal($"المرتجع من {Book} (12) أكثر مما بقي من المباع (10).", form.Error);
+        (Of(Book).QuantityText, Of(item).QuantityText, form.Reason) = ("4", "2", "تلف في الشحن");
+        form.Save.Execute(null);
+        Assert.Null(form.Error);
+        var first = s.Kernel.Documents.Get(form.LastDocumentId!);
+        Assert.Equal(680m, first.Net);
+        Assert.Equal(owes - first.Total, Owes());
+
+        form.Invoice = form.Invoices.First(i => i.Value == sale.Id);
+        Assert.Equal(["6", "6"], form.Lines.Select(l => l.Remaining));
+        (Of(Book).QuantityText, Of(item).QuantityText) = ("6", "6");
+        form.Save.Execute(null);
+        Assert.Null(form.Error);
+        Assert.Equal(sale.Total, first.Total + s.Kernel.Documents.Get(form.LastDocumentId!).Total);
+        Assert.Equal(owes - sale.Total, Owes());
+        Assert.Equal((book + 10, other + 8), (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main)));
+        Assert.DoesNotContain(form.Invoices, i => i.Value == sale.Id);
+    }
 }
