@@ -1,6 +1,7 @@
 using PublishingERP.Application;
 using PublishingERP.Domain;
 using PublishingERP.Presentation;
+using PublishingERP.Printing;
 
 namespace PublishingERP.Tests;
 
@@ -9,10 +10,15 @@ public sealed class SalesJobsTests
 {
     private const string Book = DemoData.BookItem, Main = "WH-MAIN";
 
-    /// <summary>The demo book year, and a second item made on its card and bought into the main warehouse.</summary>
+    /// <summary>
+    /// The demo book year, and a second item made on its card and bought into the main warehouse; the
+    /// program's printer writes into a folder of the office's own.
+    /// </summary>
     private static (Office Office, string Item) Stocked()
     {
         var office = new Office();
+        office.Shell.Print = office.Session.Print = new PrintService(new QuestPdfPrinter(),
+            new FolderPrintOutput(Path.Combine(Path.GetTempPath(), office.Db.Name)));
         DemoData.Populate(office.Session);
         var card = office.Open<ItemCardViewModel>("ItemCard");
         (card.IsOther, card.Name, card.PriceText, card.Isbn) = (true, "دفتر ملاحظات", "40", "6221234567891");
@@ -22,6 +28,18 @@ public sealed class SalesJobsTests
         SessionCommands.Do(s, s.Purchases.Buy, new PurchaseInvoice(s.Today, PurchasePayment.Credit, "SUP-PRESS", Main,
             [new PurchaseLine(card.Code, 60, 15)]));
         return (office, card.Code);
+    }
+
+    /// <summary>The text of the PDF the page printed last, its folder removed after reading.</summary>
+    private static string Printed(PageViewModel page)
+    {
+        Assert.Null(page.Error);
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", [page.LastPrinted!, "-"])
+            { RedirectStandardOutput = true })!;
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Directory.Delete(Path.GetDirectoryName(page.LastPrinted)!, true);
+        return text;
     }
 
     private static void Line(SalesInvoiceViewModel form, int n, string item, string quantity, string discount = "")
@@ -109,6 +127,8 @@ public sealed class SalesJobsTests
         Assert.Null(bill.Error);
         var invoice = s.Kernel.Documents.Get(bill.LastDocumentId!);
         Assert.Equal(12_600m, invoice.Net);
+        bill.PrintLast.Execute(null);
+        Assert.Contains(invoice.Number!, Printed(bill));
         Assert.Equal(book + 150, s.Kernel.Inventory.QuantityAt(Book, Main));
         Assert.Equal(other + 50, s.Kernel.Inventory.QuantityAt(item, Main));
         Assert.Equal(-invoice.Total, Owed() - owedBefore);
@@ -201,5 +221,55 @@ public sealed class SalesJobsTests
         Assert.Equal(owes - sale.Total, Owes());
         Assert.Equal((book + 10, other + 8), (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main)));
         Assert.DoesNotContain(form.Invoices, i => i.Value == sale.Id);
+    }
+
+    [Fact]
+    public void A_quotation_of_several_lines_prints_and_converts_into_invoices_until_nothing_is_left()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+
+        var quote = office.Open<QuotationViewModel>("Quotation");
+        quote.Customer = quote.Customers.First(c => c.Value == "CUS-001");
+        (quote.Lines[0].Item, quote.Lines[0].QuantityText, quote.Lines[0].DiscountText) = (quote.Items.First(i => i.Value == Book), "6", "60");
+        var second = quote.Add();
+        (second.Item, second.QuantityText) = (quote.Items.First(i => i.Value == item), "x");
+        quote.Save.Execute(null);
+        Assert.Equal(Texts.Format("JV.LineAmountInvalid", 2), quote.Error);
+        second.QuantityText = "10";
+        Assert.Equal("1,240.00", quote.NetTotal);
+        quote.Save.Execute(null);
+        Assert.Null(quote.Error);
+        var number = s.Kernel.Documents.Get(quote.LastDocumentId!).Number!;
+
+        var register = office.Open<QuotationRegisterViewModel>("QuotationRegister");
+        register.Selected = register.Rows.Single(r => r.DocumentId == quote.LastDocumentId);
+        register.PrintSelected.Execute(null);
+        Assert.Contains(number, Printed(register));
+        register.Convert.Execute(null);
+        var sale = Assert.IsType<SalesInvoiceViewModel>(office.Workspace.ActiveDocument.Content);
+        Assert.Equal(["6", "10"], sale.Lines.Select(l => l.QuantityText));
+        sale.Lines[1].QuantityText = "4";
+        sale.Save.Execute(null);
+        Assert.Null(sale.Error);
+        register = office.Open<QuotationRegisterViewModel>("QuotationRegister");
+        register.Selected = Assert.Single(register.Rows);
+        Assert.Equal(Texts.Get("Quote.State.Partly"), register.Selected.State);
+
+        register.Convert.Execute(null);
+        sale = Assert.IsType<SalesInvoiceViewModel>(office.Workspace.ActiveDocument.Content);
+        Assert.Equal(item, Assert.Single(sale.Lines).Item.Value);
+        sale.Lines[0].QuantityText = "7";
+        sale.Save.Execute(null);
+        Assert.Contains("أكثر مما بقي في عرض السعر (6)", sale.Error);
+        sale.Lines[0].QuantityText = "6";
+        sale.Save.Execute(null);
+        Assert.Null(sale.Error);
+        register = office.Open<QuotationRegisterViewModel>("QuotationRegister");
+        register.Selected = Assert.Single(register.Rows);
+        Assert.Equal(Texts.Get("Quote.State.Converted"), register.Selected.State);
+        register.Convert.Execute(null);
+        Assert.Equal(Texts.Get("Quote.NothingLeft"), register.Error);
     }
 }
