@@ -272,4 +272,75 @@ public sealed class SalesJobsTests
         register.Convert.Execute(null);
         Assert.Equal(Texts.Get("Quote.NothingLeft"), register.Error);
     }
+
+    [Fact]
+    public void An_expense_invoice_on_credit_of_two_lines_is_owed_to_its_supplier_and_listed_as_credit()
+    {
+        using var office = new Office();
+        DemoData.Populate(office.Session);
+        var s = office.Session;
+        decimal Owed() => s.Queries.PartyStatement("SUP-DESIGN", s.Currency.Code).Closing;
+        var owed = Owed();
+
+        var form = office.Open<ExpenseInvoiceViewModel>("ExpenseInvoice");
+        form.IsCredit = true;
+        form.Supplier = form.Suppliers.First(c => c.Value == "SUP-DESIGN");
+        (form.Lines[0].Account, form.Lines[0].AmountText) = (form.Accounts[0], "300");
+        var second = form.Add();
+        (second.Account, second.AmountText, second.Description) = (form.Accounts[^1], "200", "صيانة");
+        form.TaxAmountText = "0";
+        Assert.Equal("500.00", form.GrandTotal);
+        form.Save.Execute(null);
+        Assert.Equal("بيان المصروف مطلوب.", form.Error);
+        form.Description = "إعلانات معرض الكتاب";
+        form.Save.Execute(null);
+        Assert.Null(form.Error);
+
+        Assert.Equal(owed - 500m, Owed());
+        var row = Assert.Single(office.Open<ExpenseRegisterViewModel>("ExpenseRegister").Rows, r => r.Description == "إعلانات معرض الكتاب");
+        Assert.Equal(Texts.Get("Purchase.Payment.Credit"), row.Payment);
+        Assert.Equal("استوديو الإخراج الفني", row.Party);
+    }
+
+    [Fact]
+    public void The_sales_and_purchase_reports_show_the_days_documents_and_one_exports_to_a_workbook()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+        var sale = SessionCommands.Do(s, s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", Main,
+            [new SalesLine(Book, 10, 150, 150), new SalesLine(item, 5, 40)])).invoice;
+        var back = SessionCommands.Do(s, s.Sales.Return, new SalesReturn(s.Today, sale.Id, [new SalesReturnLine(item, 2)]), s.Kernel.Ledger).Item1;
+        SessionCommands.Do(s, s.ExpenseInvoices.Expense, new ExpenseInvoice(s.Today, "كهرباء", [new ExpenseLine(s.ExpenseInvoices.ExpenseAccounts()[0].Code, 250)],
+            TreasuryAccount: s.Vouchers.TreasuryAccounts()[0].Code));
+        T Report<T>(string command) where T : ReportViewModel
+        {
+            var report = office.Open<T>(command);
+            (report.FromText, report.ToText) = (Display.Date(s.Today), Display.Date(s.Today));
+            report.Refresh.Execute(null);
+            Assert.Null(report.Error);
+            return report;
+        }
+        string M(decimal v) => Display.Money(v, s.Currency.Decimals);
+
+        Assert.Contains(Report<DailySummaryViewModel>("DailySummary").Rows, r => r[0] == Texts.Get("Rep.Day.SINV") && r[2] == M(sale.Net));
+        Assert.Equal(M(sale.Net - back.Net), Assert.Single(Report<SalesByCustomerViewModel>("SalesByCustomer").Rows)[6]);
+        Assert.Equal(M(sale.Net - back.Net), Assert.Single(Report<SalesByMonthViewModel>("SalesByMonth").Rows)[6]);
+        Assert.Equal([Book, item], Report<TopTitlesViewModel>("TopTitles").Rows.Select(r => r[1]));
+        Assert.Equal(back.Number, Assert.Single(Report<SalesReturnsViewModel>("SalesReturns").Rows)[1]);
+        Assert.Equal(M(150), Assert.Single(Report<DiscountsGivenViewModel>("DiscountsGiven").Rows)[4]);
+        Assert.Equal(M(900), Assert.Single(Report<PurchasesBySupplierViewModel>("PurchasesBySupplier").Rows)[2]);
+        Assert.Equal(M(250), Assert.Single(Report<ExpensesByCategoryViewModel>("ExpensesByCategory").Rows)[3]);
+        var printers = office.Open<PrinterInvoicesViewModel>("PrinterInvoices");
+        Assert.Equal(M(60_000), Assert.Single(printers.Rows)[5]);
+
+        var titles = Report<TopTitlesViewModel>("TopTitles");
+        var folder = Directory.CreateTempSubdirectory("erp-export-").FullName;
+        titles.PickSavePath = name => Path.Combine(folder, name);
+        titles.Export.Execute(null);
+        Assert.Null(titles.Error);
+        using (var book = File.OpenRead(titles.LastExported!))
+            Assert.Equal([Book, item], Xlsx.ReadSheet(book, titles.Title).Skip(1).Select(r => r[1]));
+        Directory.Delete(folder, true);
+    }
 }
