@@ -72,11 +72,13 @@ public sealed class SalesJobsTests
         var paid = s.Kernel.Documents.Get(cash.LastDocumentId!);
         Assert.Equal(DocumentStatus.Posted, paid.Status);
         Assert.Equal(paid.Total, s.Kernel.Ledger.BalanceOf(till) - tillBefore);
+        cash.PrintLast.Execute(null);
+        Assert.Contains(paid.Number!, Printed(cash));
 
         var credit = office.Open<SalesInvoiceViewModel>("SalesInvoice");
         credit.IsCredit = true;
         credit.Save.Execute(null);
-        Assert.NotNull(credit.Error);
+        Assert.Equal("البيع الآجل على عميل؛ اختر العميل.", credit.Error);
         credit.Customer = credit.Customers.First(c => c.Value == "CUS-001");
         Line(credit, 0, Book, "2", "30");
         Line(credit, 1, item, "4");
@@ -139,7 +141,7 @@ public sealed class SalesJobsTests
         back.Invoice = back.Invoices.First(i => i.Value == invoice.Id);
         back.Lines.Single(l => l.Item.ItemId == item).QuantityText = "60";
         back.Save.Execute(null);
-        Assert.NotNull(back.Error);
+        Assert.Equal($"المرتجع من {item} (60) أكثر مما بقي من المشترى (50).", back.Error);
         back.Lines.Single(l => l.Item.ItemId == item).QuantityText = "20";
         back.Lines.Single(l => l.Item.ItemId == Book).QuantityText = "10";
         back.Reason = "نسخ معيبة";
@@ -211,6 +213,8 @@ public sealed class SalesJobsTests
         var first = s.Kernel.Documents.Get(form.LastDocumentId!);
         Assert.Equal(680m, first.Net);
         Assert.Equal(owes - first.Total, Owes());
+        form.PrintLast.Execute(null);
+        Assert.Contains(first.Number!, Printed(form));
 
         form.Invoice = form.Invoices.First(i => i.Value == sale.Id);
         Assert.Equal(["6", "6"], form.Lines.Select(l => l.Remaining));
@@ -323,6 +327,10 @@ public sealed class SalesJobsTests
         }
         string M(decimal v) => Display.Money(v, s.Currency.Decimals);
 
+        var byTitle = office.Open<SalesByItemViewModel>("SalesByTitle");
+        (byTitle.FromText, byTitle.ToText) = (Display.Date(s.Today), Display.Date(s.Today));
+        byTitle.Refresh.Execute(null);
+        Assert.Equal([(Book, "10"), (item, "3")], byTitle.Rows.Select(r => (r.Code, r.Total)));
         Assert.Contains(Report<DailySummaryViewModel>("DailySummary").Rows, r => r[0] == Texts.Get("Rep.Day.SINV") && r[2] == M(sale.Net));
         Assert.Equal(M(sale.Net - back.Net), Assert.Single(Report<SalesByCustomerViewModel>("SalesByCustomer").Rows)[6]);
         Assert.Equal(M(sale.Net - back.Net), Assert.Single(Report<SalesByMonthViewModel>("SalesByMonth").Rows)[6]);
