@@ -70,6 +70,7 @@ public sealed class UpdatesJobsTests
         {
             ["version"] = version, ["file"] = "Setup-" + version + ".exe", ["sha256"] = Convert.ToHexString(SHA256.HashData(installer)),
             ["size"] = size ?? installer.Length, ["published"] = "2026-12-01", ["notes"] = new JsonArray("فواتير أسرع", "تقارير جديدة"),
+            ["cloud"] = "https://cloud2.example/",
         }.ToJsonString()));
         return new JsonObject
         {
@@ -92,7 +93,7 @@ public sealed class UpdatesJobsTests
         var installer = Encoding.UTF8.GetBytes("the 2.1.0 installer, byte for byte");
         site.Files["/latest.json"] = Encoding.UTF8.GetBytes(Signed(key, "2.0.5", installer));
         var folder = Path.Combine(Path.GetTempPath(), "erp-updates-" + Guid.NewGuid().ToString("N"));
-        var launched = new List<string>();
+        var (launched, moved) = (new List<string>(), new ConcurrentQueue<Uri>());
 
         using var db = new TestDatabase();
         var shell = new ShellViewModel(db.Admin, db.Name, new SystemClock(), Office.Options())
@@ -100,12 +101,15 @@ public sealed class UpdatesJobsTests
             Updates = new UpdateService(new Feed(new Uri(site.Root, "latest.json")), new Version(2, 0, 5), folder, null,
                 [key.ExportSubjectPublicKeyInfoPem()]),
             LaunchInstaller = launched.Add,
+            CloudAddressChanged = moved.Enqueue,
         };
         Office.SetUp(shell);
         var workspace = Office.SignIn(shell);
 
-        // Nothing newer: no banner, and the page says so.
+        // Nothing newer: no banner, and the page says so; where the cloud now lives is taken all the same.
         await workspace.CheckForUpdateQuietly();
+        await Until(() => moved.Count > 0);
+        Assert.All(moved, cloud => Assert.Equal(new Uri("https://cloud2.example/"), cloud));
         workspace.OpenUpdates.Execute(null);
         var page = Assert.IsType<UpdatesViewModel>(workspace.ActiveDocument.Content);
         page.Check.Execute(null);
