@@ -56,6 +56,9 @@ public sealed class NumberingPatternsViewModel : PageViewModel
                 Error = null;
                 Info = null;
                 TemplateText = _s.Numbering.PatternFor(value.Code).Template;
+                // Another type may share the same template, which leaves TemplateText unchanged: the
+                // sample is still drawn again for the type now chosen.
+                Preview();
             }
         }
     }
