@@ -29,12 +29,12 @@ public sealed class ToolsJobsTests : IDisposable
             [new SalesLine(DemoData.BookItem, quantity, 150m, 0m, TaxCategory.Standard)])).Item1;
     }
 
-    private static string PdfText(string pdf)
+    private static string Run(string tool, params string[] args)
     {
-        using var p = Process.Start(new ProcessStartInfo("pdftotext", [pdf, "-"]) { RedirectStandardOutput = true })!;
-        var text = p.StandardOutput.ReadToEnd();
+        using var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        return text;
+        return output;
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public sealed class ToolsJobsTests : IDisposable
         var print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
         _office.Shell.Print = _office.Session.Print = print;
         var logo = Path.Combine(_folder, "logo.png");
-        File.WriteAllBytes(logo, _office.Open<PrintSetupViewModel>("PrintSetup").PreviewImage![..2000]);
+        File.WriteAllBytes(logo, _office.Open<PrintSetupViewModel>("PrintSetup").Templates[0].Image!);
 
         var setup = _office.Open<PrintSetupViewModel>("PrintSetup");
         var before = setup.PreviewImage;
@@ -89,7 +89,9 @@ public sealed class ToolsJobsTests : IDisposable
 
         setup.PrintSample.Execute(null);
         Assert.Null(setup.Error);
-        Assert.Contains("تعاملكم", PdfText(Assert.Single(Directory.GetFiles(_folder, "*.pdf"))));
+        var sample = Assert.Single(Directory.GetFiles(_folder, "*.pdf"));
+        Assert.Contains("تعاملكم", Run("pdftotext", sample, "-"));
+        Assert.Contains("image", Run("pdfimages", "-list", sample).Split('\n')[2]);
 
         // A logo over 400 KB is refused; the stored one stays.
         var big = Path.Combine(_folder, "big.png");
@@ -157,20 +159,27 @@ public sealed class ToolsJobsTests : IDisposable
     }
 
     [Fact]
-    public void The_activity_log_lists_the_weeks_actions_newest_first_with_their_user()
+    public void The_activity_log_lists_the_weeks_actions_newest_first_with_their_user_and_counts_refusals()
     {
+        var options = _office.Open<OptionsViewModel>("Options");
+        options.VatRateText = "10";
+        options.SaveCompany.Execute(null);
         var company = _office.Open<CompanyInfoViewModel>("CompanyInfo");
-        company.Phone = "0100";
-        company.Save.Execute(null);
         company.Name = "";
         company.Save.Execute(null);
 
         var log = _office.Open<UserActivityViewModel>("UserActivity");
-        Assert.NotEmpty(log.Rows);
-        Assert.All(log.Rows, r => Assert.Equal("admin", r[1]));
-        Assert.Contains(log.Rows, r => r[2] == Texts.Get("Rep.Audit.Operation.Rejected") || r[2] == "Operation.Rejected");
         var events = _office.Session.Kernel.Log.Events;
         Assert.Equal(events.Count, log.Rows.Count);
+        Assert.Equal(("admin", Texts.Get("Rep.Audit.Operation.Rejected")), (log.Rows[0][1], log.Rows[0][2]));
+        Assert.Equal(Texts.Get("Rep.Audit.Company.VatRateChanged"), log.Rows[1][2]);
+        Assert.Equal(Texts.Format("Rep.Sum.Activity", events.Count,
+            events.Select(e => e.Stamp.UserId).Distinct(StringComparer.OrdinalIgnoreCase).Count(), 1), log.Summary);
+
+        // A period before the company began holds nothing.
+        (log.FromText, log.ToText) = (Display.Date(new DateOnly(2000, 1, 1)), Display.Date(new DateOnly(2000, 1, 7)));
+        log.Refresh.Execute(null);
+        Assert.True(log.IsEmpty);
     }
 
     [Fact]
@@ -269,7 +278,7 @@ public sealed class ToolsJobsTests : IDisposable
 
         File.WriteAllText(file, "\tرواية الطريق\tنسخة\t120\t\n\tديوان\tنسخة\tثمانون\t\n");
         import.Preview.Execute(null);
-        Assert.Contains("2", import.Error);
+        Assert.Equal("السطر 2: سعر البيع غير مقروء «ثمانون».", import.Error);
 
         File.WriteAllText(file, "\tرواية الطريق\tنسخة\t120\t\n\tديوان\tنسخة\t80\t\n");
         import.Preview.Execute(null);
