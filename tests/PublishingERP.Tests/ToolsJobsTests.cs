@@ -55,11 +55,11 @@ public sealed class ToolsJobsTests : IDisposable
         company.Undo.Execute(null);
         Assert.Equal("0223456789", company.Phone);
 
-        // A company with no name is refused and the stored one stays.
-        company.Name = " ";
+        // A malformed address is refused and the stored profile stays.
+        (company.Name, company.Email) = ("دار أخرى", "sales.example");
         company.Save.Execute(null);
-        Assert.NotNull(company.Error);
-        Assert.Equal("دار الأفق", _office.Session.Kernel.CompanyName);
+        Assert.Equal("البريد الإلكتروني غير صالح: «sales.example».", company.Error);
+        Assert.Equal(("دار الأفق", null), (_office.Session.Kernel.CompanyName, _office.Session.Kernel.Profile.Email));
     }
 
     [Fact]
@@ -117,7 +117,7 @@ public sealed class ToolsJobsTests : IDisposable
         patterns.TemplateText = "{P}-{Y}-{X}";
         Assert.Equal(ErrorText.Of("علامة غير معروفة في نمط الترقيم: {X}."), patterns.SampleText);
         patterns.Save.Execute(null);
-        Assert.NotNull(patterns.Error);
+        Assert.Equal(patterns.SampleText, patterns.Error);
         Assert.Equal(NumberPattern.Default, _office.Session.Numbering.PatternFor(first.Type.Code));
 
         patterns.TemplateText = "F{YY}/{NNNNN}";
@@ -145,7 +145,7 @@ public sealed class ToolsJobsTests : IDisposable
         users.Save.Execute(null);
         Assert.Equal(Texts.Format("Users.Saved", "omar"), users.Info);
         Assert.Contains(users.Rows, r => r.UserId == "omar");
-        Assert.False(users.IsNew);
+        Assert.Equal(users.Presets[0].Permissions, _office.Session.Users.Find("omar")!.Permissions);
 
         _office.Workspace.Open("SignOut");
         var omar = Office.SignIn(_office.Shell, "omar", "Omar#2026pass");
