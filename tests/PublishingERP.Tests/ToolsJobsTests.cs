@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using PublishingERP.Persistence;
 using PublishingERP.Application;
 using PublishingERP.Domain;
 using PublishingERP.Presentation;
@@ -399,5 +400,53 @@ public sealed class ToolsJobsTests : IDisposable
         var tabs = _office.Workspace.Documents.Count;
         _office.Workspace.Open("Help");
         Assert.Equal((1, tabs), (opened, _office.Workspace.Documents.Count));
+    }
+}
+
+/// <summary>Backup and restore when the program works as its own restricted role, as App starts it.</summary>
+[Collection("AppRole")]
+public sealed class ToolsAppRoleJobsTests : IDisposable
+{
+    private readonly TestDatabase _db = new();
+    private readonly string _folder = Directory.CreateTempSubdirectory("erp-tools-").FullName;
+    private readonly List<string> _restored = [];
+
+    public void Dispose()
+    {
+        foreach (var name in _restored) _db.Admin.Drop(name);
+        _db.Dispose();
+        Directory.Delete(_folder, true);
+    }
+
+    private static DatabaseAdmin Admin(ServerAddress server) =>
+        new(cs => new Npgsql.NpgsqlConnection(cs), server, null) { ClearPools = Npgsql.NpgsqlConnection.ClearAllPools };
+
+    [Fact]
+    public void The_app_role_backs_up_alone_and_restores_only_with_a_superuser_given_on_the_page()
+    {
+        var shell = new ShellViewModel(Admin(_db.Server), _db.Name, new SystemClock(), Office.Options())
+            { AdminFor = Admin, AppRoleSaved = _ => { } };
+        Office.SetUp(shell);
+        Assert.True(shell.Admin.IsAppRole);
+        var office = Office.SignIn(shell);
+        office.Open("Backup");
+        var backup = Assert.IsType<BackupViewModel>(office.ActiveDocument.Content);
+        Assert.True(backup.NeedsServerAdmin);
+        backup.Folder = _folder;
+        backup.Create.Execute(null);
+        Assert.Null(backup.Error);
+        Assert.True(new FileInfo(backup.LastFile!).Length > 0);
+
+        (backup.ServerUser, backup.ServerPassword) = (_db.Server.User, "not-the-password");
+        backup.Restore.Execute(null);
+        Assert.StartsWith(Texts.Format("ServerAdmin.Failed", "28P01"), backup.Error);
+
+        backup.ServerPassword = _db.Server.Password!;
+        backup.Restore.Execute(null);
+        if (backup.RestoredDatabase is { } name) _restored.Add(name);
+        Assert.Null(backup.Error);
+        Assert.Equal("", backup.ServerPassword);
+        Assert.Equal(shell.Session!.Kernel.CompanyName,
+            ErpSession.Open(_db.Admin.StoreFor(backup.RestoredDatabase!), new SystemClock())!.Kernel.CompanyName);
     }
 }
