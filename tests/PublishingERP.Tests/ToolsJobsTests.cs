@@ -148,6 +148,14 @@ public sealed class ToolsJobsTests : IDisposable
         Assert.Contains(users.Rows, r => r.UserId == "omar");
         Assert.Equal(users.Presets[0].Permissions, _office.Session.Users.Find("omar")!.Permissions);
 
+        // Edited with the password boxes left empty, the account keeps its password.
+        users.New.Execute(null);
+        users.Selected = users.Rows.Single(r => r.UserId == "omar");
+        Assert.Equal(("", false), (users.Password, users.IsNew));
+        users.DisplayName = "عمر خالد";
+        users.Save.Execute(null);
+        Assert.Equal("عمر خالد", _office.Session.Users.Find("omar")!.DisplayName);
+
         _office.Workspace.Open("SignOut");
         var omar = Office.SignIn(_office.Shell, "omar", "Omar#2026pass");
         omar.Open("JournalVoucher");
