@@ -350,20 +350,25 @@ public sealed class ToolsJobsTests : IDisposable
     }
 
     [Fact]
-    public void The_home_page_shows_the_months_sales_and_the_latest_invoices_after_postings()
+    public void The_home_page_counts_the_months_sales_and_the_receivables_and_lists_the_invoices_after_postings()
     {
-        var empty = Assert.IsType<DashboardViewModel>(_office.Workspace.Documents[0].Content);
-        Assert.True(empty.NoInvoices);
+        Assert.True(Assert.IsType<DashboardViewModel>(_office.Workspace.Documents[0].Content).NoInvoices);
         DemoData.Populate(_office.Session);
+        DashboardViewModel Home()
+        {
+            _office.Workspace.Open("CompanyInfo");
+            _office.Workspace.GoHome.Execute(null);
+            return Assert.IsType<DashboardViewModel>(_office.Workspace.ActiveDocument.Content);
+        }
+        static decimal Value(HomeTile tile) => decimal.Parse(tile.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
+
+        var before = Home();
         var a = Sell(2);
         var b = Sell(3, SalePayment.Credit);
-
-        _office.Workspace.Open("CompanyInfo");
-        _office.Workspace.GoHome.Execute(null);
-        var home = Assert.IsType<DashboardViewModel>(_office.Workspace.ActiveDocument.Content);
-        Assert.NotSame(empty, home);
-        Assert.Equal(4, home.Tiles.Count);
-        Assert.NotEqual("0", home.Tiles[0].Value.Split('.')[0]);
+        var home = Home();
+        Assert.NotSame(before, home);
+        Assert.Equal(Value(before.Tiles[0]) + 5 * 150m, Value(home.Tiles[0]));
+        Assert.Equal(Value(before.Tiles[2]) + b.Total, Value(home.Tiles[2]));
         Assert.Contains(home.Invoices, i => i.Number.Contains(a.Number!));
         Assert.Contains(home.Invoices, i => i.Number.Contains(b.Number!));
         Assert.True(home.Balanced);
