@@ -13,7 +13,7 @@ public static class DeviceSecret
     /// <summary>
     /// If this entropy changes, every value already sealed fails to open and reads as absent.
     /// </summary>
-    static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Briderix.DeviceSecret.v1");
+    static readonly byte[] Entropy = Encoding.UTF8.GetBytes("PublishingERP.DeviceSecret.v1");
 
     public static bool IsPlain(string? value) => value is not null && !value.StartsWith(Prefix, StringComparison.Ordinal);
 
