@@ -53,13 +53,13 @@ public sealed class PrintingTests : IDisposable
     }
 
     /// <summary>The PDF's text page by page, without spaces or direction marks, which pdftotext places its own way.</summary>
-    private static string[] Pages(string pdf) => Run("pdftotext", pdf, "-").Split('\f')[..^1].Select(Plain).ToArray();
+    internal static string[] Pages(string pdf) => Run("pdftotext", pdf, "-").Split('\f')[..^1].Select(Plain).ToArray();
 
     /// <summary>
     /// A text as pdftotext gives it back: without spaces and direction marks, and with the two letters of
     /// a lam-alef ligature in right-to-left text swapped (it spreads a ligature's letters left to right).
     /// </summary>
-    private static string Plain(string text) => Regex.Replace(
+    internal static string Plain(string text) => Regex.Replace(
         new string(text.Where(c => !char.IsWhiteSpace(c) && c is not (>= '\u202A' and <= '\u202E' or '\u200E' or '\u200F')).ToArray()),
         "ل([اأإآ])", "$1ل");
 
