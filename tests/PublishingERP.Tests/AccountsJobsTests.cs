@@ -137,6 +137,25 @@ public sealed class AccountsJobsTests : IDisposable
     }
 
     [Fact]
+    public void A_journal_voucher_needs_a_narration_and_a_party_on_a_party_account_line()
+    {
+        var jv = Open<JournalVoucherViewModel>("JournalVoucher");
+        Post(jv, Today, ("1210", "500", ""), ("4110", "", "500"));
+        Assert.Contains("السطر 1: الحساب 1210", jv.Error);
+        jv.Description = "";
+        jv.Lines[0].Party = jv.Parties.Single(p => p.Value == "D01");
+        jv.Save.Execute(null);
+        Assert.Equal("بيان القيد مطلوب.", jv.Error);
+
+        // A line moved off a party account drops its party.
+        jv.Lines[0].Account = jv.Accounts.Single(a => a.Code == "1110");
+        Assert.Null(jv.Lines[0].Party.Value);
+        jv.Description = "بيع نقدي";
+        jv.Save.Execute(null);
+        Assert.Null(jv.Error);
+    }
+
+    [Fact]
     public void The_opening_entry_posts_once_and_a_second_is_refused()
     {
         var opening = Open<OpeningEntryViewModel>("OpeningEntry");
@@ -218,6 +237,7 @@ public sealed class AccountsJobsTests : IDisposable
         Assert.False(Assert.IsType<EntryEditViewModel>(Workspace.Dialog!.Content).CanEdit);
 
         SignInAs("admin", Office.Password);
+        Assert.Throws<DomainException>(() => S.Vouchers.CancelEntry(first, "مباشرة"));
         var requests = Open<EntryRequestsViewModel>("EntryRequests");
         Assert.Equal([first, second], requests.Rows.Select(r => r.Entry));
         requests.Approve.Execute(null);

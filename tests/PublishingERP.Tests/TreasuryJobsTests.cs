@@ -122,4 +122,25 @@ public sealed class TreasuryJobsTests : IDisposable
         Assert.Equal(["SUP-PRESS", "CUS-001", "D01"], parties.Rows.Select(r => r[0]));
         Assert.Equal([Money(2_500m), "0", Money(2_500m)], parties.Rows[1][3..6]);
     }
+
+    [Fact]
+    public void A_voucher_needs_a_counter_account_other_than_its_treasury_and_a_statement_one_amount_a_line()
+    {
+        var receipt = _office.Open<CashVoucherViewModel>("ReceiptVoucher");
+        var rows = receipt.Rows.Count;
+        receipt.Account = receipt.Accounts.Single(a => a.Code == receipt.Treasury!.Code);
+        receipt.AmountText = "100";
+        receipt.Save.Execute(null);
+        Assert.Equal("حساب النقدية والحساب المقابل حساب واحد.", receipt.Error);
+        Assert.Equal(rows, receipt.Rows.Count);
+
+        var page = _office.Open<BankReconciliationViewModel>("BankReconciliation");
+        page.StatementPath = Path.Combine(_folder, "statement.csv");
+        File.WriteAllText(page.StatementPath, $"{Day(4, 10):yyyy-MM-dd},TR-1,تحويل,15000,20\n");
+        page.Match.Execute(null);
+        Assert.Equal("السطر 1: مبلغ في المدين أو في الدائن، لا فيهما.", page.Error);
+        File.Delete(page.StatementPath);
+        page.Match.Execute(null);
+        Assert.Equal(Texts.Format("Bank.FileMissing", page.StatementPath), page.Error);
+    }
 }
