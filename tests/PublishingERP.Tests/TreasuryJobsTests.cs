@@ -92,7 +92,8 @@ public sealed class TreasuryJobsTests : IDisposable
         Assert.Equal(Texts.Get("Bank.ToleranceInvalid"), page.Error);
 
         page.ToleranceText = "2";
-        page.Match.Execute(null);
+        page.PickFile = () => file;
+        page.Browse.Execute(null);
         Assert.Null(page.Error);
         // The cheque cleared two days after the payment; the fee is in the bank only, the author's
         // payment of the 30th in the books only.
