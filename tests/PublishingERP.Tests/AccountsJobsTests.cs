@@ -31,7 +31,8 @@ public sealed class AccountsJobsTests : IDisposable
     private WorkspaceViewModel Workspace => Assert.IsType<WorkspaceViewModel>(_office.Shell.Current);
     private string Money(decimal v) => Display.Money(v, S.Currency.Decimals);
     private int Year => S.Kernel.Calendar.Periods.Min(p => p.Year);
-    private string Today => Display.Date(S.Today);
+    /// <summary>A day of the sample year with no sample activity, so the day's reports hold only what a test posts.</summary>
+    private string Quiet => Display.Date(new DateOnly(Year, 6, 15));
 
     /// <summary>Opens a page by its command in whichever workspace is signed in.</summary>
     private T Open<T>(string command) where T : class
@@ -115,7 +116,7 @@ public sealed class AccountsJobsTests : IDisposable
     {
         var jv = Open<JournalVoucherViewModel>("JournalVoucher");
         var entries = S.Kernel.Ledger.Entries.Count;
-        Post(jv, Today, ("6140", "250", ""), ("6120", "150", ""), ("1110", "", "300"));
+        Post(jv, Quiet, ("6140", "250", ""), ("6120", "150", ""), ("1110", "", "300"));
         Assert.False(jv.IsBalanced);
         Assert.Equal(Texts.Format("JV.Difference", Money(100m)), jv.Difference);
         Assert.NotNull(jv.Error);
@@ -140,7 +141,7 @@ public sealed class AccountsJobsTests : IDisposable
     public void A_journal_voucher_needs_a_narration_and_a_party_on_a_party_account_line()
     {
         var jv = Open<JournalVoucherViewModel>("JournalVoucher");
-        Post(jv, Today, ("1210", "500", ""), ("4110", "", "500"));
+        Post(jv, Quiet, ("1210", "500", ""), ("4110", "", "500"));
         Assert.Contains("السطر 1: الحساب 1210", jv.Error);
         jv.Description = "";
         jv.Lines[0].Party = jv.Parties.Single(p => p.Value == "D01");
@@ -174,8 +175,8 @@ public sealed class AccountsJobsTests : IDisposable
     [Fact]
     public void An_administrator_edits_and_cancels_a_posted_entry_but_not_a_document_s()
     {
-        var first = Journal(Today, ("6140", "250", ""), ("1110", "", "250"));
-        var second = Journal(Today, ("6120", "80", ""), ("1110", "", "80"));
+        var first = Journal(Quiet, ("6140", "250", ""), ("1110", "", "250"));
+        var second = Journal(Quiet, ("6120", "80", ""), ("1110", "", "80"));
 
         var book = Open<JournalViewModel>("Journal");
         book.Selected = book.Rows.Single(r => r.Number == first);
@@ -213,8 +214,8 @@ public sealed class AccountsJobsTests : IDisposable
         users.Preset = users.Presets[0];
         users.Save.Execute(null);
         Assert.Null(users.Error);
-        var first = Journal(Today, ("6140", "250", ""), ("1110", "", "250"));
-        var second = Journal(Today, ("6120", "80", ""), ("1110", "", "80"));
+        var first = Journal(Quiet, ("6140", "250", ""), ("1110", "", "250"));
+        var second = Journal(Quiet, ("6120", "80", ""), ("1110", "", "80"));
 
         SignInAs("clerk", ClerkPassword);
         Workspace.OpenEntry(first);
@@ -254,7 +255,7 @@ public sealed class AccountsJobsTests : IDisposable
     [Fact]
     public void The_ledger_trial_balance_and_account_balances_show_the_postings_and_balance()
     {
-        Journal(Today, ("6140", "250", ""), ("6120", "150", ""), ("1110", "", "400"));
+        Journal(Quiet, ("6140", "250", ""), ("6120", "150", ""), ("1110", "", "400"));
 
         var ledger = Open<LedgerViewModel>("GeneralLedger");
         ledger.Account = ledger.Accounts.Single(a => a.Code == "6140");
@@ -275,7 +276,7 @@ public sealed class AccountsJobsTests : IDisposable
         Assert.Equal(Texts.Get("TB.DateInvalid"), trial.Error);
 
         var balances = Open<AccountBalancesViewModel>("AccountBalances");
-        (balances.FromText, balances.ToText) = (Today, Today);
+        (balances.FromText, balances.ToText) = (Quiet, Quiet);
         balances.Refresh.Execute(null);
         Assert.Equal(["1110", "6120", "6140"], balances.Rows.Where(r => r.Debit != "0" || r.Credit != "0").Select(r => r.Code.Trim('\u202A', '\u202C')));
         Assert.Equal(Texts.Format("Balances.Summary", balances.Rows.Count, Money(400m), Money(400m)), balances.Summary);
@@ -284,7 +285,7 @@ public sealed class AccountsJobsTests : IDisposable
     [Fact]
     public void Final_accounts_balance_and_print_the_income_statement_and_balance_sheet()
     {
-        Journal(Today, ("6140", "250", ""), ("1110", "", "250"));
+        Journal(Quiet, ("6140", "250", ""), ("1110", "", "250"));
         var final = Open<FinalAccountsViewModel>("FinalAccounts");
         Assert.True(final.IsBalanced);
         Assert.Equal("", final.BalanceText);
@@ -306,9 +307,9 @@ public sealed class AccountsJobsTests : IDisposable
     [Fact]
     public void A_budget_is_set_per_account_against_the_actual_and_cleared_for_the_year()
     {
-        Journal(Today, ("6140", "250", ""), ("6120", "100", ""), ("1110", "", "350"));
+        Journal(Quiet, ("6140", "250", ""), ("6120", "100", ""), ("1110", "", "350"));
         var budget = Open<BudgetViewModel>("Budget");
-        budget.YearText = S.Today.Year.ToString();
+        budget.YearText = Year.ToString();
         Assert.Equal(Texts.Format("Budget.None", Display.Isolate(budget.YearText)), budget.Summary);
         budget.Save.Execute(null);
         Assert.Equal(Texts.Get("Budget.ChooseRow"), budget.Error);
@@ -325,11 +326,11 @@ public sealed class AccountsJobsTests : IDisposable
         budget.Save.Execute(null);
         var fees = budget.Rows.Single(r => r.Code == "6140");
         Assert.Equal((Money(1_000m), Money(250m)), (fees.Budget, fees.Actual));
-        Assert.Equal(1_500m, S.Budgets.YearTotal("6140", S.Today.Year) + S.Budgets.YearTotal("6120", S.Today.Year));
+        Assert.Equal(1_500m, S.Budgets.YearTotal("6140", Year) + S.Budgets.YearTotal("6120", Year));
 
         budget.Clear.Execute(null);
         Assert.Equal(Texts.Format("Budget.Cleared", Display.Isolate(budget.YearText)), budget.Info);
-        Assert.False(S.Budgets.HasYear(S.Today.Year));
+        Assert.False(S.Budgets.HasYear(Year));
         budget.Clear.Execute(null);
         Assert.Equal(Texts.Format("Budget.None", Display.Isolate(budget.YearText)), budget.Error);
     }
@@ -337,9 +338,11 @@ public sealed class AccountsJobsTests : IDisposable
     [Fact]
     public void Period_comparison_cash_flow_and_vat_summary_report_the_year_s_activity()
     {
-        Journal(Today, ("1110", "1000", ""), ("4110", "", "1000"));
+        Journal(Quiet, ("1110", "1000", ""), ("4110", "", "1000"));
 
         var compare = Open<PeriodComparisonViewModel>("PeriodComparison");
+        (compare.FromText, compare.ToText) = (Display.Date(new DateOnly(Year, 6, 1)), Quiet);
+        compare.Refresh.Execute(null);
         var revenue = compare.Rows.Single(r => r[0] == Texts.Get("Rep.Compare.Revenue"));
         Assert.Equal([Money(1_000m), "0"], revenue[1..3]);
         compare.FromText = "";
@@ -365,22 +368,22 @@ public sealed class AccountsJobsTests : IDisposable
         var periods = Open<PeriodsViewModel>("PeriodClose");
         periods.ClosePeriod.Execute(null);
         Assert.Equal(Texts.Get("Print.ChooseRow"), periods.Error);
-        periods.Selected = periods.Rows.Single(r => (r.Year, r.Month) == (S.Today.Year, S.Today.Month));
+        periods.Selected = periods.Rows.Single(r => (r.Year, r.Month) == (Year, 6));
         periods.ClosePeriod.Execute(null);
         Assert.Null(periods.Error);
         Assert.True(periods.Selected!.IsClosed);
 
         var jv = Open<JournalVoucherViewModel>("JournalVoucher");
         var entries = S.Kernel.Ledger.Entries.Count;
-        Post(jv, Today, ("6140", "250", ""), ("1110", "", "250"));
+        Post(jv, Quiet, ("6140", "250", ""), ("1110", "", "250"));
         Assert.NotNull(jv.Error);
         Assert.Equal(entries, S.Kernel.Ledger.Entries.Count);
 
         periods = Open<PeriodsViewModel>("PeriodClose");
-        periods.Selected = periods.Rows.Single(r => (r.Year, r.Month) == (S.Today.Year, S.Today.Month));
+        periods.Selected = periods.Rows.Single(r => (r.Year, r.Month) == (Year, 6));
         periods.ReopenPeriod.Execute(null);
         Assert.Null(periods.Error);
-        Journal(Today, ("6140", "250", ""), ("1110", "", "250"));
+        Journal(Quiet, ("6140", "250", ""), ("1110", "", "250"));
 
         periods.Year = Year;
         Assert.Contains(Display.Date(new DateOnly(Year, 12, 31)), periods.YearPreview);

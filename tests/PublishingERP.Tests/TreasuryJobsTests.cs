@@ -28,12 +28,15 @@ public sealed class TreasuryJobsTests : IDisposable
     private ErpSession S => _office.Session;
     private string Money(decimal v) => Display.Money(v, S.Currency.Decimals);
     private DateOnly Day(int month, int day) => new(S.Kernel.Calendar.Periods.Min(p => p.Year), month, day);
+    /// <summary>A day of the sample year with no sample activity, so the day's reports hold only what a test posts.</summary>
+    private string Quiet => Display.Date(Day(6, 15));
 
     /// <summary>Fills a voucher page for a party as a cashier does and saves it.</summary>
     private CashVoucherViewModel Voucher(string kind, string party, string amount)
     {
         var page = _office.Open<CashVoucherViewModel>(kind + "Voucher");
         page.Party = page.Parties.Single(p => p.Value == party);
+        page.DateText = Quiet;
         page.AmountText = amount;
         page.Description = "دفعة " + party;
         page.Save.Execute(null);
@@ -107,17 +110,16 @@ public sealed class TreasuryJobsTests : IDisposable
         Voucher("Receipt", "CUS-001", "2500");
         Voucher("Receipt", "D01", "700");
         Voucher("Payment", "SUP-PRESS", "3000");
-        var today = Display.Date(S.Today);
 
         var movement = _office.Open<TreasuryMovementViewModel>("TreasuryMovement");
-        (movement.FromText, movement.ToText) = (today, today);
+        (movement.FromText, movement.ToText) = (Quiet, Quiet);
         movement.Refresh.Execute(null);
         Assert.Null(movement.Error);
         var cash = movement.Rows.Single(r => r[0] == "1110");
         Assert.Equal([Money(3_200m), Money(3_000m)], cash[3..5]);
 
         var parties = _office.Open<ReceiptsPaymentsViewModel>("ReceiptsPayments");
-        (parties.FromText, parties.ToText) = (today, today);
+        (parties.FromText, parties.ToText) = (Quiet, Quiet);
         parties.Refresh.Execute(null);
         Assert.Null(parties.Error);
         Assert.Equal(["SUP-PRESS", "CUS-001", "D01"], parties.Rows.Select(r => r[0]));
