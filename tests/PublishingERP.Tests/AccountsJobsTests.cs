@@ -109,6 +109,9 @@ public sealed class AccountsJobsTests : IDisposable
         tree.Selected = tree.Rows.Single(r => r.Code == fees);
         tree.OpenSelected.Execute(null);
         Assert.Equal(fees, Assert.IsType<AccountCardViewModel>(Workspace.Dialog!.Content).Code);
+
+        // The chart the company starts with already keeps cost of sales and operating costs apart.
+        Assert.False(tree.CanArrange);
     }
 
     [Fact]
@@ -203,6 +206,9 @@ public sealed class AccountsJobsTests : IDisposable
         Assert.False(edit.CanEdit);
         Assert.True(edit.HasDocumentNotice);
         Assert.Throws<DomainException>(() => S.Vouchers.CancelEntry(sale, "خطأ"));
+        edit.OpenDocument.Execute(null);
+        Assert.Null(Workspace.Dialog);
+        Assert.Equal("invoices", Workspace.ActiveDocument!.Page);
     }
 
     [Fact]

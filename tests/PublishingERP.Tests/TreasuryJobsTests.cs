@@ -65,6 +65,8 @@ public sealed class TreasuryJobsTests : IDisposable
         register.PrintSelected.Execute(null);
         Assert.Equal(Texts.Get("Print.ChooseRow"), register.Error);
         register.Selected = register.Rows[1];
+        register.OpenSelected.Execute(null);
+        Assert.Equal(register.Rows[1].Entry, S.Kernel.Documents.Get(Assert.IsType<EntryEditViewModel>(_office.Workspace.Dialog!.Content).DocumentId!).JournalEntryNumber);
         register.PrintSelected.Execute(null);
         Assert.Null(register.Error);
         var text = string.Concat(PrintingTests.Pages(register.LastPrinted!));
