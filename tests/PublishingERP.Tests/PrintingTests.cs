@@ -43,7 +43,7 @@ public sealed class PrintingTests : IDisposable
         return (invoice, register.LastPrinted!);
     }
 
-    private static string Run(string tool, params string[] args)
+    internal static string Run(string tool, params string[] args)
     {
         using var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
         var output = p.StandardOutput.ReadToEnd();
