@@ -225,7 +225,7 @@ public static class KernelLoader
         pos.Load(
             c.Query("select id, name, warehouse_id, treasury_account, card_account, is_active from pos_devices",
                 r => new PosDevice(r.Str("id"), r.Str("name"), r.Str("warehouse_id"), r.Str("treasury_account"),
-                    r.Str("card_account"), r.Bool("is_active"))),
+                    r.NullableString("card_account"), r.Bool("is_active"))),
             // No row means the settings were never made; the registry then holds none.
             c.Query("select receipt_width, prices_include_tax, tax_category, discount_limit from pos_settings where id = 1",
                 r => new PosSettings(r.Int("receipt_width"), r.Bool("prices_include_tax"), TaxCategories.Parse(r.NullableString("tax_category")),

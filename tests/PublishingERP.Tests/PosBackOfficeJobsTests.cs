@@ -95,11 +95,15 @@ public sealed class PosBackOfficeJobsTests
         till.ConfirmPay.Execute(null);
         Assert.Null(till.Error);
 
-        report.Refresh.Execute(null);
-        var row = Assert.Single(report.Rows);
+        // The office program started afterwards loads what the till synced.
+        var later = new ShellViewModel(office.Db.Admin, office.Db.Name, new SystemClock(), Office.Options());
+        later.Start();
+        var workspace = Office.SignIn(later);
+        workspace.Open("PosShifts");
+        var row = Assert.Single(Assert.IsType<PosShiftsViewModel>(workspace.ActiveDocument?.Content).Rows);
         Assert.Equal(("كاشير المعرض", "admin", "1"), (row.Device, row.Cashier, row.Sales));
         Assert.Equal(Texts.Get("Pos.Shift.Open"), row.State);
-        var receipt = Assert.Single(office.Session.Kernel.Pos.Receipts);
+        var receipt = Assert.Single(later.Session!.Kernel.Pos.Receipts);
         Assert.Equal(2m, receipt.Lines.Single().Quantity);
         Assert.Equal(Display.Money(200m + receipt.Cash, office.Session.Currency.Decimals), row.Expected);
     }

@@ -15,11 +15,11 @@ public sealed class ReceivablesJobsTests
         var office = new Office();
         DemoData.Populate(office.Session);
         var s = office.Session;
-        Document Sell(int daysAgo, int dueIn, int copies) => SessionCommands.Do(s, s.Sales.Sell, new SalesInvoice(
-            s.Today.AddDays(-daysAgo), SalePayment.Credit, "CUS-001", Main,
+        Document Sell(string customer, int daysAgo, int dueIn, int copies) => SessionCommands.Do(s, s.Sales.Sell, new SalesInvoice(
+            s.Today.AddDays(-daysAgo), SalePayment.Credit, customer, Main,
             [new SalesLine(Book, copies, 150m, 0m, TaxCategory.Standard), new SalesLine(Book, 1, 100m, 0m, TaxCategory.Standard)],
             DueDate: s.Today.AddDays(-daysAgo + dueIn))).invoice;
-        return (office, Sell(120, 15, 2), Sell(0, 7, 3));
+        return (office, Sell("D01", 120, 15, 2), Sell("CUS-001", 0, 7, 3));
     }
 
     [Fact]
@@ -33,9 +33,8 @@ public sealed class ReceivablesJobsTests
 
         var aging = office.Open<AgingViewModel>("Aging");
         var row = aging.Rows.Single(r => r.Party == shop);
-        Assert.Equal(money(old.Total + recent.Total), row.Total);
-        Assert.Equal(money(recent.Total), row.Current);
-        Assert.Equal(money(old.Total), row.Days90);
+        Assert.Equal((money(recent.Total), money(recent.Total)), (row.Current, row.Total));
+        Assert.Equal(money(old.Total), aging.Rows.Single(r => r.Party == Names.Party(s, "D01")).Days90);
         aging.IsPayable = true;
         Assert.Contains(aging.Rows, r => r.Party == Names.Party(s, "SUP-PRESS"));
         Assert.DoesNotContain(aging.Rows, r => r.Party == shop);
@@ -57,13 +56,15 @@ public sealed class ReceivablesJobsTests
         var s = office.Session;
 
         var idle = office.Open<IdleCustomersViewModel>("IdleCustomers");
-        Assert.DoesNotContain(idle.Rows, r => r[0] == "CUS-001");
+        var row = Assert.Single(idle.Rows);
+        Assert.Equal(("D01", "120"), (row[0], row[4]));
         idle.NumberText = "0";
         idle.Refresh.Execute(null);
         Assert.Equal(Texts.Format("Rep.BadNumber", idle.NumberLabel!, 1), idle.Error);
-        idle.NumberText = "1";
+        idle.NumberText = "121";
         idle.Refresh.Execute(null);
         Assert.Null(idle.Error);
+        Assert.Empty(idle.Rows);
 
         var cash = office.Open<ExpectedCashViewModel>("ExpectedCash");
         var mine = cash.Rows.Where(r => r[3] == old.Number || r[3] == recent.Number).ToList();

@@ -360,7 +360,7 @@ public sealed class StockJobsTests
         Assert.Equal(Names.Location(s, Branch), moves.Rows[2].Location);
 
         var balances = office.Open<StockBalancesViewModel>("StockBalances");
-        Assert.Contains(balances.Rows, r => r.Code == item && r.Location.Contains(Branch) && r.Quantity == Display.AsQuantity(7));
+        Assert.Equal(["7", "53"], balances.Rows.Where(r => r.Code == item).Select(r => r.Quantity));
 
         var valuation = office.Open<StockValuationViewModel>("StockValuation");
         var row = valuation.Rows.Single(r => r[0] == item);
@@ -368,22 +368,27 @@ public sealed class StockJobsTests
         Assert.Equal(Display.Money(900, s.Currency.Decimals), row[6]);
 
         var slow = office.Open<SlowBooksViewModel>("SlowBooks");
-        slow.NumberText = "x";
-        slow.Refresh.Execute(null);
-        Assert.NotNull(slow.Error);
+        Assert.Contains(slow.Rows, r => r[0] == Book);
+        Assert.DoesNotContain(slow.Rows, r => r[0] == item);
         slow.NumberText = "0";
         slow.Refresh.Execute(null);
-        Assert.Null(slow.Error);
-        Assert.Contains(slow.Rows, r => r[0] == item);
+        Assert.Equal(Texts.Format("Rep.BadNumber", slow.NumberLabel!, 1), slow.Error);
 
         var low = office.Open<LowStockViewModel>("LowStock");
         Assert.Contains(low.Rows, r => r[0] == item);
         Assert.DoesNotContain(low.Rows, r => r[0] == Book);
 
         var adjustments = office.Open<StockAdjustmentsViewModel>("StockAdjustments");
-        Assert.Single(adjustments.Rows, r => r.Any(c => c.Contains("تلف")));
+        Assert.Equal(2, adjustments.Rows.Count);
+        adjustments.FromText = Display.Date(s.Today);
+        adjustments.Refresh.Execute(null);
+        Assert.Equal(("1", Display.Money(80, s.Currency.Decimals)), (Assert.Single(adjustments.Rows)[6], adjustments.Rows[0][7]));
 
         var transfers = office.Open<TransferRegisterViewModel>("TransferRegister");
         Assert.Equal(2, transfers.Rows.Count);
+        transfers.FromText = Display.Date(s.Today);
+        transfers.Refresh.Execute(null);
+        var moved = Assert.Single(transfers.Rows);
+        Assert.Equal(("دفتر ملاحظات", Names.Location(s, Branch), "7"), (moved[2], moved[4], moved[5]));
     }
 }
