@@ -53,7 +53,7 @@ public sealed class PrintingTests : IDisposable
     }
 
     /// <summary>The PDF's text page by page, without spaces or direction marks, which pdftotext places its own way.</summary>
-    private static string[] Pages(string pdf) => Run("pdftotext", pdf, "-").Split('\f')[..^1].Select(Plain).ToArray();
+    internal static string[] Pages(string pdf) => Run("pdftotext", pdf, "-").Split('\f')[..^1].Select(Plain).ToArray();
 
     /// <summary>
     /// A text as pdftotext gives it back: without spaces and direction marks, and with the two letters of

@@ -74,7 +74,7 @@ public sealed class StockJobsTests
             var other = NewItem(office, "حقيبة قماش", "6221234567891");
             var card = office.Open<ItemCardViewModel>("ItemCard");
             card.Save.Execute(null);
-            Assert.NotNull(card.Error);
+            Assert.Equal("اسم الصنف مطلوب.", card.Error);
             (card.IsBook, card.Name, card.PriceText, card.Isbn) = (true, "رحلة إلى الصحراء", "120", "9789771234562");
             card.ChangeCover.Execute(null);
             Assert.Equal(Texts.Get("Card.Item.SaveBeforeCover"), card.Error);
@@ -141,6 +141,8 @@ public sealed class StockJobsTests
         using var office = new Office();
         DemoData.Populate(office.Session);
         var card = office.Open<LocationCardViewModel>("Warehouses");
+        card.Save.Execute(null);
+        Assert.Equal("اسم الموقع المخزني مطلوب.", card.Error);
         card.Name = "مخزن المرتجعات";
         card.Save.Execute(null);
         Assert.Null(card.Error);
@@ -173,7 +175,7 @@ public sealed class StockJobsTests
         var second = page.Add();
         (second.ItemId, second.QuantityText) = (item, "1000");
         page.Save.Execute(null);
-        Assert.NotNull(page.Error);
+        Assert.StartsWith("السطر 2: رصيد دفتر ملاحظات في المخزن الرئيسي", page.Error);
         second.QuantityText = "5";
         page.Save.Execute(null);
         Assert.Null(page.Error);
@@ -213,7 +215,7 @@ public sealed class StockJobsTests
             page.Lines.Single(l => l.ItemId == item).CountedText = "61";
             page.Print.Execute(null);
             Assert.Null(page.Error);
-            var sheet = PdfText(page.LastPrinted!);
+            var sheet = string.Concat(PrintingTests.Pages(page.LastPrinted!));
             Assert.Contains(Book, sheet);
             Assert.Contains(item, sheet);
 
@@ -235,14 +237,6 @@ public sealed class StockJobsTests
             Assert.Equal(61m, inv.QuantityAt(item, Main));
         }
         finally { Directory.Delete(folder, true); }
-    }
-
-    private static string PdfText(string pdf)
-    {
-        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", [pdf, "-"]) { RedirectStandardOutput = true })!;
-        var text = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return text;
     }
 
     [Fact]
@@ -329,7 +323,7 @@ public sealed class StockJobsTests
             Assert.Null(page.Error);
             Assert.Contains(page.Checks, c => !c.Matches);
             page.Save.Execute(null);
-            Assert.NotNull(page.Error);
+            Assert.StartsWith("أرصدة المخزون لا تطابق القيد الافتتاحي", page.Error);
 
             page.Lines.Single(l => l.ItemId == second).ValueText = "500";
             Assert.All(page.Checks, c => Assert.True(c.Matches));
