@@ -223,10 +223,13 @@ public sealed class StockJobsTests
             Assert.Null(page.Error);
             Assert.Equal(2, page.SelectedPending!.Lines);
             Assert.Equal(book, inv.QuantityAt(Book, Main));
+            var stock = s.Kernel.Mapping.Resolve("Inventory.Books");
+            var (value, difference) = (s.Kernel.Ledger.BalanceOf(stock), inv.AverageCost(item) - 2 * inv.AverageCost(Book));
             page.Approve.Execute(null);
             Assert.Null(page.Error);
             Assert.Empty(page.Pending);
             Assert.Equal((book - 2, 61m), (inv.QuantityAt(Book, Main), inv.QuantityAt(item, Main)));
+            Assert.Equal(s.Currency.Round(value + difference), s.Kernel.Ledger.BalanceOf(stock));
 
             page.Lines.Single(l => l.ItemId == item).CountedText = "50";
             page.SaveForApproval.Execute(null);
@@ -248,6 +251,8 @@ public sealed class StockJobsTests
         var before = s.Kernel.Inventory.QuantityAt(Book, Main);
         int Adjustments() => s.Kernel.Documents.All.Count(d => d.Type.Code == "ADJ" && d.Status == DocumentStatus.Posted);
         var adjustments = Adjustments();
+        var stock = s.Kernel.Mapping.Resolve("Inventory.Books");
+        var (value, cost) = (s.Kernel.Ledger.BalanceOf(stock), s.Kernel.Inventory.AverageCost(Book));
         var page = office.Open<WriteOffViewModel>("WriteOff");
         page.WarehouseCode = Main;
         page.QuantityText = "3";
@@ -262,6 +267,7 @@ public sealed class StockJobsTests
         Assert.Null(page.Error);
 
         Assert.Equal(before - 5, s.Kernel.Inventory.QuantityAt(Book, Main));
+        Assert.Equal(value - 5 * cost, s.Kernel.Ledger.BalanceOf(stock));
         Assert.Equal(adjustments + 2, Adjustments());
     }
 
