@@ -72,6 +72,7 @@ public sealed class ReceivablesJobsTests
         Assert.Equal(Display.Money(recent.Total, s.Currency.Decimals), mine.Single(r => r[3] == recent.Number)[5]);
         Assert.Equal(Texts.Format("Rep.Due.In", 7), mine.Single(r => r[3] == recent.Number)[1]);
         Assert.Equal(Texts.Format("Rep.Due.Late", 105), mine.Single(r => r[3] == old.Number)[1]);
+        Assert.Contains(cash.Rows, r => r[2] == Names.Party(s, "SUP-PRESS") && r[5] == "" && r[6] != "");
         cash.NumberText = "3";
         cash.Refresh.Execute(null);
         Assert.DoesNotContain(cash.Rows, r => r[3] == recent.Number);

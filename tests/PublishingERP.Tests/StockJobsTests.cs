@@ -343,6 +343,21 @@ public sealed class StockJobsTests
     }
 
     [Fact]
+    public void Opening_stock_is_refused_for_an_item_that_has_already_moved()
+    {
+        var (office, item) = Stocked();
+        using var _ = office;
+        var s = office.Session;
+        SessionCommands.Do(s, s.Vouchers.Opening, new JournalVoucher(s.Today, "افتتاح",
+            [new VoucherLine(s.Kernel.Mapping.Resolve("Inventory.Books"), 600m, 0m), new VoucherLine(s.Kernel.Mapping.Resolve("Equity.RetainedEarnings"), 0m, 600m)]));
+        var page = office.Open<OpeningStockViewModel>("OpeningStock");
+        (page.Lines[0].ItemId, page.Lines[0].QuantityText, page.Lines[0].ValueText) = (item, "40", "600");
+        page.Save.Execute(null);
+        Assert.Equal($"للصنف {item} حركات مخزنية؛ الرصيد الافتتاحي يسبق كل حركة.", page.Error);
+        Assert.Null(s.OpeningStock.Posted());
+    }
+
+    [Fact]
     public void The_stock_reports_show_the_movements_balances_value_slow_and_low_books_adjustments_and_transfers()
     {
         var (office, item) = Stocked();
