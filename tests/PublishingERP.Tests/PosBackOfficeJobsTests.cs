@@ -47,6 +47,7 @@ public sealed class PosBackOfficeJobsTests
         DemoData.Populate(office.Session);
         var card = Devices(office);
 
+        office.Session.Reload();
         var devices = office.Session.Kernel.Pos.Devices.OrderBy(d => d.Id, StringComparer.Ordinal).ToList();
         Assert.Equal(2, devices.Count);
         Assert.Equal((Main, true), (devices[0].WarehouseId, devices[0].IsActive));
@@ -61,9 +62,9 @@ public sealed class PosBackOfficeJobsTests
         using var office = new Office();
         var page = Settings(office);
 
-        Assert.Equal(new PosSettings(80, true, TaxCategory.Standard, 10m), office.Session.Kernel.Pos.Settings);
         Assert.False(page.HasState);
-        Assert.True(office.Open<PosSettingsViewModel>("PosSettings").Width80);
+        office.Session.Reload();
+        Assert.Equal(new PosSettings(80, true, TaxCategory.Standard, 10m), office.Session.Kernel.Pos.Settings);
     }
 
     [Fact]

@@ -95,8 +95,9 @@ public sealed class StockJobsTests
             Assert.Equal(StockItemKind.Other, s.Kernel.Inventory.FindItem(other)!.Kind);
             var saved = s.Kernel.Inventory.FindItem(title)!;
             Assert.Equal((StockItemKind.Book, 120m), (saved.Kind, saved.SalePrice));
-            Assert.Equal("https://covers.test/9789771234562.jpg", s.Kernel.Covers.Of(title)!.Url);
             Assert.Equal(card.CoverUrl, s.Kernel.Covers.Of(title)!.Url);
+            s.Reload();
+            Assert.Equal("https://covers.test/9789771234562.jpg", s.Kernel.Covers.Of(title)!.Url);
         }
         finally { Directory.Delete(folder, true); }
     }
