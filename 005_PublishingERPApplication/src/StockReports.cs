@@ -9,17 +9,8 @@ namespace PublishingERP.Application;
 // (SourceType "Document", SourceId the document's id).
 public static class StockReports
 {
-    /// <summary>The documents whose stock going out is a sale, as in TradeReports.</summary>
-    private static bool IsSale(string typeCode) => typeCode is "SINV" or "CSAL" or "POSI";
-
     /// <summary>The documents that adjust stock: a write-off (ADJ) and a count's settlement (STK).</summary>
     private static bool IsAdjustment(string typeCode) => typeCode is "ADJ" or "STK";
-
-    /// <summary>Posted, and inside the period; both bounds inclusive, a null bound open.</summary>
-    private static bool Within(Document d, DateOnly? from, DateOnly? to)
-        => d.Status == DocumentStatus.Posted
-            && (from is null || d.Date >= from)
-            && (to is null || d.Date <= to);
 
     /// <summary>The posted document a move came from, or null for any other source.</summary>
     private static Document? Source(DocumentService documents, StockMove m)
@@ -75,7 +66,7 @@ public static class StockReports
             onHand[m.ItemId] = onHand.GetValueOrDefault(m.ItemId) + m.QuantityIn - m.QuantityOut;
             if (m.QuantityIn > 0 && (!firstIn.TryGetValue(m.ItemId, out var first) || m.Date < first))
                 firstIn[m.ItemId] = m.Date;
-            if (m.QuantityOut > 0 && Source(documents, m) is { } d && IsSale(d.Type.Code)
+            if (m.QuantityOut > 0 && Source(documents, m) is { } d && TradeReports.IsSale(d)
                 && (!lastSale.TryGetValue(m.ItemId, out var last) || m.Date > last))
                 lastSale[m.ItemId] = m.Date;
         }
@@ -116,7 +107,7 @@ public static class StockReports
             var held = location is null && consigned(m.LocationId) ? away : own;
             held[m.ItemId] = held.GetValueOrDefault(m.ItemId) + m.QuantityIn - m.QuantityOut;
             if (m.QuantityOut > 0 && m.Date >= first && m.Date <= today
-                && Source(documents, m) is { } d && IsSale(d.Type.Code))
+                && Source(documents, m) is { } d && TradeReports.IsSale(d))
                 sold[m.ItemId] = sold.GetValueOrDefault(m.ItemId) + m.QuantityOut;
         }
 
@@ -143,7 +134,7 @@ public static class StockReports
         DateOnly? from, DateOnly? to)
     {
         var moves = MovesByDocument(inventory);
-        return documents.All.Where(d => Within(d, from, to) && IsAdjustment(d.Type.Code))
+        return documents.All.Where(d => TradeReports.Within(d, from, to) && IsAdjustment(d.Type.Code))
             .OrderBy(d => d.Date).ThenBy(d => d.Number, StringComparer.Ordinal)
             .SelectMany(d => (moves.GetValueOrDefault(d.Id) ?? []).Select(m => new StockAdjustmentRow(
                 d.Date, d.Number ?? "", d.Type.Code, d.Type.Name, m.ItemId, m.LocationId,
@@ -161,7 +152,7 @@ public static class StockReports
     {
         var moves = MovesByDocument(inventory);
         var rows = new List<StockTransferRow>();
-        foreach (var d in documents.All.Where(d => Within(d, from, to) && d.Type.Code == "TRN")
+        foreach (var d in documents.All.Where(d => TradeReports.Within(d, from, to) && d.Type.Code == "TRN")
                      .OrderBy(d => d.Date).ThenBy(d => d.Number, StringComparer.Ordinal))
         {
             var own = moves.GetValueOrDefault(d.Id) ?? [];
@@ -208,7 +199,7 @@ public static class StockReports
     /// </summary>
     public static IReadOnlyList<DistributorSalesRow> DistributorSales(DocumentService documents,
         Func<long, decimal> commission, DateOnly? from, DateOnly? to)
-        => documents.All.Where(d => Within(d, from, to) && d.Type.Code == "CSAL" && d.PartnerId is not null)
+        => documents.All.Where(d => TradeReports.Within(d, from, to) && d.Type.Code == "CSAL" && d.PartnerId is not null)
             .GroupBy(d => d.PartnerId, StringComparer.OrdinalIgnoreCase)
             .Select(g => new DistributorSalesRow(
                 g.Key,

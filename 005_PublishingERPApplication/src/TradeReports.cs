@@ -15,7 +15,7 @@ public static class TradeReports
     /// Only posted documents count. Both bounds are inclusive, and a null bound leaves that side
     /// open, so from = to selects a single day.
     /// </summary>
-    private static bool Within(Document d, DateOnly? from, DateOnly? to)
+    internal static bool Within(Document d, DateOnly? from, DateOnly? to)
         => d.Status == DocumentStatus.Posted
             && (from is null || d.Date >= from)
             && (to is null || d.Date <= to);
@@ -24,7 +24,7 @@ public static class TradeReports
     /// The sale types whose Net counts as sales. SRET is left out so the reports can add returns as
     /// a separate figure.
     /// </summary>
-    private static bool IsSale(Document d)
+    internal static bool IsSale(Document d)
     {
         // Type codes are matched exactly, so case matters.
         switch (d.Type.Code)
