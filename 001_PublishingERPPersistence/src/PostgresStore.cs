@@ -356,7 +356,7 @@ public sealed class PostgresStore : IDurableStore
         // to decide whether to rewrite lines.
         foreach (var r in changes.Revisions)
             WriteRevision(c, tx, r);
-        // Lines are replaced only when a Creation revision for that entry number is in this set.
+        // Lines are replaced only when an Edit revision for that entry number is in this set.
         // Otherwise only the header fields are updated.
         foreach (var e in changes.RevisedEntries)
             ReviseEntry(c, tx, e, changes.Revisions.Any(r =>
