@@ -108,7 +108,7 @@ public sealed class WarehouseOperations
             while (_inventory.FindLocation($"{FairLocationPrefix}{n:000}") is not null) n++;
             var location = locations.SaveLocation(new StockLocation($"{FairLocationPrefix}{n:000}", clean,
                 LocationKind.Own, null, null));
-            // The related document id is the new location, which is how the fair later reads back
+            // The document's location id is the new location, which is how the fair later reads back
             // its LocationId.
             var document = Documents.Create(FairType, start, _companyId, _branchId,
                 _currency ?? _inventory.ValuationCurrency, notes: clean,
