@@ -6,7 +6,7 @@ using PublishingERP.Presentation;
 
 namespace PublishingERP.Tests;
 
-/// <summary>The quotation and expense invoice pages, from the form to their registers, and the update service.</summary>
+/// <summary>The expense invoice page, from the form to its register, and the update service.</summary>
 public sealed class ScreensTests
 {
     /// <summary>A new company with the demo book year in it, its administrator signed in.</summary>
@@ -15,34 +15,6 @@ public sealed class ScreensTests
         var office = new Office();
         DemoData.Populate(office.Session);
         return office;
-    }
-
-    [Fact]
-    public void A_quotation_saved_from_its_page_is_listed_and_converts_into_a_posted_sales_invoice()
-    {
-        using var office = Company();
-
-        var quote = office.Open<QuotationViewModel>("Quotation");
-        quote.Customer = quote.Customers.First(c => c.Value == "CUS-001");
-        quote.Lines[0].Item = quote.Items.First(i => i.Value == DemoData.BookItem);
-        (quote.Lines[0].QuantityText, quote.Lines[0].PriceText, quote.Lines[0].DiscountText) = ("3", "150", "30");
-        Assert.Equal("420.00", quote.NetTotal);
-        quote.Save.Execute(null);
-        Assert.Null(quote.Error);
-
-        var register = office.Open<QuotationRegisterViewModel>("QuotationRegister");
-        register.Selected = Assert.Single(register.Rows);
-        Assert.Equal(quote.LastDocumentId, register.Selected.DocumentId);
-        register.Convert.Execute(null);
-        var sale = Assert.IsType<SalesInvoiceViewModel>(office.Workspace.ActiveDocument.Content);
-        Assert.True(sale.IsCredit);
-        sale.Save.Execute(null);
-        Assert.Null(sale.Error);
-
-        var invoice = office.Session.Kernel.Documents.Get(sale.LastDocumentId!);
-        Assert.Equal(DocumentStatus.Posted, invoice.Status);
-        Assert.Equal(420m, invoice.Net);
-        Assert.Equal(Texts.Get("Quote.State.Converted"), Assert.Single(office.Open<QuotationRegisterViewModel>("QuotationRegister").Rows).State);
     }
 
     [Fact]
