@@ -42,17 +42,14 @@ public class DesktopTests
     }
 
     [Fact]
-    public void Every_page_the_program_shows_has_a_template_unless_its_view_is_still_unwritten()
+    public void Every_page_the_program_shows_has_a_template()
     {
         var templates = Templates();
         var written = XamlFiles().Select(Path.GetFileNameWithoutExtension).ToHashSet();
-        var unwritten = Directory.EnumerateFiles(Path.Combine(Desktop, "src"), "*.xaml.cs")
-            .Select(f => Path.GetFileName(f)[..^".xaml.cs".Length]).Where(v => !written.Contains(v)).ToHashSet();
         // What the shell, the workspace, its dialogs and the till can show: the workspace and every page.
         var pages = Presentation.GetTypes().Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition
             && (t == typeof(WorkspaceViewModel) || t.IsSubclassOf(typeof(PageViewModel))));
         var missing = pages.Where(t => !templates.Any(m => m.ViewModel.IsAssignableFrom(t)))
-            .Where(t => !unwritten.Contains(t.Name.Replace("ViewModel", "View")))
             .Select(t => t.Name).ToList();
         Assert.True(missing.Count == 0, "No template for " + string.Join(", ", missing));
         // A template never points at a view whose XAML is not in the build.
