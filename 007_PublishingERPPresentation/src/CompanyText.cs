@@ -4,13 +4,8 @@ namespace PublishingERP.Presentation;
 public static class CompanyText
 {
     /// <summary>
-    /// Its English name in English when the profile has one, as the printed page does; otherwise
-    /// the name the company was set up with.
+    /// The name the printed page carries: its English name in English when the profile has one;
+    /// otherwise the name the company was set up with.
     /// </summary>
-    public static string Name(ErpSession s)
-    {
-        if (!Texts.IsRightToLeft && s.Kernel.Profile.EnglishName is { Length: > 0 } english)
-            return english.Trim();
-        return s.Kernel.CompanyName;
-    }
+    public static string Name(ErpSession s) => PrintBuilder.Company(s);
 }

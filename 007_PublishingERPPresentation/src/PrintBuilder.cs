@@ -231,7 +231,7 @@ public static class PrintBuilder
     }
 
     /// <summary>The company's name as the page prints it — its English name on a left-to-right page when it has one.</summary>
-    private static string Company(ErpSession s)
+    internal static string Company(ErpSession s)
     {
         if (!Texts.IsRightToLeft)
         {
