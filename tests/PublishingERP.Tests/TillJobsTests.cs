@@ -7,9 +7,13 @@ namespace PublishingERP.Tests;
 /// <summary>
 /// The point-of-sale till: a second shell with the "pos" face over the office's database, signed in, showing the
 /// terminal; the office sets up its receipt profile and a device on its own pages and reads the shifts back.
+/// The till switches the language, which is global, so the class joins the collection that runs alone.
 /// </summary>
-public sealed class TillJobsTests
+[Collection("AppRole")]
+public sealed class TillJobsTests : IDisposable
 {
+    public void Dispose() => Texts.SetLanguage(Texts.Arabic);
+
     private const string Book = DemoData.BookItem, Main = "WH-MAIN";
 
     /// <summary>
@@ -41,10 +45,10 @@ public sealed class TillJobsTests
     }
 
     /// <summary>The till as the desktop starts it with the pos face: over the office's database and a store of its own.</summary>
-    private static ShellViewModel Till(Office office, IPosStore store, List<PosPrintout> printed)
+    private static ShellViewModel Till(Office office, IPosStore store, List<PosPrintout> printed, UpdateService? updates = null)
     {
         var shell = new ShellViewModel(office.Db.Admin, office.Db.Name, new SystemClock(), Office.Options())
-            { Face = "pos", PosStore = store, PrintPosReceipt = printed.Add };
+            { Face = "pos", PosStore = store, PrintPosReceipt = printed.Add, Updates = updates };
         shell.Start();
         var login = Assert.IsType<LoginViewModel>(shell.Current);
         (login.UserId, login.Password) = ("admin", Office.Password);
@@ -146,5 +150,70 @@ public sealed class TillJobsTests
         var device = s.Kernel.Pos.FindDevice(deviceId)!;
         Assert.Equal(360m, s.Kernel.Ledger.BalanceOf(device.TreasuryAccount) - drawerBefore);
         Assert.Equal((books - 2, notebooks - 3), (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Inventory.QuantityAt(item, Main)));
+    }
+
+    [Fact]
+    public void The_till_comes_back_after_a_restart_with_its_shift_receipts_and_held_sale()
+    {
+        var (office, item, deviceId) = Shop();
+        using var _ = office;
+        var store = new MemoryPosStore();
+        var till = Assert.IsType<PosTerminalViewModel>(Till(office, store, []).Current);
+        till.SelectedDevice = deviceId;
+        till.ChooseDevice.Execute(null);
+        till.OpeningText = "-5";
+        till.OpenShift.Execute(null);
+        Assert.Equal(Texts.Get("Pos.Terminal.OpeningInvalid"), till.Error);
+        till.OpeningText = "200";
+        till.OpenShift.Execute(null);
+        till.PayCash.Execute(null);
+        Assert.Equal(Texts.Get("Pos.Terminal.EmptyCart"), till.Error);
+        Sell(till, Book);
+        till.PayCash.Execute(null);
+        till.ConfirmPay.Execute(null);
+        Sell(till, item, item);
+        till.HoldSale.Execute(null);
+
+        var printed = new List<PosPrintout>();
+        var again = Assert.IsType<PosTerminalViewModel>(Till(office, store, printed).Current);
+        Assert.NotSame(till, again);
+        Assert.True(again.IsSellStage);
+        Assert.Equal((till.Shift, 1, 1), (again.Shift, again.Receipts.Count, again.HeldCount));
+        again.ResumeSale.Execute(null);
+        again.PayCash.Execute(null);
+        again.ConfirmPay.Execute(null);
+        Assert.Equal($"{deviceId}-000002", again.Receipts[^1].Number);
+        Assert.Contains(printed.Single().Lines, l => l.Barcode && l.Text == $"{deviceId}-000002");
+    }
+
+    /// <summary>Serves a manifest announcing a newer build of the till.</summary>
+    private sealed class Site(string manifest) : IUpdateSource
+    {
+        public Uri ManifestUri { get; } = new("https://updates.example/latest.json");
+        public Task<string> ReadManifestAsync(CancellationToken ct) => Task.FromResult(manifest);
+        public Task DownloadAsync(Uri uri, Stream target, IProgress<long>? progress, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public void The_till_looks_for_its_own_update_and_switches_to_english_on_its_settings()
+    {
+        var (office, _, _) = Shop();
+        using var __ = office;
+        var manifest = """{"version":"2.1.0","file":"Setup-2.1.0.exe","sha256":"","size":1,"published":"2026-12-01","notes":["أسرع"],"faces":{"pos":{"file":"Pos-2.1.0.exe","sha256":"","size":1}}}""";
+        var shell = Till(office, new MemoryPosStore(), [],
+            new UpdateService(new Site(manifest), new Version(2, 0, 5), Path.GetTempPath(), "pos"));
+        var till = Assert.IsType<PosTerminalViewModel>(shell.Current);
+        var updates = till.Updates!;
+        SpinWait.SpinUntil(() => updates.HasUpdate, TimeSpan.FromSeconds(10));
+        Assert.Equal(Texts.Format("Update.Available", Display.Isolate("2.1.0"), Display.Date(new DateOnly(2026, 12, 1))), updates.Status);
+        Assert.Equal(["أسرع"], updates.Notes);
+
+        till.ShowSettings.Execute(null);
+        till.SwitchLanguage.Execute(null);
+        var english = Assert.IsType<PosTerminalViewModel>(shell.Current);
+        Assert.NotSame(till, english);
+        Assert.True(english.IsSettingsStage);
+        Assert.Equal((Texts.English, "English", "Arabic"), (Texts.Language, english.LanguageText, english.OtherLanguageText));
+        Assert.Equal("en", shell.Session!.Users.Find("admin")!.Language);
     }
 }
