@@ -45,13 +45,14 @@ public sealed class TillJobsTests : IDisposable
     }
 
     /// <summary>The till as the desktop starts it with the pos face: over the office's database and a store of its own.</summary>
-    private static ShellViewModel Till(Office office, IPosStore store, List<PosPrintout> printed, UpdateService? updates = null)
+    private static ShellViewModel Till(Office office, IPosStore store, List<PosPrintout> printed, UpdateService? updates = null,
+        string user = "admin", string password = Office.Password)
     {
         var shell = new ShellViewModel(office.Db.Admin, office.Db.Name, new SystemClock(), Office.Options())
             { Face = "pos", PosStore = store, PrintPosReceipt = printed.Add, Updates = updates };
         shell.Start();
         var login = Assert.IsType<LoginViewModel>(shell.Current);
-        (login.UserId, login.Password) = ("admin", Office.Password);
+        (login.UserId, login.Password) = (user, password);
         login.Submit.Execute(null);
         Assert.Null(login.Error);
         return shell;
@@ -184,6 +185,94 @@ public sealed class TillJobsTests : IDisposable
         again.ConfirmPay.Execute(null);
         Assert.Equal($"{deviceId}-000002", again.Receipts[^1].Number);
         Assert.Contains(printed.Single().Lines, l => l.Barcode && l.Text == $"{deviceId}-000002");
+        again.StartClose.Execute(null);
+        again.CountedText = "430";
+        again.CloseShift.Execute(null);
+        Assert.Equal((null, true), (again.Error, again.IsOpenStage));
+    }
+
+    [Fact]
+    public void A_sale_of_a_closed_shift_comes_back_through_the_books_on_the_next_shift()
+    {
+        var (office, _, deviceId) = Shop();
+        using var _ = office;
+        var till = Assert.IsType<PosTerminalViewModel>(Till(office, new MemoryPosStore(), []).Current);
+        till.SelectedDevice = deviceId;
+        till.ChooseDevice.Execute(null);
+        till.OpenShift.Execute(null);
+        Sell(till, Book, Book);
+        till.PayCash.Execute(null);
+        till.ConfirmPay.Execute(null);
+        var sale = till.Receipts[^1];
+        till.StartClose.Execute(null);
+        till.CountedText = "300";
+        till.CloseShift.Execute(null);
+        till.OpenShift.Execute(null);
+        var s = office.Session;
+        s.Reload();
+        var (books, drawer) = (s.Kernel.Inventory.QuantityAt(Book, Main), s.Kernel.Ledger.BalanceOf(s.Kernel.Pos.FindDevice(deviceId)!.TreasuryAccount));
+
+        till.StartReturn.Execute(null);
+        till.ReturnNumber = sale.Number;
+        till.FindReturn.Execute(null);
+        Assert.Equal(Texts.Format("Pos.Return.AfterClose", Display.Isolate(sale.Number),
+            sale.AtUtc.ToLocalTime().ToString("yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)), till.ReturnInfo);
+        till.ReturnLines.Single().QuantityText = "1";
+        till.ConfirmReturn.Execute(null);
+        Assert.Equal(Texts.Format("Pos.Terminal.Returned", Display.Isolate($"{deviceId}-000002"), Display.Money(150m, 2)), till.Info);
+        s.Reload();
+        Assert.Equal((books + 1, drawer - 150), (s.Kernel.Inventory.QuantityAt(Book, Main),
+            s.Kernel.Ledger.BalanceOf(s.Kernel.Pos.FindDevice(deviceId)!.TreasuryAccount)));
+        till.StartReturn.Execute(null);
+        till.ReturnNumber = sale.Number;
+        till.FindReturn.Execute(null);
+        Assert.Equal(1m, till.ReturnLines.Single().Left);
+    }
+
+    [Fact]
+    public void Only_a_cashier_signs_in_to_the_till_and_gives_no_more_discount_than_the_limit()
+    {
+        var (office, item, deviceId) = Shop();
+        using var _ = office;
+        var settings = office.Open<PosSettingsViewModel>("PosSettings");
+        settings.DiscountLimitText = "5";
+        settings.Save.Execute(null);
+        var users = office.Open<UsersViewModel>("Users");
+        foreach (var (id, pos) in new[] { ("nour", true), ("omar", false) })
+        {
+            users.New.Execute(null);
+            (users.UserId, users.DisplayName, users.Password, users.PasswordConfirm) = (id, id, "Till#2026pass", "Till#2026pass");
+            users.Options.Single(o => o.Value == Permission.UsePos).IsChecked = pos;
+            users.Options.Single(o => o.Value == Permission.Sales).IsChecked = true;
+            users.Save.Execute(null);
+            Assert.Null(users.Error);
+        }
+
+        var refused = new ShellViewModel(office.Db.Admin, office.Db.Name, new SystemClock(), Office.Options()) { Face = "pos" };
+        refused.Start();
+        var login = Assert.IsType<LoginViewModel>(refused.Current);
+        (login.UserId, login.Password) = ("omar", "Till#2026pass");
+        login.Submit.Execute(null);
+        Assert.Equal(Texts.Get("Pos.NotCashier"), login.Error);
+
+        var till = Assert.IsType<PosTerminalViewModel>(Till(office, new MemoryPosStore(), [], null, "nour", "Till#2026pass").Current);
+        Assert.False(till.CanChangeDevice);
+        till.SelectedDevice = deviceId;
+        till.ChooseDevice.Execute(null);
+        till.OpenShift.Execute(null);
+        Sell(till, item, item);
+        var line = Assert.Single(till.Cart);
+        line.PercentText = "10";
+        line.SetDiscount.Execute(null);
+        Assert.Equal(Texts.Format("Pos.Terminal.DiscountLimit", "5"), till.Error);
+        line.PercentText = "5";
+        line.SetDiscount.Execute(null);
+        Assert.Equal(76m, till.Total);
+        till.PayCash.Execute(null);
+        till.CardPartText = "90";
+        till.ConfirmPay.Execute(null);
+        Assert.Equal(Texts.Get("Pos.Terminal.CardPartInvalid"), till.Error);
+        Assert.Empty(till.Receipts);
     }
 
     /// <summary>Serves a manifest announcing a newer build of the till.</summary>
