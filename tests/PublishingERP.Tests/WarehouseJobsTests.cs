@@ -21,11 +21,15 @@ public sealed class WarehouseJobsTests : IDisposable
     {
         DemoData.Populate(_office.Session);
         _print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
-        // A second book with 200 copies at the main warehouse, so every job has more than one item.
+        // A second book with 200 copies bought into the main warehouse, so every job has more than one item,
+        // and a purchase order of both books waiting at the store.
         var s = _office.Session;
         s.Transaction.Run("Cards", () => s.MasterData.SaveItem(new StockItem(Second, "ديوان النثر", StockItemKind.Book,
             SalePrice: 90m, Isbn: "978-977-000-002-1")));
-        s.Do(s.PurchaseOrders.OrderPurchase, new PurchaseOrder(s.Today, "SUP-PRESS", [new PurchaseOrderLine(Second, 200m, 40m)]));
+        s.Do(s.Purchases.Buy, new PurchaseInvoice(s.Today, PurchasePayment.Credit, "SUP-PRESS", "WH-MAIN",
+            [new PurchaseLine(Second, 200m, 40m)]));
+        s.Do(s.PurchaseOrders.OrderPurchase, new PurchaseOrder(s.Today, "SUP-PRESS",
+            [new PurchaseOrderLine(DemoData.BookItem, 10m, 60m), new PurchaseOrderLine(Second, 5m, 40m)]));
     }
 
     public void Dispose()
@@ -98,5 +102,104 @@ public sealed class WarehouseJobsTests : IDisposable
         home.Work[1].Open.Execute(null);
         var issues = Assert.IsType<WhPendingIssuesViewModel>(store.ActiveDocument?.Content);
         Assert.Single(issues.Rows);
+    }
+
+    [Fact]
+    public void A_purchase_order_is_counted_by_scanning_and_the_count_reaches_the_office_with_its_differences()
+    {
+        var shell = Store();
+        var store = SignedIn(shell);
+        var pending = Open<WhPendingReceiptsViewModel>(store, "WhPendingReceipts");
+        pending.Selected = Assert.Single(pending.Rows);
+        Assert.Equal("2", pending.Selected.Items);
+        pending.CountSelected.Execute(null);
+        var count = Assert.IsType<WhReceiveCountViewModel>(store.ActiveDocument?.Content);
+        Assert.Equal(2, count.Lines.Count);
+        count.LocationId = "WH-MAIN";
+
+        foreach (var code in new[] { "978-977-000-001-4", "978-977-000-001-4", DemoData.BookItem })
+        {
+            count.ScanText = code;
+            count.Scan.Execute(null);
+        }
+        count.ScanText = "RM-PAPER-70";
+        count.Scan.Execute(null);
+        Assert.Equal(Texts.Format("WhRcv.NotOnOrder", Display.Isolate("RM-PAPER-70")), count.Error);
+        var second = count.Lines.Single(l => l.ItemId == Second);
+        (second.SoundText, second.DamagedText) = ("4", "1");
+        Assert.Equal("3", count.Lines.Single(l => l.ItemId == DemoData.BookItem).SoundText);
+        count.Confirm.Execute(null);
+        Assert.Null(count.Error);
+        count.PrintLast.Execute(null);
+        Assert.Null(count.Error);
+        Assert.Contains(Assert.Single(shell.Session!.Warehouse.Counts()).Number!, PdfText(count.LastPrinted));
+
+        var log = Open<WhReceiptLogViewModel>(store, "WhReceiptLog");
+        Assert.Single(log.Rows);
+        // The book came 7 short, the second book one damaged.
+        var diffs = Open<WhReceiptDiffsViewModel>(store, "WhReceiptDiffs");
+        Assert.Equal(2, diffs.Rows.Count);
+        Assert.Empty(Open<WhPendingReceiptsViewModel>(store, "WhPendingReceipts").Rows);
+
+        _office.Session.Reload();
+        var office = _office.Open<ReceiptCountsViewModel>("ReceiptCounts");
+        var row = Assert.Single(office.Rows);
+        Assert.Equal("7", row.Sound);
+        Assert.Equal("1", row.Damaged);
+    }
+
+    [Fact]
+    public void A_credit_sale_is_picked_by_scanning_cancelled_picked_again_and_delivered_with_its_papers_printed()
+    {
+        var s = _office.Session;
+        var (sale, _, _) = s.Do(s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", "WH-MAIN",
+            [new SalesLine(DemoData.BookItem, 2m, 150m), new SalesLine(Second, 1m, 90m)]));
+        var shell = Store();
+        var store = SignedIn(shell);
+        var issues = Open<WhPendingIssuesViewModel>(store, "WhPendingIssues");
+        Assert.Equal(2, issues.Rows.Count);
+
+        void Pick()
+        {
+            issues.Selected = issues.Rows.Single(r => r.SourceId == sale.Id);
+            issues.PickSelected.Execute(null);
+            var pick = Assert.IsType<WhPickViewModel>(store.ActiveDocument?.Content);
+            Assert.Equal(2, pick.Lines.Count);
+            foreach (var code in new[] { "978-977-000-001-4", DemoData.BookItem, "978-977-000-002-1" })
+            {
+                pick.ScanText = code;
+                pick.Scan.Execute(null);
+            }
+            pick.ParcelsText = "2";
+            pick.Confirm.Execute(null);
+            Assert.Null(pick.Error);
+            issues.Refresh.Execute(null);
+            issues.Selected = issues.Rows.Single(r => r.SourceId == sale.Id);
+            Assert.True(issues.Selected.IsPrepared);
+        }
+
+        issues.Deliver.Execute(null);
+        Assert.Equal(Texts.Get("WhIssue.ChoosePrepared"), issues.Error);
+        Pick();
+        issues.PrintPickList.Execute(null);
+        Assert.Null(issues.Error);
+        Assert.Contains(sale.Number!, PdfText(issues.LastPrinted));
+        issues.CancelPrepared.Execute(null);
+        Assert.Equal(Texts.Get("WhIssue.CancelledPrep"), issues.Info);
+        Assert.False(issues.Rows.Single(r => r.SourceId == sale.Id).IsPrepared);
+
+        Pick();
+        issues.Deliver.Execute(null);
+        Assert.Null(issues.Error);
+        Assert.DoesNotContain(issues.Rows, r => r.SourceId == sale.Id);
+        var note = Assert.Single(shell.Session!.Warehouse.Issued());
+        Assert.Contains(note.Number!, PdfText(issues.LastPrinted));
+
+        var notes = Open<WhIssueNotesViewModel>(store, "WhIssueNote");
+        notes.Selected = Assert.Single(notes.Rows);
+        notes.PrintNote.Execute(null);
+        Assert.Null(notes.Error);
+        Assert.Single(Open<WhIssueLogViewModel>(store, "WhIssueLog").Rows);
+        Assert.Single(Open<WhUndeliveredViewModel>(store, "WhUndelivered").Rows);
     }
 }
