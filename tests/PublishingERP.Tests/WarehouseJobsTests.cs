@@ -202,4 +202,81 @@ public sealed class WarehouseJobsTests : IDisposable
         Assert.Single(Open<WhIssueLogViewModel>(store, "WhIssueLog").Rows);
         Assert.Single(Open<WhUndeliveredViewModel>(store, "WhUndelivered").Rows);
     }
+
+    [Fact]
+    public void A_transfer_is_dispatched_in_two_steps_shown_in_transit_received_and_kept_in_the_register()
+    {
+        var shell = Store();
+        var store = SignedIn(shell);
+        var transfer = Open<StockTransferViewModel>(store, "Transfer");
+        (transfer.TwoStep, transfer.FromCode, transfer.ToCode) = (true, "WH-MAIN", DemoData.BranchWarehouse);
+        (transfer.Lines[0].ItemId, transfer.Lines[0].QuantityText) = (DemoData.BookItem, "10");
+        var line = transfer.Add();
+        (line.ItemId, line.QuantityText) = (Second, "500");
+        transfer.Save.Execute(null);
+        Assert.Contains("200", transfer.Error);
+        line.QuantityText = "5";
+        transfer.Save.Execute(null);
+        Assert.Null(transfer.Error);
+        var inventory = shell.Session!.Kernel.Inventory;
+        Assert.Equal(0m, inventory.QuantityAt(Second, DemoData.BranchWarehouse));
+
+        Assert.Single(Open<WhInTransitViewModel>(store, "WhInTransit").Rows);
+        var receive = Open<WhReceiveTransferViewModel>(store, "WhReceiveTransfer");
+        receive.Receive.Execute(null);
+        Assert.Equal(Texts.Get("Print.ChooseRow"), receive.Error);
+        receive.Selected = Assert.Single(receive.Rows);
+        Assert.Equal("15", receive.Selected.Copies);
+        receive.Receive.Execute(null);
+        Assert.Null(receive.Error);
+        Assert.Empty(receive.Rows);
+        Assert.Equal(50m, inventory.QuantityAt(DemoData.BookItem, DemoData.BranchWarehouse));
+        Assert.Equal(5m, inventory.QuantityAt(Second, DemoData.BranchWarehouse));
+        Assert.Empty(Open<WhInTransitViewModel>(store, "WhInTransit").Rows);
+
+        // The sample year's transfer, and both books out to transit and in from it.
+        var register = Open<WhTransfersViewModel>(store, "WhTransfers");
+        (register.FromText, register.ToText) = ("", "");
+        Assert.Equal(5, register.Rows.Count);
+    }
+
+    [Fact]
+    public void A_book_fair_is_opened_from_scans_sells_at_the_office_and_is_closed_and_matched()
+    {
+        var shell = Store();
+        var store = SignedIn(shell);
+        var fair = Open<WhFairViewModel>(store, "WhFair");
+        fair.LocationId = "WH-MAIN";
+        fair.FairName = "معرض القاهرة";
+        fair.Open.Execute(null);
+        Assert.Equal(Texts.Get("WhLabels.Empty"), fair.Error);
+        foreach (var code in new[] { "978-977-000-001-4", DemoData.BookItem, "978-977-000-001-4", Second })
+        {
+            fair.AddText = code;
+            fair.AddScanned.Execute(null);
+        }
+        Assert.Equal(["3", "1"], fair.Lines.Select(l => l.QuantityText));
+        fair.Open.Execute(null);
+        Assert.Null(fair.Error);
+        var opened = Assert.Single(fair.Fairs);
+        Assert.True(opened.IsOpen);
+
+        var s = _office.Session;
+        s.Reload();
+        var place = s.Kernel.Documents.Find(opened.FairId)!.LocationId!;
+        s.Do(s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Cash, "CUS-001", place, [new SalesLine(DemoData.BookItem, 2m, 150m)]));
+        shell.Session!.Reload();
+
+        fair = Open<WhFairViewModel>(store, "WhFair");
+        fair.Selected = Assert.Single(fair.Fairs);
+        fair.ReturnToId = "WH-MAIN";
+        fair.Close.Execute(null);
+        Assert.Null(fair.Error);
+        Assert.False(Assert.Single(fair.Fairs).IsOpen);
+
+        var match = Open<WhFairMatchViewModel>(store, "WhFairMatch");
+        Assert.Equal(2, match.Rows.Count);
+        // Supplied 3, sold 2, the one left back to the store.
+        Assert.Equal(["3", "2", "1"], match.Rows.Single(r => r[0] == DemoData.BookItem)[2..5]);
+    }
 }
