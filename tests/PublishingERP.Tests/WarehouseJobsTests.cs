@@ -279,4 +279,100 @@ public sealed class WarehouseJobsTests : IDisposable
         // Supplied 3, sold 2, the one left back to the store.
         Assert.Equal(["3", "2", "1"], match.Rows.Single(r => r[0] == DemoData.BookItem)[2..5]);
     }
+
+    [Fact]
+    public void A_blind_stocktake_and_a_cycle_count_are_saved_for_approval_and_kept_in_the_count_log()
+    {
+        var store = SignedIn(Store());
+        var stocktake = Open<StocktakeViewModel>(store, "WhStocktake");
+        stocktake.LocationId = "WH-MAIN";
+        Assert.False(stocktake.CanApprove);
+        stocktake.SaveForApproval.Execute(null);
+        Assert.Equal(Texts.Get("Stocktake.NothingCounted"), stocktake.Error);
+        var book = stocktake.Lines.Single(l => l.ItemId == DemoData.BookItem);
+        // Blind: the book quantity is not shown to the counter.
+        Assert.Equal("", book.BookText);
+        book.CountedText = "570";
+        stocktake.Lines.Single(l => l.ItemId == Second).CountedText = "199";
+        stocktake.SaveForApproval.Execute(null);
+        Assert.Null(stocktake.Error);
+        Assert.Equal(2, Assert.Single(stocktake.Pending).Lines);
+        stocktake.Print.Execute(null);
+        Assert.Null(stocktake.Error);
+        Assert.DoesNotContain("575", PdfText(stocktake.LastPrinted));
+
+        var cycle = Open<StocktakeViewModel>(store, "WhCycleCount");
+        Assert.True(cycle.IsCycle);
+        cycle.LocationId = DemoData.BranchWarehouse;
+        cycle.Lines.Single(l => l.ItemId == DemoData.BookItem).CountedText = "38";
+        cycle.SaveForApproval.Execute(null);
+        Assert.Null(cycle.Error);
+        cycle.SelectedPending = cycle.Pending.Single(p => p.Location == Names.Location(_office.Session, DemoData.BranchWarehouse));
+        cycle.CancelDraft.Execute(null);
+        Assert.Equal(Texts.Get("Stocktake.Cancelled"), cycle.Info);
+
+        var log = Open<WhCountLogViewModel>(store, "WhCountLog");
+        Assert.Equal(2, log.Rows.Count);
+    }
+
+    [Fact]
+    public void A_write_off_request_is_scanned_submitted_and_posted_by_the_office()
+    {
+        var shell = Store();
+        var store = SignedIn(shell);
+        var request = Open<WhWriteOffRequestViewModel>(store, "WhWriteOffRequest");
+        request.LocationId = "WH-MAIN";
+        request.Submit.Execute(null);
+        Assert.Equal(Texts.Get("WhLabels.Empty"), request.Error);
+        foreach (var code in new[] { "978-977-000-001-4", "978-977-000-001-4", Second })
+        {
+            request.AddText = code;
+            request.AddScanned.Execute(null);
+        }
+        request.Reason = "تلف بالرطوبة";
+        request.Submit.Execute(null);
+        Assert.Equal(Texts.Get("WhWor.Submitted"), request.Info);
+        Assert.Equal("3", Assert.Single(request.Pending).Copies);
+
+        _office.Session.Reload();
+        var office = _office.Open<WriteOffRequestsViewModel>("WriteOffRequests");
+        office.Selected = Assert.Single(office.Rows);
+        office.PostSelected.Execute(null);
+        Assert.Null(office.Error);
+        Assert.Empty(office.Rows);
+        Assert.Equal(573m, _office.Session.Kernel.Inventory.QuantityAt(DemoData.BookItem, "WH-MAIN"));
+        Assert.Equal(199m, _office.Session.Kernel.Inventory.QuantityAt(Second, "WH-MAIN"));
+    }
+
+    [Fact]
+    public void Returns_are_inspected_whole_with_the_damaged_copies_set_apart_and_kept_in_the_return_log()
+    {
+        var s = _office.Session;
+        var (sale, _, _) = s.Do(s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", "WH-MAIN",
+            [new SalesLine(DemoData.BookItem, 4m, 150m), new SalesLine(Second, 3m, 90m)]));
+        s.Do(s.Sales.Return, new SalesReturn(s.Today, sale.Id, [new SalesReturnLine(DemoData.BookItem, 2m), new SalesReturnLine(Second, 3m)]),
+            s.Kernel.Ledger);
+        var shell = Store();
+        var store = SignedIn(shell);
+        var pending = Open<WhPendingReturnsViewModel>(store, "WhPendingReturns");
+        Assert.Equal(2, pending.Rows.Count);
+        pending.InspectSelected.Execute(null);
+        Assert.Equal(Texts.Get("Print.ChooseRow"), pending.Error);
+        pending.Selected = pending.Rows.Single(r => r.Copies == "5");
+        pending.InspectSelected.Execute(null);
+        var inspect = Assert.IsType<WhInspectViewModel>(store.ActiveDocument?.Content);
+        Assert.Equal(2, inspect.Lines.Count);
+        var second = inspect.Lines.Single(l => l.ItemId == Second);
+        second.SoundText = "2";
+        inspect.Confirm.Execute(null);
+        Assert.NotNull(inspect.Error);
+        second.DamagedText = "1";
+        inspect.Confirm.Execute(null);
+        Assert.Null(inspect.Error);
+        var inventory = shell.Session!.Kernel.Inventory;
+        Assert.Equal(1m, inventory.QuantityAt(Second, WarehouseOperations.DamagedLocationId));
+
+        Assert.Single(Open<WhPendingReturnsViewModel>(store, "WhPendingReturns").Rows);
+        Assert.Single(Open<WhReturnLogViewModel>(store, "WhReturnLog").Rows);
+    }
 }
