@@ -375,4 +375,69 @@ public sealed class WarehouseJobsTests : IDisposable
         Assert.Single(Open<WhPendingReturnsViewModel>(store, "WhPendingReturns").Rows);
         Assert.Single(Open<WhReturnLogViewModel>(store, "WhReturnLog").Rows);
     }
+
+    [Fact]
+    public void Bins_and_cartons_are_saved_and_shelf_and_carton_labels_print()
+    {
+        var shell = Store();
+        var store = SignedIn(shell);
+        var bins = Open<WhBinsViewModel>(store, "WhBins");
+        bins.LocationId = "WH-MAIN";
+        bins.Save.Execute(null);
+        Assert.Equal(Texts.Get("WhBins.NothingChanged"), bins.Error);
+        bins.Lines.Single(l => l.ItemId == DemoData.BookItem).BinText = "A-01";
+        bins.Lines.Single(l => l.ItemId == Second).BinText = "A-02";
+        bins.Save.Execute(null);
+        Assert.Equal(Texts.Format("WhBins.Saved", 2), bins.Info);
+        Assert.Equal("A-02", shell.Session!.Kernel.Inventory.BinOf(Second, "WH-MAIN"));
+        bins.PrintLabels.Execute(null);
+        Assert.Null(bins.Error);
+        var shelf = PdfText(bins.LastPrinted);
+        Assert.Contains("A-02", shelf);
+        Assert.Contains("9789770000014", shelf);
+
+        var cartons = Open<WhCartonsViewModel>(store, "WhCartons");
+        var carton = cartons.Lines.Single(l => l.ItemId == Second);
+        carton.CartonText = "x";
+        cartons.Save.Execute(null);
+        Assert.Equal(Texts.Format("WhCartons.Invalid", Second), cartons.Error);
+        carton.CartonText = "50";
+        cartons.Lines.Single(l => l.ItemId == DemoData.BookItem).CartonText = "25";
+        cartons.Save.Execute(null);
+        Assert.Null(cartons.Error);
+        Assert.Equal(50, shell.Session.Kernel.Inventory.FindItem(Second)!.CartonQuantity);
+
+        var labels = Open<WhLabelsViewModel>(store, "WhLabels");
+        labels.LocationId = "WH-MAIN";
+        labels.AddText = "لا يوجد";
+        labels.AddScanned.Execute(null);
+        Assert.Equal(Texts.Format("WhLabels.NotFound", Display.Isolate("لا يوجد")), labels.Error);
+        foreach (var code in new[] { "978-977-000-001-4", "978-977-000-001-4", Second })
+        {
+            labels.AddText = code;
+            labels.AddScanned.Execute(null);
+        }
+        Assert.Equal(["2", "1"], labels.Lines.Select(l => l.CountText));
+        labels.Kind = LabelKind.Carton;
+        labels.Print.Execute(null);
+        Assert.Null(labels.Error);
+        Assert.Contains("9789770000021", PdfText(labels.LastPrinted));
+    }
+
+    [Fact]
+    public void A_scanned_isbn_or_code_in_the_search_box_opens_the_item_balances_at_every_warehouse()
+    {
+        var store = SignedIn(Store());
+        store.SearchText = "978-977-000-001-4";
+        store.RunFirstResult.Execute(null);
+        var balances = Assert.IsType<WhBalancesViewModel>(store.ActiveDocument?.Content);
+        // The main warehouse, the branch and the distributor's consignment.
+        Assert.Equal(3, balances.Rows.Count);
+        Assert.All(balances.Rows, r => Assert.Equal(DemoData.BookItem, r[0]));
+
+        store.SearchText = Second;
+        store.RunFirstResult.Execute(null);
+        balances = Assert.IsType<WhBalancesViewModel>(store.ActiveDocument?.Content);
+        Assert.Equal("200", Assert.Single(balances.Rows)[5]);
+    }
 }
