@@ -440,4 +440,60 @@ public sealed class WarehouseJobsTests : IDisposable
         balances = Assert.IsType<WhBalancesViewModel>(store.ActiveDocument?.Content);
         Assert.Equal("200", Assert.Single(balances.Rows)[5]);
     }
+
+    [Fact]
+    public void A_keeper_of_one_warehouse_sees_only_its_paper_and_cannot_pick_another_warehouse_s_sale()
+    {
+        var s = _office.Session;
+        var (sale, _, _) = s.Do(s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", "WH-MAIN",
+            [new SalesLine(DemoData.BookItem, 1m, 150m), new SalesLine(Second, 1m, 90m)]));
+        AddUser("branch", "Role.Preset.Warehouse", DemoData.BranchWarehouse);
+        var store = SignedIn(Store(), "branch");
+        var home = Assert.IsType<WarehouseHomeViewModel>(store.ActiveDocument?.Content);
+        Assert.Equal(["1", "0", "0", "0", "0"], home.Work.Select(w => w.Value));
+        Assert.Empty(Open<WhPendingIssuesViewModel>(store, "WhPendingIssues").Rows);
+
+        store.Open("WhPick", "whpick:" + sale.Id);
+        var pick = Assert.IsType<WhPickViewModel>(store.ActiveDocument?.Content);
+        foreach (var line in pick.Lines) line.PickedText = line.RequiredText;
+        pick.Confirm.Execute(null);
+        Assert.Contains("مقيَّد بالمخزن " + DemoData.BranchWarehouse, pick.Error);
+        Assert.Null(s.Warehouse.IssueOf(sale));
+    }
+
+    [Fact]
+    public void A_pick_must_match_the_whole_document_and_an_order_takes_no_second_count_before_the_first_is_posted()
+    {
+        var s = _office.Session;
+        var (sale, _, _) = s.Do(s.Sales.Sell, new SalesInvoice(s.Today, SalePayment.Credit, "CUS-001", "WH-MAIN",
+            [new SalesLine(DemoData.BookItem, 2m, 150m), new SalesLine(Second, 1m, 90m)]));
+        var shell = Store();
+        var store = SignedIn(shell);
+        store.Open("WhPick", "whpick:" + sale.Id);
+        var pick = Assert.IsType<WhPickViewModel>(store.ActiveDocument?.Content);
+        pick.ScanText = DemoData.BookItem;
+        pick.Scan.Execute(null);
+        pick.ScanText = Second;
+        pick.Scan.Execute(null);
+        pick.Confirm.Execute(null);
+        Assert.Contains("التجهيز يطابق المستند كاملًا", pick.Error);
+        pick.ParcelsText = "0";
+        pick.Lines.Single(l => l.ItemId == DemoData.BookItem).PickedText = "2";
+        pick.Confirm.Execute(null);
+        Assert.Equal("عدد الطرود من 1 إلى 10000.", pick.Error);
+        Assert.Null(shell.Session!.Warehouse.IssueOf(sale));
+
+        var order = Assert.Single(shell.Session.Warehouse.PendingReceipts()).Order;
+        for (var round = 0; round < 2; round++)
+        {
+            store.Open("WhReceiveCount", "whreceivecount:" + order.Id);
+            var count = Assert.IsType<WhReceiveCountViewModel>(store.ActiveDocument?.Content);
+            count.LocationId = "WH-MAIN";
+            count.Lines[0].SoundText = "1";
+            count.Confirm.Execute(null);
+            if (round == 0) Assert.Null(count.Error);
+            else Assert.Contains("لم يُرحَّل استلامه بعد", count.Error);
+        }
+        Assert.Single(shell.Session.Warehouse.Counts());
+    }
 }
