@@ -146,6 +146,14 @@ public sealed class WarehouseJobsTests : IDisposable
         var row = Assert.Single(office.Rows);
         Assert.Equal("7", row.Sound);
         Assert.Equal("1", row.Damaged);
+        // The office posts the count as the supplier's invoice: the counted sound copies come in.
+        office.Selected = row;
+        office.PostSelected.Execute(null);
+        var invoice = Assert.IsType<PurchaseInvoiceViewModel>(_office.Workspace.ActiveDocument?.Content);
+        Assert.Equal(["3", "4"], invoice.Lines.Select(l => l.QuantityText));
+        invoice.Save.Execute(null);
+        Assert.Null(invoice.Error);
+        Assert.Equal(204m, _office.Session.Kernel.Inventory.QuantityAt(Second, "WH-MAIN"));
     }
 
     [Fact]
