@@ -568,9 +568,9 @@ public sealed class WorkspaceViewModel : ObservableObject
     public string PendingRequestsText => Texts.Format("Bell.EntryRequests", _pendingRequests);
 
     /// <summary>Recounted after each change rather than watched on the queue itself; only an
-    /// administrator is shown a count.</summary>
+    /// administrator is shown a count, and not in the warehouse face, whose catalog has no requests page.</summary>
     public void RefreshPending() =>
-        PendingRequests = User.IsAdmin ? _session.Kernel.EntryRequests.Pending.Count : 0;
+        PendingRequests = User.IsAdmin && !IsWarehouse ? _session.Kernel.EntryRequests.Pending.Count : 0;
 
     public RelayCommand OpenRequests => _openRequests ??= new RelayCommand(() => Open("EntryRequests"));
 

@@ -470,6 +470,22 @@ public sealed class WarehouseJobsTests : IDisposable
     }
 
     [Fact]
+    public void The_warehouse_face_rings_no_bell_for_the_office_s_entry_requests()
+    {
+        AddUser("accountant", "Role.Preset.Accountant");
+        var clerk = new ShellViewModel(_office.Db.Admin, _office.Db.Name, new SystemClock(), Office.Options());
+        SignedIn(clerk, "accountant");
+        var s = clerk.Session!;
+        s.Do(s.Vouchers.RequestCancelEntry, s.Kernel.Ledger.Entries.Last(e => e.Description == "مقاصة عمولة الموزع مع ذمته").Number, "قيد مكرر");
+
+        var shell = Store();
+        var store = SignedIn(shell);
+        Assert.Single(shell.Session!.Kernel.EntryRequests.Pending);
+        // Its catalog has no requests page for the bell to open.
+        Assert.False(store.HasPendingRequests);
+    }
+
+    [Fact]
     public void A_pick_must_match_the_whole_document_and_an_order_takes_no_second_count_before_the_first_is_posted()
     {
         var s = _office.Session;
