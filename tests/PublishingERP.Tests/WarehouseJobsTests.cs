@@ -321,6 +321,15 @@ public sealed class WarehouseJobsTests : IDisposable
 
         var log = Open<WhCountLogViewModel>(store, "WhCountLog");
         Assert.Equal(2, log.Rows.Count);
+
+        // The office approves the blind count, and the book stock takes the counted figures.
+        _office.Session.Reload();
+        var office = _office.Open<StocktakeViewModel>("Stocktake");
+        office.SelectedPending = Assert.Single(office.Pending);
+        office.Approve.Execute(null);
+        Assert.Null(office.Error);
+        Assert.Equal(570m, _office.Session.Kernel.Inventory.QuantityAt(DemoData.BookItem, "WH-MAIN"));
+        Assert.Equal(199m, _office.Session.Kernel.Inventory.QuantityAt(Second, "WH-MAIN"));
     }
 
     [Fact]
