@@ -29,12 +29,20 @@ public sealed class CloudServer : IDisposable
             throw new ArgumentException("The stand-in listens on loopback only: " + settings.Address);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls(settings.Address);
+        // Scheme, host and port only: the rest could name further addresses (UseUrls splits on ';').
+        builder.WebHost.UseUrls(address.GetLeftPart(UriPartial.Authority));
         var app = builder.Build();
         var state = new CloudState(settings, clock ?? new SystemClock());
         CloudEndpoints.Map(app, state);
         LicenseEndpoints.Map(app);
         app.StartAsync().GetAwaiter().GetResult();
+        // Kestrel also takes endpoints from its own settings (environment, appsettings.json): any that is not loopback stops it.
+        if (app.Urls.FirstOrDefault(u => !(Uri.TryCreate(u, UriKind.Absolute, out var bound) && bound.IsLoopback)) is { } open)
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+            ((IDisposable)app).Dispose();
+            throw new ArgumentException("The stand-in listens on loopback only: " + open);
+        }
         return new CloudServer(app, state);
     }
 
