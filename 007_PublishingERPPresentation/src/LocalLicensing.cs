@@ -176,6 +176,9 @@ public sealed class LocalLicensing
             if (text.Length == 0 || _online is null)
                 throw new LicenseException(LicenseFailure.InvalidCode, "Invalid code.");
             var cert = _online().Activate(text, Device, Version, this.Face);
+            // An answer that no key verifies for this device is no answer: the block it would clear stays.
+            if (LicenseCodec.VerifyFor(cert, Keys, Device) is null)
+                throw new LicenseException(LicenseFailure.Server, "Unsigned answer.");
             Save(this.State with { Code = text, Server = cert, Block = null, BlockLimit = null, BlockedUtc = null });
         }
         this.Changed?.Invoke();
