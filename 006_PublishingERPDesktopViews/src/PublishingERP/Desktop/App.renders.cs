@@ -51,6 +51,11 @@ public partial class App
                 ProgramBuildDate = BuildDate,
                 SettingsFolder = folder,
             };
+            // Behind the licence gate as the program runs (App.StartMain): unlicensed, the activation page shows.
+            if (LicenseKeys.Production.Count > 0)
+                shell.Licensing = new LocalLicensing(shell.Options, clock, LicenseKeys.Production,
+                    DeviceIdentity.From(null, null, "render", Environment.MachineName),
+                    $"{AppVersion.Major}.{AppVersion.Minor}.{AppVersion.Build}", null, Face.Current);
             var window = Stage(shell);
             var count = 0;
             // Each file is named by its order, the page and the font, so runs with two fonts sit side by side.
@@ -72,6 +77,12 @@ public partial class App
             setup.AdminDisplayName = "سمير نبيل";
             setup.Password = setup.PasswordConfirm = password;
             setup.Create.Execute(null);
+            // Without a licence, the activation page is drawn and left the way a user leaves it: read-only.
+            if (shell.Current is LocalActivationViewModel gate)
+            {
+                Shot("activation", gate);
+                gate.Continue.Execute(null);
+            }
             var login = shell.Current as LoginViewModel ?? throw new InvalidOperationException(setup.Error);
             Shot("login", login);
             login.UserId = user;
