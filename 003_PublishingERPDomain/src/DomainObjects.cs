@@ -93,11 +93,6 @@ public interface IChangeTracking
     void AcceptChanges();
 }
 
-public interface IClock
-{
-    DateTime UtcNow { get; }
-}
-
 public interface IDurableStore
 {
     void Commit(ChangeSet changes);
