@@ -13,19 +13,15 @@ public sealed class AccountsJobsTests : IDisposable
 {
     private const string ClerkPassword = "Clerk#2026pass";
     private readonly Office _office = new();
-    private readonly string _folder = Directory.CreateTempSubdirectory("erp-accounts-").FullName;
+    private readonly string _folder;
 
     public AccountsJobsTests()
     {
         DemoData.Populate(_office.Session);
-        _office.Shell.Print = _office.Session.Print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
+        _folder = _office.PrintIntoFolder();
     }
 
-    public void Dispose()
-    {
-        _office.Dispose();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _office.Dispose();
 
     private ErpSession S => _office.Session;
     private WorkspaceViewModel Workspace => Assert.IsType<WorkspaceViewModel>(_office.Shell.Current);

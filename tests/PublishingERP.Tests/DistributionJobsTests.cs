@@ -14,7 +14,7 @@ public sealed class DistributionJobsTests : IDisposable
     private const string Book2 = PublishingJobsTests.Book2, Consigned = DemoData.DistributorLocation;
 
     private readonly Office _office = new();
-    private readonly string _folder = Directory.CreateTempSubdirectory("erp-dist-").FullName;
+    private readonly string _folder;
 
     public DistributionJobsTests()
     {
@@ -22,16 +22,12 @@ public sealed class DistributionJobsTests : IDisposable
         PublishingJobsTests.SecondBook(S);
         S.Do(S.Operations.ReceivePrintedBooks, S.Today, S.Kernel.CompanyId, S.Kernel.BranchId, "SUP-PRESS", Book2, "WH-MAIN",
             200m, 6_000m, 0m, (string?)null);
-        _office.Shell.Print = S.Print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
+        _folder = _office.PrintIntoFolder();
     }
 
     private ErpSession S => _office.Session;
 
-    public void Dispose()
-    {
-        _office.Dispose();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _office.Dispose();
 
     private decimal At(string item, string location) => S.Kernel.Inventory.QuantityAt(item, location);
 

@@ -1,5 +1,6 @@
 using PublishingERP.Domain;
 using PublishingERP.Presentation;
+using PublishingERP.Printing;
 
 namespace PublishingERP.Tests;
 
@@ -57,5 +58,20 @@ public sealed class Office : IDisposable
         return Assert.IsType<T>(Workspace.ActiveDocument?.Content);
     }
 
-    public void Dispose() => Db.Dispose();
+    /// <summary>A folder of its own, removed on Dispose, that the shell's and the session's printing now writes into.</summary>
+    public string PrintFolder { get; private set; } = "";
+
+    /// <summary>Prints through the program's own printer into <see cref="PrintFolder"/>, as the desktop prints into its print folder.</summary>
+    public string PrintIntoFolder()
+    {
+        PrintFolder = Directory.CreateTempSubdirectory("erp-print-").FullName;
+        Shell.Print = Session.Print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(PrintFolder));
+        return PrintFolder;
+    }
+
+    public void Dispose()
+    {
+        Db.Dispose();
+        if (PrintFolder.Length > 0) Directory.Delete(PrintFolder, true);
+    }
 }

@@ -15,22 +15,18 @@ public sealed class PublishingJobsTests : IDisposable
     public const string Book2 = "ITM-ED-002";
 
     private readonly Office _office = new();
-    private readonly string _folder = Directory.CreateTempSubdirectory("erp-pub-").FullName;
+    private readonly string _folder;
 
     public PublishingJobsTests()
     {
         DemoData.Populate(S);
         SecondBook(S);
-        _office.Shell.Print = S.Print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
+        _folder = _office.PrintIntoFolder();
     }
 
     private ErpSession S => _office.Session;
 
-    public void Dispose()
-    {
-        _office.Dispose();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _office.Dispose();
 
     /// <summary>A second book of the sample author, with its edition and stock item, saved as the item card does.</summary>
     internal static void SecondBook(ErpSession s) => s.Transaction.Run("DemoCards", () =>

@@ -11,19 +11,15 @@ namespace PublishingERP.Tests;
 public sealed class TreasuryJobsTests : IDisposable
 {
     private readonly Office _office = new();
-    private readonly string _folder = Directory.CreateTempSubdirectory("erp-treasury-").FullName;
+    private readonly string _folder;
 
     public TreasuryJobsTests()
     {
         DemoData.Populate(_office.Session);
-        _office.Shell.Print = _office.Session.Print = new PrintService(new QuestPdfPrinter(), new FolderPrintOutput(_folder));
+        _folder = _office.PrintIntoFolder();
     }
 
-    public void Dispose()
-    {
-        _office.Dispose();
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _office.Dispose();
 
     private ErpSession S => _office.Session;
     private string Money(decimal v) => Display.Money(v, S.Currency.Decimals);
