@@ -15,7 +15,7 @@ public sealed class ReceiveEditionViewModel : PageViewModel
     public ReceiveEditionViewModel(ErpSession session)
     {
         _s = session;
-        Printers = PublishingLists.Parties(session, PartyRoles.Supplier);
+        Printers = PublishingLists.Parties(session, PartyRoles.Printer);
         Editions = PublishingLists.Books(session);
         Warehouses = PublishingLists.Warehouses(session);
         Orders = new[] { new Choice<string>(null, Texts.Get("Pub.Receive.NoOrder")) }

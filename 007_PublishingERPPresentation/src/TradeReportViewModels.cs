@@ -98,7 +98,7 @@ public sealed class CustomerBalancesViewModel : PartyBalancesViewModel
 public sealed class SupplierBalancesViewModel : PartyBalancesViewModel
 {
     public SupplierBalancesViewModel(ErpSession s)
-        : base(s, "SupplierBalances", PartyRoles.Printer | PartyRoles.Author,
+        : base(s, "SupplierBalances", PartyRoles.Printer | PartyRoles.Author | PartyRoles.Supplier,
                "Rep.Sum.SupplierBalances") => Start();
 }
 

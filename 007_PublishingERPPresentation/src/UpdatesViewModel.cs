@@ -79,16 +79,17 @@ public sealed class UpdatesViewModel : PageViewModel
 
     /// <summary>
     /// One check or download at a time; a refusal or a network failure becomes the page's error,
-    /// since no connection is an ordinary state, not a crash.
+    /// since no connection is an ordinary state, not a crash, and the status stays as it was.
     /// </summary>
     private async Task Busy(Func<Task> work)
     {
         Error = null;
         Info = null;
         IsBusy = true;
+        var status = Status;
         try { await work(); }
-        catch (DomainException ex) { Error = ex.Message; }
-        catch (Exception ex) { Error = Texts.Format("Update.Failed", ex.Message); }
+        catch (DomainException ex) { Status = status; Error = ex.Message; }
+        catch (Exception ex) { Status = status; Error = Texts.Format("Update.Failed", ex.Message); }
         finally { IsBusy = false; }
     }
 }

@@ -143,7 +143,7 @@ public static class CloudEndpoints
             var bytes = body.ToArray();
             var folder = Directory.CreateDirectory(Path.Combine(state.CoversFolder, session.Company.Code)).FullName;
             await File.WriteAllBytesAsync(Path.Combine(folder, name + ".jpg"), bytes);
-            var url = $"{request.Scheme}://{request.Host}/covers/{session.Company.Code}/{name}.jpg";
+            var url = $"{state.CoversAddress?.TrimEnd('/') ?? $"{request.Scheme}://{request.Host}"}/covers/{session.Company.Code}/{name}.jpg";
             return Json(new JsonObject { ["url"] = url, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes)), ["bytes"] = bytes.Length });
         });
 

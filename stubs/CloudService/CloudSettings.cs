@@ -14,6 +14,12 @@ public sealed record CloudSettings
     /// <summary>Where uploaded covers are kept; a folder under the temporary folder when unset.</summary>
     public string? CoversFolder { get; init; }
 
+    /// <summary>
+    /// A second address, loopback only, that covers are answered under and served from (https, with a certificate made
+    /// when it starts); unset, covers are answered under <see cref="Address"/>.
+    /// </summary>
+    public string? CoversAddress { get; init; }
+
     /// <summary>The server's own records of the companies it hosts.</summary>
     public IReadOnlyList<HostedCompanySettings> Companies { get; init; } = [];
 }

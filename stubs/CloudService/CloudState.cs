@@ -42,6 +42,9 @@ public sealed class CloudState
 
     public string CoversFolder { get; }
 
+    /// <summary>Where covers are answered under, when the server was given an address for them.</summary>
+    public string? CoversAddress { get; internal set; }
+
     public HostedCompany? ByActivation(string? activation)
         => Companies.FirstOrDefault(c => c.Activation == (activation ?? "").Trim().ToUpperInvariant());
 

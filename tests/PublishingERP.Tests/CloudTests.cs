@@ -23,6 +23,7 @@ public sealed class CloudTests : IDisposable
             Address = "http://127.0.0.1:0",
             ConnectionString = _office.Db.Server.ConnectionString("postgres"),
             CoversFolder = _folder,
+            CoversAddress = "https://127.0.0.1:0",
             Companies = [new HostedCompanySettings { Database = _office.Db.Name, Activation = Activation }],
         });
     }
@@ -94,7 +95,8 @@ public sealed class CloudTests : IDisposable
     [Fact]
     public void A_save_is_read_only_until_the_subscription_is_paid_and_then_reaches_every_signed_in_session()
     {
-        var office = SignIn(CloudShell());
+        var shell = CloudShell();
+        var office = SignIn(shell);
         var other = CloudShell();
         SignIn(other);
 
@@ -110,6 +112,20 @@ public sealed class CloudTests : IDisposable
         var code = card.Code;
         Assert.Contains(card.Rows, r => r.Code == code && r.Name == "دار الكتب");
         Assert.True(SpinWait.SpinUntil(() => other.Session!.Kernel.Parties.Find(code) is not null, TimeSpan.FromSeconds(20)));
+
+        // A cover goes up to the service, which answers with an https address it serves the file from.
+        var item = Open<ItemCardViewModel>(office, "ItemCard");
+        (item.IsBook, item.Name, item.PriceText, item.Isbn) = (true, "رحلة إلى الصحراء", "120", "9789771234562");
+        item.Save.Execute(null);
+        var cover = Path.Combine(_folder, "cover.jpg");
+        File.WriteAllBytes(cover, [0xFF, 0xD8, 0xFF, 0xD9]);
+        (shell.CoverImaging, item.PickCover) = (jpeg => jpeg, () => cover);
+        item.ChangeCover.Execute(null);
+        Assert.Null(item.Error);
+        Assert.StartsWith(_server.State.CoversAddress + "/covers/", item.CoverUrl);
+        Assert.Equal(item.CoverUrl, ErpSession.Open(_office.Db.Store, _clock)!.Kernel.Covers.Of(item.Code)!.Url);
+        using var served = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        Assert.Equal(File.ReadAllBytes(cover), served.GetByteArrayAsync(item.CoverUrl).Result);
     }
 
     [Fact]

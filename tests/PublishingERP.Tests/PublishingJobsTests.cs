@@ -107,6 +107,7 @@ public sealed class PublishingJobsTests : IDisposable
         var order = Order(Book2, 300m, 40m);
 
         var page = _office.Open<ReceiveEditionViewModel>("ReceiveEdition");
+        Assert.Equal(["SUP-PRESS"], page.Printers.Select(p => p.Value));
         page.OrderId = order.Id;
         Assert.Equal("300", page.QuantityText);
         page.QuantityText = "0";

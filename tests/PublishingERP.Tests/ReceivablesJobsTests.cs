@@ -45,6 +45,7 @@ public sealed class ReceivablesJobsTests
         Assert.DoesNotContain(customers.Rows, r => r[0] == "SUP-PRESS");
         var suppliers = office.Open<SupplierBalancesViewModel>("SupplierBalances");
         Assert.Equal(money(-balances["SUP-PRESS"]), suppliers.Rows.Single(r => r[0] == "SUP-PRESS")[4]);
+        Assert.Equal(money(-balances["SUP-EDIT"]), suppliers.Rows.Single(r => r[0] == "SUP-EDIT")[4]);
         Assert.DoesNotContain(suppliers.Rows, r => r[0] == "CUS-001");
     }
 

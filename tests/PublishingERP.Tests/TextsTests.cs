@@ -117,7 +117,7 @@ public class TextsTests
         foreach (var k in CashFlowReports.OperatingOrder.Append(CashFlowReports.Equity)) yield return "Rep.Cash." + k;
         foreach (var t in TradeReports.SummaryTypes) yield return "Rep.Day." + t;
         foreach (var t in new[] { EditionCostQueries.ServiceInvoiceType, EditionCostQueries.ReceiptType }) yield return "Pub.CostKind." + t;
-        foreach (var t in new[] { "RCV", "PAY", "JV" }) yield return "Voucher.Type." + t;
+        foreach (var t in new[] { "RCV", "PAY", "JV", "OPN" }) yield return "Voucher.Type." + t;
         foreach (var f in PrintStyle.Fonts) yield return "PrintSetup.Font." + f;
         foreach (var (prefix, values) in new[] { ("PrintSetup.Template.", "classic modern minimal"), ("PrintSetup.Logo.", "right center left none"),
                      ("PrintSetup.Size.", "small medium large"), ("PrintSetup.FontSize.", "small normal large"),

@@ -131,6 +131,7 @@ public sealed class UpdatesJobsTests
         page.Install.Execute(null);
         await Until(() => !page.IsBusy);
         Assert.Equal(Texts.Get("Update.SizeMismatch"), page.Error);
+        Assert.Equal(Texts.Format("Update.Available", Display.Isolate("2.1.0"), Display.Date(new DateOnly(2026, 12, 1))), page.Status);
         Assert.Empty(launched);
         Assert.Empty(Directory.GetFiles(folder));
 
