@@ -71,15 +71,14 @@ public sealed class DatabaseAdmin
             // known[^1] is taken to be the highest version, which assumes Available() returns the
             // migrations in ascending order.
             if (applied < known[^1].Version) return false;
-            // The has_table_privilege checks run as the connecting user, so the result is
-            // meaningful only for that role. Only ordinary and partitioned tables in public are
-            // counted.
+            // The has_table_privilege checks are made for the restricted role, whoever is
+            // connected. Only ordinary and partitioned tables in public are counted.
             var blocked = Convert.ToInt64(Db.Scalar(c, null, """
                 select count(*) from pg_class t join pg_namespace n on n.oid = t.relnamespace
                  where n.nspname = 'public' and t.relkind in ('r', 'p')
-                   and not (has_table_privilege(t.oid, 'select') and has_table_privilege(t.oid, 'insert')
-                        and has_table_privilege(t.oid, 'update') and has_table_privilege(t.oid, 'delete'))
-                """) ?? 0);
+                   and not (has_table_privilege(@r, t.oid, 'select') and has_table_privilege(@r, t.oid, 'insert')
+                        and has_table_privilege(@r, t.oid, 'update') and has_table_privilege(@r, t.oid, 'delete'))
+                """, ("r", AppRole)) ?? 0);
             return blocked == 0;
         }
         catch (DbException) { return false; }
