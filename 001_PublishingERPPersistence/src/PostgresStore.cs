@@ -613,16 +613,19 @@ public sealed class PostgresStore : IDurableStore
                  ("status", d.Status.ToString()), ("entry", d.JournalEntryNumber), ("lines", d.Lines.Count), ("cby", d.Created.UserId), ("cat", d.Created.AtUtc), ("aby", d.Approved?.UserId),
                  ("aat", d.Approved?.AtUtc), ("pby", d.Posted?.UserId), ("pat", d.Posted?.AtUtc), ("xby", d.Cancelled?.UserId), ("xat", d.Cancelled?.AtUtc), ("until", d.ValidUntil), ("edition", d.EditionId),
                  ("notes", d.Notes), ("location", d.LocationId), ("taxadj", d.TaxAdjustment));
-        // The lines are numbered by position, and an existing (document, line_no) row is left
-        // untouched. Later edits to a stored line's item, quantity or price never reach the
-        // database, although the header's line_count does change.
+        // The lines are numbered by position; an existing (document, line_no) row takes the
+        // current values, and stored rows past the current line count are deleted.
+        Db.Execute(c, tx, "delete from document_lines where document_id = @id and line_no > @count",
+            ("id", d.Id), ("count", d.Lines.Count));
         for (int i = 0; i < d.Lines.Count; i++)
         {
             var l = d.Lines[i];
             Db.Execute(c, tx, """
                 insert into document_lines (document_id, line_no, item_id, quantity, unit_price, discount, tax_rate, tax_category)
                 values (@id, @no, @item, @q, @price, @disc, @tax, @cat)
-                on conflict (document_id, line_no) do nothing
+                on conflict (document_id, line_no) do update set item_id = excluded.item_id, quantity = excluded.quantity,
+                    unit_price = excluded.unit_price, discount = excluded.discount, tax_rate = excluded.tax_rate,
+                    tax_category = excluded.tax_category
                 """, ("id", d.Id), ("no", i + 1), ("item", l.ItemId), ("q", l.Quantity), ("price", l.UnitPrice), ("disc", l.DiscountAmount), ("tax", l.TaxRate),
                  ("cat", TaxCategories.Code(l.TaxCategory)));
         }
