@@ -48,9 +48,17 @@ public sealed class QuerySnapshot
         var key = new StringBuilder(sql.Trim());
         foreach (DbParameter parameter in parameters)
             key.Append('\u0001').Append(parameter.ParameterName).Append('=')
-                .Append(Convert.ToString(parameter.Value, CultureInfo.InvariantCulture));
+                .Append(ParameterText(parameter.Value));
         return key.ToString();
     }
+
+    private static string? ParameterText(object? value) => value switch
+    {
+        string[] a => EncodeValue(a)!.ToJsonString(),
+        DateTime t => t.ToString("o", CultureInfo.InvariantCulture),
+        DateTimeOffset t => t.ToString("o", CultureInfo.InvariantCulture),
+        _ => Convert.ToString(value, CultureInfo.InvariantCulture)
+    };
 
     /// <summary>The snapshot as a JSON document — one lightweight structure per statement.</summary>
     public string ToJson()
