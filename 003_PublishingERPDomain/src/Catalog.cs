@@ -146,7 +146,8 @@ public sealed class ChangeSet
         Periods.Count == 0 && Accounts.Count == 0 && RemovedAccounts.Count == 0
         && Parties.Count == 0 && Items.Count == 0 && Locations.Count == 0 && Bins.Count == 0
         && Books.Count == 0 && Editions.Count == 0 && Contracts.Count == 0 && Company.Count == 0
-        && Budget.Count == 0 && Entries.Count == 0 && Revisions.Count == 0 && EntryRequests.Count == 0
+        && Budget.Count == 0 && Entries.Count == 0 && Revisions.Count == 0 && RevisedEntries.Count == 0
+        && EntryRequests.Count == 0
         && Documents.Count == 0 && Counters.Count == 0 && Patterns.Count == 0
         && Moves.Count == 0 && ItemTotals.Count == 0
         && Events.Count == 0
