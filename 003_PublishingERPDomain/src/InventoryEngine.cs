@@ -205,10 +205,10 @@ public sealed class InventoryEngine : ITransactional, IChangeTracking
     /// On-hand quantity is summed from moves each call, so it is linear in ledger size; transfers
     /// cancel out here because they add one out and one in move.
     /// </summary>
-    public decimal QuantityOnHand(string itemId) => _moves.Where(m => m.ItemId == itemId).Sum(m => m.QuantityIn - m.QuantityOut);
+    public decimal QuantityOnHand(string itemId) => _moves.Where(m => string.Equals(m.ItemId, itemId, StringComparison.OrdinalIgnoreCase)).Sum(m => m.QuantityIn - m.QuantityOut);
 
     public decimal QuantityAt(string itemId, string locationId)
-        => _moves.Where(m => m.ItemId == itemId && m.LocationId == locationId).Sum(m => m.QuantityIn - m.QuantityOut);
+        => _moves.Where(m => string.Equals(m.ItemId, itemId, StringComparison.OrdinalIgnoreCase) && string.Equals(m.LocationId, locationId, StringComparison.OrdinalIgnoreCase)).Sum(m => m.QuantityIn - m.QuantityOut);
 
     public decimal InventoryValue(string itemId) => Totals(itemId).Value;
 
