@@ -203,7 +203,8 @@ public sealed class MasterDataService
         // already has children cannot be made postable.
         bool hadChildren = _chart.All.Any(a => string.Equals(a.ParentCode, code, StringComparison.OrdinalIgnoreCase));
         // The type and postable checks apply only to an existing card with entries against it. A
-        // new code or an unused card may change type or turn into a summary account freely.
+        // new code or an unused card may turn into a summary account freely, and may change type
+        // unless it has children.
         if (existing is not null && AccountUsed(code))
         {
             if (existing.Type != type)
@@ -218,6 +219,10 @@ public sealed class MasterDataService
         if (isPostable && hadChildren)
         {
             throw new DomainException($"الحساب {code} تحته حسابات؛ يبقى تجميعيًا.");
+        }
+        if (existing is not null && hadChildren && existing.Type != type)
+        {
+            throw new DomainException($"الحساب {code} تحته حسابات؛ لا يتغيّر نوعه.");
         }
 
         var account = new Account(code, name, type, isPostable, parentCode, Clean(englishName));
