@@ -31,9 +31,9 @@ public static class DelimitedText
 
     private static List<string> Split(string row)
     {
-        // Delimiter is chosen per line with tab first, then semicolon, then comma; a comma line
-        // holding a quoted semicolon is split on semicolons.
-        char delimiter = row.Contains('\t') ? '\t' : row.Contains(';') ? ';' : ',';
+        // Delimiter is chosen per line with tab first, then semicolon, then comma; characters
+        // inside quoted cells are not considered.
+        char delimiter = HasUnquoted(row, '\t') ? '\t' : HasUnquoted(row, ';') ? ';' : ',';
         var cells = new List<string>();
         var current = new System.Text.StringBuilder();
         bool quoted = false;
@@ -54,6 +54,17 @@ public static class DelimitedText
         // trailing delimiter yields a final empty cell.
         cells.Add(current.ToString().Trim());
         return cells;
+    }
+
+    private static bool HasUnquoted(string row, char target)
+    {
+        bool quoted = false;
+        foreach (char c in row)
+        {
+            if (c == '"') quoted = !quoted;
+            else if (c == target && !quoted) return true;
+        }
+        return false;
     }
 
     /// <summary>يقرأ رقماً بعد حذف فواصل الآلاف اللاتينية والعربية، والخلية الفارغة صفر.</summary>

@@ -269,13 +269,14 @@ public sealed class ToolsJobsTests : IDisposable
     {
         var import = _office.Open<ImportViewModel>("Import");
         var file = Path.Combine(_folder, "cards.csv");
-        File.WriteAllText(file, "code,name,tax,phone,email,address\n,مكتبة النور,,0101,,طنطا\n,مكتبة الشروق,,0102,,أسيوط\n");
+        File.WriteAllText(file, "code,name,tax,phone,email,address\n,مكتبة النور,,0101,,طنطا\n,مكتبة الشروق,,0102,,\"أسيوط; شارع النيل\"\n");
         import.StatementPath = file;
         import.Preview.Execute(null);
         Assert.Equal(Texts.Format("Import.PreviewReady", 2, Texts.Get("Import.Target.Customer")), import.Summary);
         import.Import.Execute(null);
         Assert.Equal(Texts.Format("Import.Done", 2, Texts.Get("Import.Target.Customer"), 2, 0), import.Info);
         Assert.Equal(2, _office.Session.Kernel.Parties.All.Count(p => p.Roles.HasFlag(PartyRoles.Customer) && p.Name.StartsWith("مكتبة")));
+        Assert.Equal("أسيوط; شارع النيل", _office.Session.Kernel.Parties.All.Single(p => p.Name == "مكتبة الشروق").Address);
 
         import.TargetKey = "Book";
         File.WriteAllText(file, "code\tname\tunit\tprice\tisbn\n\tرواية الطريق\tنسخة\t120\t\nXX-9\tديوان\tنسخة\t80\t\n");
