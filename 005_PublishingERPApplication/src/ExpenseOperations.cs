@@ -70,10 +70,12 @@ public sealed class ExpenseOperations
             // both.
             if ((treasury != null) == (party != null))
                 throw new DomainException("المصروف إما نقدي من حساب نقدية وإما آجل على مورد، لا الاثنين ولا غيرهما.");
-            // The treasury code is matched case-insensitively, yet the credit line uses the
-            // trimmed text as typed, not the code stored in the chart.
+            // The treasury code is matched case-insensitively, and the credit line uses the
+            // code stored in the chart.
             if (treasury != null && !TreasuryAccounts().Any(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase)))
                 throw new DomainException($"الحساب «{treasury}» ليس حساب نقدية.");
+            if (treasury != null)
+                treasury = TreasuryAccounts().First(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase)).Code;
             if (party != null)
             {
                 // Unknown and inactive suppliers are both rejected before any document is created,
@@ -100,6 +102,7 @@ public sealed class ExpenseOperations
 
                 if (!expenses.Any(a => string.Equals(a.Code, code, StringComparison.OrdinalIgnoreCase)))
                     throw new DomainException($"السطر {line}: «{code}» ليس حساب مصروف يقبل الترحيل.");
+                code = expenses.First(a => string.Equals(a.Code, code, StringComparison.OrdinalIgnoreCase)).Code;
                 if (row.Amount <= 0)
                     throw new DomainException($"السطر {line}: المبلغ موجب.");
                 // A line amount carrying more decimals than the currency allows is rejected rather
