@@ -96,6 +96,7 @@ public sealed class StocktakeOperations
             // الفرق الموجب يدخل والسالب يخرج، ولا دخول ولا خروج خارج موقع محدد.
             var location = document.LocationId ?? throw new DomainException(
                 $"مسودة الجرد {document.Id} بلا موقع.");
+            _transaction.AuthorizeLocation("ApproveStocktake", location);
             // Approval and numbering come before the stock moves, because each movement memo and
             // the journal reference use the document number.
             _documents.Approve(document);
