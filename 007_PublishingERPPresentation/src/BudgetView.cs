@@ -86,7 +86,7 @@ public sealed class BudgetViewModel : PageViewModel
             if (!Set(ref _selected, value) || value is null) return;
             Error = null;
             Info = null;
-            AmountText = ShowAmount(_s.Budgets.YearTotal(value.Code, Year()));
+            Attempt(() => AmountText = ShowAmount(_s.Budgets.YearTotal(value.Code, Year())));
         }
     }
 

@@ -323,7 +323,10 @@ public sealed class AccountsJobsTests : IDisposable
         budget.AmountText = "1000";
         budget.Save.Execute(null);
         Assert.Null(budget.Error);
+        budget.YearText = "x";
         budget.Selected = budget.Rows.Single(r => r.Code == "6120");
+        Assert.Equal(Texts.Get("Budget.YearInvalid"), budget.Error);
+        budget.YearText = Year.ToString();
         budget.AmountText = "500";
         budget.Save.Execute(null);
         var fees = budget.Rows.Single(r => r.Code == "6140");
