@@ -146,9 +146,9 @@ public sealed class ItemMovementViewModel : PageViewModel
                 before = held;
                 continue;
             }
-            // Movements after the end are skipped, but held has already counted them, so the
-            // closing figure includes them.
-            if (to is { } b && m.Date > b) continue;
+            // Movements after the end are skipped and taken back out of held, so the closing
+            // figure stops at the end of the period.
+            if (to is { } b && m.Date > b) { held -= m.QuantityIn - m.QuantityOut; continue; }
             inTotal += m.QuantityIn;
             outTotal += m.QuantityOut;
             rows.Add(new ItemMoveRow(

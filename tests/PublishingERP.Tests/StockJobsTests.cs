@@ -374,6 +374,10 @@ public sealed class StockJobsTests
         moves.ItemId = item;
         Assert.Equal(["60", "53", "60"], moves.Rows.Select(r => r.Balance));
         Assert.Equal(Names.Location(s, Branch), moves.Rows[2].Location);
+        moves.ToText = Display.Date(s.Today.AddDays(-1));
+        moves.Refresh.Execute(null);
+        var none = Display.Isolate(Display.AsQuantity(0m));
+        Assert.Equal(Texts.Format("Stock.MovementSummary", 0, none, none, none, none), moves.Summary);
 
         var balances = office.Open<StockBalancesViewModel>("StockBalances");
         Assert.Equal(["7", "53"], balances.Rows.Where(r => r.Code == item).Select(r => r.Quantity));
