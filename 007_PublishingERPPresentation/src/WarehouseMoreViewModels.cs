@@ -70,7 +70,8 @@ public sealed class WhLabelsViewModel : WarehousePageViewModel
         var kept = Lines.Select(l => (l.ItemId, l.CountText)).ToList();
         Lines.Clear();
         foreach (var (id, count) in kept)
-            Append(S.Kernel.Inventory.FindItem(id), count);
+            if (S.Kernel.Inventory.FindItem(id) is { } item)
+                Append(item, count);
         Recalculate();
     }
 
