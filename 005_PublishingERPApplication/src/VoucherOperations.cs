@@ -83,10 +83,10 @@ public sealed class VoucherOperations
         // check report them instead of failing on null.
         var treasury = (v.TreasuryAccount ?? "").Trim();
         var counter = (v.CounterAccount ?? "").Trim();
-        // Treasury codes match case-insensitively, but the trimmed code as entered, not the
-        // chart's casing, is what is written on the line.
-        if (!TreasuryAccounts().Any(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase)))
-            throw new DomainException($"الحساب «{treasury}» ليس حساب نقدية؛ السند يتحرك بالخزينة والبنك وأوراق القبض والدفع وحدها.");
+        // Treasury codes match case-insensitively, and the chart's code is what is written on
+        // the line.
+        treasury = TreasuryAccounts().FirstOrDefault(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase))?.Code
+            ?? throw new DomainException($"الحساب «{treasury}» ليس حساب نقدية؛ السند يتحرك بالخزينة والبنك وأوراق القبض والدفع وحدها.");
         if (counter.Length == 0) throw new DomainException("الحساب المقابل مطلوب.");
         if (string.Equals(treasury, counter, StringComparison.OrdinalIgnoreCase))
             throw new DomainException("حساب النقدية والحساب المقابل حساب واحد.");
