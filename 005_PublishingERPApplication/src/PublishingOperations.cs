@@ -369,6 +369,7 @@ public sealed class PublishingOperations
             // A request with no location is rejected before any line is issued.
             var location = request.LocationId
                 ?? throw new DomainException($"طلب الهالك {request.Id} بلا مخزن.");
+            _transaction.AuthorizeLocation("PostWriteOffRequest", location);
             string reason = WarehouseOperations.ReasonOf(request);
 
             // كل بند يُصرَف من مخزن الطلب ذاته.
