@@ -13,7 +13,7 @@ namespace PublishingERP.Tests;
 public class DesktopTests
 {
     private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
-    private static readonly string Desktop = Path.Combine(Root(), "006_PublishingERPDesktopViews");
+    private static readonly string Desktop = Path.Combine(Root(), "PublishingERP.Desktop");
     private static readonly Assembly Presentation = typeof(WorkspaceViewModel).Assembly;
 
     /// <summary>
@@ -171,14 +171,14 @@ public class DesktopTests
 
     /// <summary>App.xaml's implicit templates: each view model type with the view it is shown in.</summary>
     private static List<(Type ViewModel, string View)> Templates() =>
-        XDocument.Load(Path.Combine(Desktop, "src", "PublishingERP", "Desktop", "App.xaml")).Descendants()
+        XDocument.Load(Path.Combine(Desktop, "App.xaml")).Descendants()
             .Where(e => e.Name.LocalName == "DataTemplate")
             .Select(t => (TypeNamed((string)t.Attribute("DataType")!) ?? throw new InvalidOperationException((string)t.Attribute("DataType")!),
                 t.Elements().Single().Name.LocalName))
             .ToList();
 
     private static IEnumerable<string> XamlFiles() =>
-        Directory.EnumerateFiles(Path.Combine(Desktop, "src"), "*.xaml", SearchOption.AllDirectories);
+        Directory.EnumerateFiles(Desktop, "*.xaml", SearchOption.AllDirectories);
 
     private static string Root()
     {

@@ -37,7 +37,7 @@ public class TextsTests
         while (!File.Exists(Path.Combine(root.FullName, "PublishingERP.sln"))) root = root.Parent!;
         var keys = new HashSet<string>(StringComparer.Ordinal);
         var formats = new Dictionary<string, int>(HelperFormats);
-        foreach (var file in new[] { "006_PublishingERPDesktopViews", "007_PublishingERPPresentation" }
+        foreach (var file in new[] { "PublishingERP.Desktop", "PublishingERP.Presentation" }
                      .SelectMany(d => Directory.EnumerateFiles(Path.Combine(root.FullName, d), "*.cs", SearchOption.AllDirectories)))
         {
             var src = File.ReadAllText(file);
