@@ -2,105 +2,88 @@ namespace PublishingERP.Application;
 
 using PublishingERP.Domain;
 
-/// A quoted line whose remaining quantity can still be converted. The quoted price and
-/// discount are per unit, so a partial conversion's share is an exact multiple of them.
-public sealed record QuotedItem(
-    string ItemId, decimal Quoted, decimal Converted,
-    decimal UnitPrice, decimal DiscountPerUnit,
-    TaxCategory Tax = TaxCategory.Exempt)
+/// A quotation offered to a customer: checked, approved, numbered and posted as one document.
+/// The sale it proposes is taken up later by the invoices that convert it.
+public sealed partial class QuotationOperations
 {
-    /// <summary>
-    /// Can go negative when invoices have converted more than was quoted; nothing here clamps it.
-    /// </summary>
-    public decimal Remaining => Quoted - Converted;
-}
+    private readonly DocumentService _documents;
+    private readonly InventoryEngine _inventory;
+    private readonly AccountingPolicy _policy;
+    private readonly PartyRegistry _parties;
+    private readonly UnitOfWork _transaction;
+    private readonly Currency _currency;
+    private readonly string _companyId;
+    private readonly string _branchId;
 
-/// One quotation as the register and the listing report show it.
-public sealed record QuotationRow(
-    string DocumentId, string Number, DateOnly Date, string CustomerCode,
-    DateOnly? ValidUntil, decimal Net, decimal Tax, decimal Total,
-    decimal QuotedQuantity, decimal ConvertedQuantity)
-{
-    /// <summary>
-    /// A quotation with zero quoted quantity is never fully converted, so it can still expire.
-    /// </summary>
-    public bool IsFullyConverted => QuotedQuantity > 0 && ConvertedQuantity >= QuotedQuantity;
-    /// <summary>
-    /// Any positive conversion short of the quoted total, including over-conversion only when
-    /// quoted is zero.
-    /// </summary>
-    public bool IsPartlyConverted => ConvertedQuantity > 0 && !IsFullyConverted;
-
-    /// An open quotation past its expiry. A fully converted one is done, not expired.
-    public bool IsExpiredOn(DateOnly date) =>
-        ValidUntil is { } v && date > v && !IsFullyConverted;
-}
-
-/// The quotation's reading of itself: what is left to convert. A quotation carries no
-/// ownership of the document — it is read from the Document Service — but the arithmetic of
-/// how much an invoice has converted is the quotation's law, and lives here once so that the
-/// page that asks and the handler that checks agree.
-public static class QuotationRules
-{
-    /// <summary>
-    /// Must match QuotationOperations.QuotationType, or Get rejects the quotations Quote creates.
-    /// </summary>
-    public const string Type = "QUO";
-
-    /// The approved invoices that reference the quotation. A draft, or one since voided,
-    /// does not count: only an invoice the company still stands behind has converted
-    /// anything. References are exact ids, never parsed back out of free text.
-    public static IEnumerable<Document> InvoicesOf(DocumentService documents, string quotationId) =>
-        documents.All.Where(d => d.Type.Code == "SINV" &&
-            d.Status is DocumentStatus.Approved or DocumentStatus.Posted &&
-            d.References.Contains(quotationId, StringComparer.Ordinal));
-
-    /// The quantity of each item still open on the quotation.
-    public static IReadOnlyList<QuotedItem> Convertible(DocumentService documents,
-        Document quotation, Currency currency)
+    public QuotationOperations(DocumentService documents, InventoryEngine inventory,
+        AccountingPolicy policy, PartyRegistry parties, UnitOfWork transaction,
+        Currency baseCurrency, string companyId, string branchId)
     {
-        // Item ids are matched case-insensitively on both sides, so "B1" on an invoice converts
-        // "b1" on the quotation.
-        var converted = InvoicesOf(documents, quotation.Id)
-            .SelectMany(d => d.Lines)
-            .GroupBy(l => l.ItemId, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity), StringComparer.OrdinalIgnoreCase);
-
-        // Several lines of one item merge into a single convertible entry with summed quantity.
-        return quotation.Lines
-            .GroupBy(l => l.ItemId, StringComparer.OrdinalIgnoreCase)
-            .Select(g =>
-            {
-                // Quote rejects non-positive quantities, so this sum is positive for documents it
-                // created; a zero sum would make the divisions below throw.
-                var quoted = g.Sum(l => l.Quantity);
-                // Per unit, so the share converted later is an exact multiple of these.
-                var unitPrice = g.Sum(l => l.Gross(currency)) / quoted;
-                // Example: two lines of 10 and 30 units with discounts 5 and 15 give 20 over 40, a
-                // discount of 0.5 per unit.
-                var discount = g.Sum(l => l.DiscountAmount) / quoted;
-                // Only the first line's tax category is kept; Quote requires one category per
-                // item, so they agree.
-                return new QuotedItem(
-                    g.Key, quoted, converted.GetValueOrDefault(g.Key),
-                    unitPrice, discount, g.First().TaxCategory);
-            })
-            .ToList();
+        _documents = documents;
+        _inventory = inventory;
+        _policy = policy;
+        _parties = parties;
+        _transaction = transaction;
+        _currency = baseCurrency;
+        _companyId = companyId;
+        _branchId = branchId;
     }
 
-    /// The quotation itself, or why it cannot be used as a source.
-    public static Document Get(DocumentService documents, string quotationId)
+    public Document Quote(Quotation q) => _transaction.Run("Quote", () =>
     {
-        // A missing id and a wrong type or status are reported separately, so the message says
-        // which.
-        var q = documents.Find(quotationId)
-            ?? throw new DomainException($"عرض سعر غير معرّف: {quotationId}");
-        if (q.Type.Code != Type || q.Status is not (DocumentStatus.Approved or DocumentStatus.Posted))
+        // A blank code means a quotation to no named customer; a given code is trimmed before
+        // lookup.
+        var customerCode = string.IsNullOrWhiteSpace(q.CustomerCode) ? null : q.CustomerCode.Trim();
+        if (customerCode is not null)
         {
-            // The number is shown when assigned, falling back to the id.
-            throw new DomainException($"المستند {q.Number ?? q.Id} ليس عرض سعر معتمدًا.");
+            var party = _parties.Find(customerCode)
+                ?? throw new DomainException($"طرف غير معرّف: {customerCode}");
+            // An inactive customer blocks new offers, though its existing quotations stay listed.
+            if (!party.IsActive) throw new DomainException($"الطرف {party.Code} موقوف؛ لا يُعرض عليه سعر جديد.");
+        }
+        if (q.Lines.Count == 0) throw new DomainException("عرض السعر بلا سطور.");
+        // Expiry on the quotation date itself is allowed; only an earlier one is refused.
+        if (q.ValidUntil is { } s && s < q.Date) throw new DomainException("تاريخ انتهاء الصلاحية قبل تاريخ العرض.");
+
+        // The document is created before line checks; a failure throws inside the unit of work,
+        // which is meant to discard it.
+        var doc = _documents.Create(QuotationType, q.Date, _companyId, _branchId, _currency,
+            customerCode, q.ValidUntil);
+
+        for (var i = 0; i < q.Lines.Count; i++)
+        {
+            var row = q.Lines[i];
+            // Messages number lines from one, as the user sees them.
+            var n = i + 1;
+
+            var item = _inventory.FindItem(row.ItemId ?? "")
+                ?? throw new DomainException($"السطر {n}: صنف غير معرّف: {row.ItemId}");
+            if (!StockItemKinds.IsGoods(item.Kind))
+                throw new DomainException($"السطر {n}: {item.Name} خامة؛ عرض السعر للكتب.");
+            if (!item.IsActive) throw new DomainException($"السطر {n}: الصنف {item.Id} موقوف.");
+            if (row.Quantity <= 0) throw new DomainException($"السطر {n}: الكمية موجبة.");
+            // A zero price is refused, so every line has worth for the discount bound below.
+            if (row.UnitPrice <= 0) throw new DomainException($"السطر {n}: سعر العرض موجب.");
+
+            var line = new DocumentLine(item.Id, row.Quantity, row.UnitPrice, row.Discount,
+                TaxCategories.RateFor(row.Tax, _policy.DefaultVatRate), row.Tax);
+            // A fixed amount cannot exceed the line's own worth, whatever the rate — a line is
+            // never sold for less than nothing because a discount was stated for it.
+            if (row.Discount < 0 || row.Discount > line.Gross(_currency))
+                throw new DomainException($"السطر {n}: الخصم بين صفر وقيمة السطر.");
+            // A discount is money, so it keeps the same currency precision the prices do.
+            if (_currency.Round(row.Discount) != row.Discount)
+                throw new DomainException($"السطر {n}: الخصم بدقة تتجاوز خانات {_currency.Code}.");
+            doc.AddLine(line);
         }
 
-        return q;
-    }
+        // Checked after all lines are added, since the rule spans lines of the same item.
+        TaxCategories.EnsureOnePerItem(doc.Lines);
+        // Approve, number, post in this order: a number is assigned only to an approved document,
+        // and only a numbered one is posted.
+        _documents.Approve(doc);
+        _documents.AssignNumber(doc);
+        _documents.Post(doc);
+        return doc;
+    });
 }
