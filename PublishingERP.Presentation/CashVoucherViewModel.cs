@@ -3,7 +3,7 @@ using PublishingERP.Domain;
 
 namespace PublishingERP.Presentation;
 
-/// <summary>Receipt Vouchers and Payment Vouchers — common shape too (Phase 3).</summary>
+/// <summary>Receipt Vouchers and Payment Vouchers — common shape too.</summary>
 /// <remarks>
 /// A voucher is one debit line + one credit line: the treasury on one side, the
 /// counterpart on the other. Only the direction and the labels differ; the rest

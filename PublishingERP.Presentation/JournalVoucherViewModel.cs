@@ -255,7 +255,7 @@ public abstract class JournalLinesViewModel : PageViewModel, IPostingForm
     private string _date = "", _description = "", _totalDebit = "0", _totalCredit = "0", _difference = "";
 }
 
-/// <summary>Journal Voucher (Phase 3).</summary>
+/// <summary>Journal Voucher.</summary>
 public sealed class JournalVoucherViewModel(ErpSession session) : JournalLinesViewModel(session)
 {
     protected override (Document, JournalEntry) Commit(JournalVoucher jv)

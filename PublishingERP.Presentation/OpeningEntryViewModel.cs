@@ -3,7 +3,7 @@ using PublishingERP.Domain;
 
 namespace PublishingERP.Presentation;
 
-/// <summary>Opening Entry — the same form, committed as the opening balances (Phase 3).</summary>
+/// <summary>Opening Entry — the same form, committed as the opening balances.</summary>
 public sealed class OpeningEntryViewModel : JournalLinesViewModel
 {
     public OpeningEntryViewModel(ErpSession session) : base(session)
