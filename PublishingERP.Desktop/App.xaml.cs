@@ -136,7 +136,7 @@ public partial class App : System.Windows.Application
             {
                 // Read before the connection string is overwritten, so the old login can still be
                 // told apart below.
-                var keep = ServerAddress.Parse(settings.ConnectionString);
+                var previous = ServerAddress.Parse(settings.ConnectionString);
                 // The password goes to the keyring, not into settings.json.
                 settings.ConnectionString = (app with { Password = null }).ConnectionString(null);
                 settings.Save();
@@ -145,8 +145,8 @@ public partial class App : System.Windows.Application
                 if (app.Password is { } given)
                     AppSettings.SavePassword(app.Host, app.Port, app.User, given);
                 // A different login does not keep the earlier one's saved password.
-                if (!string.Equals(keep.User, app.User, StringComparison.OrdinalIgnoreCase))
-                    AppSettings.ForgetPassword(keep.Host, keep.Port, keep.User);
+                if (!string.Equals(previous.User, app.User, StringComparison.OrdinalIgnoreCase))
+                    AppSettings.ForgetPassword(previous.Host, previous.Port, previous.User);
             };
             shell.LocalStartFailed = localStartFailed;
             // Remembered only once local start has worked.
@@ -219,8 +219,8 @@ public partial class App : System.Windows.Application
             {
                 // Only connection-type failures open the connection form; anything else returns
                 // false and ends start-up with the outer message box.
-                var swap = failure is DbException or System.Net.Sockets.SocketException or InvalidOperationException or TimeoutException;
-                if (!swap)
+                var connectionFailure = failure is DbException or System.Net.Sockets.SocketException or InvalidOperationException or TimeoutException;
+                if (!connectionFailure)
                     return false;
                 shell.ShowConnection(new ConnectionViewModel(address, failure.Message, connect));
                 return true;
@@ -233,8 +233,8 @@ public partial class App : System.Windows.Application
                 // connection form.
                 if (settings.LocalConnected || shell.CloudFactory is null)
                     return localStartFailed(failure);
-                var swap = failure is DbException or System.Net.Sockets.SocketException or InvalidOperationException or TimeoutException;
-                if (!swap)
+                var connectionFailure = failure is DbException or System.Net.Sockets.SocketException or InvalidOperationException or TimeoutException;
+                if (!connectionFailure)
                     return false;
                 shell.ShowModeChoice();
                 return true;

@@ -78,7 +78,7 @@ namespace PublishingERP.Desktop
             switch (path)
             {
                 case "/api/version":
-                    return Json(new { protocol = 2, server = "render" });
+                    return Json(new { protocol = CommandCodec.Protocol, server = "render" });
                 case "/api/activate":
                     // Before comparing, the code drops every character that is not an ASCII letter
                     // or digit and upper-cases the rest, so dashes, spaces and letter case in a

@@ -20,9 +20,9 @@ public sealed class WordmarkExtension : MarkupExtension
     {
         // The Arabic key is chosen when direction and Alternate differ. Under RTL, Alternate=true
         // gives the Latin face.
-        bool swap = PublishingERP.Presentation.Texts.IsRightToLeft != Alternate;
+        bool arabic = PublishingERP.Presentation.Texts.IsRightToLeft != Alternate;
         // A new dictionary is loaded on every call, so the face follows the direction at the time
         // the XAML is parsed.
-        return new ResourceDictionary { Source = Source }[swap ? "Brand.Wordmark" : "Brand.WordmarkLatin"];
+        return new ResourceDictionary { Source = Source }[arabic ? "Brand.Wordmark" : "Brand.WordmarkLatin"];
     }
 }

@@ -79,7 +79,7 @@ public sealed class QuestPdfPrinter : IDocumentPrinter
             var scale = (s.FontSize switch { "small" => 0.9f, "large" => 1.12f, _ => 1f })
                 * (s.Font == "amiri" ? 1.12f : 1f)  // Amiri runs smaller
                 * (d.Page switch { PrintPage.A5Landscape => 0.95f, PrintPage.A5 => 0.85f, _ => 1f });
-            // The values are centimetres; line 75 converts them at 28.35 points per cm. Normal on
+            // The values are centimetres; the Look below converts them at 28.35 points per cm. Normal on
             // A4 is 1.5 cm ≈ 42.5 pt, and narrow on A5 is 0.8 cm ≈ 22.7 pt.
             var margin = s.Margins switch { "narrow" => compact ? 0.8f : 1f, "wide" => compact ? 1.5f : 2.1f, _ => compact ? 1.1f : 1.5f };
             // For example, a large logo on either A5 paper is 56 × 0.85 = 47.6 pt tall.
@@ -143,7 +143,7 @@ public sealed class QuestPdfPrinter : IDocumentPrinter
         return Document.Create(container =>
         {
             // Each chunk of up to 24 labels becomes one page. Only the final chunk can be short.
-            foreach (var sheet in d.Labels!.Chunk(24))
+            foreach (var sheet in d.Labels!.Chunk(PrintBuilder.LabelsPerSheet))
             {
                 container.Page(page =>
                 {
@@ -496,8 +496,8 @@ public sealed class QuestPdfPrinter : IDocumentPrinter
                 var last = i == d.Totals.Count - 1;
                 var (label, value) = d.Totals[i];
                 // Only the modern template fills the grand-total row with the accent. The classic
-                // and minimal templates with AccentTotal colour only the value text (see line
-                // 435).
+                // and minimal templates with AccentTotal colour only the value text (see
+                // valueText below).
                 var lit = last && k.S.AccentTotal && k.Modern;
                 // Only the last row gets a background: the accent when lit, none on minimal, and
                 // otherwise the header tint.

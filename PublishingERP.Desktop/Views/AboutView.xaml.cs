@@ -49,7 +49,7 @@ public partial class AboutView
         else if (e.Key == Key.Escape) { vm.CancelDevPrompt.Execute(null); e.Handled = true; }
     }
 
-    private void OnMail(object sender, RequestNavigateEventArgs e)
+    private void OnLink(object sender, RequestNavigateEventArgs e)
     {
         Open(e.Uri.AbsoluteUri);
         e.Handled = true;

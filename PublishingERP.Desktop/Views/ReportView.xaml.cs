@@ -49,7 +49,7 @@ namespace PublishingERP.Desktop.Views
                 var col = vm.Columns[c];
                 // Each column binds by position, so column 2 shows the row's item at index [2];
                 // rows must keep the same order as Columns.
-                var tb = new DataGridTextColumn
+                var column = new DataGridTextColumn
                 {
                     Header  = col.Header,
                     Binding = new Binding($"[{c}]"),
@@ -61,14 +61,14 @@ namespace PublishingERP.Desktop.Views
                 if (col.IsNumber)
                 {
                     // FindResource throws if the style key is missing from the resources.
-                    tb.ElementStyle = (Style)FindResource("NumberCell");
-                    tb.HeaderStyle  = (Style)FindResource("NumberHeader");
+                    column.ElementStyle = (Style)FindResource("NumberCell");
+                    column.HeaderStyle  = (Style)FindResource("NumberHeader");
                 }
                 else if (col.IsLatin)
                 {
-                    tb.ElementStyle = (Style)FindResource("LatinCell");
+                    column.ElementStyle = (Style)FindResource("LatinCell");
                 }
-                Table.Columns.Add(tb);
+                Table.Columns.Add(column);
             }
         }
 

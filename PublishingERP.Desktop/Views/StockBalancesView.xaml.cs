@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.5 — the bin-wise live stock balance table.</summary>
+/// <summary>The bin-wise live stock balance table.</summary>
 public partial class StockBalancesView : UserControl
 {
     /// <summary>

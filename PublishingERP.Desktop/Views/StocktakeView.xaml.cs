@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.6 — hides the shortage / surplus / book qty / variance / value columns and the approve button in blind mode.</summary>
+/// <summary>Hides the shortage / surplus / book qty / variance / value columns and the approve button in blind mode.</summary>
 public partial class StocktakeView : UserControl
 {
     public StocktakeView()

@@ -5,7 +5,7 @@ using PublishingERP.Presentation;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>Screen 15 — the user management table with a side form; passwords are typed in PasswordBoxes (never bound) and flow to the VM on change.</summary>
+/// <summary>The user management table with a side form; passwords are typed in PasswordBoxes (never bound) and flow to the VM on change.</summary>
 public partial class UsersView : UserControl
 {
     public UsersView()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.1 — the warehouse command centre surface.</summary>
+/// <summary>The warehouse command centre surface.</summary>
 public partial class WarehouseHomeView : UserControl
 {
     /// <summary>

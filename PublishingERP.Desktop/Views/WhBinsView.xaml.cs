@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.4 — the bin/rack master table and its desk print sheets.</summary>
+/// <summary>The bin/rack master table and its desk print sheets.</summary>
 public partial class WhBinsView : UserControl
 {
     /// <summary>

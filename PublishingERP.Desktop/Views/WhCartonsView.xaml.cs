@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.5 — per-carton unpack / refold.</summary>
+/// <summary>Per-carton unpack / refold.</summary>
 public partial class WhCartonsView : UserControl
 {
     /// <summary>

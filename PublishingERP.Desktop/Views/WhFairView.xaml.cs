@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.3 — the Fair warehouse's challan-bound goods-return lifecycle screen.</summary>
+/// <summary>The Fair warehouse's challan-bound goods-return lifecycle screen.</summary>
 public partial class WhFairView : UserControl
 {
     /// <summary>

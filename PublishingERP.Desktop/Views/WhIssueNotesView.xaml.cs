@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.7 — the DC-first sale dispatch screen.</summary>
+/// <summary>The DC-first sale dispatch screen.</summary>
 public partial class WhIssueNotesView : UserControl
 {
     /// <summary>

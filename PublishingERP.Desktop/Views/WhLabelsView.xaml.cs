@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.5 — bin and carton QR-label batch print triggers.</summary>
+/// <summary>Bin and carton QR-label batch print triggers.</summary>
 public partial class WhLabelsView : UserControl
 {
     /// <summary>

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.7 — the outward dispatch pend board.</summary>
+/// <summary>The outward dispatch pend board.</summary>
 public partial class WhPendingIssuesView : UserControl
 {
     /// <summary>

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace PublishingERP.Desktop.Views;
 
-/// <summary>WH.5 — the pend board's third band: inward material whose voucher didn't land and whose accept pended.</summary>
+/// <summary>The pend board's third band: inward material whose voucher didn't land and whose accept pended.</summary>
 public partial class WhPendingReceiptsView : UserControl
 {
     /// <summary>
