@@ -12,8 +12,8 @@ internal static class GeneralChart
 {
     /// <summary>
     /// Codes form a hierarchy by prefix: one digit is a class, two digits a group, four digits a
-    /// postable account. Only IsPosting accounts take entries; the headers only sum their children.
-    /// Each Parent must name a code that appears in this list. For example, 1315 rolls up to 13,
+    /// postable account. Only IsPostable accounts take entries; the headers only sum their children.
+    /// Each ParentCode must name a code that appears in this list. For example, 1315 rolls up to 13,
     /// then to 1. Class 3 and class 6 accounts hang straight off the one-digit class, with no
     /// two-digit group. Codes 1315 and 2115 sit between their neighbours so later inserts keep the
     /// numeric order. Sales returns (4120) and stocktake gains (4910) are revenue-type accounts,

@@ -18,7 +18,7 @@ public static class Barcodes
         if (core.Any(c => !char.IsAsciiDigit(c) && c != 'X') || (core.Contains('X') && (core.Length != 10 || core.IndexOf('X') != 9)))
             throw new DomainException("الردمك / الباركود أرقام وحدها: «" + text.Trim() + "».");
 
-        string fourteen;
+        string twelveDigits;
         switch (core.Length)
         {
             // ردمك قديم 10: مرجّح 10..1 يجب قسمته على 11؛ بديله الردمك 13 ببادئة 978.
@@ -27,17 +27,15 @@ public static class Barcodes
                     throw new DomainException("الردمك «" + text.Trim() + "» غير صحيح؛ راجع آخر رقم فيه.");
                 // The old check digit is dropped and a new EAN check is computed over 978 plus the
                 // first nine digits.
-                fourteen = "978" + core[..9];
-                return fourteen + EanCheck(fourteen);
+                twelveDigits = "978" + core[..9];
+                return twelveDigits + EanCheck(twelveDigits);
             case 8 or 12 or 13:
-                var original = core;
-                var prefix = original[..^1];
                 // For 8, 12 and 13 digits the last digit must equal the check of the others; the
                 // input is returned unchanged.
-                if (EanCheck(prefix) != original[^1])
+                if (EanCheck(core[..^1]) != core[^1])
                     throw new DomainException(
                         "الردمك / الباركود «" + text.Trim() + "» غير صحيح؛ راجع آخر رقم فيه.");
-                return original;
+                return core;
             default:
                 throw new DomainException(
                     "الردمك 13 رقمًا (أو 10 للقديم)، والباركود التجاري 8 أو 12 أو 13: «" + text.Trim() + "».");

@@ -75,8 +75,8 @@ public static class CardCodes
 
             // Only roots of the shortest width count: with roots 1..5 and 10, the next root is
             // "6".
-            var max = roots.Where(r => r.Length == width).Select(long.Parse).DefaultIfEmpty(0).Max() + 1;
-            var candidate = max.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var next = roots.Where(r => r.Length == width).Select(long.Parse).DefaultIfEmpty(0).Max() + 1;
+            var candidate = next.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // When the next number would need an extra digit (after root 9 at width 1), no root is
             // generated and the caller must nest the account instead.
             return candidate.Length <= width && !taken.Contains(candidate)

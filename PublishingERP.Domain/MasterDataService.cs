@@ -329,23 +329,23 @@ public sealed class MasterDataService
     public Party SaveParty(Party p)
     {
         var stamp = _audit.Stamp();
-        Party checked_ = CheckParty(p);
+        Party party = CheckParty(p);
         // The check leaves a blank code empty. The code is generated here, from the party's roles,
         // after the roles have been validated.
-        if (checked_.Code.Length == 0)
+        if (party.Code.Length == 0)
         {
-            checked_ = checked_ with { Code = NextPartyCode(checked_.Roles) };
+            party = party with { Code = NextPartyCode(party.Roles) };
         }
-        string code = checked_.Code;
-        string name = checked_.Name;
+        string code = party.Code;
+        string name = party.Name;
         Party? existing = _parties.Find(code);
-        if (existing == checked_)
+        if (existing == party)
         {
             return existing;
         }
-        _parties.Put(checked_);
+        _parties.Put(party);
         _log.Record(stamp, existing is null ? "Card.Created" : "Card.Updated", "Party", code, name);
-        return checked_;
+        return party;
     }
 
     /// <summary>
@@ -859,7 +859,7 @@ public sealed class MasterDataService
         }
         // The limit applies to the decoded bytes, 400 × 1024 = 409,600. The base64 text stored is
         // about a third longer.
-        if (bytes.Length > 400 * 1024)
+        if (bytes.Length > PrintStyle.MaxLogoBytes)
         {
             throw new DomainException("صورة الشعار أكبر من 400 كيلوبايت؛ صغّرها ثم أعد اختيارها.");
         }

@@ -44,13 +44,13 @@ public sealed class PostingEngine(
         if (account is null || !account.IsPostable || PartyAccounts.Contains(account.Code))
             return false;
 
-        var accounts = new[] { "Cash", "Bank" }
+        var treasuryAccounts = new[] { "Cash", "Bank" }
             .Where(mapping.IsMapped).Select(r => chart.Get(mapping.Resolve(r)));
 
         // A sibling is any account sharing the Cash or Bank account's parent. A mapped account
         // with no parent matches only by its own code, so it never pulls in unrelated top-level
         // accounts.
-        return accounts.Any(x =>
+        return treasuryAccounts.Any(x =>
             string.Equals(x.Code, account.Code, StringComparison.OrdinalIgnoreCase)
             || (x.ParentCode is not null
                 && string.Equals(x.ParentCode, account.ParentCode, StringComparison.OrdinalIgnoreCase)));

@@ -73,7 +73,7 @@ public sealed record LoadedKernel(
     public PointOfSaleRegistry Pos { get; init; } = new();
 
     /// <summary>
-    /// Format-keyed cover registry. Defaults to a fresh
+    /// Item-keyed cover registry. Defaults to a fresh
     /// <see cref="CoverRegistry"/> when not initialised.
     /// </summary>
     public CoverRegistry Covers { get; init; } = new();

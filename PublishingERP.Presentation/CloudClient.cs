@@ -57,7 +57,7 @@ public sealed class CloudClient(HttpClient http, IClock clock, DeviceIdentity? d
             var json = JsonNode.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
             // Anything else answering on the address, even with a success status, does not count
             // unless it reports protocol 2.
-            return json?["protocol"]?.GetValue<int>() == 2;
+            return json?["protocol"]?.GetValue<int>() == CommandCodec.Protocol;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
         { return false; }
@@ -139,7 +139,7 @@ public sealed class CloudClient(HttpClient http, IClock clock, DeviceIdentity? d
             reply = Send(HttpMethod.Post, "api/activate", new JsonObject
             {
                 ["activation"] = activation,
-                ["protocol"] = 2,
+                ["protocol"] = CommandCodec.Protocol,
                 ["device"] = Device?.ToJson(),
                 ["version"] = ProgramVersion,
                 ["face"] = Face
@@ -173,7 +173,7 @@ public sealed class CloudClient(HttpClient http, IClock clock, DeviceIdentity? d
         var reply = Send(HttpMethod.Post, "api/login", new JsonObject
         {
             [by] = value, ["user"] = userId, ["password"] = password,
-            ["protocol"] = 2,
+            ["protocol"] = CommandCodec.Protocol,
             ["device"] = Device?.ToJson(),
             ["version"] = ProgramVersion,
             ["face"] = Face

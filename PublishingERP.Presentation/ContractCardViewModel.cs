@@ -7,7 +7,7 @@ using PublishingERP.Domain;
 namespace PublishingERP.Presentation;
 
 /// <summary>
-/// Screen 37 — Author Contract card: the percentage or lump sum agreed with an author, and for a
+/// Author Contract card: the percentage or lump sum agreed with an author, and for a
 /// lump-sum contract the one document that releases it — the Royalty Accrual voucher.
 /// </summary>
 public sealed class ContractCardViewModel : CardViewModel<ContractCardRow>
@@ -225,8 +225,7 @@ public sealed class ContractCardViewModel : CardViewModel<ContractCardRow>
                 VoucherText.OptionalDate(SignedOnText), Notes, IsActive, AuthorContractKind.Percentage);
         }
 
-        var saved = SessionCommands.Do(Session, Session.MasterData.SaveContract, contract);
-        return saved.Id;
+        return SessionCommands.Do(Session, Session.MasterData.SaveContract, contract).Id;
     }
 
     private void Accrue()

@@ -5,7 +5,7 @@ using PublishingERP.Domain;
 
 namespace PublishingERP.Presentation;
 
-/// <summary>Stocks printed copies ready for sale, by receiving voucher (PDA 13-8).</summary>
+/// <summary>Stocks printed copies ready for sale, by receiving voucher.</summary>
 public sealed class ReceiveEditionViewModel : PageViewModel
 {
     private readonly ErpSession _s;
@@ -44,7 +44,7 @@ public sealed class ReceiveEditionViewModel : PageViewModel
         ? Texts.Format("Rcv.OnCount", Display.Isolate(d.Number), Names.Location(_s, d.LocationId ?? "")) : "";
 
     /// <summary>
-    /// Selects the posted recount to stock copies from, pulling its stocktake, warehouse,
+    /// Selects the posted recount to stock copies from, pulling its order, warehouse,
     /// quantity and unit cost; the rest of the voucher stays to be entered.
     /// </summary>
     public void UseCount(string countId) => Attempt(() => ApplyCount(countId));
@@ -58,22 +58,22 @@ public sealed class ReceiveEditionViewModel : PageViewModel
             throw new PublishingERP.Domain.DomainException(Texts.Format(
                 "Rcv.CountPosted", Display.Isolate(count.Number), Display.Isolate(posting.Number)));
 
-        var stocktake = _s.Warehouse.OrderOf(count)
+        var order = _s.Warehouse.OrderOf(count)
             ?? throw new PublishingERP.Domain.DomainException(Texts.Get("Print.NotPosted"));
         // Setting OrderId first matters: its setter overwrites edition, printer, quantity and
         // print cost, so warehouse, count, quantity and cost are set after it to win over the
         // order's values.
-        OrderId = stocktake.Id;                       // this also fills the item, printer and cost
+        OrderId = order.Id;                       // this also fills the item, printer and cost
         WarehouseCode = count.LocationId;
         _count = count.Id;
         // Quantity is the sum of sound copies across the count's lines; for example 480 and 20
         // sound copies give 500.
         var counted = WarehouseOperations.LinesOf(count).Sum(l => l.Sound);
         QuantityText = counted.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
-        // Print cost is the counted quantity times the stocktake's first line price, rounded to
+        // Print cost is the counted quantity times the order's first line price, rounded to
         // the currency; 500 copies at 3.25 give 1625. With no lines the cost is left as it was.
-        if (stocktake.Lines.Count > 0)
-            PrintCostText = _s.Currency.Round(counted * stocktake.Lines[0].UnitPrice)
+        if (order.Lines.Count > 0)
+            PrintCostText = _s.Currency.Round(counted * order.Lines[0].UnitPrice)
                 .ToString(System.Globalization.CultureInfo.InvariantCulture);
         Raise(nameof(CountId)); Raise(nameof(HasCount)); Raise(nameof(CountText));
     }
@@ -137,15 +137,15 @@ public sealed class ReceiveEditionViewModel : PageViewModel
         // With no edition chosen, or when the policy does not capitalise pre-publication cost, the
         // capitalisation is forced to zero.
         if (_edition is null || !Capitalizes) { CapitalizeText = "0"; Preview(); return; }
-        var retail = Receiving();
+        var edition = Receiving();
         // Only the still-uncapitalised part of the edition's pre-publication cost is suggested, so
         // cost already taken into an earlier receipt is not added again.
-        var uncapitalized = retail is null ? 0m : _s.EditionCosts.Report(retail.Id, retail.StockItemId).Uncapitalized;
+        var uncapitalized = edition is null ? 0m : _s.EditionCosts.Report(edition.Id, edition.StockItemId).Uncapitalized;
         CapitalizeText = uncapitalized.ToString(System.Globalization.CultureInfo.InvariantCulture);
         Preview();
     }
 
-    /// <summary>The edition the voucher corrects pre-publication cost on (PDA 13-9, D-019).</summary>
+    /// <summary>The edition the voucher corrects pre-publication cost on (D-019).</summary>
     private Edition Receiving()
     {
         if (_edition is null) return null;
@@ -156,8 +156,8 @@ public sealed class ReceiveEditionViewModel : PageViewModel
             var order = _s.Kernel.Documents.Find(orderId);
             if (order?.EditionId is { } editionId)
             {
-                var of = _s.Kernel.Catalog.FindEdition(editionId);
-                if (of is not null) return of;
+                var orderEdition = _s.Kernel.Catalog.FindEdition(editionId);
+                if (orderEdition is not null) return orderEdition;
             }
         }
 
@@ -233,7 +233,7 @@ public sealed class ReceiveEditionViewModel : PageViewModel
     }
 }
 
-/// <summary>The printer's invoice for one receiving voucher (PDA 13-10).</summary>
+/// <summary>The printer's invoice for one receiving voucher.</summary>
 public sealed class PrinterInvoiceViewModel : PageViewModel
 {
     private readonly ErpSession _s;
@@ -275,13 +275,10 @@ public sealed class PrinterInvoiceViewModel : PageViewModel
             var doc = _s.Kernel.Documents.Get(value);
             var cost = _s.EditionCosts.PrintCostOf(doc);
             AmountText = cost.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            ReceiptInfo = Texts.Format("Pub.PrinterInvoice.Receipt", Iso(doc.Number),
+            ReceiptInfo = Texts.Format("Pub.PrinterInvoice.Receipt", Display.Isolate(doc.Number),
                 Display.AsQuantity(doc.Lines.Sum(l => l.Quantity)), Display.Money(cost, _s.Currency.Decimals));
         }
     }
-
-    /// <summary>A reference is always read left to right, even inside Arabic text.</summary>
-    private static string Iso(string s) => Display.Isolate(s);
 
     private void LoadReceipts()
     {
@@ -316,7 +313,7 @@ public sealed class PrinterInvoiceViewModel : PageViewModel
     }
 }
 
-/// <summary>Pre-publication cost, capitalised at receiving (PDA 13-3/4).</summary>
+/// <summary>Pre-publication cost, capitalised at receiving.</summary>
 public sealed record EditionCostRowView(string Number, string Date, string Kind, string Description, string Amount);
 
 public sealed class EditionCostViewModel : PageViewModel

@@ -18,7 +18,7 @@ public sealed class EntryRequestsViewModel : PageViewModel, IRefreshable
     public EntryRequestsViewModel(ErpSession session)
     {
         _s = session;
-        Approve = new RelayCommand(() => Attempt(Do));
+        Approve = new RelayCommand(() => Attempt(DoApprove));
         Reject = new RelayCommand(() => Attempt(DoReject));
         Reload();
     }
@@ -63,7 +63,7 @@ public sealed class EntryRequestsViewModel : PageViewModel, IRefreshable
 
     public Action? Changed { get; set; }
 
-    private void Do()
+    private void DoApprove()
     {
         EntryRequestRow row = Selected ?? throw new DomainException(Texts.Get("EntryRequests.Choose"));
         SessionCommands.Do(_s, _s.Vouchers.ApproveEntryRequest, row.Id);

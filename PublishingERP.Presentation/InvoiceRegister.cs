@@ -8,7 +8,6 @@ namespace PublishingERP.Presentation;
 /// </summary>
 public sealed record InvoiceRegisterRow(string DocumentId,string Number,string Date,string Payment,string Customer,
     string Net,string Tax,string Total,long Entry,
-    /// <addedIn>12.5</addedIn>
     string IssueState = "");
 
 /// <summary>
@@ -23,21 +22,20 @@ public sealed class InvoiceRegisterViewModel : PageViewModel
 
         // Invoices are read once from the ledger; the register is a snapshot until the page is
         // rebuilt.
-        var d=s.Currency.Decimals; var f=s.Sales.Invoices(s.Kernel.Ledger);
+        var d=s.Currency.Decimals; var invoices=s.Sales.Invoices(s.Kernel.Ledger);
 
-        Rows=[.. f.Select(r=>new InvoiceRegisterRow(r.DocumentId,r.Number,Display.Date(r.Date),Texts.Get("Sale.Payment."+r.Payment),
+        Rows=[.. invoices.Select(r=>new InvoiceRegisterRow(r.DocumentId,r.Number,Display.Date(r.Date),Texts.Get("Sale.Payment."+r.Payment),
             r.CustomerCode is null ? Texts.Get("Sale.CashCustomer") : VoucherText.PartyName(s,r.CustomerCode),
             Display.Money(r.Net,d),Display.Money(r.Tax,d),Display.Money(r.Total,d),r.EntryNumber,IssueText.StateOf(s,r.DocumentId)))];
 
         // Summary totals are summed from the raw decimal values, not from the formatted row
         // strings, so display rounding does not accumulate.
-        Summary=Texts.Format("Sale.RegisterSummary", f.Count,
-            VoucherText.Total(f.Sum(r=>r.Net),d), VoucherText.Total(f.Sum(r=>r.Tax),d), VoucherText.Total(f.Sum(r=>r.Total),d));
+        Summary=Texts.Format("Sale.RegisterSummary", invoices.Count,
+            VoucherText.Total(invoices.Sum(r=>r.Net),d), VoucherText.Total(invoices.Sum(r=>r.Tax),d), VoucherText.Total(invoices.Sum(r=>r.Total),d));
     }
 
     public IReadOnlyList<InvoiceRegisterRow> Rows{get;}
 
-    /// <addedIn>10.2</addedIn>
     public string Summary {get;}
 
     public InvoiceRegisterRow? Selected{get;set;}

@@ -11,7 +11,7 @@ public sealed class LocationCardViewModel : CardViewModel<LocationCardRow>
     private bool _own = true;
     public LocationCardViewModel(ErpSession session) : base(session)
     {
-        // Only parties carrying the Consignee role can own a consignment location, so the partner
+        // Only parties carrying the Distributor role can own a consignment location, so the partner
         // list is limited to them and sorted by ordinal code.
         Distributors = [.. Session.Kernel.Parties.All
             .Where(p => p.Roles.HasFlag(PartyRoles.Distributor))

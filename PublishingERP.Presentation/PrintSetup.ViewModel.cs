@@ -402,7 +402,7 @@ public sealed class PrintSetupViewModel : PageViewModel
         var bytes = File.ReadAllBytes(path);
         // The limit is applied to the raw file size: 400 * 1024 = 409,600 bytes. Base64 stores
         // about a third more. A file at or under the limit is accepted whatever its format.
-        if (bytes.Length > 400 * 1024) throw new DomainException(Texts.Format("PrintSetup.LogoTooBig", 400));
+        if (bytes.Length > PrintStyle.MaxLogoBytes) throw new DomainException(Texts.Format("PrintSetup.LogoTooBig", 400));
         _logo = Convert.ToBase64String(bytes);
         // This writes _style directly rather than through Change, so RaiseAll is called by hand
         // right after. LogoChanged then triggers the render.

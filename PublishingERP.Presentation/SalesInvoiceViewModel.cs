@@ -28,7 +28,6 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
     private string _quotationInfo = "";
     private Choice<string>? _treasury;
 
-    /// <addedIn>9.7</addedIn>
     /// <summary>الخزائن المتاحة — اسم وعملة لكل واحدة.</summary>
     public IReadOnlyList<Choice<string>> Treasuries { get; private set; } = [];
     private string _taxSummary = "";
@@ -36,14 +35,12 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
     /// <summary>
     /// خزينة التحصيل — لا تظهر إلا مع البيع النقدي؛ وفي الآجل تُجاهَل.
     /// </summary>
-    /// <addedIn>11.2</addedIn>
     public Choice<string>? Treasury
     {
         get => _treasury;
         set => Set(ref _treasury, value);
     }
 
-    /// <addedIn>11.4</addedIn>
     /// <summary>ملخص الضريبة حسب فئتها — يبقى خارج السطر (سبب الإضافة تحت).</summary>
     public string TaxSummary
     {
@@ -54,7 +51,6 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
         }
     }
 
-    /// <addedIn>11.4</addedIn>
     public bool HasTaxSummary => _taxSummary.Length > 0;
 
     public ObservableCollection<SalesInvoiceLine> Lines { get; } = [];
@@ -95,10 +91,8 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
         if (quotationId is not null) Attempt(() => LoadQuotation(quotationId));
     }
 
-    /// <addedIn>10.1</addedIn>
     /// <summary>الأصناف — رمز واسم.</summary>
     public IReadOnlyList<Choice<string>> Items { get; }
-    /// <addedIn>11.1</addedIn>
     /// <summary>فئات الضريبة المسموح بعرضها.</summary>
     public IReadOnlyList<Choice<TaxCategory>> TaxChoices { get; }
 
@@ -142,17 +136,14 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
 
     public string CustomerBalance { get => _customerBalance; private set => Set(ref _customerBalance, value); }
 
-    /// <addedIn>10.7</addedIn>
     public string QuotationInfo
     {
         get => _quotationInfo;
         private set { if (Set(ref _quotationInfo, value)) Raise(nameof(FromQuotation)); }
     }
 
-    /// <addedIn>10.7</addedIn>
     public bool FromQuotation => _quotationInfo.Length > 0;
 
-    /// <addedIn>10.7</addedIn>
     private void LoadQuotation(string quotationId)
     {
         var quotation = _s.Quotations.Get(quotationId);
@@ -271,7 +262,6 @@ public sealed class SalesInvoiceViewModel : PageViewModel, IPostingForm
         }
     }
 
-    /// <addedIn>10.1</addedIn>
     /// <summary>كمية الصنف المتاحة في المخزن — عون للبائع.</summary>
     internal string AvailableText(string itemId) => _warehouse is null ? ""
         : Texts.Format("Sale.Available", Display.AsQuantity(_s.Kernel.Inventory.QuantityAt(itemId, _warehouse.Value)));

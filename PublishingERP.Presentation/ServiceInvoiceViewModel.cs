@@ -6,7 +6,7 @@ using PublishingERP.Domain;
 namespace PublishingERP.Presentation;
 
 /// <summary>
-/// Screen 44 — Pre-Publication Service Invoice.
+/// Pre-Publication Service Invoice.
 ///
 /// Typesetting, Legal Deposit registration, a cover designer — a supplier's charge for a service,
 /// traced to the book it was incurred for and posted as a purchase.
