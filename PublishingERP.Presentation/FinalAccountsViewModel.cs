@@ -26,10 +26,10 @@ public sealed class FinalAccountsViewModel : PageViewModel
         _s = session;
         // Opens on the earliest year that still has an open period; if every period is closed,
         // falls back to the latest year. Max throws when there are no periods at all.
-        var open = session.Kernel.Calendar.Periods.Where(p => !p.IsClosed).Select(p => (int?)p.Year).Min() is { } y
+        var year = session.Kernel.Calendar.Periods.Where(p => !p.IsClosed).Select(p => (int?)p.Year).Min() is { } y
             ? y : session.Kernel.Calendar.Periods.Max(p => p.Year);
-        FromText = Display.Date(new DateOnly(open, 1, 1));
-        ToText = Display.Date(new DateOnly(open, 12, 31));
+        FromText = Display.Date(new DateOnly(year, 1, 1));
+        ToText = Display.Date(new DateOnly(year, 12, 31));
         Refresh = new RelayCommand(() => Attempt(Load));
         // Each print command rereads the date boxes when it runs, so it prints what is typed even
         // if Refresh has not been pressed since.

@@ -62,12 +62,12 @@ public sealed class PeriodComparisonViewModel : ReportViewModel
             // Group lines are totals of their accounts and would count twice; codes match
             // regardless of case, and a code repeated within one side throws here.
             var before = previous.Where(l => !l.IsGroup).ToDictionary(l => l.Code, l => l.Amount, StringComparer.OrdinalIgnoreCase);
-            var isNow = current.Where(l => !l.IsGroup).ToDictionary(l => l.Code, l => l, StringComparer.OrdinalIgnoreCase);
+            var nowByCode = current.Where(l => !l.IsGroup).ToDictionary(l => l.Code, l => l, StringComparer.OrdinalIgnoreCase);
             foreach (var line in current.Where(l => !l.IsGroup))
                 Line(Names.Account(S, line.Code, line.Name), line.Amount, before.GetValueOrDefault(line.Code));
 
             // An account that carried something last period and not now is still part of the comparison
-            foreach (var old in previous.Where(l => !l.IsGroup && !isNow.ContainsKey(l.Code)))
+            foreach (var old in previous.Where(l => !l.IsGroup && !nowByCode.ContainsKey(l.Code)))
                 Line(Names.Account(S, old.Code, old.Name), 0, old.Amount);
         }
 

@@ -8,7 +8,7 @@ namespace PublishingERP.Presentation;
 public sealed record PeriodRowView(int Year, int Month, string Period, string Status, int Entries, bool IsClosed);
 
 /// <summary>
-/// The fiscal period calendar (S-05) — the month list, close and reopen month
+/// The fiscal period calendar — the month list, close and reopen month
 /// by month, and the year closing step: closing entry, profit and loss, and
 /// the new year's opening, with a plain preview and a confirmation before it.
 /// </summary>

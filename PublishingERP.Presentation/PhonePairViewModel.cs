@@ -3,7 +3,7 @@ using PublishingERP.Application;
 namespace PublishingERP.Presentation;
 
 /// <summary>
-/// The "open a code on your phone" panel (F-02) — only for a desktop linked
+/// The "open a code on your phone" panel — only for a desktop linked
 /// to its cloud. Asks the server for a one-time code, draws it as a QR and
 /// renews it each time it runs out, stops showing it the moment a phone has
 /// consumed it, and says plainly when there is no cloud to pair with.
@@ -113,10 +113,10 @@ public sealed class PhonePairViewModel : PageViewModel
         // Returns early before any code is issued, and once a phone has paired, so the server is
         // not asked again.
         if (_code is null || IsPaired) return;
-        var pos = _paired!(_code);
-        if (pos is null) return;
+        var device = _paired!(_code);
+        if (device is null) return;
         IsPaired = true;
-        Info = Texts.Format("PhonePair.Paired", Display.Isolate(pos));
+        Info = Texts.Format("PhonePair.Paired", Display.Isolate(device));
         _loop?.Cancel();
         Raise(nameof(IsPaired));
         Raise(nameof(ShowCode));

@@ -680,15 +680,15 @@ public sealed class PosTerminalViewModel : PageViewModel
     {
         var number = _returnNumber.Trim();
         // A sale of this shift is looked up on the till first, then on the cloud.
-        var pending = _state.Receipts.FirstOrDefault(r =>
+        var inShift = _state.Receipts.FirstOrDefault(r =>
             r.Kind == PosReceiptKind.Sale && string.Equals(r.Number, number, StringComparison.OrdinalIgnoreCase));
-        var original = pending
+        var original = inShift
             ?? (_s.Kernel.Pos.FindReceipt(number) is { Kind: PosReceiptKind.Sale } found ? found : null)
             ?? throw new DomainException(Texts.Format("Pos.Terminal.ReceiptNotFound", Display.Isolate(number)));
         _returnOf = original;
         // An in-shift sale's earlier returns live on the till. An older sale's returns live on the
         // cloud. Only that one source is counted.
-        var returned = (pending is null ? _s.Kernel.Pos.Receipts.Where(r => r.Kind == PosReceiptKind.Return &&
+        var returned = (inShift is null ? _s.Kernel.Pos.Receipts.Where(r => r.Kind == PosReceiptKind.Return &&
                 string.Equals(r.ReturnOf, number, StringComparison.OrdinalIgnoreCase))
             : LocalReturnsOf(number))
             .SelectMany(r => r.Lines)
@@ -698,7 +698,7 @@ public sealed class PosTerminalViewModel : PageViewModel
             _s.Kernel.Inventory.FindItem(l.ItemId) is { } i ? Names.Of(i) : l.ItemId))
             .Where(l => l.Left > 0).ToList();
         Raise(nameof(ReturnLines));
-        ReturnInfo = Texts.Format(pending is null ? "Pos.Return.AfterClose" : "Pos.Return.InShift",
+        ReturnInfo = Texts.Format(inShift is null ? "Pos.Return.AfterClose" : "Pos.Return.InShift",
             Display.Isolate(original.Number), original.AtUtc.ToLocalTime().ToString("yyyy/MM/dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
         Raise(nameof(ReturnInfo));
         // The screen is filled before this check, so the cashier still sees which receipt was
@@ -722,8 +722,7 @@ public sealed class PosTerminalViewModel : PageViewModel
 
         var returnLines = lines.Select(c => new PosReceiptLine(c.Row.Sold.ItemId, c.Qty,
             c.Row.Sold.UnitPrice, _s.Currency.Round(c.Row.Sold.Discount * c.Qty / c.Row.Sold.Quantity))).ToList();
-        var settings = Settings!;
-        var amount = PosMath.Total(returnLines, settings, _s.Kernel.Policy.DefaultVatRate, _s.Currency);
+        var amount = PosMath.Total(returnLines, Settings!, _s.Kernel.Policy.DefaultVatRate, _s.Currency);
 
         // A sale of this shift is returned on the till and sent with the next sync;
         // an older one is returned through the cloud.
@@ -820,14 +819,14 @@ public sealed class PosTerminalViewModel : PageViewModel
         get
         {
             if (Shift is not { } shift) return "";
-            var locals = _state.Receipts.Where(r => r.Kind == PosReceiptKind.Sale).ToList();
-            var back = _state.Receipts.Where(r => r.Kind == PosReceiptKind.Return).ToList();
-            var cash = locals.Sum(r => r.Cash) - back.Sum(r => r.Cash);
-            var card = locals.Sum(r => r.Card) - back.Sum(r => r.Card);
+            var sales = _state.Receipts.Where(r => r.Kind == PosReceiptKind.Sale).ToList();
+            var returns = _state.Receipts.Where(r => r.Kind == PosReceiptKind.Return).ToList();
+            var cash = sales.Sum(r => r.Cash) - returns.Sum(r => r.Cash);
+            var card = sales.Sum(r => r.Card) - returns.Sum(r => r.Card);
             // Only cash affects the drawer. The expected amount is the float plus cash sales less
             // cash returns, and card is excluded.
             var expected = shift.OpeningCash + cash;
-            var text = Texts.Format("Pos.Close.Summary", locals.Count, back.Count, Shown0(cash), Shown0(card), Shown0(shift.OpeningCash), Shown0(expected));
+            var text = Texts.Format("Pos.Close.Summary", sales.Count, returns.Count, Shown0(cash), Shown0(card), Shown0(shift.OpeningCash), Shown0(expected));
             // A blank count shows no over or short verdict, even if it would parse.
             if (VoucherText.TryAmount(_counted, out var counted) && _counted.Trim().Length > 0)
                 text = text + " " + (counted == expected ? Texts.Get("Pos.Close.Balanced")

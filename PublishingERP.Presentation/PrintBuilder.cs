@@ -57,7 +57,7 @@ public static class PrintBuilder
         }
 
         // The company's other name, printed beside the first where both are asked for.
-        var ui = d.RightToLeft ? profile.EnglishName : profile.Name;
+        var otherName = d.RightToLeft ? profile.EnglishName : profile.Name;
 
         return d with
         {
@@ -68,7 +68,7 @@ public static class PrintBuilder
             FooterNote = footerNote,
             Style = style,
             Logo = logo,
-            CompanySecond = style.BothNames && !string.IsNullOrWhiteSpace(ui) && ui.Trim() != d.Company ? ui.Trim() : null,
+            CompanySecond = style.BothNames && !string.IsNullOrWhiteSpace(otherName) && otherName.Trim() != d.Company ? otherName.Trim() : null,
             HeaderLine = string.IsNullOrWhiteSpace(style.HeaderLine) ? null : style.HeaderLine.Trim(),
             Page = d.Page == PrintPage.A4 && style.DocumentPaper == "A5"
                 ? PrintPage.A5

@@ -192,14 +192,14 @@ public sealed class PurchaseInvoiceViewModel : PageViewModel, IPostingForm
         Lines.Clear();
         // This is keyed by item, ignoring case, and holds each item's order cost. ToDictionary
         // throws if the order lists the same item twice.
-        var remaining = _s.PurchaseOrders.Remaining(order).ToDictionary(r => r.Item1, r => r.Item4, StringComparer.OrdinalIgnoreCase);
+        var orderCost = _s.PurchaseOrders.Remaining(order).ToDictionary(r => r.Item1, r => r.Item4, StringComparer.OrdinalIgnoreCase);
         foreach (var line in WarehouseOperations.LinesOf(count).Where(l => l.Sound > 0))
         {
             var draft = Add();
             draft.Item = draft.Items.FirstOrDefault(i => string.Equals(i.Value, line.ItemId, StringComparison.OrdinalIgnoreCase));
             draft.QuantityText = line.Sound.ToString("0.###", CultureInfo.InvariantCulture);
             // A counted item that is not on the order gets a cost of 0.
-            draft.CostText = (remaining.GetValueOrDefault(line.ItemId)).ToString(CultureInfo.InvariantCulture);
+            draft.CostText = (orderCost.GetValueOrDefault(line.ItemId)).ToString(CultureInfo.InvariantCulture);
         }
         if (Lines.Count == 0) Add();
         // The count is recorded only after every step above succeeds, so a failed attempt does not

@@ -135,11 +135,10 @@ public sealed class PurchaseReturnViewModel : PageViewModel
                 .Where(r => !r.IsReturn && _s.Purchases.Returnable(r.DocumentId).Any(x => x.Remaining > 0))
                 .Select(r =>
                 {
-                    var id = r.DocumentId;
                     var supplier = r.SupplierCode is null
                         ? Texts.Get("Purchase.NoSupplier")
                         : VoucherText.PartyName(_s, r.SupplierCode);
-                    return new Choice<string>(id, $"{r.Number} — {supplier} — {Display.Date(r.Date)}");
+                    return new Choice<string>(r.DocumentId, $"{r.Number} — {supplier} — {Display.Date(r.Date)}");
                 })).ToList();
         Raise(nameof(Invoices));
         // Choosing the prompt empties the lines; after a post this also drops any invoice that has
@@ -193,7 +192,7 @@ public sealed class PurchaseReturnViewModel : PageViewModel
         var invoiceId = _invoice?.Value
             ?? throw new DomainException(Texts.Get("Purchase.ChooseInvoice"));
         // Parsed before the lines, so a bad date is reported before a bad quantity.
-        var on = VoucherText.Date(DateText);
+        var date = VoucherText.Date(DateText);
 
         var lines = new List<PurchaseReturnLine>();
         // Blank quantities are skipped; anything else must parse or the whole post stops.
@@ -210,7 +209,7 @@ public sealed class PurchaseReturnViewModel : PageViewModel
         var (document, entry) = SessionCommands.Do(
             _s,
             _s.Purchases.ReturnToSupplier,
-            new PurchaseReturn(on, invoiceId, lines, Reason),
+            new PurchaseReturn(date, invoiceId, lines, Reason),
             _s.Kernel.Ledger);
 
         LastDocumentId = document.Id;

@@ -41,7 +41,7 @@ public sealed class BankReconciliationViewModel : PageViewModel
         _account = Accounts.FirstOrDefault()?.Value;
         // The date tolerance defaults to two days and is kept as invariant text so the parse in
         // Load reads it back.
-        _tolerance = 2.ToString(
+        _tolerance = BankReconciliation.DefaultToleranceDays.ToString(
             System.Globalization.CultureInfo.InvariantCulture);
         Browse = new RelayCommand(
             () => Attempt(() =>

@@ -31,14 +31,14 @@ public sealed class ReportsCenterViewModel : PageViewModel
                 var command = commands.GetValueOrDefault(r.Id);
                 // A report with a page the user may not open stays visible but disabled and
                 // carries the "not allowed" note instead of a badge.
-                var screen = command is not null && allowed(command.Page);
+                var canOpen = command is not null && allowed(command.Page);
                 return new ReportTile(
                     r.Id,
                     command?.Icon ?? s.Icon,
                     command is null ? Texts.Get(r.Later ? "Reports.Later" : "Reports.Soon") : "",
-                    screen,
-                    command is not null && !screen ? Texts.Get("Reports.NotAllowed") : null,
-                    screen && favorites.Contains(r.Id),
+                    canOpen,
+                    command is not null && !canOpen ? Texts.Get("Reports.NotAllowed") : null,
+                    canOpen && favorites.Contains(r.Id),
                     t => open(t.Id),
                     Toggle);
             }).ToList();

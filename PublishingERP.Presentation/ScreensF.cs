@@ -74,8 +74,8 @@ public sealed class AgingViewModel : PageViewModel
     /// </summary>
     private void Load()
     {
-        var label = _receivable ? "AR.Trade" : "AP.Trade";
-        if (!_s.Kernel.Mapping.IsMapped(label))
+        var role = _receivable ? "AR.Trade" : "AP.Trade";
+        if (!_s.Kernel.Mapping.IsMapped(role))
         {
             Rows = Array.Empty<AgingRowView>();
             Summary = Texts.Get("Aging.NoAccount");
@@ -84,7 +84,7 @@ public sealed class AgingViewModel : PageViewModel
         var d = _s.Currency.Decimals;
         // A blank or unparsable as-of date falls back to the session's today.
         var report = AgingQueries.Aging(_s.Kernel.Ledger,
-            _s.Kernel.Mapping.Resolve(label), _s.Currency.Code,
+            _s.Kernel.Mapping.Resolve(role), _s.Currency.Code,
             VoucherText.OptionalDate(AsOfText) ?? _s.Today, _receivable);
 
         Rows = report.Rows.Select(r => new AgingRowView(

@@ -618,7 +618,7 @@ public sealed class ShellViewModel : ObservableObject
 
     private PosTerminalViewModel Till(UserAccount user)
     {
-        var till = new PosTerminalViewModel(Session!, user, PosStore)
+        return new PosTerminalViewModel(Session!, user, PosStore)
         {
             PrintReceipt = PrintPosReceipt,
             SignOutAction = SignOut,
@@ -630,7 +630,6 @@ public sealed class ShellViewModel : ObservableObject
                 Relaunch(Cloud is { } cloud ? cloud.SetOwnLanguage(language)
                     : UserPreferences.SetOwnLanguage(Session!.Users, _clock, Session.CurrentUser!, language)),
         };
-        return till;
     }
 
     public void Relaunch(UserAccount user)

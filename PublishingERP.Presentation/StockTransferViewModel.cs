@@ -49,7 +49,7 @@ public sealed class StockTransferViewModel : PageViewModel
     public ObservableCollection<TransferLineView> Lines { get; } = [];
 
     // ⚠ `fromWarehouse` set = the تحويل المستودع command: the source is that physical
-    // warehouse only — never a transit company or a consignment location (فكرة 57).
+    // warehouse only — never a transit company or a consignment location.
     public StockTransferViewModel(ErpSession session, string? fromWarehouse = null)
     {
         _s = session;
@@ -87,7 +87,7 @@ public sealed class StockTransferViewModel : PageViewModel
     public RelayCommand New { get; }
     public string Hint => Texts.Get("Transfer.Hint");
 
-    /// <summary>⚠ opt-in per operation (فكرة 68): traditional transfer, or dispatch-to-transit. Never a global mode.</summary>
+    /// <summary>⚠ opt-in per operation: traditional transfer, or dispatch-to-transit. Never a global mode.</summary>
     public bool TwoStep { get => _twoStep; set => Set(ref _twoStep, value); }
     public string DateText { get => _date; set => Set(ref _date, value ?? ""); }
     public string Description { get => _description; set => Set(ref _description, value ?? ""); }
@@ -160,7 +160,7 @@ public sealed class StockTransferViewModel : PageViewModel
         }
         // A missing source or destination is passed on as an empty code.
         var transfer = new StockTransfer(VoucherText.Date(DateText), FromCode ?? "", ToCode ?? "", lines, Description);
-        // Two-step is an opt-in per operation (فكرة 68): dispatch now, receive at the
+        // Two-step is an opt-in per operation: dispatch now, receive at the
         // arriving end. Single-step is the traditional direct, permanent posting.
         var bill = TwoStep
             ? SessionCommands.Do(_s, _s.Warehouse.DispatchTransfer, transfer)

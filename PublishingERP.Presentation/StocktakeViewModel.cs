@@ -63,7 +63,7 @@ public sealed class StocktakeViewModel : PageViewModel
     public IReadOnlyList<Choice<string>> Warehouses { get; }
     /// <summary>
     /// حفظ الجرد لاعتماده لاحقاً: بند للمسودة في كل حالة؛ الاعتماد فعل مدير المخازن بأمر الشراء
-    /// الموحد فقط — الكتاب ص.١١٠ + السجل ١٩٣.
+    /// الموحد فقط — الكتاب ص.١١٠.
     /// </summary>
     public RelayCommand SaveForApproval { get; }
     /// <summary>
@@ -116,7 +116,7 @@ public sealed class StocktakeViewModel : PageViewModel
     /// </summary>
     public string PendingNote => Texts.Get(Blind ? "Stocktake.Blind.Pending" : "Stocktake.Pending");
     /// <summary>
-    /// منزلة النقود — الشاشة الخام ٢٦٧.
+    /// منزلة النقود.
     /// </summary>
     internal int Decimals => _s.Currency.Decimals;
     public string DateText { get => _date; set => Set(ref _date, value ?? ""); }
@@ -239,7 +239,7 @@ public sealed class StocktakeViewModel : PageViewModel
             return v == 0 || Blind ? "" : Display.Money(v, d);
         }
         // ترشيح المعلق بمستودع الشاشة: كل نقطة تدخل تروي معلقها فقط
-        // (الجرد القسم الخامس والثمانون/ص.١٠٨، الجرد الدوري ص.١١٠، أمر والشراء ص.١١٣) — اكتشاف 141.
+        // (الجرد القسم الخامس والثمانون/ص.١٠٨، الجرد الدوري ص.١١٠، أمر والشراء ص.١١٣).
         Pending = _s.Stocktakes.Pending().Where(doc => _fixed is null || string.Equals(doc.LocationId, _fixed, StringComparison.OrdinalIgnoreCase)).Select(doc =>
                 new StocktakePendingRow(doc.Id, Display.Date(doc.Date), Names.Location(_s, doc.LocationId), doc.Lines.Count, Value(doc, true, d), Value(doc, false, d), doc.Created.UserId)).ToList();
         // The selection is cleared when a reload no longer contains it, so Approve and Cancel

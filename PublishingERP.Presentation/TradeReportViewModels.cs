@@ -172,7 +172,7 @@ public sealed class AuthorDuesViewModel : ReportViewModel
             throw new DomainException(Texts.Get("Pub.Advance.NoAccount"));
         var account = S.Kernel.Mapping.Resolve("Liability.Royalty");
         // قيود عملة الجلسة وحدها
-        var per = new Dictionary<string, (decimal Credit, decimal Debit)>(StringComparer.OrdinalIgnoreCase);
+        var byParty = new Dictionary<string, (decimal Credit, decimal Debit)>(StringComparer.OrdinalIgnoreCase);
         // Only entries in the session currency are summed, so amounts in different currencies are
         // never added together.
         foreach (var e in S.Kernel.Ledger.Entries
@@ -181,15 +181,15 @@ public sealed class AuthorDuesViewModel : ReportViewModel
                      && string.Equals(l.AccountCode, account, StringComparison.OrdinalIgnoreCase)))
             {
                 // A party seen for the first time starts at zero credit and zero debit.
-                var (c, d) = per.GetValueOrDefault(l.PartyCode!);
+                var (c, d) = byParty.GetValueOrDefault(l.PartyCode!);
                 // Credits are royalties accrued to the author and debits are payments made. Each
                 // line adds to only one of the two.
-                per[l.PartyCode!] = l.Side == Side.Credit
+                byParty[l.PartyCode!] = l.Side == Side.Credit
                     ? (c + l.Amount.Amount, d) : (c, d + l.Amount.Amount);
             }
         // Parties whose lines all have zero amounts are dropped. Rows are ordered by remaining
         // due, largest first: accrued 500 and paid 200 leaves 300 due.
-        var rows = per.Where(t => t.Value.Credit != 0 || t.Value.Debit != 0)
+        var rows = byParty.Where(t => t.Value.Credit != 0 || t.Value.Debit != 0)
             .OrderByDescending(t => t.Value.Credit - t.Value.Debit)
             .ThenBy(t => t.Key, StringComparer.Ordinal).ToList();
         return (rows.Select(t => new object?[]

@@ -77,7 +77,7 @@ public sealed class WarehouseHomeViewModel : PageViewModel
 
         // Items below LowThreshold, looked at over the last 90 days.
         var low = StockReports.Low(inv, s.Kernel.Documents, s.Kernel.Catalog, s.PrintOrders.Orders(), s.Today,
-            LowThreshold, 90, location: warehouse);
+            LowThreshold, LowStockViewModel.Window, location: warehouse);
         // A count with no location belongs to the whole store, so it counts only for a keeper
         // without a depot; one with a location counts where it matches the keeper's depot.
         var pending = s.Stocktakes.Pending().Count(d => d.LocationId is null

@@ -109,7 +109,7 @@ public sealed class WhLabelsViewModel : WarehousePageViewModel
         // Sheets are rounded up, 24 labels to a sheet: 49 labels need (49 + 23) / 24 = 3 sheets,
         // and zero labels need zero sheets. Negative counts are clamped to 0 so they cannot cancel
         // out other lines.
-        Summary = Texts.Format("WhLabels.Summary", quantity, (quantity + 24 - 1) / 24);
+        Summary = Texts.Format("WhLabels.Summary", quantity, (quantity + PrintBuilder.LabelsPerSheet - 1) / PrintBuilder.LabelsPerSheet);
     }
 }
 

@@ -100,10 +100,10 @@ public sealed class WhInspectViewModel : PageViewModel
         // is waiting and has no lines.
         if (_return is null || _s.Kernel.Documents.Find(_return) is not { } doc)
         { Summary = Texts.Get("WhRet.NoneWaiting"); return; }
-        var bin = _s.Warehouse.ReturnLocation(doc);
+        var location = _s.Warehouse.ReturnLocation(doc);
         foreach (var (itemId, qty) in _s.Warehouse.Returned(doc))
             Lines.Add(new InspectLineView(this, _s.Kernel.Inventory.FindItem(itemId), itemId, qty,
-                bin is null ? null : _s.Kernel.Inventory.BinOf(itemId, bin)));
+                location is null ? null : _s.Kernel.Inventory.BinOf(itemId, location)));
         Recalculate();
     }
 
@@ -127,7 +127,7 @@ public sealed class WhInspectViewModel : PageViewModel
         var lines = Lines.Select(l => new InspectedLine(l.ItemId, l.Sound, l.Damaged)).ToList();
         // Total damaged copies; the confirmation message mentions damage only when this is above
         // zero.
-        var sound = lines.Sum(l => l.Damaged);
+        var damaged = lines.Sum(l => l.Damaged);
         var doc = SessionCommands.Do(_s, _s.Warehouse.InspectReturn, _return, VoucherText.Date(DateText), lines,
             Note.Trim().Length == 0 ? null : Note.Trim());
         // After posting, the form is emptied so the same return cannot be confirmed twice from
@@ -135,8 +135,8 @@ public sealed class WhInspectViewModel : PageViewModel
         Note = "";
         Lines.Clear();
         Summary = Texts.Get("WhRet.InspectedNext");
-        Info = sound > 0
-            ? Texts.Format("WhRet.InspectedDamaged", Display.Isolate(doc.Number), Display.Isolate(Display.AsQuantity(sound)))
+        Info = damaged > 0
+            ? Texts.Format("WhRet.InspectedDamaged", Display.Isolate(doc.Number), Display.Isolate(Display.AsQuantity(damaged)))
             : Texts.Format("WhRet.Inspected", Display.Isolate(doc.Number));
     }
 }

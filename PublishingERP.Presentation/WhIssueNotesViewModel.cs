@@ -88,11 +88,10 @@ public sealed class WhIssueNotesViewModel : PageViewModel
                 // The source is the first reference that resolves to a known document. When none
                 // resolves, Source and Party stay empty and cannot match a search.
                 var order = d.References.Select(r => _s.Kernel.Documents.Find(r)).FirstOrDefault(x => x is not null);
-                var raw = IssueText.DeliveredOn(d);
                 return new IssueNoteView(
                     IssueId: d.Id,
                     Number: d.Number ?? "",
-                    Date: Display.Date(raw),
+                    Date: Display.Date(IssueText.DeliveredOn(d)),
                     Source: order?.Number ?? "",
                     Party: order is null ? "" : IssueText.Party(_s, order),
                     Parcels: WarehouseOperations.ShippingOf(d).Parcels.ToString(System.Globalization.CultureInfo.InvariantCulture),

@@ -397,15 +397,15 @@ public sealed class WhIssueLogViewModel : ReportViewModel
 
 		var rows = issues.Select(d =>
 		{
-			var shpping = WarehouseOperations.ShippingOf(d);
+			var shipping = WarehouseOperations.ShippingOf(d);
 			// The party and source come from the first reference that can still be found;
 			// references that no longer resolve are skipped.
-			var from = d.References.Select(r => S.Kernel.Documents.Find(r)).FirstOrDefault(x => x is not null);
+			var source = d.References.Select(r => S.Kernel.Documents.Find(r)).FirstOrDefault(x => x is not null);
 			return (object?[])
 			[
-				d.Number, IssueText.DeliveredOn(d), from?.Number ?? "",
-				from is null ? "" : IssueText.Party(S, from),
-				(decimal)shpping.Parcels, shpping.Carrier ?? "", shpping.Tracking ?? "",
+				d.Number, IssueText.DeliveredOn(d), source?.Number ?? "",
+				source is null ? "" : IssueText.Party(S, source),
+				(decimal)shipping.Parcels, shipping.Carrier ?? "", shipping.Tracking ?? "",
 				d.Posted?.UserId ?? "",
 			];
 		}).ToList();

@@ -34,10 +34,10 @@ public sealed class WhReturnLogViewModel : ReportViewModel
             var lines = WarehouseOperations.InspectionLines(d);
             // The first reference that still resolves to a document is taken as the return. If
             // none resolves, the return number and party are left blank.
-            var returnNo = d.References.Select(r => S.Kernel.Documents.Find(r)).FirstOrDefault(x => x is not null);
+            var returnDoc = d.References.Select(r => S.Kernel.Documents.Find(r)).FirstOrDefault(x => x is not null);
             return new object?[]
             {
-                d.Number, d.Date, returnNo?.Number ?? "", returnNo is null ? "" : ReceiptText.Party(S, returnNo),
+                d.Number, d.Date, returnDoc?.Number ?? "", returnDoc is null ? "" : ReceiptText.Party(S, returnDoc),
                 d.LocationId is null ? "" : Names.Location(S, d.LocationId),
                 lines.Sum(l => l.Sound), lines.Sum(l => l.Damaged), WarehouseOperations.NoteOf(d) ?? ""
             };
