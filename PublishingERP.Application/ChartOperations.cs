@@ -66,7 +66,7 @@ public sealed class ChartOperations
             return null;
 
         // الحسابات القابلة للترحيل الواقعة تحت الجذر مباشرة هي ما يُنقل.
-        var computed = _chart.All
+        var underRoot = _chart.All
             .Where(a => a.IsPostable && string.Equals(a.ParentCode, root, StringComparison.OrdinalIgnoreCase))
             .Select(a => a.Code)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -79,10 +79,10 @@ public sealed class ChartOperations
         // one account from moving it twice.
         List<string> toOperating = OperatingRoles.Select(ResolveRole).OfType<Account>()
             .Select(a => a.Code).Distinct(StringComparer.OrdinalIgnoreCase)
-            .Where(computed.Contains).ToList();
+            .Where(underRoot.Contains).ToList();
 
         // Ordinal ordering keeps the admin list the same between Plan and the run.
-        var toAdmin = computed
+        var toAdmin = underRoot
             .Except(toCost, StringComparer.OrdinalIgnoreCase)
             .Except(toOperating, StringComparer.OrdinalIgnoreCase)
             .Order(StringComparer.Ordinal)
@@ -103,15 +103,15 @@ public sealed class ChartOperations
         }
 
         // أول كود حرّ تحت الجذر لكل مجموعة.
-        string pick<T>(IEnumerable<T> candidates) => Next(candidates.Select(d => root + d.ToString()));
-        var costGroup = pick(digits);
+        string Pick<T>(IEnumerable<T> candidates) => Next(candidates.Select(d => root + d.ToString()));
+        var costGroup = Pick(digits);
         // This starts at the second digit, so with root "5" and "51" free, costs get "51" and
         // operations try "52" first.
-        var operatingGroup = pick(digits.Skip(1).Concat(digits.Take(1)));
+        var operatingGroup = Pick(digits.Skip(1).Concat(digits.Take(1)));
         // جذر المصروفات العامة: أول كود رقمي حرّ بعد الجذر، وإلا كود بصفر تحته.
         var adminRoot = int.TryParse(root, out var number)
             ? Next(Enumerable.Range(number + 1, 9).Select(n => n.ToString(CultureInfo.InvariantCulture)))
-            : pick(digits.Select(d => "0" + d));
+            : Pick(digits.Select(d => "0" + d));
 
         return new ChartArrangementPlan(root, costGroup, operatingGroup, adminRoot, toCost, toOperating, toAdmin);
     }

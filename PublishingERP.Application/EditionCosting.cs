@@ -107,14 +107,14 @@ public sealed class EditionCostQueries
         var receipts = PostedOf(editionId, ReceiptType).ToList();
         // Row amounts are line nets in the receipt currency, while the print cost total comes from
         // the posted journal debit.
-        var reel = receipts.Select(d => new EditionCostRow(d.Id, d.Number ?? "", d.Date, d.Type.Code, d.Type.Name, d.Lines.Sum(l => l.Net(d.Currency)))).ToList();
+        var receiptRows = receipts.Select(d => new EditionCostRow(d.Id, d.Number ?? "", d.Date, d.Type.Code, d.Type.Name, d.Lines.Sum(l => l.Net(d.Currency)))).ToList();
 
         // Received quantity sums every receipt line, so mixed items on one receipt all count
         // toward the unit cost divisor.
         return new EditionCostReport(
             editionId, pre, pre.Sum(r => r.Amount),
             receipts.Sum(d => AmountOf(d, "PrePublication.Target", Side.Credit)),
-            reel,
+            receiptRows,
             receipts.Sum(PrintCostOf),
             receipts.SelectMany(d => d.Lines).Sum(l => l.Quantity),
             _inventory.QuantityOnHand(stockItemId), _inventory.InventoryValue(stockItemId), _inventory.AverageCost(stockItemId));

@@ -395,10 +395,10 @@ public sealed class PosOperations(
         {
             // This check runs before Sync. Sync on a closed shift accepts resent receipts without
             // complaint, so it would not stop a second closing.
-            PosShift? reopened = pos.FindShift(closing.Shift.Id ?? "");
-            if (reopened != null && reopened.IsClosed)
+            PosShift? recorded = pos.FindShift(closing.Shift.Id ?? "");
+            if (recorded != null && recorded.IsClosed)
             {
-                throw new DomainException("الوردية " + reopened.Id + " مغلقة من قبل.");
+                throw new DomainException("الوردية " + recorded.Id + " مغلقة من قبل.");
             }
             (PosShift shift, PosDevice device, _) = Sync(closing.Shift, closing.Receipts);
             // The null-forgiving operator is safe here because Sync has already thrown if the
@@ -546,8 +546,7 @@ public sealed class PosOperations(
             }
             // الجهاز يكتب في مخزنه.
             transaction.AuthorizeLocation("ReturnReceipt", device.WarehouseId);
-            DateTime at = r.AtUtc;
-            if (at.Kind != DateTimeKind.Utc)
+            if (r.AtUtc.Kind != DateTimeKind.Utc)
             {
                 throw new DomainException("وقت الإيصال " + number + " بتوقيت UTC.");
             }
@@ -590,11 +589,11 @@ public sealed class PosOperations(
 
             // سطور الإيصال الجديد بسعر البيع الأصلي وبحصتها من خصمه مقرّبة بدقة العملة.
             var lines = new List<PosReceiptLine>();
-            foreach (var staled in r.Lines.GroupBy(l => l.ItemId, StringComparer.OrdinalIgnoreCase))
+            foreach (var byItem in r.Lines.GroupBy(l => l.ItemId, StringComparer.OrdinalIgnoreCase))
             {
-                decimal quantity = staled.Sum(l => l.Quantity);
+                decimal quantity = byItem.Sum(l => l.Quantity);
                 PosReceiptLine sale = original.Lines.First(l => string.Equals(
-                    l.ItemId, staled.Key, StringComparison.OrdinalIgnoreCase));
+                    l.ItemId, byItem.Key, StringComparison.OrdinalIgnoreCase));
                 // The discount is shared in proportion to the returned quantity. Example: 3 sold
                 // with a discount of 10 and 1 returned gives a discount of 3.33. The price comes
                 // from the item's first line on the original receipt.
@@ -614,22 +613,22 @@ public sealed class PosOperations(
             // because the shift invoice nets many receipts together.
             Dictionary<string, decimal> remaining = sales.Returnable(invoice.Id)
                 .ToDictionary(x => x.ItemId, x => x.Remaining, StringComparer.OrdinalIgnoreCase);
-            foreach (PosReceiptLine low in lines)
+            foreach (PosReceiptLine returnLine in lines)
             {
-                if (low.Quantity > remaining.GetValueOrDefault(low.ItemId))
+                if (returnLine.Quantity > remaining.GetValueOrDefault(returnLine.ItemId))
                 {
-                    throw new DomainException("المرتجع من " + low.ItemId + " أكثر مما بقي في الفاتورة " + invoice.Number + ".");
+                    throw new DomainException("المرتجع من " + returnLine.ItemId + " أكثر مما بقي في الفاتورة " + invoice.Number + ".");
                 }
             }
-            List<DocumentLine> docs = ToDocumentLines(
+            List<DocumentLine> documentLines = ToDocumentLines(
                 lines.Select(l => (l.ItemId, l.Quantity, l.UnitPrice, l.Discount)), settings);
             // The settlement absorbs the rounding gap between the receipt-style total that is
             // refunded and the document's line net plus tax.
-            decimal settlement = total - docs.Sum(l => l.Net(currency)) - TaxCalculation.Of(docs, currency);
+            decimal settlement = total - documentLines.Sum(l => l.Net(currency)) - TaxCalculation.Of(documentLines, currency);
             Document returned = documents.Create("SRET", r.Date, companyId, branchId, currency,
                 taxAdjustment: settlement);
             returned.ReferenceTo(invoice.Id);
-            foreach (DocumentLine line in docs)
+            foreach (DocumentLine line in documentLines)
             {
                 returned.AddLine(line);
             }

@@ -5,7 +5,7 @@ namespace PublishingERP.Application;
 /// <summary>
 /// The buy-for-resale flow:
 ///   فواتير مشتريات بأصناف الكتب or خامات الطبع with a due date on a credit
-///   payment (since 0.17.25). Posting a credit invoice credits the supplier;
+///   payment. Posting a credit invoice credits the supplier;
 ///   a cash one settles on the chosen treasury. The item's kind decides the
 ///   event: a book bought settles on the books side, a material on the
 ///   materials one.
@@ -14,7 +14,7 @@ public sealed class PurchaseOperations
 {
     public const string InvoiceType = "PURI";
 
-    /// <summary>Purchase return (0.14.39): returns goods to the supplier
+    /// <summary>Purchase return: returns goods to the supplier
     /// against the invoice. Posting debits back the supplier on a credit
     /// invoice, or the treasury the invoice was paid from on a cash one.</summary>
     public const string ReturnType = "PURT";
@@ -90,7 +90,7 @@ public sealed class PurchaseOperations
                 throw new DomainException($"الطرف {party.Code} موقوف؛ لا يُستعمل في فاتورة جديدة.");
         }
         var warehouse = _inventory.Location(inv.WarehouseId);
-        // 0.17.26's promise closed in 0.17.46: a receipt lands in the main
+        // A receipt lands in the main
         // warehouse — a dealer's sale warehouse is for selling.
         if (warehouse.Kind != LocationKind.Own)
             throw new DomainException($"الموقع {warehouse.Id} مخزون أمانة لدى موزع؛ لا يُشترى إليه.");
@@ -124,7 +124,7 @@ public sealed class PurchaseOperations
                 throw new DomainException("المحضر " + linkedCount.Number + " عُدّ في مخزن غير مخزن الفاتورة.");
         }
         // A due date is only for a deferred payment — a cash purchase
-        // carries none (0.17.25).
+        // carries none.
         DateOnly? dueDate = inv.Payment == PurchasePayment.Credit ? inv.DueDate : null;
         if (dueDate is { } due && due < inv.Date)
             throw new DomainException("تاريخ الاستحقاق قبل تاريخ الفاتورة.");
@@ -185,7 +185,7 @@ public sealed class PurchaseOperations
         return (doc, entry);
     });
 
-    // --- Purchase returns (0.14.39) --------------------------------------
+    // --- Purchase returns --------------------------------------
     // Goods go back to the supplier, priced by ReturnSettlement against the
     // invoice. The event picks the relieving account (the supplier when the
     // invoice was credit, the invoice's treasury when it was paid), and each
@@ -213,7 +213,7 @@ public sealed class PurchaseOperations
             && d.References.Contains(invoiceId, StringComparer.Ordinal));
 
     /// <summary>Per item of the invoice, what a supplier return of it may
-    /// still carry — the invoice's lines less the posted returns (0.14.39).</summary>
+    /// still carry — the invoice's lines less the posted returns.</summary>
     public IReadOnlyList<ReturnablePurchase> Returnable(string invoiceId)
     {
         // Get is used here, unlike Find elsewhere, so an unknown id is not turned into a domain
@@ -230,7 +230,7 @@ public sealed class PurchaseOperations
             g.Sum(l => l.Gross(inv.Currency)) / g.Sum(l => l.Quantity))).ToList();
     }
 
-    /// <summary>The compose-time preview of a supplier return (0.14.39).</summary>
+    /// <summary>The compose-time preview of a supplier return.</summary>
     public ReturnSettlementResult PreviewReturn(string invoiceId,
                                                 IReadOnlyList<(string itemId, decimal quantity)> quantities) =>
         ReturnSettlement.Settle(_documents.Get(invoiceId), ReturnsOf(invoiceId).ToList(), quantities, _currency);

@@ -97,30 +97,30 @@ public sealed class SalesOperations
             for (var n = 0; n < inv.Lines.Count; n++)
             {
                 var l = inv.Lines[n];
-                var once = n + 1;
+                var lineNo = n + 1;
                 // A null item id is looked up as empty so it fails with the line's message.
                 var item = _inventory.FindItem(l.ItemId ?? "")
-                    ?? throw new DomainException($"السطر {once}: صنف غير معرّف: {l.ItemId}");
+                    ?? throw new DomainException($"السطر {lineNo}: صنف غير معرّف: {l.ItemId}");
                 if (!StockItemKinds.IsGoods(item.Kind))
-                    throw new DomainException($"السطر {once}: {item.Name} خامة؛ الفاتورة تبيع الكتب.");
+                    throw new DomainException($"السطر {lineNo}: {item.Name} خامة؛ الفاتورة تبيع الكتب.");
                 if (!item.IsActive)
-                    throw new DomainException($"السطر {once}: الصنف {item.Id} موقوف.");
+                    throw new DomainException($"السطر {lineNo}: الصنف {item.Id} موقوف.");
                 if (l.Quantity <= 0m)
-                    throw new DomainException($"السطر {once}: الكمية موجبة.");
+                    throw new DomainException($"السطر {lineNo}: الكمية موجبة.");
                 if (l.UnitPrice <= 0m)
                     throw new DomainException(
-                        $"السطر {once}: سعر البيع موجب؛ النسخ المهداة لا تُصرف بفاتورة بيع.");
+                        $"السطر {lineNo}: سعر البيع موجب؛ النسخ المهداة لا تُصرف بفاتورة بيع.");
                 var documentLine = new DocumentLine(item.Id, l.Quantity, l.UnitPrice, l.Discount,
                     TaxCategories.RateFor(l.Tax, _policy.DefaultVatRate), l.Tax);
                 // The line is built first because the discount limit is its gross in this
                 // currency.
                 if (l.Discount < 0m || l.Discount > documentLine.Gross(_currency))
-                    throw new DomainException($"السطر {once}: الخصم بين صفر وقيمة السطر.");
+                    throw new DomainException($"السطر {lineNo}: الخصم بين صفر وقيمة السطر.");
                 // The discount must already be rounded to the currency's places. With two places,
                 // 1.005 is rejected.
                 if (_currency.Round(l.Discount) != l.Discount)
                     throw new DomainException(
-                        $"السطر {once}: الخصم بدقة تتجاوز خانات {_currency.Code}.");
+                        $"السطر {lineNo}: الخصم بدقة تتجاوز خانات {_currency.Code}.");
                 invoice.AddLine(documentLine);
             }
             // Runs after all lines are added, since the rule covers the invoice as a whole.

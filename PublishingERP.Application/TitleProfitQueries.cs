@@ -42,7 +42,7 @@ public sealed class TitleProfitQueries
 
         // SRET lines carry a -1 sign, so 10 copies sold and 2 returned give a quantity of 8, with
         // revenue reduced the same way.
-        var printed = documents.Where(d => Sold(d.Type.Code))
+        var sales = documents.Where(d => Sold(d.Type.Code))
             .SelectMany(d => d.Lines.Select(l => (Sign: d.Type.Code == "SRET" ? -1m : 1m, Line: l, d.Currency)))
             .GroupBy(x => x.Line.ItemId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => (
@@ -66,30 +66,30 @@ public sealed class TitleProfitQueries
             // Books with no editions get no row.
             if (editions.Count == 0) continue;
 
-            decimal copies = 0, written = 0;
-            decimal printIn = 0, printOut = 0, royalty = 0, rest = 0, onHand = 0, carrying = 0;
+            decimal soldQuantity = 0, revenue = 0;
+            decimal receivedQuantity = 0, receivedValue = 0, costOfSales = 0, writeOffValue = 0, onHand = 0, carrying = 0;
 
             // Distinct, so a stock item shared by several editions is counted only once for the
             // title.
             foreach (var item in editions.Select(e => e.StockItemId).Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (printed.TryGetValue(item, out var sold)) { copies += sold.Quantity; written += sold.Revenue; }
-                printIn += moves.Where(m => string.Equals(m.ItemId, item, StringComparison.OrdinalIgnoreCase) && Received(kindOf[m.SourceId]) && m.QuantityIn > 0).Sum(m => m.QuantityIn);
+                if (sales.TryGetValue(item, out var sold)) { soldQuantity += sold.Quantity; revenue += sold.Revenue; }
+                receivedQuantity += moves.Where(m => string.Equals(m.ItemId, item, StringComparison.OrdinalIgnoreCase) && Received(kindOf[m.SourceId]) && m.QuantityIn > 0).Sum(m => m.QuantityIn);
 
-                printOut += Moved(item, Received, false);
+                receivedValue += Moved(item, Received, false);
                 // Value of stock leaving on sales, less the value coming back on SRET returns.
-                royalty += Moved(item, t => t is "SINV" or "CSAL" or "POSI", true) - Moved(item, t => t == "SRET", false);
+                costOfSales += Moved(item, t => t is "SINV" or "CSAL" or "POSI", true) - Moved(item, t => t == "SRET", false);
                 // STK takes count both ways: 5 copies out and 2 found gives a net write-off value
                 // of 3 copies' worth.
-                rest += Moved(item, t => t is WriteOffType or "STK", true) - Moved(item, t => t == "STK", false);
+                writeOffValue += Moved(item, t => t is WriteOffType or "STK", true) - Moved(item, t => t == "STK", false);
                 // On-hand quantity and value ignore the period and reflect current stock.
                 onHand += _inventory.QuantityOnHand(item);
                 carrying += _inventory.InventoryValue(item);
             }
 
             rows.Add(new TitleProfitRow(
-                bookEntity.Id, bookEntity.Title, bookEntity.AuthorPartyCode, editions.Count, printIn,
-                _currency.Round(printOut), copies, _currency.Round(written), _currency.Round(royalty), _currency.Round(rest),
+                bookEntity.Id, bookEntity.Title, bookEntity.AuthorPartyCode, editions.Count, receivedQuantity,
+                _currency.Round(receivedValue), soldQuantity, _currency.Round(revenue), _currency.Round(costOfSales), _currency.Round(writeOffValue),
                 onHand, _currency.Round(carrying)));
         }
 

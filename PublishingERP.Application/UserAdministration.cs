@@ -254,7 +254,7 @@ public sealed class UserAdministration
             // This check runs before the length check, so a password matching the display name is
             // refused whatever its length.
             UserRules.NameIsNotPassword(displayName, newPassword);
-            if (newPassword.Length < 8)
+            if (newPassword.Length < UserRules.MinPasswordLength)
             {
                 throw new DomainException("كلمة المرور 8 أحرف على الأقل.");
             }

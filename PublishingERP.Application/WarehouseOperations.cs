@@ -103,10 +103,10 @@ public sealed class WarehouseOperations
                 "المعرض يُفتح بتزويده الأول؛ أضف أصنافه.");
             // Checked after the line count so an empty request fails on its own message before
             // master data is needed.
-            var locations = MasterData ?? throw new DomainException("إنشاء موقع النواة يحتاج بطاقات الدار.");
+            var masterData = MasterData ?? throw new DomainException("إنشاء موقع النواة يحتاج بطاقات الدار.");
             int n = 1;
             while (_inventory.FindLocation($"{FairLocationPrefix}{n:000}") is not null) n++;
-            var location = locations.SaveLocation(new StockLocation($"{FairLocationPrefix}{n:000}", clean,
+            var location = masterData.SaveLocation(new StockLocation($"{FairLocationPrefix}{n:000}", clean,
                 LocationKind.Own, null, null));
             // The document's location id is the new location, which is how the fair later reads back
             // its LocationId.
@@ -194,14 +194,14 @@ public sealed class WarehouseOperations
                 throw new DomainException($"المعرض {fair.Number} أُقفل من قبل بالإذن {closed.Number}.");
             string location = fair.LocationId
                 ?? throw new DomainException($"المعرض {fair.Number} بلا مخزن.");
-            var retu = OwnWarehouse(returnToId, "الردّ");
-            if (string.Equals(retu.Id, location, StringComparison.OrdinalIgnoreCase))
+            var returnTo = OwnWarehouse(returnToId, "الردّ");
+            if (string.Equals(returnTo.Id, location, StringComparison.OrdinalIgnoreCase))
                 throw new DomainException("مخزن الردّ هو مخزن المعرض نفسه.");
-            _transaction.AuthorizeLocation("CloseFair", retu.Id);
+            _transaction.AuthorizeLocation("CloseFair", returnTo.Id);
             if (date < fair.Date) throw new DomainException(
                 $"تاريخ الإقفال قبل بداية المعرض {fair.Number}.");
             var doc = Documents.Create(TransferType, date, _companyId, _branchId,
-                _currency ?? fair.Currency, notes: FairCloseMark, locationId: retu.Id);
+                _currency ?? fair.Currency, notes: FairCloseMark, locationId: returnTo.Id);
             // Balances are taken for every item that ever moved here, so items sold out still
             // appear with a zero quantity.
             var stock = _inventory.Moves
@@ -223,7 +223,7 @@ public sealed class WarehouseOperations
             Documents.Approve(doc);
             Documents.AssignNumber(doc);
             foreach (var l in doc.Lines.Where(l => l.Quantity > 0))
-                _inventory.Transfer(date, l.ItemId, location, retu.Id, l.Quantity,
+                _inventory.Transfer(date, l.ItemId, location, returnTo.Id, l.Quantity,
                     "Document", doc.Id, $"إقفال المعرض {fair.Number} ({doc.Number})");
             Documents.Post(doc);
             return doc;
@@ -429,17 +429,17 @@ public sealed class WarehouseOperations
             if (notice.Length > MaxNoteLength) throw new DomainException($"الملاحظة حتى {MaxNoteLength} حرف.");
             // The expected figure recorded is the remaining quantity at count time, not the
             // ordered quantity.
-            var reservations = remaining.Keys.Where(counted.ContainsKey).ToList();
+            var countedItems = remaining.Keys.Where(counted.ContainsKey).ToList();
             // Notes are one "key=value" per line in the invariant culture, matching the parsing in
             // LinesOf and NoteOf.
-            string notes = string.Join("\n", reservations.Select(k => "expected." + k + "=" + FormatCounted(remaining[k]))
-                .Concat(reservations.Where(k => counted[k].Damaged > 0)
+            string notes = string.Join("\n", countedItems.Select(k => "expected." + k + "=" + FormatCounted(remaining[k]))
+                .Concat(countedItems.Where(k => counted[k].Damaged > 0)
                     .Select(k => "damaged." + k + "=" + FormatCounted(counted[k].Damaged)))
                 .Concat(notice.Length > 0 ? new[] { "note=" + notice } : Array.Empty<string>()));
             var doc = Documents.Create(CountType, date, _companyId, _branchId,
                 _currency ?? order.Currency, partnerId: order.PartnerId, notes: notes,
                 locationId: location.Id);
-            foreach (var k in reservations)
+            foreach (var k in countedItems)
                 doc.AddLine(new DocumentLine(_inventory.FindItem(k)?.Id ?? k, counted[k].Sound,
                     0m, TaxCategory: TaxCategory.Standard));
             doc.ReferenceTo(order.Id);
@@ -488,8 +488,8 @@ public sealed class WarehouseOperations
                 throw new DomainException($"الموقع {id} موقع أمانة؛ لا يصلح لما تحجزه له النواة.");
             return existing;
         }
-        var locations = MasterData ?? throw new DomainException("إنشاء موقع النواة يحتاج بطاقات الدار.");
-        return locations.SaveLocation(new StockLocation(id, name, LocationKind.Own, null, null));
+        var masterData = MasterData ?? throw new DomainException("إنشاء موقع النواة يحتاج بطاقات الدار.");
+        return masterData.SaveLocation(new StockLocation(id, name, LocationKind.Own, null, null));
     }
 
     /// <summary>هل هو إذن شحن إلى «في الطريق»: يُعرف بعلامته وحدها.</summary>
@@ -706,9 +706,9 @@ public sealed class WarehouseOperations
             if (got.Values.Any(c => c.Damaged > 0))
             {
                 // التالف يُنقل إلى موضع واحد.
-                var damagedWell = SystemLocation(DamagedLocationId, "التالف");
+                var damagedLocation = SystemLocation(DamagedLocationId, "التالف");
                 foreach (var item in back.Keys.Where(k => got[k].Damaged > 0))
-                    _inventory.Transfer(date, item, location, damagedWell.Id, got[item].Damaged,
+                    _inventory.Transfer(date, item, location, damagedLocation.Id, got[item].Damaged,
                         "Document", doc.Id, $"تالف من المرتجع {ret.Number} ({doc.Number})");
             }
             Documents.Post(doc);
