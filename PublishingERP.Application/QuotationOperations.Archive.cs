@@ -2,6 +2,7 @@ namespace PublishingERP.Application;
 
 using PublishingERP.Domain;
 
+/// The quotations archive: every approved quotation, with how far it has been converted.
 public sealed partial class QuotationOperations
 {
     public Document Get(string quotationId) => QuotationRules.Get(_documents, quotationId);

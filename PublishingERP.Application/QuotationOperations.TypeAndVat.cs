@@ -1,6 +1,5 @@
 namespace PublishingERP.Application;
 
-/// The quotations archive: every approved quotation, with how far it has been converted.
 public sealed partial class QuotationOperations
 {
     public const string QuotationType = "QUO";
