@@ -72,10 +72,9 @@ public sealed class ExpenseOperations
                 throw new DomainException("المصروف إما نقدي من حساب نقدية وإما آجل على مورد، لا الاثنين ولا غيرهما.");
             // The treasury code is matched case-insensitively, and the credit line uses the
             // code stored in the chart.
-            if (treasury != null && !TreasuryAccounts().Any(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase)))
-                throw new DomainException($"الحساب «{treasury}» ليس حساب نقدية.");
             if (treasury != null)
-                treasury = TreasuryAccounts().First(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase)).Code;
+                treasury = TreasuryAccounts().FirstOrDefault(a => string.Equals(a.Code, treasury, StringComparison.OrdinalIgnoreCase))?.Code
+                    ?? throw new DomainException($"الحساب «{treasury}» ليس حساب نقدية.");
             if (party != null)
             {
                 // Unknown and inactive suppliers are both rejected before any document is created,
@@ -100,9 +99,8 @@ public sealed class ExpenseOperations
                 var line = i + 1;
                 var code = (row.AccountCode ?? "").Trim();
 
-                if (!expenses.Any(a => string.Equals(a.Code, code, StringComparison.OrdinalIgnoreCase)))
-                    throw new DomainException($"السطر {line}: «{code}» ليس حساب مصروف يقبل الترحيل.");
-                code = expenses.First(a => string.Equals(a.Code, code, StringComparison.OrdinalIgnoreCase)).Code;
+                code = expenses.FirstOrDefault(a => string.Equals(a.Code, code, StringComparison.OrdinalIgnoreCase))?.Code
+                    ?? throw new DomainException($"السطر {line}: «{code}» ليس حساب مصروف يقبل الترحيل.");
                 if (row.Amount <= 0)
                     throw new DomainException($"السطر {line}: المبلغ موجب.");
                 // A line amount carrying more decimals than the currency allows is rejected rather
