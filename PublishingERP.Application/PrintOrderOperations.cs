@@ -131,7 +131,7 @@ public sealed class PrintOrderOperations
                 return new PrintOrderRow(d.Id, d.Number ?? "", d.Date, d.PartnerId ?? "",
                     d.EditionId ?? "", line.Quantity, line.UnitPrice,
                     _currency.Round(line.Quantity * line.UnitPrice),
-                    ReceiptsOf(d.Id).SelectMany(r => r.Lines).Sum(l => l.Quantity),
+                    ReceiptsOf(d.Id).SelectMany(r => r.Lines).Where(l => l.ItemId == line.ItemId).Sum(l => l.Quantity),
                     d.ValidUntil, d.Notes ?? "");
             })
             .ToList();

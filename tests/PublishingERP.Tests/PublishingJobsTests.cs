@@ -88,6 +88,22 @@ public sealed class PublishingJobsTests : IDisposable
         var open = _office.Open<OpenPrintOrdersViewModel>("OpenPrintOrders");
         Assert.Equal([first.Number, second.Number], open.Rows.Select(r => r[0]).ToArray());
 
+        // One posted receipt that names both orders, 100 copies of each book: each order counts only its own book's copies.
+        S.Transaction.Run("TwoOrderReceipt", () =>
+        {
+            var receipt = S.Kernel.Documents.Create("GRN", S.Today, S.Kernel.CompanyId, S.Kernel.BranchId, S.Currency, "SUP-PRESS");
+            receipt.ReferenceTo(first.Id);
+            receipt.ReferenceTo(second.Id);
+            receipt.AddLine(new DocumentLine(DemoData.BookItem, 100m, 55m));
+            receipt.AddLine(new DocumentLine(Book2, 100m, 40m));
+            S.Kernel.Documents.Approve(receipt);
+            S.Kernel.Documents.AssignNumber(receipt);
+            S.Kernel.Documents.Post(receipt);
+        });
+        var orders = S.PrintOrders.Orders();
+        Assert.Equal(400m, orders.Single(o => o.DocumentId == first.Id).Remaining);
+        Assert.Equal(200m, orders.Single(o => o.DocumentId == second.Id).Remaining);
+
         page = _office.Open<PrintOrderViewModel>("PrintOrder");
         Assert.Equal(3, page.Rows.Count);
         (page.EditionCode, page.QuantityText, page.UnitCostText) = (Book2, "200", "41");
