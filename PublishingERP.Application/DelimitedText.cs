@@ -67,13 +67,18 @@ public static class DelimitedText
         return false;
     }
 
+    /// <summary>A comma stands only between groups of three digits, as a thousands separator.</summary>
+    private static readonly System.Text.RegularExpressions.Regex ThousandsGrouped = new(@"^[-+]?\d{1,3}([,٬]\d{3})+(\.\d*)?$");
+
     /// <summary>يقرأ رقماً بعد حذف فواصل الآلاف اللاتينية والعربية، والخلية الفارغة صفر.</summary>
     public static decimal Number(string? text, int line, string what)
     {
-        // Stripping commas means a comma is never read as a decimal separator: "1,5" parses as 15.
+        // A comma is never read as a decimal separator: "1,500" is 1500, while "1,5" is refused
+        // rather than read as 15.
         string t = (text ?? "").Replace(",", "").Replace("٬", "").Trim();
         if (t.Length == 0) return 0;
-        if (!decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
+        if (!decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value)
+            || (text!.Contains(',') && !ThousandsGrouped.IsMatch(text.Trim())))
             throw new DomainException($"السطر {line}: {what} غير مقروء «{text}».");
         return value;
     }

@@ -289,6 +289,9 @@ public sealed class ToolsJobsTests : IDisposable
         File.WriteAllText(file, "\tرواية الطريق\tنسخة\t120\t\n\tديوان\tنسخة\tثمانون\t\n");
         import.Preview.Execute(null);
         Assert.Equal("السطر 2: سعر البيع غير مقروء «ثمانون».", import.Error);
+        File.WriteAllText(file, ";رواية الطريق;نسخة;1,200;\n;ديوان;نسخة;12,5;\n");
+        import.Preview.Execute(null);
+        Assert.Equal("السطر 2: سعر البيع غير مقروء «12,5».", import.Error);
 
         File.WriteAllText(file, "\tرواية الطريق\tنسخة\t120\t\n\tديوان\tنسخة\t80\t\n");
         import.Preview.Execute(null);
