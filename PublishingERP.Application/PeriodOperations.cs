@@ -36,9 +36,13 @@ public sealed class PeriodOperations
             .Select(p => new PeriodRow(p.Year, p.Month, p.IsClosed,
                 _ledger.Entries.Count(e => e.Date.Year == p.Year && e.Date.Month == p.Month))).ToList();
 
-    /// <summary>هل لهذه السنة قيد إقفال غير معكوس؟ (يفصل بين إقفال الفترة وإقفال السنة.)</summary>
+    /// <summary>هل أُقفلت هذه السنة؟ بقيد إقفال غير معكوس، أو — إن لم يكن لها قيد إقفال ولا رصيد يُقفل — بإقفال
+    /// فتراتها كلها وفتح السنة التالية، كما يتركها إقفالها بلا قيد. (يفصل بين إقفال الفترة وإقفال السنة.)</summary>
     public bool IsYearClosed(int year) => _ledger.Entries.Any(e =>
-        e.SourceType == YearCloseSource && e.SourceId == year.ToString(CultureInfo.InvariantCulture) && !e.IsReversed);
+        e.SourceType == YearCloseSource && e.SourceId == year.ToString(CultureInfo.InvariantCulture) && !e.IsReversed)
+        || (!_ledger.Entries.Any(e => e.SourceType == YearCloseSource && e.SourceId == year.ToString(CultureInfo.InvariantCulture))
+            && _calendar.Periods.Any(p => p.Year == year + 1) && _calendar.Periods.Where(p => p.Year == year).All(p => p.IsClosed)
+            && Nominal(ClosingDate(year)).Count == 0);
 
     /// <summary>يقفل فترة معيّنة منعًا للحركات داخلها.</summary>
     public void ClosePeriod(int year, int month) => _transaction.Run("ClosePeriod", () =>
@@ -131,7 +135,7 @@ public sealed class PeriodOperations
         var nominal = Nominal(closingDate);
         JournalEntry? entry = null;
         // When no revenue or expense account has a balance, nothing is posted and null is
-        // returned. The periods are still closed.
+        // returned. The periods are still closed, and IsYearClosed then counts the year closed.
         if (nominal.Count > 0)
         {
             var lines = nominal.Select(x => new JournalLine(

@@ -195,6 +195,15 @@ public sealed class AccountsJobsTests : IDisposable
         Assert.Null(edit.Error);
         Assert.True(S.Kernel.Ledger.Get(second).IsCancelled);
 
+        // Back to the open journal from the ribbon: its filter stays, and a later entry shows.
+        book = Open<JournalViewModel>("Journal");
+        book.HideCancelled = true;
+        var third = Journal(Quiet, ("6120", "20", ""), ("1110", "", "20"));
+        book = Open<JournalViewModel>("Journal");
+        Assert.True(book.HideCancelled);
+        Assert.Contains(book.Rows, r => r.Number == third);
+        Assert.DoesNotContain(book.Rows, r => r.Number == second);
+
         // A sales invoice's entry is corrected from its invoice, not from the book.
         var sale = S.Kernel.Documents.All.First(d => d.Type.Code == "SINV").JournalEntryNumber!.Value;
         Workspace.OpenEntry(sale);
@@ -401,5 +410,11 @@ public sealed class AccountsJobsTests : IDisposable
         Assert.All(periods.Rows.Where(r => r.Year == Year), r => Assert.True(r.IsClosed));
         Assert.Equal(Texts.Format("Periods.YearClosed", Year, S.Kernel.Ledger.Entries.Max(e => e.Number), Year + 1), periods.Info);
         Assert.Equal(Year + 1, periods.Year);
+
+        // The next year has nothing to close: no entry is posted, yet it counts as closed and the year after is offered.
+        periods.ConfirmYearClose = true;
+        periods.CloseYear.Execute(null);
+        Assert.Equal(Texts.Format("Periods.YearClosedEmpty", Year + 1, Year + 2), periods.Info);
+        Assert.Equal(Year + 2, periods.Year);
     }
 }
