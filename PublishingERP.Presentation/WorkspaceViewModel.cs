@@ -378,12 +378,14 @@ public sealed class WorkspaceViewModel : ObservableObject
             OpenReports(command.Page.Length > "reports".Length ? command.Page[("reports".Length + 1)..] : null);
             return;
         }
-        // There is one tab per exact page key. "sale" and "sale:12" are separate tabs, and
-        // reopening an existing key replaces that tab's content with a fresh build.
+        // There is one tab per exact page key. "sale" and "sale:12" are separate tabs. Reopening
+        // an existing key refreshes a page that reloads itself in place, keeping its filters, and
+        // replaces any other page's content with a fresh build.
         var existing = Documents.FirstOrDefault(d => d.Page == command.Page);
         if (existing is not null)
         {
-            existing.Content = WithAdds(command.Page, Build(command.Page));
+            if (existing.Content is IRefreshable refreshable) refreshable.Reload();
+            else existing.Content = WithAdds(command.Page, Build(command.Page));
             ActiveDocument = existing;
         }
         else
